@@ -1,0 +1,11 @@
+/*
+ * Decision kinds; None is the zero value and the default.
+ */
+namespace ZalreLor.Scheduling;
+
+public enum EDecisionKind
+{
+    None,
+    Tape,
+    Write,
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace S3BucketClient.Modules.Browser.Application.Services;
+
+/// <summary>
+/// Unsupported is value zero, so default(FilePreviewKind) yields Unsupported.
+/// </summary>
+public enum FilePreviewKind
+{
+    Unsupported,
+    Text,
+    Json,
+    Image,
+    Pdf
+}
+
+public interface IPreviewSource
+{
+    string Name { get; }
+    long Length { get; }
+
+    Task<int> ReadAsync(long offset, Memory<byte> buffer, CancellationToken cancellationToken);
+}
