@@ -21,4 +21,8 @@ internal static class ObservableSubscribe
 
     public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action<Exception> onError, Action onCompleted) =>
         ObservableExtensions.Subscribe(source, onNext, onError, onCompleted);
+
+    // SelectMany clashes the same way (ReactiveUI.Primitives' LinqExtensions against System.Reactive.Linq).
+    public static IObservable<TResult> SelectMany<TSource, TResult>(this IObservable<TSource> source, Func<TSource, IObservable<TResult>> selector) =>
+        global::System.Reactive.Linq.Observable.SelectMany(source, selector);
 }

@@ -24,7 +24,7 @@ public interface IBucketFileSystem : IAsyncDisposable
     /// <summary>
     /// The default members here treat a null result as not found.
     /// </summary>
-    Task<FileSystemEntry> GetEntryAsync(string path, CancellationToken cancellationToken);
+    Task<FileSystemEntry?> GetEntryAsync(string path, CancellationToken cancellationToken);
 
     /// <summary>The direct children of a directory.</summary>
     Task<IReadOnlyList<FileSystemEntry>> ListDirectoryAsync(string path, CancellationToken cancellationToken);

@@ -22,7 +22,7 @@ public interface IMountAdapter
 
     /// <summary>
     /// Selection priority when multiple adapters are available for the same
-    /// host OS. Higher values win. The user can always pick an adapter
+    /// host OS. Lower values win. The user can always pick an adapter
     /// explicitly via the UI.
     /// </summary>
     int Priority { get; }

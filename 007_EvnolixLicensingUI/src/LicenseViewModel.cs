@@ -206,7 +206,7 @@ public sealed class LicenseViewModel : ReactiveObject
     private void Apply(LicenseDetails details)
     {
         State = details.State;
-        // Only Active counts as licensed. Grace and Suspended can still have a license, which
+        // Only Active counts as licensed. ValidationRequired and Inactive can still have a license, which
         // HasLicense reports separately.
         IsLicensed = details.State == LicenseState.Active;
         HasLicense = details.HasLicense;
@@ -215,8 +215,8 @@ public sealed class LicenseViewModel : ReactiveObject
         {
             LicenseState.Active => "Active",
             LicenseState.Expired => "Expired",
-            LicenseState.Grace => "Needs online check",
-            LicenseState.Suspended => "Inactive",
+            LicenseState.ValidationRequired => "Needs online check",
+            LicenseState.Inactive => "Inactive",
             _ => "Free version"
         };
         MaskedKey = details.MaskedKey;

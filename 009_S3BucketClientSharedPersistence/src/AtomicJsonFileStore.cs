@@ -14,7 +14,7 @@ public class AtomicJsonFileStore<T> where T : class
     private readonly Action<string, Exception>? _onCorrupt;
     private readonly SemaphoreSlim _semaphoreSlim = new SemaphoreSlim(1, 1);
 
-    public AtomicJsonFileStore(string filePath, Func<T> createDefault, Action<string, Exception>? onCorrupt)
+    public AtomicJsonFileStore(string filePath, Func<T> createDefault, Action<string, Exception>? onCorrupt = null)
     {
         _filePath = filePath;
         _createDefault = createDefault;

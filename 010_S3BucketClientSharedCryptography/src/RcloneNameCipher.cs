@@ -447,8 +447,12 @@ internal static class RcloneObfuscation
 /// </summary>
 public static class RcloneObscure
 {
-    // Placeholder for the fixed 32-byte AES-256 key that obscuring uses.
-    private static readonly byte[] Key = new byte[32];
+    // The fixed AES-256 key of rclone's config format; every rclone obscures and reveals with it.
+    private static readonly byte[] Key =
+    [
+        0x9c, 0x93, 0x5b, 0x48, 0x73, 0x0a, 0x55, 0x4d, 0x6b, 0xfd, 0x7c, 0x63, 0xc8, 0x86, 0xa9, 0x2b,
+        0xd3, 0x90, 0x19, 0x8e, 0xb8, 0x12, 0x8a, 0xfb, 0xf4, 0xde, 0x16, 0x2b, 0x8b, 0x95, 0xf6, 0x38
+    ];
     private const int BlockSize = 16;
 
     /// <summary>Obscures a password with the fixed key and a random initialization vector.</summary>

@@ -5,8 +5,8 @@ namespace S3BucketClient.Modules.Connections.Contracts;
 public sealed record ConnectionTestReport(
     bool Succeeded,
     string Headline,
-    string Detail,
-    string Hint,
+    string? Detail,
+    string? Hint,
     IReadOnlyList<ConnectionTestStep> Steps,
     ConnectionFix? Fix = null,
     string? TechnicalDetails = null);

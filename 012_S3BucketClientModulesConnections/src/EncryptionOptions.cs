@@ -4,8 +4,8 @@ public sealed record EncryptionOptions(
     EncryptionNameMode NameMode,
     EncryptionNameEncoding NameEncoding,
     bool EncryptDirectoryNames,
-    string Password,
-    string Salt)
+    string? Password,
+    string? Salt)
 {
     /// <summary>
     /// The standard suffix for encrypted file data when a crypt connection has no custom suffix configured.

@@ -1,9 +1,11 @@
 using Evnolix.Licensing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using ReactiveUI.Binding;
 using S3BucketClient.Modules.Licensing.Contracts;
 using S3BucketClient.Modules.Licensing.UI;
 using S3BucketClient.Modules.Licensing.UI.ViewModels;
+using S3BucketClient.Modules.Licensing.UI.Views;
 using S3BucketClient.Shared.Modularity;
 using S3BucketClient.Shared.Persistence;
 using S3BucketClient.Shared.UI;
@@ -53,5 +55,6 @@ public sealed class LicensingModule : IModule
     {
         // Transient, so each resolution yields a fresh view model.
         services.AddTransient<ISettingsSection, LicenseViewModel>();
+        services.AddTransient<IViewFor<LicenseViewModel>, LicenseView>();
     }
 }

@@ -16,7 +16,7 @@ public sealed record LicenseDetails(
         CustomerEmail: null, SubscriptionEndsAt: null, ValidUntil: null, LastValidatedAt: null, Message: null);
 
     /// <summary>
-    /// A key is present even when State is InvalidOrExpired, so this also holds for rejected or
+    /// A key is present even when State is Inactive, so this also holds for rejected or
     /// unverifiable stored licenses.
     /// </summary>
     public bool HasLicense => MaskedKey is not null;

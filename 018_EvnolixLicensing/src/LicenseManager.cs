@@ -99,7 +99,7 @@ public sealed class LicenseManager : ILicenseManager, ILicenseStatusProvider
                 return LicenseOperationResult.Failure(message, Evaluate(current));
             }
 
-            // The token must verify and evaluate as Valid for this key, this machine and the
+            // The token must verify and evaluate as Active for this key, this machine and the
             // current time before anything is saved.
             if (!IsAcceptableToken(key, result.Token))
             {
@@ -224,11 +224,11 @@ public sealed class LicenseManager : ILicenseManager, ILicenseStatusProvider
         }
 
         // A token cleared by a rejection, or one that fails verification, leaves the license
-        // InvalidOrExpired.
+        // Inactive.
         if (license.Token is null || !_tokenVerifier.TryVerify(license.Token, out var claims))
         {
             return new LicenseDetails(
-                LicenseState.InvalidOrExpired,
+                LicenseState.Inactive,
                 license.Key.Masked,
                 Plan: null,
                 CustomerEmail: null,
@@ -245,9 +245,9 @@ public sealed class LicenseManager : ILicenseManager, ILicenseStatusProvider
 
         var message = state switch
         {
-            LicenseState.SubscriptionExpired => "The subscription has ended. Renew it to keep using the full version.",
-            LicenseState.OfflineGraceExpired => "The license could not be confirmed online for too long. Connect to the internet and press Refresh.",
-            LicenseState.InvalidOrExpired => "This license was activated on a different computer.",
+            LicenseState.Expired => "The subscription has ended. Renew it to keep using the full version.",
+            LicenseState.ValidationRequired => "The license could not be confirmed online for too long. Connect to the internet and press Refresh.",
+            LicenseState.Inactive => "This license was activated on a different computer.",
             _ => null
         };
 
@@ -263,13 +263,13 @@ public sealed class LicenseManager : ILicenseManager, ILicenseStatusProvider
     }
 
     /// <summary>
-    /// Stricter than Evaluate: only Valid is accepted, so a verified token for another machine or
+    /// Stricter than Evaluate: only Active is accepted, so a verified token for another machine or
     /// an ended subscription is never stored.
     /// </summary>
     private bool IsAcceptableToken(LicenseKey licenseKey, string? token) =>
         token is not null
         && _tokenVerifier.TryVerify(token, out var claims)
-        && claims.Evaluate(licenseKey, _clientIdentity.MachineId, _timeProvider.GetUtcNow()) is LicenseState.Valid;
+        && claims.Evaluate(licenseKey, _clientIdentity.MachineId, _timeProvider.GetUtcNow()) is LicenseState.Active;
 
     private LicenseDetails Publish(StoredLicense license)
     {
@@ -289,7 +289,7 @@ public sealed class LicenseManager : ILicenseManager, ILicenseStatusProvider
         var now = _timeProvider.GetUtcNow();
 
         // Revalidate after the interval while cancellation may exist, and keep retrying when the token is stale.
-        var dueForValidation = state is not LicenseState.Valid
+        var dueForValidation = state is not LicenseState.Active
             || license.LastValidatedAt is not { } lastValidatedAt
             || now - lastValidatedAt >= _options.RevalidationInterval;
 
@@ -300,7 +300,7 @@ public sealed class LicenseManager : ILicenseManager, ILicenseStatusProvider
 
         var lastTicks = Interlocked.Read(ref _lastBackgroundRevalidationTicks);
 
-        // At most one background attempt per hour, so a non-Valid state does not call the server
+        // At most one background attempt per hour, so a non-Active state does not call the server
         // on every status read. Example: started at 10:00, skipped at 10:30, allowed again at
         // 11:00.
         if (lastTicks != 0 && now.UtcTicks - lastTicks < MinBackgroundRevalidationInterval.Ticks)

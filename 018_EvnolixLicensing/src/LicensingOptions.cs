@@ -11,7 +11,7 @@ public sealed class LicensingOptions
     /// <summary>Gets or sets the ECDSA public key used to verify signed license tokens.</summary>
     public string TokenPublicKeyPem { get; set; } = null!;
 
-    /// <summary>Gets or sets the page opened by <see cref="ILicenseManager.OpenPurchasePage"/>.</summary>
+    /// <summary>Gets or sets the page opened by <see cref="ILicenseManager.PurchaseUrl"/>.</summary>
     public Uri PurchaseUrl { get; set; } = null!;
 
     /// <summary>Gets or sets the salt mixed into stable device identity fingerprints.</summary>

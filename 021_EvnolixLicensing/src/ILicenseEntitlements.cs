@@ -5,5 +5,5 @@ namespace Evnolix.Licensing;
 /// </summary>
 public interface ILicenseEntitlements<TEntitlements>
 {
-    Task<TEntitlements> GetAsync(CancellationToken cancellationToken);
+    Task<TEntitlements> GetAsync(CancellationToken cancellationToken = default);
 }

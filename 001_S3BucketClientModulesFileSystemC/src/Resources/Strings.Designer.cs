@@ -58,7 +58,7 @@ namespace S3BucketClient.Modules.FileSystem.Contracts.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to &quot;{path}&quot; has expired and is no longer available..
+        ///   Looks up a localized string similar to Expired.
         /// </summary>
         public static string Expired {
             get {
@@ -166,7 +166,7 @@ namespace S3BucketClient.Modules.FileSystem.Contracts.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Links can be kept for 1 to 3650 days..
+        ///   Looks up a localized string similar to Links can stay usable for at most 7 days..
         /// </summary>
         public static string LifetimeTooLong {
             get {
@@ -175,7 +175,7 @@ namespace S3BucketClient.Modules.FileSystem.Contracts.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Links can be kept for 1 to 3650 days..
+        ///   Looks up a localized string similar to Links must stay usable for at least 1 minute..
         /// </summary>
         public static string LifetimeTooShort {
             get {
@@ -211,7 +211,7 @@ namespace S3BucketClient.Modules.FileSystem.Contracts.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Metadata cannot exceed {0}..
+        ///   Looks up a localized string similar to Metadata takes {0} bytes but cannot exceed {1} bytes..
         /// </summary>
         public static string MetadataTooLarge {
             get {

@@ -89,7 +89,7 @@ public class Strings {
 		}
 	}
 	/// <summary>
-	///   Sucht eine lokalisierte Zeichenfolge, die Deactivate licence {plan}? This frees a seat for another machine. ähnelt.
+	///   Sucht eine lokalisierte Zeichenfolge, die Deactivate the licence on this computer? This frees a seat for another machine. ähnelt.
 	/// </summary>
 	public static string DeactivateMessage {
 		get {

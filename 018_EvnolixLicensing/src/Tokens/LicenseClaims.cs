@@ -16,16 +16,16 @@ public sealed record LicenseClaims(
     private static readonly TimeSpan ClockSkew = TimeSpan.FromMinutes(5);
 
     /// <summary>
-    /// A key or machine mismatch returns Invalid regardless of time. An ended subscription returns
-    /// Expired even for a fresh token. With ValidUntil at 12:00, 12:04 is Valid and 12:06 is
-    /// NotValid.
+    /// A key or machine mismatch returns Inactive regardless of time. An ended subscription returns
+    /// Expired even for a fresh token. With ValidUntil at 12:00, 12:04 is Active and 12:06 is
+    /// ValidationRequired.
     /// </summary>
     public LicenseState Evaluate(LicenseKey licenseKey, string machineId, DateTimeOffset now)
     {
         if (!string.Equals(LicenseKey, licenseKey.Value, StringComparison.Ordinal) ||
             !string.Equals(MachineId, machineId, StringComparison.Ordinal))
         {
-            return LicenseState.Invalid;
+            return LicenseState.Inactive;
         }
         if (SubscriptionEndsAt is { } endsAt && now > endsAt + ClockSkew)
         {
@@ -33,8 +33,8 @@ public sealed record LicenseClaims(
         }
         if (now < IssuedAt - ClockSkew)
         {
-            return LicenseState.NotValid;
+            return LicenseState.ValidationRequired;
         }
-        return now <= ValidUntil + ClockSkew ? LicenseState.Valid : LicenseState.NotValid;
+        return now <= ValidUntil + ClockSkew ? LicenseState.Active : LicenseState.ValidationRequired;
     }
 }

@@ -1,0 +1,7 @@
+namespace Evnolix.Licensing.Server;
+
+public sealed record LicenseServerResult(
+    LicenseServerOutcome Outcome,
+    string? Token,
+    string? ErrorCode,
+    string? ErrorMessage);

@@ -1,0 +1,83 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using ReactiveUI.Avalonia;
+using S3BucketClient.Modules.Licensing;
+using S3BucketClient.Shared.Persistence;
+using S3BucketClient.Shared.UI;
+using S3BucketClient.Shared.UI.Dialogs;
+
+[assembly: AvaloniaTestApplication(typeof(S3BucketClient.Licensing.Tests.TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace S3BucketClient.Licensing.Tests;
+
+public sealed class TestApp : Application
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .UseReactiveUI(_ => { });
+
+    public override void Initialize()
+    {
+        // The icons LicenseView takes from the host's theme.
+        Resources["Icon.RefreshLine"] = StreamGeometry.Parse("M0,0");
+        Resources["Icon.ExternalLinkLine"] = StreamGeometry.Parse("M0,0");
+    }
+}
+
+internal static class Licensing
+{
+    /// <summary>AppPaths caches the data folder on first use, so it is pointed at a temporary folder first.</summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryDataFolder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "s3bc-licensing-tests-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("S3BC_DATA_DIR", folder);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, recursive: true);
+            }
+        };
+    }
+
+    public static string LicenseFile => AppPaths.LicenseFilePath;
+
+    /// <summary>The program's wiring of the module: the host's appsettings.json and LicensingModule's registrations.</summary>
+    public static ServiceProvider Start()
+    {
+        if (File.Exists(LicenseFile))
+        {
+            File.Delete(LicenseFile);
+        }
+
+        var configuration = new ConfigurationBuilder()
+            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
+            .Build();
+        var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(configuration);
+        services.AddSingleton<MainWindowAccessor>();
+        services.AddSingleton<DialogService>();
+        var module = new LicensingModule();
+        module.RegisterServices(services);
+        module.RegisterViews(services);
+        return services.BuildServiceProvider();
+    }
+
+    public static async Task WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
+            await Task.Delay(10);
+        }
+    }
+}
