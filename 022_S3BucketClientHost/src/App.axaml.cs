@@ -135,7 +135,7 @@ public class App : Application
     {
         try
         {
-            var settings = await Services.GetRequiredService<IAppBehaviorSettingsProvider>().GetAsync();
+            var settings = await Services.GetRequiredService<IAppBehaviorSettingsProvider>().GetAsync(CancellationToken.None);
             if (!settings.IsAutoCheckForUpdates)
             {
                 return;
