@@ -98,12 +98,12 @@ internal sealed class WinFspFileSystem : FileSystemBase
             {
                 FileSystemError.NotFound => StatusObjectNameNotFound,
                 FileSystemError.AlreadyExists => StatusObjectNameCollision,
-                FileSystemError.NotDirectory => StatusNotADirectory,
-                FileSystemError.IsDirectory => StatusFileIsADirectory,
+                FileSystemError.NotADirectory => StatusNotADirectory,
+                FileSystemError.IsADirectory => StatusFileIsADirectory,
                 FileSystemError.DirectoryNotEmpty => StatusDirectoryNotEmpty,
                 FileSystemError.InvalidPath => StatusObjectNameInvalid,
-                FileSystemError.ReadOnly => _fileSystem.IsReadOnly ? StatusMediaWriteProtected : StatusAccessDenied,
-                FileSystemError.ClosedHandle => StatusInvalidHandle,
+                FileSystemError.AccessDenied => _fileSystem.IsReadOnly ? StatusMediaWriteProtected : StatusAccessDenied,
+                FileSystemError.InvalidHandle => StatusInvalidHandle,
                 _ => StatusIoDeviceError,
             };
         }
@@ -192,7 +192,7 @@ internal sealed class WinFspFileSystem : FileSystemBase
 
         // Files open writable unless the mount is read-only, so the same handle serves later
         // Write, Overwrite and SetFileSize calls.
-        var options = new FileOpenOptions(FileOpenMode.OpenExisting, !_fileSystem.IsReadOnly);
+        var options = new FileOpenOptions(FileOpenMode.Open, !_fileSystem.IsReadOnly);
         FileHandle handle = Run(_fileSystem.OpenFileAsync(fileName, options, CancellationToken.None));
         var file = NodeContext.ForFile(entry.Path, handle);
         fileNode = file;

@@ -123,7 +123,7 @@ internal sealed class FuseBucketFileSystem : FuseFileSystemBase
 		var flags = fi.flags;
 		// Write-only and read-write both open for writing.
 		var write = (flags & O_ACCMODE) != O_RDONLY;
-		var mode = (flags & O_TRUNC) != 0 ? FileOpenMode.Truncate : FileOpenMode.OpenExisting;
+		var mode = (flags & O_TRUNC) != 0 ? FileOpenMode.Truncate : FileOpenMode.Open;
 		ulong handle = 0;
 
 		var result = Call(() =>
@@ -400,7 +400,7 @@ internal sealed class FuseBucketFileSystem : FuseFileSystemBase
 				FileSystemError.IsADirectory => EISDIR,
 				FileSystemError.DirectoryNotEmpty => ENOTEMPTY,
 				FileSystemError.InvalidPath => EINVAL,
-				FileSystemError.PermissionDenied => _fileSystem.IsReadOnly ? EROFS : EACCES,
+				FileSystemError.AccessDenied => _fileSystem.IsReadOnly ? EROFS : EACCES,
 				FileSystemError.InvalidHandle => EBADF,
 				_ => EIO
 			};

@@ -104,7 +104,7 @@ internal sealed partial class MacFuseFileSystem
 
     private int GetAttr(nint path, nint stat) => Call(() =>
     {
-        var entry = Run(_fileSystem.GetEntryAsync(ToPath(path)));
+        var entry = Run(_fileSystem.GetEntryAsync(ToPath(path), CancellationToken.None));
         if (entry is null)
         {
             return -2; // ENOENT
@@ -120,7 +120,7 @@ internal sealed partial class MacFuseFileSystem
         var handle = Info(fileInfo).FileHandle;
         var entry = handle is not 0
             ? _fileSystem.GetOpenFileEntry(new FileHandle(handle))
-            : Run(_fileSystem.GetEntryAsync(ToPath(path)));
+            : Run(_fileSystem.GetEntryAsync(ToPath(path), CancellationToken.None));
         if (entry is null)
         {
             return -2; // ENOENT
@@ -132,7 +132,7 @@ internal sealed partial class MacFuseFileSystem
 
     private int OpenDir(nint path, nint fileInfo) => Call(() =>
     {
-        var entry = Run(_fileSystem.GetEntryAsync(ToPath(path)));
+        var entry = Run(_fileSystem.GetEntryAsync(ToPath(path), CancellationToken.None));
         return entry is null
             ? -2 // ENOENT
             : entry.IsDirectory ? 0 : -20; // ENOTDIR
@@ -160,7 +160,7 @@ internal sealed partial class MacFuseFileSystem
             new DarwinStat { Mode = 0x416D },
             0);
 
-        foreach (var child in Run(_fileSystem.ListEntriesAsync(ToPath(path)))
+        foreach (var child in Run(_fileSystem.ListDirectoryAsync(ToPath(path), CancellationToken.None))
                      .OrderBy(entry => entry.Name, StringComparer.Ordinal))
         {
             var mode = child.IsDirectory ? 0x4000U : 0x8000U;
@@ -204,10 +204,10 @@ internal sealed partial class MacFuseFileSystem
         // O_TRUNC
         var mode = (value.Flags & 0x400) is not 0
             ? FileOpenMode.Truncate
-            : FileOpenMode.OpenExisting;
+            : FileOpenMode.Open;
         value.FileHandle = Run(_fileSystem.OpenFileAsync(
             ToPath(path),
-            new FileOpenOptions(mode, readWrite))).Value;
+            new FileOpenOptions(mode, readWrite), CancellationToken.None)).Value;
         return 0;
     });
 
@@ -219,10 +219,10 @@ internal sealed partial class MacFuseFileSystem
             ? FileOpenMode.CreateNew
             : (value.Flags & 0x400) is not 0
                 ? FileOpenMode.CreateOrTruncate
-                : FileOpenMode.Create;
+                : FileOpenMode.OpenOrCreate;
         value.FileHandle = Run(_fileSystem.OpenFileAsync(
             ToPath(path),
-            new FileOpenOptions(openMode, ReadWrite: true))).Value;
+            new FileOpenOptions(openMode, Write: true), CancellationToken.None)).Value;
         return 0;
     });
 
@@ -235,7 +235,7 @@ internal sealed partial class MacFuseFileSystem
         var bytes = ArrayPool<byte>.Shared.Rent(count);
         try
         {
-            var read = Run(_fileSystem.ReadAsync(handle, offset, bytes.AsMemory(..count)));
+            var read = Run(_fileSystem.ReadAsync(handle, offset, bytes.AsMemory(..count), CancellationToken.None));
             Marshal.Copy(bytes, 0, buffer, read);
             return read;
         }
@@ -261,7 +261,7 @@ internal sealed partial class MacFuseFileSystem
             return Run(_fileSystem.WriteAsync(
                 handle,
                 writeOffset,
-                bytes.AsMemory(..count)));
+                bytes.AsMemory(..count), CancellationToken.None));
         }
         finally
         {
@@ -273,14 +273,14 @@ internal sealed partial class MacFuseFileSystem
     {
         // Path truncation opens a temporary handle, and the finally block closes it even when
         // resizing throws.
-        var handle = Run(_fileSystem.OpenFileAsync(ToPath(path), FileOpenOptions.WriteExisting));
+        var handle = Run(_fileSystem.OpenFileAsync(ToPath(path), FileOpenOptions.WriteExisting, CancellationToken.None));
         try
         {
-            Run(_fileSystem.SetLengthAsync(handle, size));
+            Run(_fileSystem.SetLengthAsync(handle, size, CancellationToken.None));
         }
         finally
         {
-            Run(_fileSystem.CloseAsync(handle));
+            Run(_fileSystem.CloseAsync(handle, CancellationToken.None));
         }
 
         return 0;
@@ -288,13 +288,13 @@ internal sealed partial class MacFuseFileSystem
 
     private int FTruncate(nint path, long size, nint fileInfo) => Call(() =>
     {
-        Run(_fileSystem.SetLengthAsync(new FileHandle(Info(fileInfo).FileHandle), size));
+        Run(_fileSystem.SetLengthAsync(new FileHandle(Info(fileInfo).FileHandle), size, CancellationToken.None));
         return 0;
     });
 
     private int Flush(nint path, nint fileInfo) => Call(() =>
     {
-        Run(_fileSystem.FlushAsync(new FileHandle(Info(fileInfo).FileHandle)));
+        Run(_fileSystem.FlushAsync(new FileHandle(Info(fileInfo).FileHandle), CancellationToken.None));
         return 0;
     });
 
@@ -305,7 +305,7 @@ internal sealed partial class MacFuseFileSystem
     {
         try
         {
-            Run(_fileSystem.CloseAsync(new FileHandle(Info(fileInfo).FileHandle)));
+            Run(_fileSystem.CloseAsync(new FileHandle(Info(fileInfo).FileHandle), CancellationToken.None));
         }
         catch (Exception exception)
         {
@@ -320,25 +320,25 @@ internal sealed partial class MacFuseFileSystem
 
     private int MkDir(nint path, ushort mode) => Call(() =>
     {
-        Run(_fileSystem.CreateDirectoryAsync(ToPath(path)));
+        Run(_fileSystem.CreateDirectoryAsync(ToPath(path), CancellationToken.None));
         return 0;
     });
 
     private int Unlink(nint path) => Call(() =>
     {
-        Run(_fileSystem.DeleteFileAsync(ToPath(path)));
+        Run(_fileSystem.DeleteFileAsync(ToPath(path), CancellationToken.None));
         return 0;
     });
 
     private int RmDir(nint path) => Call(() =>
     {
-        Run(_fileSystem.DeleteDirectoryAsync(ToPath(path)));
+        Run(_fileSystem.DeleteDirectoryAsync(ToPath(path), CancellationToken.None));
         return 0;
     });
 
     private int Rename(nint path, nint newPath) => Call(() =>
     {
-        Run(_fileSystem.MoveAsync(ToPath(path), ToPath(newPath), true));
+        Run(_fileSystem.MoveAsync(ToPath(path), ToPath(newPath), true, CancellationToken.None));
         return 0;
     });
 
@@ -395,16 +395,16 @@ internal sealed partial class MacFuseFileSystem
         {
             var error = exception.Error switch
             {
-                FileSystemError.EntryNotFound => 2, // ENOENT
-                FileSystemError.EntryAlreadyExists => 17, // EEXIST
-                FileSystemError.NotDirectory => 20, // ENOTDIR
-                FileSystemError.NotFile => 21, // EISDIR
+                FileSystemError.NotFound => 2, // ENOENT
+                FileSystemError.AlreadyExists => 17, // EEXIST
+                FileSystemError.NotADirectory => 20, // ENOTDIR
+                FileSystemError.IsADirectory => 21, // EISDIR
                 FileSystemError.DirectoryNotEmpty => 66, // ENOTEMPTY
                 FileSystemError.InvalidPath => 22, // EINVAL
-                FileSystemError.ReadOnly => _fileSystem.IsReadOnly
+                FileSystemError.AccessDenied => _fileSystem.IsReadOnly
                     ? 30 // EROFS
                     : 13, // EACCES
-                FileSystemError.InvalidFileHandle => 9, // EBADF
+                FileSystemError.InvalidHandle => 9, // EBADF
                 _ => 5 // EIO
             };
             return -error;

@@ -5,16 +5,16 @@ using Microsoft.Extensions.Logging;
 using ReactiveUI;
 using ReactiveUI.Avalonia.Splat;
 using ReactiveUI.Builder;
-// using S3BucketClient.Adapters.Fuse; — joins with 004
-// using S3BucketClient.Adapters.MacFuse; — joins with 005
-// using S3BucketClient.Adapters.WebDav; — joins with 028
-// using S3BucketClient.Adapters.WinFsp; — joins with 002
+using S3BucketClient.Adapters.Fuse;
+using S3BucketClient.Adapters.MacFuse;
+using S3BucketClient.Adapters.WebDav;
+using S3BucketClient.Adapters.WinFsp;
 using S3BucketClient.Host.UI.ViewModels;
 // using S3BucketClient.Modules.Browser; — joins with 016
 using S3BucketClient.Modules.Connections;
 using S3BucketClient.Modules.FileSystem;
 using S3BucketClient.Modules.Licensing;
-// using S3BucketClient.Modules.Mounting; — joins with 023
+using S3BucketClient.Modules.Mounting;
 using S3BucketClient.Modules.Settings;
 // using S3BucketClient.Modules.Sync; — joins with 013
 using S3BucketClient.Shared.Modularity;
@@ -88,16 +88,16 @@ public static class Program
     private static readonly IModule[] Modules =
     [
         // BrowserModule: joins with 016
-        // MountingModule: joins with 023
+        new MountingModule(),
         // SyncModule: joins with 013
         new ConnectionsModule(),
         new SettingsModule(),
         new LicensingModule(),
         new FileSystemModule(),
-        // WinFspAdapterModule: joins with 002
-        // FuseAdapterModule: joins with 004
-        // MacFuseAdapterModule: joins with 005
-        // WebDavAdapterModule: joins with 028
+        new WinFspAdapterModule(),
+        new FuseAdapterModule(),
+        new MacFuseAdapterModule(),
+        new WebDavAdapterModule(),
     ];
 
     /// <summary>

@@ -300,7 +300,7 @@ namespace S3BucketClient.Modules.Mounting.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to No adapter available — install DokanNet (Windows) or macFUSE (macOS).
+        ///   Looks up a localized string similar to No adapter available — install fuse3 (Linux), WinFsp (Windows) or FUSE-T or macFUSE (macOS), or mount through WebDAV.
         /// </summary>
         public static string NoAdapterAvailable {
             get {

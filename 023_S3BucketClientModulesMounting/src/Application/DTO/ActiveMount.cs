@@ -62,7 +62,7 @@ public sealed class ActiveMount : IAsyncDisposable {
     public string Location => Session.Location;
 
     /// <summary>True when the file layer reports encryption support.</summary>
-    public bool IsEncrypted => _fileSystem.Features.HasFlag(FileSystemFeatures.Encryption);
+    public bool IsEncrypted => _fileSystem.Features.HasFlag(FileSystemFeatures.Encrypted);
 
     /// <summary>
     /// Tears down the session first - the drive must be gone before the

@@ -59,8 +59,8 @@ public sealed class ActiveMountsService : IShutdownParticipant
         string? mountPoint,
         string? adapterName,
         bool readOnly,
-        DateTimeOffset? pointInTime,
-        CancellationToken cancellationToken)
+        DateTimeOffset? pointInTime = null,
+        CancellationToken cancellationToken = default)
     {
         var mount = await _mountInteractor.MountAsync(
             connectionIdOrName,

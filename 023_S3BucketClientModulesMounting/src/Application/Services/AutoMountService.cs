@@ -97,7 +97,7 @@ public sealed class AutoMountService : IStartupParticipant
     /// <summary>
     /// Reloads the configured points from the storage.
     /// </summary>
-    public async Task RefreshAsync(CancellationToken cancellationToken)
+    public async Task RefreshAsync(CancellationToken cancellationToken = default)
     {
         await _loadLock.WaitAsync(cancellationToken);
         try
@@ -131,7 +131,7 @@ public sealed class AutoMountService : IStartupParticipant
     /// Mounts the configured point immediately.
     /// </summary>
     /// <param name="id">The auto mount identifier.</param>
-    public async Task MountAsync(Guid id, CancellationToken cancellationToken)
+    public async Task MountAsync(Guid id, CancellationToken cancellationToken = default)
     {
         var entry = Find(id);
         if (entry is not null)
@@ -142,7 +142,7 @@ public sealed class AutoMountService : IStartupParticipant
     /// Configures a point so it is automatically mounted on the next application start.
     /// An existing configuration for the same connection and mount path is replaced.
     /// </summary>
-    public async Task AddAsync(ActiveMount mount, string adapterName, CancellationToken cancellationToken)
+    public async Task AddAsync(ActiveMount mount, string adapterName, CancellationToken cancellationToken = default)
     {
         // Makes sure the stored entries are loaded first; otherwise the save below would overwrite
         // storage with only the new entry.
@@ -171,7 +171,7 @@ public sealed class AutoMountService : IStartupParticipant
     /// Removes the automatic mounting of a point. It does not unmount a currently mounted point.
     /// </summary>
     /// <param name="id">The auto mount identifier.</param>
-    public async Task RemoveAsync(Guid id, CancellationToken cancellationToken)
+    public async Task RemoveAsync(Guid id, CancellationToken cancellationToken = default)
     {
         List<AutoMount> entries;
         lock (_lock)
@@ -253,7 +253,7 @@ public sealed class AutoMountService : IStartupParticipant
     /// </summary>
     private static bool IsWorthRetrying(Exception error) => error is not
         (Evnolix.Licensing.LicenseLimitReachedException or InvalidOperationException or ArgumentException or PlatformNotSupportedException or OperationCanceledException
-            or FileSystemException { Error: FileSystemError.Unauthorized or FileSystemError.Forbidden });
+            or FileSystemException { Error: FileSystemError.AccessDenied });
 
     /// <summary>
     /// Reads _connectionNames and _progress, so callers must hold _lock.

@@ -1,0 +1,228 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using Amazon.Runtime;
+using Amazon.S3;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Media;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using ReactiveUI;
+using ReactiveUI.Avalonia;
+using S3BucketClient.Adapters.Fuse;
+using S3BucketClient.Adapters.MacFuse;
+using S3BucketClient.Adapters.WebDav;
+using S3BucketClient.Adapters.WinFsp;
+using S3BucketClient.Modules.Connections.Contracts;
+using S3BucketClient.Modules.FileSystem;
+using S3BucketClient.Modules.Licensing;
+using S3BucketClient.Shared.Modularity;
+using S3BucketClient.Shared.UI;
+using S3BucketClient.Shared.UI.Dialogs;
+
+[assembly: AvaloniaTestApplication(typeof(S3BucketClient.Modules.Mounting.Tests.TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace S3BucketClient.Modules.Mounting.Tests;
+
+public sealed class TestApp : Avalonia.Application
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .UseReactiveUI(_ => { });
+
+    public override void Initialize()
+    {
+        // The icons MountsView takes from the host's theme.
+        Resources["Icon.LockLine"] = StreamGeometry.Parse("M0,0");
+        Resources["Icon.HardDriveLine"] = StreamGeometry.Parse("M0,0");
+    }
+}
+
+internal static class TestSetup
+{
+    /// <summary>Points the app's data folder at a temporary folder before anything reads it.</summary>
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "s3bc-mount-tests", "data-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        Environment.SetEnvironmentVariable("S3BC_DATA_DIR", data);
+    }
+
+    public static string NewDirectory()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "s3bc-mount-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    public static async Task WaitUntil(Func<bool> condition, int seconds = 20)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+}
+
+/// <summary>Saved connections for the tests: the catalog the Connections module would provide.</summary>
+internal sealed class TestCatalog : IBucketConnectionCatalog
+{
+    private readonly Dictionary<BucketConnectionId, BucketEndpoint> _endpoints = new();
+
+    public BucketConnectionId Add(BucketEndpoint endpoint)
+    {
+        var id = BucketConnectionId.New();
+        _endpoints[id] = endpoint;
+        return id;
+    }
+
+    public Task<IReadOnlyList<BucketConnectionSummary>> GetSummariesAsync(CancellationToken cancellationToken = default) =>
+        Task.FromResult<IReadOnlyList<BucketConnectionSummary>>(_endpoints.Select(pair => Summary(pair.Key, pair.Value)).ToList());
+
+    public Task<BucketConnectionSummary?> FindAsync(string idOrName, CancellationToken cancellationToken) =>
+        Task.FromResult(_endpoints.Where(pair => pair.Key.ToString() == idOrName || pair.Value.ConnectionName == idOrName)
+            .Select(pair => Summary(pair.Key, pair.Value)).FirstOrDefault());
+
+    public Task<BucketEndpoint> ResolveEndpointAsync(BucketConnectionId id, CancellationToken cancellationToken) =>
+        Task.FromResult(_endpoints[id]);
+
+    private static BucketConnectionSummary Summary(BucketConnectionId id, BucketEndpoint endpoint) =>
+        new(id, endpoint.ConnectionName, endpoint.Provider, endpoint.BucketName, endpoint.RootPrefix, endpoint.ServiceUrl ?? "");
+}
+
+internal sealed class TestScreen : IScreen
+{
+    public RoutingState Router { get; } = new();
+}
+
+/// <summary>Keeps every log entry, so a test can count what a service reported.</summary>
+internal sealed class CapturingLoggerProvider : ILoggerProvider
+{
+    public ConcurrentQueue<(string Category, LogLevel Level, string Message)> Entries { get; } = new();
+
+    public ILogger CreateLogger(string categoryName) => new Logger(this, categoryName);
+
+    public void Dispose()
+    {
+    }
+
+    private sealed class Logger(CapturingLoggerProvider owner, string category) : ILogger
+    {
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+        public bool IsEnabled(LogLevel logLevel) => true;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
+            owner.Entries.Enqueue((category, logLevel, formatter(state, exception)));
+    }
+}
+
+internal static class Harness
+{
+    /// <summary>The program's wiring of the modules this area needs, with the host's appsettings.json.</summary>
+    public static ServiceProvider Build(TestCatalog catalog, CapturingLoggerProvider? logs = null)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging(logging =>
+        {
+            if (logs is not null)
+                logging.AddProvider(logs);
+        });
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder()
+            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
+            .Build());
+        services.AddSingleton<MainWindowAccessor>();
+        services.AddSingleton<DialogService>();
+        services.AddSingleton<IScreen, TestScreen>();
+        services.AddSingleton<IBucketConnectionCatalog>(catalog);
+        services.AddSingleton(new FileSystem.Application.FileSystemOptions { CacheDirectory = TestSetup.NewDirectory() });
+        IModule[] modules =
+        [
+            new MountingModule(), new LicensingModule(), new FileSystemModule(),
+            new WinFspAdapterModule(), new FuseAdapterModule(), new MacFuseAdapterModule(), new WebDavAdapterModule(),
+        ];
+        foreach (var module in modules)
+        {
+            module.RegisterServices(services);
+            module.RegisterViews(services);
+        }
+
+        return services.BuildServiceProvider();
+    }
+
+    public static BucketEndpoint S3Endpoint(Moto moto, string bucket) =>
+        new("local s3", StorageProvider.S3Compatible, $"http://127.0.0.1:{moto.Port}", "us-east-1", bucket, "", ForcePathStyle: true, AccessKeyId: "test", SecretAccessKey: "test");
+}
+
+/// <summary>moto_server on a free loopback port with one bucket, stopped on dispose.</summary>
+internal sealed class Moto : IAsyncDisposable
+{
+    private readonly Process _process;
+
+    private Moto(Process process, int port)
+    {
+        _process = process;
+        Port = port;
+    }
+
+    public int Port { get; }
+
+    public static async Task<Moto> StartAsync(string bucket)
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        var info = new ProcessStartInfo("moto_server") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        foreach (var argument in new[] { "-H", "127.0.0.1", "-p", port.ToString() })
+            info.ArgumentList.Add(argument);
+        var process = Process.Start(info)!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        var moto = new Moto(process, port);
+
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (true)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                break;
+            }
+            catch (SocketException) when (DateTime.UtcNow < deadline && !process.HasExited)
+            {
+                await Task.Delay(200);
+            }
+        }
+
+        using var s3 = new AmazonS3Client(new BasicAWSCredentials("test", "test"),
+            new AmazonS3Config { ServiceURL = $"http://127.0.0.1:{port}", ForcePathStyle = true, AuthenticationRegion = "us-east-1" });
+        await s3.PutBucketAsync(bucket);
+        return moto;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (!_process.HasExited)
+        {
+            _process.Kill(entireProcessTree: true);
+            await _process.WaitForExitAsync();
+        }
+
+        _process.Dispose();
+    }
+}
