@@ -16,7 +16,7 @@ using S3BucketClient.Modules.FileSystem;
 using S3BucketClient.Modules.Licensing;
 using S3BucketClient.Modules.Mounting;
 using S3BucketClient.Modules.Settings;
-// using S3BucketClient.Modules.Sync; — joins with 013
+using S3BucketClient.Modules.Sync;
 using S3BucketClient.Shared.Modularity;
 using S3BucketClient.Shared.Persistence;
 using S3BucketClient.Shared.Security;
@@ -89,7 +89,7 @@ public static class Program
     [
         // BrowserModule: joins with 016
         new MountingModule(),
-        // SyncModule: joins with 013
+        new SyncModule(),
         new ConnectionsModule(),
         new SettingsModule(),
         new LicensingModule(),

@@ -12,7 +12,7 @@ public interface ISyncWindows
     /// Connection and remote path are given apart from the job, so act on the job only when this
     /// returns true.
     /// </summary>
-    Task<bool> ShowEditorAsync(SyncJob job, string connectionId, string remotePath);
+    Task<bool> ShowEditorAsync(SyncJob? job, string? connectionId, string? remotePath);
 
     /// <summary>Shows the planned actions for the job.</summary>
     Task ShowPreviewAsync(SyncJob job);
@@ -24,5 +24,5 @@ public interface ISyncWindows
     Task ShowConflictsAsync(SyncJob job);
 
     /// <summary>Lets the user choose a folder on the given connection.</summary>
-    Task<string> PickRemoteFolderAsync(BucketConnectionSummary connection, string startPath);
+    Task<string?> PickRemoteFolderAsync(BucketConnectionSummary connection, string? startPath);
 }

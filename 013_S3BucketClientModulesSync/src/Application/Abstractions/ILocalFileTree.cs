@@ -21,7 +21,7 @@ public interface ILocalFileTree
     /// <summary>Direct children of a directory, metadata only.</summary>
     Task<IReadOnlyList<TreeEntry>> ListAsync(string relativeDirectory, CancellationToken cancellationToken);
 
-    Task<TreeEntry> StatAsync(string relativePath, CancellationToken cancellationToken);
+    Task<TreeEntry?> StatAsync(string relativePath, CancellationToken cancellationToken);
 
     /// <summary>
     /// Gives a readable path for the file to <paramref name="use"/> and returns its result.

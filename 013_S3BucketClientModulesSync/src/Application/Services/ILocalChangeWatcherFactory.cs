@@ -8,5 +8,5 @@ public interface ILocalChangeWatcherFactory
     /// <summary>
     /// Hold the returned handle for as long as changes should be reported.
     /// </summary>
-    IDisposable Watch(string localPath, Action onChange);
+    IDisposable? Watch(string localPath, Action onChange);
 }

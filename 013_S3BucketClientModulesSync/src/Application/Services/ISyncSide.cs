@@ -16,5 +16,5 @@ public interface ISyncSide
     /// <summary>Direct children, metadata only.</summary>
     Task<IReadOnlyList<TreeEntry>> ListAsync(string relativeDirectory, CancellationToken cancellationToken);
 
-    Task<TreeEntry> StatAsync(string relativePath, CancellationToken cancellationToken);
+    Task<TreeEntry?> StatAsync(string relativePath, CancellationToken cancellationToken);
 }

@@ -1,3 +1,4 @@
+using S3BucketClient.Modules.Sync.Domain.Planning;
 using Microsoft.Extensions.Logging;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.FileSystem.Contracts;
@@ -85,7 +86,7 @@ public sealed class SyncEngine
 		var result = await executor.ExecuteAsync(plan, skipped, cancellationToken);
 		// Any error outranks warnings, so a run with both is reported as Failed.
 		var outcome = result.Errors.Count > 0 ? SyncRunOutcome.Failed
-			: result.Warnings.Count > 0 ? SyncRunOutcome.Partial
+			: result.Warnings.Count > 0 ? SyncRunOutcome.SuccessWithWarnings
 			: SyncRunOutcome.Success;
 		return new EngineResult(outcome, plan, result, null);
 	}
@@ -128,14 +129,14 @@ public sealed class SyncEngine
 		// branch because the check returns whenever both sides are missing.
 		var action = local is not null && remoteEntry is not null
 			? new SyncAction(0, SyncActionKind.Conflict, path, IsDirectory: false,
-				PayloadBytes: choice == ConflictResolution.LocalWins ? local.Size
+				Size: choice == ConflictResolution.LocalWins ? local.Size
 					: choice == ConflictResolution.RemoteWins ? remoteEntry.Size
 					: local.Size + remoteEntry.Size,
 				SyncReason.BothChanged, local, remoteEntry, choice)
 			: local is not null
-				? new(0, SyncActionKind.Upload, path, IsDirectory: false, PayloadBytes: local.Size,
+				? new(0, SyncActionKind.Upload, path, IsDirectory: false, Size: local.Size,
 					SyncReason.RestoredAfterDeletion, local, null)
-				: new SyncAction(0, SyncActionKind.Download, path, IsDirectory: false, PayloadBytes: remoteEntry!.Size,
+				: new SyncAction(0, SyncActionKind.Download, path, IsDirectory: false, Size: remoteEntry!.Size,
 					SyncReason.RestoredAfterDeletion, null, remoteEntry);
 		await executor.ExecuteSingleAsync(action, cancellationToken);
 		// The conflict is cleared only after the action completes, so a throwing execution leaves

@@ -14,7 +14,7 @@ namespace S3BucketClient.Modules.Sync.Application.Services;
 /// <param name="Execution">The execution.</param>
 /// <param name="Message">The message.</param>
 public sealed record EngineResult(
-    SyncRunOutcome Outcome, SyncPlan Plan, SyncExecutionResult Execution, string? Message);
+    SyncRunOutcome Outcome, SyncPlan Plan, SyncExecutionResult? Execution, string? Message);
 
 /// <summary>
 /// The deletion decision carried from review into a run: which deletions were approved, and

@@ -189,7 +189,7 @@ public sealed class SyncExecutor
     public static bool IsTransient(Exception exception)
     {
         // These types are matched directly, and only one level of InnerException is examined.
-        if (exception is FileSystemException { Error: FileSystemError.ServiceUnavailable } or HttpRequestException or TimeoutException or System.Net.Sockets.SocketException)
+        if (exception is FileSystemException { Error: FileSystemError.IoError } or HttpRequestException or TimeoutException or System.Net.Sockets.SocketException)
         {
             return true;
         }
@@ -346,7 +346,7 @@ public sealed class SyncExecutor
 
         await tree.DeleteFileAsync(action.Path, true, cancellationToken);
         await _session.State.RemoveAsync(_session.Job.Id, [action.Path], cancellationToken);
-        _result.Deleted(toRecycleBin: true);
+        _result.Deleted(local: true);
     }
 
     private async Task DeleteRemoteAsync(SyncAction action, CancellationToken cancellationToken)
@@ -402,7 +402,7 @@ public sealed class SyncExecutor
         }
 
         await _session.State.RemoveAsync(_session.Job.Id, [path], cancellationToken);
-        _result.Deleted(toRecycleBin: false);
+        _result.Deleted(local: false);
     }
 
     private async Task ResolveConflictAsync(SyncAction action, CancellationToken cancellationToken)
@@ -412,17 +412,17 @@ public sealed class SyncExecutor
             case ConflictResolution.LocalWins:
                 // The conflict counts as seen before the action runs. If UploadAsync skips or
                 // throws, RemoveAsync is not reached and the conflict record stays.
-                _result.ConflictSeen(newConflict: false);
+                _result.ConflictSeen(queued: false);
                 await UploadAsync(action, action.Path, cancellationToken);
                 await _session.Conflicts.RemoveAsync(_session.Job.Id, action.Path, cancellationToken);
                 break;
             case ConflictResolution.RemoteWins:
-                _result.ConflictSeen(newConflict: false);
+                _result.ConflictSeen(queued: false);
                 await DownloadAsync(action, cancellationToken);
                 await _session.Conflicts.RemoveAsync(_session.Job.Id, action.Path, cancellationToken);
                 break;
             case ConflictResolution.KeepBoth:
-                _result.ConflictSeen(newConflict: false);
+                _result.ConflictSeen(queued: false);
                 await KeepBothAsync(action, cancellationToken);
                 await _session.Conflicts.RemoveAsync(_session.Job.Id, action.Path, cancellationToken);
                 break;

@@ -63,8 +63,8 @@ public sealed class SyncJobRunner
     /// <summary>
     /// Runs one job. <paramref name="request"/> is <c>null</c> for a plain run.
     /// </summary>
-    public async Task<SyncRunRecord?> RunAsync(Guid jobId, SyncTrigger trigger, SyncRunRequest? request,
-        CancellationToken cancellationToken)
+    public async Task<SyncRunRecord?> RunAsync(Guid jobId, SyncTrigger trigger, SyncRunRequest? request = null,
+        CancellationToken cancellationToken = default)
     {
         var job = await Jobs.FindAsync(jobId, cancellationToken)
                   ?? throw new SyncException(SyncFailure.Other, Strings.JobNotFound);
@@ -75,7 +75,7 @@ public sealed class SyncJobRunner
         {
             // Scheduled and approval runs report the license block as LicenseRequired. A manual
             // run returns null before any handle, record or history entry exists.
-            if (trigger is SyncTrigger.Scheduled or SyncTrigger.Approval)
+            if (trigger is SyncTrigger.Schedule or SyncTrigger.Approval)
                 throw new SyncException(SyncFailure.LicenseRequired, block);
 
             // When you run now, the app explains itself rather than failing silently.
@@ -83,9 +83,9 @@ public sealed class SyncJobRunner
         }
 
         var connectionName = await ConnectionNameAsync(job, cancellationToken);
-        // DownloadOnly and Mirror treat the bucket as the source. Every other mode goes from local
+        // Copy and mirror from remote treat the bucket as the source. Every other mode goes from local
         // to remote. These labels only feed the run handle.
-        var (source, destination) = job.Mode is SyncMode.DownloadOnly or SyncMode.Mirror
+        var (source, destination) = job.Mode is SyncMode.CopyRemoteToLocal or SyncMode.MirrorRemoteToLocal
             ? ($"{connectionName}:{job.RemotePath}", job.LocalPath)
             : (job.LocalPath, $"{connectionName}:{job.RemotePath}");
 
@@ -165,7 +165,7 @@ public sealed class SyncJobRunner
                 // runs at most four times. With an empty list it never retries.
                 if (result.Execution is { HasTransientErrors: true } && attempt < delays.Count)
                 {
-                    handle.SetMessage(string.Format(Strings.RetryingIn, delays[attempt].TotalSeconds));
+                    handle.SetMessage(string.Format(Strings.RetryingIn, delays[attempt].TotalSeconds, attempt + 1, delays.Count));
                     // The wait uses the injected TimeProvider. Cancelling during it throws into
                     // the cancellation handler below.
                     await Task.Delay(delays[attempt], Time, token);
@@ -185,7 +185,7 @@ public sealed class SyncJobRunner
             catch (Exception ex) when (SyncExecutor.IsTransient(ex) && attempt < delays.Count)
             {
                 Logger.LogWarning(ex, "Sync job {Job} failed with a transient error; retrying.", job.Name);
-                handle.SetMessage(string.Format(Strings.RetryingIn, delays[attempt].TotalSeconds));
+                handle.SetMessage(string.Format(Strings.RetryingIn, delays[attempt].TotalSeconds, attempt + 1, delays.Count));
                 // An exception thrown inside a catch block is not seen by the sibling handlers, so
                 // cancellation of this delay has to be handled in place.
                 try { await Task.Delay(delays[attempt], Time, token); }

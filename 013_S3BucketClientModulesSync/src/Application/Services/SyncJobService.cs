@@ -70,7 +70,7 @@ public sealed class SyncJobService
     /// <see cref="SyncValidationException"/> carrying readable messages when the job
     /// breaks its rules or needs Pro while the license is free.
     /// </summary>
-    public async Task<SyncJob> SaveAsync(SyncJob job, CancellationToken cancellationToken)
+    public async Task<SyncJob> SaveAsync(SyncJob job, CancellationToken cancellationToken = default)
     {
         // The license is read before the gate is taken, so the gate is held only for list work.
         LicenseFeatures features = await _license.GetAsync(cancellationToken);
@@ -192,7 +192,7 @@ public sealed class SyncJobService
     /// Lists warnings about other saved jobs that share the given job's local folder
     /// or remote path.
     /// </summary>
-    public async Task<IReadOnlyList<string>> FindOverlapsAsync(SyncJob job, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<string>> FindOverlapsAsync(SyncJob job, CancellationToken cancellationToken = default)
     {
         var overlaps = new List<string>();
         foreach (SyncJob other in await GetAllAsync(cancellationToken))

@@ -1,3 +1,4 @@
+using S3BucketClient.Modules.Sync.Domain.Planning;
 using S3BucketClient.Modules.Sync.Domain.Entities;
 using S3BucketClient.Modules.Sync.Domain.ValueObjects;
 
@@ -79,7 +80,7 @@ public sealed class SyncPlanner
     {
         // For example, MirrorRemoteToLocal gives toRemote false and mirror true: remote is the
         // source and local is the destination.
-        bool toRemote = input.Mode is SyncMode.MirrorLocalToRemote or SyncMode.LocalToRemote;
+        bool toRemote = input.Mode is SyncMode.MirrorLocalToRemote or SyncMode.CopyLocalToRemote;
         bool mirror = input.Mode is SyncMode.MirrorLocalToRemote or SyncMode.MirrorRemoteToLocal;
         TreeEntry? source = toRemote ? local : remote;
         TreeEntry? destination = toRemote ? remote : local;
@@ -115,9 +116,9 @@ public sealed class SyncPlanner
             }
             else
             {
-                // A remembered file missing from the destination is re-sent with reason Other,
+                // A remembered file missing from the destination is re-sent with reason MissingOnDestination,
                 // since it is not new.
-                SyncReason reason = state is not null ? SyncReason.Other : toRemote ? SyncReason.NewLocal : SyncReason.NewRemote;
+                SyncReason reason = state is not null ? SyncReason.MissingOnDestination : toRemote ? SyncReason.NewLocal : SyncReason.NewRemote;
                 actions.Add(Make(toRemote ? SyncActionKind.Upload : SyncActionKind.Download,
                     path, false, source.Size, reason, local, remote));
             }

@@ -87,7 +87,7 @@ public sealed class RemoteSide(IBucketFileSystem fileSystem, string rootPath) : 
         Path: relativePath,
         IsDirectory: entry.IsDirectory,
         Size: entry.IsDirectory ? 0 : entry.Size,
-        ModifiedUtc: entry.LastModified,
+        Modified: entry.LastModified,
         Token: entry.IsDirectory ? null : Token(entry),
         IsHidden: entry.Name.StartsWith('.'));
 

@@ -68,7 +68,7 @@ public sealed class SyncStatusService
                 status = SyncJobStatus.AwaitingApproval;
                 detail = string.Format(Strings.DeleteThresholdExceeded, job.PendingApprovalDeletes);
             }
-            else if (job.LastOutcome is SyncRunOutcome.Failed or SyncRunOutcome.FatalError)
+            else if (job.LastOutcome is SyncRunOutcome.Failed or SyncRunOutcome.CompletedWithErrors)
             {
                 status = SyncJobStatus.Failed;
             }
@@ -79,7 +79,7 @@ public sealed class SyncStatusService
             else
             {
                 // Pending only until the first success is recorded.
-                status = job.LastSuccessUtc is null ? SyncJobStatus.Pending : SyncJobStatus.Synced;
+                status = job.LastSuccessUtc is null ? SyncJobStatus.NeverRun : SyncJobStatus.Synced;
             }
 
             // Paused and awaiting-approval jobs show no next run time; every other status gets one

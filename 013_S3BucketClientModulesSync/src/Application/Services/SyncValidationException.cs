@@ -8,6 +8,17 @@ namespace S3BucketClient.Modules.Sync.Application.Services;
 /// </summary>
 public sealed class SyncValidationException : Exception
 {
+    public SyncValidationException(IEnumerable<string> problems)
+        : this([.. problems])
+    {
+    }
+
+    private SyncValidationException(List<string> problems)
+        : base(string.Join(Environment.NewLine, problems))
+    {
+        Problems = problems;
+    }
+
     /// <summary>The individual problems.</summary>
     public IReadOnlyList<string> Problems { get; }
 }

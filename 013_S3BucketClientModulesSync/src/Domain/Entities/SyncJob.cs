@@ -4,48 +4,6 @@ using S3BucketClient.Modules.Sync.Domain.ValueObjects;
 namespace S3BucketClient.Modules.Sync.Domain.Entities;
 
 /// <summary>
-/// How a job moves things.
-/// </summary>
-public enum SyncMode
-{
-    /// <summary>Only file changes leave for the server; nothing is removed.</summary>
-    FilesOnly,
-
-    /// <summary>Nothing leaves the machine — changes only arrive from the server.</summary>
-    CopyRemoteToLocal,
-
-    /// <summary>
-    /// The server mirrors the local folder, deletions included — the UI must
-    /// confirm every switch TO it.
-    /// </summary>
-    MirrorLocalToRemote,
-
-    /// <summary>The mirror, other way: the local folder mirrors the server.</summary>
-    MirrorRemoteToLocal,
-
-    /// <summary>Both sides may change.</summary>
-    TwoWay
-}
-
-/// <summary>
-/// What a both-sides-changed pair does.
-/// </summary>
-public enum ConflictPolicy
-{
-    /// <summary>
-    /// Safe. Remote wins at the canonical path; the local version survives as a
-    /// uniquely named sibling. The only policy that loses data on NEITHER side.
-    /// </summary>
-    PreserveBothCopies,
-
-    /// <summary>Local version wins; the remote one becomes the conflict copy.</summary>
-    LocalWins,
-
-    /// <summary>Newer modification time wins; the loser becomes the conflict copy.</summary>
-    NewestWins
-}
-
-/// <summary>
 /// One configured sync relationship as persisted by the job store.
 /// </summary>
 /// <remarks>
@@ -83,7 +41,7 @@ public sealed class SyncJob
     public string RemotePath { get; set; } = "/";
 
     /// <summary>
-    /// Unset, this is FilesOnly, the first member: it writes only to the server and deletes
+    /// Unset, this is CopyLocalToRemote, the first member: it writes only to the server and deletes
     /// nothing.
     /// </summary>
     public SyncMode Mode { get; set; }
@@ -91,7 +49,7 @@ public sealed class SyncJob
     /// <summary>
     /// Defaults to the policy that loses no data on either side.
     /// </summary>
-    public ConflictPolicy ConflictPolicy { get; set; } = ConflictPolicy.PreserveBothCopies;
+    public ConflictPolicy ConflictPolicy { get; set; } = ConflictPolicy.KeepBoth;
 
     /// <summary>
     /// A new schedule is Manual, so a new job never runs on a schedule unless it watches local
@@ -168,6 +126,10 @@ public sealed class SyncJob
 
     /// <summary>Number of deletions waiting for the user's approval, if any.</summary>
     public int? PendingApprovalDeletes { get; set; }
+
+    /// <summary>The last run stopped at the deletion threshold and waits for the user's approval.</summary>
+    [JsonIgnore]
+    public bool IsAwaitingApproval => LastOutcome == SyncRunOutcome.AwaitingApproval;
 
     /// <summary>
     /// Lists and the schedule get fresh copies so edits on the clone never reach the original's

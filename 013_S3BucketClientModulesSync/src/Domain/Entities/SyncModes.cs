@@ -8,9 +8,9 @@ public static class SyncModes
 {
     /// <summary>Writes remote objects and prefixes. False for COPY FROM SERVER and the server-to-local mirror.</summary>
     public static bool WritesRemote(this SyncMode mode) =>
-        mode is SyncMode.FilesOnly or SyncMode.MirrorLocalToRemote or SyncMode.TwoWay;
+        mode is SyncMode.CopyLocalToRemote or SyncMode.MirrorLocalToRemote or SyncMode.TwoWay;
 
-    /// <summary>Writes local files and folders. False for the local-to-server mirror and FILES ONLY.</summary>
+    /// <summary>Writes local files and folders. False for both local-to-server modes.</summary>
     public static bool WritesLocal(this SyncMode mode) =>
         mode is SyncMode.CopyRemoteToLocal or SyncMode.MirrorRemoteToLocal or SyncMode.TwoWay;
 

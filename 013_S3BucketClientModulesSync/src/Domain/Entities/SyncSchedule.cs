@@ -3,21 +3,6 @@ using System.Text.Json.Serialization;
 namespace S3BucketClient.Modules.Sync.Domain.Entities;
 
 /// <summary>
-/// When a job runs.
-/// </summary>
-public enum ScheduleKind
-{
-    /// <summary>Only when the user starts the <see cref="SyncJob"/>.</summary>
-    Manual,
-
-    /// <summary>Every <see cref="SyncSchedule.IntervalMinutes"/> minutes.</summary>
-    Interval,
-
-    /// <summary>At <see cref="SyncSchedule.TimeOfDay"/> on the chosen weekdays, in the given zone.</summary>
-    AtTime
-}
-
-/// <summary>
 /// The whole schedule shape. One class rather than a hierarchy so the JSON store
 /// stays one flat object per job.
 /// </summary>

@@ -1,3 +1,4 @@
+using S3BucketClient.Modules.Sync.Application.Services;
 using S3BucketClient.Modules.Sync.Domain.Entities;
 using S3BucketClient.Modules.Sync.Domain.ValueObjects;
 

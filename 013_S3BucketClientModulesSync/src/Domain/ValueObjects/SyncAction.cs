@@ -1,5 +1,3 @@
-using S3BucketClient.Modules.Sync.Domain.Enums;
-
 namespace S3BucketClient.Modules.Sync.Domain.ValueObjects;
 
 /// <summary>

@@ -115,8 +115,9 @@ public sealed class RemoteFolderPickerViewModel : ViewModelBase
         ErrorText = null;
         try
         {
-            // The file system is opened read-only on first use and kept for every later listing.
-            _fileSystem ??= await _factory.OpenAsync(_connectionId, writable: false, CancellationToken.None);
+            // The file system is opened writable on first use (so "New folder" can create) and kept for
+            // every later listing.
+            _fileSystem ??= await _factory.OpenAsync(_connectionId, readOnly: false, CancellationToken.None);
             var entries = await _fileSystem.ListDirectoryAsync(path, CancellationToken.None);
             // CurrentPath and the list change only after the listing succeeds, so a failed
             // navigation leaves the previous folder on screen.
@@ -175,7 +176,7 @@ public sealed class RemoteFolderPickerViewModel : ViewModelBase
 
         try
         {
-            _fileSystem ??= await _factory.OpenAsync(_connectionId, writable: false, CancellationToken.None);
+            _fileSystem ??= await _factory.OpenAsync(_connectionId, readOnly: false, CancellationToken.None);
             await _fileSystem.CreateDirectoryAsync(CurrentPath == "/" ? "/" + name.Trim() : CurrentPath + "/" + name.Trim(), CancellationToken.None);
         }
         catch (System.Exception ex) when (ex is not System.OperationCanceledException)

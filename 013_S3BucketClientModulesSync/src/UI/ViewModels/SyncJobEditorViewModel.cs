@@ -681,13 +681,13 @@ public sealed class SyncJobEditorViewModel : ViewModelBase
     {
         try
         {
-            IBucketFileSystem fileSystem = await fileSystems.OpenAsync(connection.Id, true);
+            IBucketFileSystem fileSystem = await fileSystems.OpenAsync(connection.Id, true, CancellationToken.None);
             try
             {
                 // The status is only queried when the backend reports versioning support. A
                 // suspended status counts as unversioned.
-                bool versioned = fileSystem.Features.HasFlag(FileSystemFeatures.Versioning)
-                    && (await fileSystem.GetVersioningAsync("/")).Status == BucketVersioningStatus.Enabled;
+                bool versioned = fileSystem.Features.HasFlag(FileSystemFeatures.Versions)
+                    && (await fileSystem.GetVersioningAsync("/", CancellationToken.None)).Status == BucketVersioningStatus.Enabled;
 
                 // A versioned bucket keeps old versions itself, so the default is a real delete.
                 // Without versioning, deletes go to the trash. Set on the UI thread because the

@@ -224,7 +224,17 @@ public sealed class SyncViewModel : ViewModelBase, IRoutableViewModel, IActivata
     private async Task RunAsync(SyncJobItemViewModel item)
     {
         ErrorText = null;
-        await GuardAsync(() => _runner.RunAsync(item.Id, SyncTrigger.Manual, null, CancellationToken.None));
+        await GuardAsync(async () =>
+        {
+            // A manual run the licence blocks returns null; the page shows the reason.
+            if (await _runner.RunAsync(item.Id, SyncTrigger.Manual, null, CancellationToken.None) is null)
+            {
+                ErrorText = SyncLicenseRules.PauseReason(
+                    item.Job,
+                    await _license.GetAsync(CancellationToken.None),
+                    await _jobs.GetAllAsync(CancellationToken.None));
+            }
+        });
     }
 
     private async Task ApproveAsync(SyncJobItemViewModel item)

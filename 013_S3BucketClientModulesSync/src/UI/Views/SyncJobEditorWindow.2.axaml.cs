@@ -62,7 +62,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         // needs.
         var localFolderRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
         jobPanel.Children.Add(localFolderRow);
-        var localFolderBox = new TextBox { [!TextBox.TextProperty] = new Binding("LocalFolder") };
+        var localFolderBox = new TextBox { [!TextBox.TextProperty] = new Binding("LocalPath") };
         Grid.SetColumn(localFolderBox, 0);
         localFolderRow.Children.Add(localFolderBox);
         var browseLocalButton = new Button
@@ -96,7 +96,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         jobPanel.Children.Add(new TextBlock { Classes = { "formLabel" }, Text = Strings.RemoteFolder });
         var remoteFolderRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
         jobPanel.Children.Add(remoteFolderRow);
-        var remoteFolderBox = new TextBox { [!TextBox.TextProperty] = new Binding("RemoteFolder") };
+        var remoteFolderBox = new TextBox { [!TextBox.TextProperty] = new Binding("RemotePath") };
         Grid.SetColumn(remoteFolderBox, 0);
         remoteFolderRow.Children.Add(remoteFolderBox);
         var browseRemoteButton = new Button
@@ -120,8 +120,8 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         // step with the PathWarnings list. The "." binding shows each warning string itself.
         jobPanel.Children.Add(new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("PathWarnings"),
-            [!IsVisibleProperty] = new Binding("HasPathWarnings"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Warnings"),
+            [!IsVisibleProperty] = new Binding("HasWarnings"),
             ItemTemplate = new FuncDataTemplate<string>((_, _) =>
                 new TextBlock { [!TextBlock.TextProperty] = new Binding(".") })
         });
@@ -137,7 +137,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
             [!ItemsControl.ItemsSourceProperty] = new Binding("Modes"),
             [!ComboBox.SelectedItemProperty] = new Binding("SelectedMode"),
             ItemTemplate = new FuncDataTemplate<SyncModeOptionViewModel>((_, _) =>
-                new TextBlock { [!TextBlock.TextProperty] = new Binding("Label") })
+                new TextBlock { [!TextBlock.TextProperty] = new Binding("Title") })
         });
 
         modePanel.Children.Add(new Border
@@ -152,7 +152,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
                     {
                         FontWeight = FontWeight.SemiBold,
                         TextWrapping = TextWrapping.Wrap,
-                        [!TextBlock.TextProperty] = new Binding("ModeTitle")
+                        [!TextBlock.TextProperty] = new Binding("SelectedMode.Title")
                     },
                     new TextBlock
                     {
@@ -169,7 +169,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         modePanel.Children.Add(new StackPanel
         {
             Spacing = 6,
-            [!IsVisibleProperty] = new Binding("ShowConflictPolicy"),
+            [!IsVisibleProperty] = new Binding("IsTwoWay"),
             Children =
             {
                 new TextBlock { Classes = { "formLabel" }, Text = Strings.ConflictPolicy },
@@ -177,9 +177,9 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
                 {
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     [!ItemsControl.ItemsSourceProperty] = new Binding("ConflictPolicies"),
-                    [!ComboBox.SelectedItemProperty] = new Binding("SelectedConflictPolicy"),
+                    [!ComboBox.SelectedItemProperty] = new Binding("SelectedPolicy"),
                     ItemTemplate = new FuncDataTemplate<ConflictPolicyOptionViewModel>((_, _) =>
-                        new TextBlock { [!TextBlock.TextProperty] = new Binding("Label") })
+                        new TextBlock { [!TextBlock.TextProperty] = new Binding("Title") })
                 }
             }
         });
@@ -203,7 +203,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
             [!ItemsControl.ItemsSourceProperty] = new Binding("ScheduleKinds"),
             [!ComboBox.SelectedItemProperty] = new Binding("SelectedScheduleKind"),
             ItemTemplate = new FuncDataTemplate<ScheduleKindOptionViewModel>((_, _) =>
-                new TextBlock { [!TextBlock.TextProperty] = new Binding("Label") })
+                new TextBlock { [!TextBlock.TextProperty] = new Binding("Title") })
         });
 
         // The label is sized to its text, the number box is fixed at 100 and the unit combo at
@@ -212,7 +212,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,100,160"),
             ColumnSpacing = 8,
-            [!IsVisibleProperty] = new Binding("IsIntervalSchedule")
+            [!IsVisibleProperty] = new Binding("IsInterval")
         };
         // The interval row and the time-of-day panel each have their own visibility flag. If both
         // flags are false, neither shows, and hidden fields keep their values.
@@ -225,7 +225,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         };
         Grid.SetColumn(everyLabel, 0);
         intervalRow.Children.Add(everyLabel);
-        var intervalBox = new TextBox { [!TextBox.TextProperty] = new Binding("IntervalValue") };
+        var intervalBox = new TextBox { [!TextBox.TextProperty] = new Binding("IntervalText") };
         Grid.SetColumn(intervalBox, 1);
         intervalRow.Children.Add(intervalBox);
         // With no ItemTemplate, each unit shows as its default string form.
@@ -241,7 +241,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         var timeOfDayPanel = new StackPanel
         {
             Spacing = 8,
-            [!IsVisibleProperty] = new Binding("IsTimeOfDaySchedule")
+            [!IsVisibleProperty] = new Binding("IsAtTime")
         };
         schedulePanel.Children.Add(timeOfDayPanel);
         var timeRow = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,100"), ColumnSpacing = 8 };
@@ -254,7 +254,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         };
         Grid.SetColumn(atTimeLabel, 0);
         timeRow.Children.Add(atTimeLabel);
-        var timeBox = new TextBox { [!TextBox.TextProperty] = new Binding("TimeOfDay") };
+        var timeBox = new TextBox { [!TextBox.TextProperty] = new Binding("TimeText") };
         Grid.SetColumn(timeBox, 1);
         timeRow.Children.Add(timeBox);
         // The WrapPanel lets the day checkboxes flow onto more lines when the window is narrowed
@@ -267,7 +267,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
                 new CheckBox
                 {
                     [!CheckBox.IsCheckedProperty] = new Binding("IsSelected"),
-                    [!ContentControl.ContentProperty] = new Binding("Label")
+                    [!ContentControl.ContentProperty] = new Binding("Name")
                 })
         });
 
@@ -275,7 +275,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         schedulePanel.Children.Add(watchRow);
         var watchLocalBox = new CheckBox
         {
-            [!CheckBox.IsCheckedProperty] = new Binding("WatchLocal"),
+            [!CheckBox.IsCheckedProperty] = new Binding("WatchLocalChanges"),
             Content = Strings.WatchLocal
         };
         ToolTip.SetTip(watchLocalBox, Strings.WatchLocalHelp);
@@ -295,7 +295,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,80,Auto,80,Auto"),
             ColumnSpacing = 8,
-            [!IsVisibleProperty] = new Binding("WatchLocal")
+            [!IsVisibleProperty] = new Binding("WatchLocalChanges")
         };
         schedulePanel.Children.Add(watchSettingsRow);
         var quietSecondsLabel = new TextBlock
@@ -306,7 +306,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         };
         Grid.SetColumn(quietSecondsLabel, 0);
         watchSettingsRow.Children.Add(quietSecondsLabel);
-        var quietSecondsBox = new TextBox { [!TextBox.TextProperty] = new Binding("QuietSeconds") };
+        var quietSecondsBox = new TextBox { [!TextBox.TextProperty] = new Binding("WatchQuietText") };
         Grid.SetColumn(quietSecondsBox, 1);
         watchSettingsRow.Children.Add(quietSecondsBox);
         var fullScanLabel = new TextBlock
@@ -317,7 +317,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         };
         Grid.SetColumn(fullScanLabel, 2);
         watchSettingsRow.Children.Add(fullScanLabel);
-        var fullScanBox = new TextBox { [!TextBox.TextProperty] = new Binding("FullScanMinutes") };
+        var fullScanBox = new TextBox { [!TextBox.TextProperty] = new Binding("FullScanText") };
         Grid.SetColumn(fullScanBox, 3);
         watchSettingsRow.Children.Add(fullScanBox);
 
@@ -335,12 +335,12 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         exclusionsPanel.Children.Add(new TextBlock { Classes = { "panelTitle" }, Text = Strings.SectionExclusions });
         exclusionsPanel.Children.Add(new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("ExclusionSets"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("ExclusionSetOptions"),
             ItemTemplate = new FuncDataTemplate<ExclusionSetOptionViewModel>((_, _) =>
                 new CheckBox
                 {
                     [!CheckBox.IsCheckedProperty] = new Binding("IsSelected"),
-                    [!ContentControl.ContentProperty] = new Binding("Label")
+                    [!ContentControl.ContentProperty] = new Binding("Title")
                 })
         });
         exclusionsPanel.Children.Add(new TextBlock { Classes = { "formLabel" }, Text = Strings.CustomPatterns });
@@ -349,7 +349,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         // scroll instead of stretching the panel.
         exclusionsPanel.Children.Add(new TextBox
         {
-            [!TextBox.TextProperty] = new Binding("CustomPatterns"),
+            [!TextBox.TextProperty] = new Binding("ExcludeText"),
             AcceptsReturn = true,
             Height = 96,
             TextWrapping = TextWrapping.NoWrap,
@@ -372,7 +372,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         };
         Grid.SetColumn(maxFileSizeLabel, 0);
         fileLimitsRow.Children.Add(maxFileSizeLabel);
-        var maxFileSizeBox = new TextBox { [!TextBox.TextProperty] = new Binding("MaxFileSize") };
+        var maxFileSizeBox = new TextBox { [!TextBox.TextProperty] = new Binding("MaxSizeText") };
         Grid.SetColumn(maxFileSizeBox, 1);
         fileLimitsRow.Children.Add(maxFileSizeBox);
         var skipHiddenBox = new CheckBox
@@ -390,7 +390,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
             {
                 Classes = { "help" },
                 TextWrapping = TextWrapping.Wrap,
-                [!TextBlock.TextProperty] = new Binding("ExclusionSummary")
+                [!TextBlock.TextProperty] = new Binding("ExclusionCountText")
             }
         });
 
@@ -406,7 +406,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,70,Auto,90"),
             ColumnSpacing = 8,
-            [!IsVisibleProperty] = new Binding("ShowDeleteThreshold")
+            [!IsVisibleProperty] = new Binding("DeletesAnything")
         };
         safetyPanel.Children.Add(thresholdRow);
         var thresholdPercentLabel = new TextBlock
@@ -417,7 +417,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         };
         Grid.SetColumn(thresholdPercentLabel, 0);
         thresholdRow.Children.Add(thresholdPercentLabel);
-        var thresholdPercentBox = new TextBox { [!TextBox.TextProperty] = new Binding("DeleteThresholdPercent") };
+        var thresholdPercentBox = new TextBox { [!TextBox.TextProperty] = new Binding("ThresholdPercentText") };
         Grid.SetColumn(thresholdPercentBox, 1);
         thresholdRow.Children.Add(thresholdPercentBox);
         var thresholdCountLabel = new TextBlock
@@ -428,7 +428,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         };
         Grid.SetColumn(thresholdCountLabel, 2);
         thresholdRow.Children.Add(thresholdCountLabel);
-        var thresholdCountBox = new TextBox { [!TextBox.TextProperty] = new Binding("DeleteThresholdCount") };
+        var thresholdCountBox = new TextBox { [!TextBox.TextProperty] = new Binding("ThresholdCountText") };
         Grid.SetColumn(thresholdCountBox, 3);
         thresholdRow.Children.Add(thresholdCountBox);
 
@@ -436,7 +436,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         {
             Classes = { "help" },
             TextWrapping = TextWrapping.Wrap,
-            [!IsVisibleProperty] = new Binding("ShowDeleteThreshold"),
+            [!IsVisibleProperty] = new Binding("DeletesAnything"),
             Text = Strings.ThresholdHelp
         });
 
@@ -445,7 +445,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         var moveToTrashBox = new CheckBox
         {
             [!CheckBox.IsCheckedProperty] = new Binding("MoveToTrash"),
-            [!IsVisibleProperty] = new Binding("ShowMoveToTrash"),
+            [!IsVisibleProperty] = new Binding("DeletesRemote"),
             Content = Strings.MoveToTrash
         };
         ToolTip.SetTip(moveToTrashBox, Strings.MoveToTrashHelp);
@@ -461,7 +461,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         };
         Grid.SetColumn(parallelismLabel, 0);
         parallelismRow.Children.Add(parallelismLabel);
-        var parallelismBox = new TextBox { [!TextBox.TextProperty] = new Binding("Parallelism") };
+        var parallelismBox = new TextBox { [!TextBox.TextProperty] = new Binding("ParallelismText") };
         Grid.SetColumn(parallelismBox, 1);
         parallelismRow.Children.Add(parallelismBox);
 
@@ -472,7 +472,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         sections.Children.Add(new Border
         {
             Classes = { "inset" },
-            [!IsVisibleProperty] = new Binding("ShowLicenseNotice"),
+            [!IsVisibleProperty] = new Binding("HasProNotice"),
             Child = noticeGrid
         });
         var lockIcon = new PathIcon
@@ -489,7 +489,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         {
             Classes = { "muted" },
             TextWrapping = TextWrapping.Wrap,
-            [!TextBlock.TextProperty] = new Binding("LicenseNotice")
+            [!TextBlock.TextProperty] = new Binding("ProNotice")
         };
         Grid.SetColumn(noticeText, 1);
         noticeGrid.Children.Add(noticeText);
@@ -500,7 +500,7 @@ public partial class SyncJobEditorWindow : ReactiveWindow<SyncJobEditorViewModel
         {
             Classes = { "error" },
             TextWrapping = TextWrapping.Wrap,
-            [!TextBlock.TextProperty] = new Binding("ErrorMessage"),
+            [!TextBlock.TextProperty] = new Binding("ErrorText"),
             [!IsVisibleProperty] = new Binding("HasError")
         });
 

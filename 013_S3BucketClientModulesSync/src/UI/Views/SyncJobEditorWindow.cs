@@ -38,7 +38,7 @@ public partial class SyncJobEditorWindow : ReactiveUI.Avalonia.ReactiveWindow<Sy
                 {
                     // Null when there is no running application or the key is missing; the icon
                     // then draws nothing instead of throwing.
-                    Data = Application.Current?.FindResource("Icon.ErrorWarningLine") as Geometry,
+                    Data = Avalonia.Application.Current?.FindResource("Icon.ErrorWarningLine") as Geometry,
                     Width = 14,
                     Height = 14
                 },
