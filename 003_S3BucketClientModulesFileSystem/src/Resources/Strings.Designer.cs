@@ -1774,5 +1774,28 @@ namespace S3BucketClient.Modules.FileSystem.Resources {
                 return ResourceManager.GetString("WrongSecretTitle", resourceCulture);
             }
         }
+            public static string TargetAzureAccount {
+            get {
+                return ResourceManager.GetString("TargetAzureAccount", resourceCulture);
+            }
+        }
+        
+        public static string TargetAzureContainer {
+            get {
+                return ResourceManager.GetString("TargetAzureContainer", resourceCulture);
+            }
+        }
+        
+        public static string TargetS3Endpoint {
+            get {
+                return ResourceManager.GetString("TargetS3Endpoint", resourceCulture);
+            }
+        }
+        
+        public static string TargetS3Provider {
+            get {
+                return ResourceManager.GetString("TargetS3Provider", resourceCulture);
+            }
+        }
     }
 }

@@ -38,7 +38,7 @@ public static class CryptContent
             FileOptions.Asynchronous | FileOptions.RandomAccess);
 
     public static FileSystemException Corrupt(string path, Exception? inner = null)
-        => new(FileSystemError.Corrupt, string.Format(Strings.EncryptedContentCorrupt, path), inner);
+        => new(FileSystemError.IoError, string.Format(Strings.EncryptedContentCorrupt, path), inner);
 
     /// <summary>Decrypts <paramref name="encryptedPath"/> onto <paramref name="destinationPath"/>
     /// (both plain local files; the caller owns both). Returns the plaintext length.</summary>

@@ -100,7 +100,7 @@ public static class EncryptionVerifier
     }
 
     public static FileSystemException WrongPassword() =>
-        new(FileSystemError.EncryptionRejected, Strings.EncryptionWrongPassword);
+        new(FileSystemError.EncryptionPasswordWrong, Strings.EncryptionWrongPassword);
 
     /// <summary>True when the first block of an encrypted file opens with this key.</summary>
     private static bool OpensFirstBlock(EncryptionSession session, byte[] start)

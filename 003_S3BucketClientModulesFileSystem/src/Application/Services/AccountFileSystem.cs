@@ -49,7 +49,7 @@ public sealed class AccountFileSystem : IBucketFileSystem
         Func<CancellationToken, Task<IReadOnlyList<BucketInfo>>> listBuckets,
         Func<string, CancellationToken, Task<IBucketFileSystem>> openBucket,
         TimeProvider timeProvider,
-        FileSystemFeatures features = FileSystemFeatures.CaseSensitiveAware | FileSystemFeatures.CaseSensitiveSearch | FileSystemFeatures.UnicodeOnDisk,
+        FileSystemFeatures features = FileSystemFeatures.ObjectStorage,
         IDisposable? owned = null)
     {
         VolumeLabel = volumeLabel;
@@ -74,7 +74,7 @@ public sealed class AccountFileSystem : IBucketFileSystem
         var (bucket, inner) = Split(path);
         if (bucket is null)
         {
-            return new FileSystemEntry("/", string.Empty, IsDirectory: true, Length: 0, _openedAt);
+            return new FileSystemEntry("/", string.Empty, IsDirectory: true, Size: 0, _openedAt);
         }
 
         // The path names the bucket itself, with nothing below it.
@@ -168,7 +168,7 @@ public sealed class AccountFileSystem : IBucketFileSystem
         // handle is gone even if the inner close throws.
         if (!_handles.TryRemove(handle.Value, out var open))
         {
-            throw new FileSystemException(FileSystemError.HandleNotOpen, string.Format(Strings.HandleNotOpen, handle));
+            throw new FileSystemException(FileSystemError.InvalidHandle, string.Format(Strings.HandleNotOpen, handle));
         }
 
         await open.FileSystem.CloseAsync(open.Handle, cancellationToken);
@@ -448,13 +448,13 @@ public sealed class AccountFileSystem : IBucketFileSystem
         "/" + bucket.Name,
         bucket.Name,
         IsDirectory: true,
-        Length: 0,
+        Size: 0,
         bucket.CreatedAt ?? _openedAt);
 
     private (IBucketFileSystem FileSystem, FileHandle Handle, string Bucket) Resolve(FileHandle handle) =>
         _handles.TryGetValue(handle.Value, out var open)
             ? open
-            : throw new FileSystemException(FileSystemError.HandleNotOpen, string.Format(Strings.HandleNotOpen, handle));
+            : throw new FileSystemException(FileSystemError.InvalidHandle, string.Format(Strings.HandleNotOpen, handle));
 
     private async Task<BucketInfo?> FindBucketAsync(string bucket, CancellationToken cancellationToken)
     {
@@ -466,7 +466,7 @@ public sealed class AccountFileSystem : IBucketFileSystem
         }
 
         // A bucket that already opened successfully still counts even when it is missing from the listing.
-        return _buckets.TryGetValue(bucket, out var opening) && opening.Value.IsCompletedSuccessfully ? new BucketInfo(bucket) : null;
+        return _buckets.TryGetValue(bucket, out var opening) && opening.Value.IsCompletedSuccessfully ? new BucketInfo(bucket, null) : null;
     }
 
     private async Task<IReadOnlyList<BucketInfo>> GetBucketsAsync(CancellationToken cancellationToken)

@@ -73,10 +73,9 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
     public bool IsReadOnly { get; }
 
     public FileSystemFeatures Features
-        => FileSystemFeatures.CaseSensitive
-            | FileSystemFeatures.CasePreserving
-            | FileSystemFeatures.Utf8Paths
-            | (_storage.IsEncrypted ? FileSystemFeatures.ReportsSize : FileSystemFeatures.ReportsSize | FileSystemFeatures.ReportsChecksum);
+        => _storage.IsEncrypted
+            ? (FileSystemFeatures.ObjectStorage & ~(FileSystemFeatures.ShareLinks | FileSystemFeatures.EditableMetadata)) | FileSystemFeatures.Encrypted
+            : FileSystemFeatures.ObjectStorage;
 
     public Task<FileSystemEntry?> GetEntryAsync(string path, CancellationToken cancellationToken)
         => GetEntryAsync(VirtualPath.Parse(path), cancellationToken);
@@ -145,7 +144,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
         {
             case FileOpenMode.Open or FileOpenMode.Truncate when stat is null:
                 throw FileSystemException.NotFound(filePath.Value);
-            case FileOpenMode.Create when stat is not null:
+            case FileOpenMode.CreateNew when stat is not null:
                 throw FileSystemException.AlreadyExists(filePath.Value);
         }
 
@@ -382,7 +381,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
 
         if (directory.IsRoot)
         {
-            throw new FileSystemException(FileSystemError.NotPermitted, Strings.RootCannotBeDeleted);
+            throw new FileSystemException(FileSystemError.AccessDenied, Strings.RootCannotBeDeleted);
         }
 
         await RequireDirectoryAsync(directory, cancellationToken);
@@ -420,7 +419,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
 
         if (source.IsRoot || destination.IsRoot)
         {
-            throw new FileSystemException(FileSystemError.NotPermitted, Strings.RootCannotBeMoved);
+            throw new FileSystemException(FileSystemError.AccessDenied, Strings.RootCannotBeMoved);
         }
 
         // Moving onto itself does nothing, whatever replaceExisting says.
@@ -433,7 +432,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
         // names are not compared by prefix, which would reject that as well.
         if (destination.IsSameOrDescendantOf(source))
         {
-            throw new FileSystemException(FileSystemError.InvalidParameter, string.Format(Strings.CannotMoveIntoItself, source));
+            throw new FileSystemException(FileSystemError.InvalidPath, string.Format(Strings.CannotMoveIntoItself, source));
         }
 
         var sourceEntry = await GetEntryAsync(source, cancellationToken) ?? throw FileSystemException.NotFound(source.Value);
@@ -523,7 +522,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
         }
         catch (ArgumentException exception)
         {
-            throw new FileSystemException(FileSystemError.RequestRefused, exception.Message, exception);
+            throw new FileSystemException(FileSystemError.NotSupported, exception.Message, exception);
         }
 
         var filePath = await RequireUploadedFileAsync(path, cancellationToken);
@@ -538,7 +537,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
 
         if (lifetimeProblem is not null)
         {
-            throw new FileSystemException(FileSystemError.RequestRefused, lifetimeProblem);
+            throw new FileSystemException(FileSystemError.NotSupported, lifetimeProblem);
         }
 
         VirtualPath filePath;
@@ -551,7 +550,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
 
             if (filePath.IsRoot)
             {
-                throw new FileSystemException(FileSystemError.RequestRefused, Strings.UploadLinkNeedsName);
+                throw new FileSystemException(FileSystemError.NotSupported, Strings.UploadLinkNeedsName);
             }
 
             await RequireDirectoryAsync(filePath.Parent, cancellationToken);
@@ -600,7 +599,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
         // The range 1 to 3650 is inclusive; null is passed on unchecked.
         if (days is { } value and not (>= 1 and <= 3650))
         {
-            throw new FileSystemException(FileSystemError.RequestRefused, string.Format(Strings.ExpirationDaysOutOfRange, 1, 3650));
+            throw new FileSystemException(FileSystemError.NotSupported, string.Format(Strings.ExpirationDaysOutOfRange, 1, 3650));
         }
 
         await StorageCallAsync(VirtualPath.Parse(path), async ()
@@ -1095,17 +1094,17 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
         catch (Exception exception) when (exception is NotSupportedException or AccessControlNotSupportedException)
         {
             // A server that cannot express what was asked is a request it cannot carry out.
-            throw new FileSystemException(FileSystemError.RequestRefused, exception.Message, exception);
+            throw new FileSystemException(FileSystemError.NotSupported, exception.Message, exception);
         }
         catch (UnauthorizedAccessException exception)
         {
-            throw new FileSystemException(FileSystemError.NotPermitted, string.Format(Strings.AccessToPathDenied, path, exception.Message), exception);
+            throw new FileSystemException(FileSystemError.AccessDenied, string.Format(Strings.AccessToPathDenied, path, exception.Message), exception);
         }
         catch (Exception exception) when (exception is not OperationCanceledException and not FileSystemException)
         {
             _logger.LogDebug(exception, "Storage request for {Path} failed.", path);
 
-            throw new FileSystemException(FileSystemError.ContainerFailure, string.Format(Strings.StorageRequestFailed, path, exception.Message), exception);
+            throw new FileSystemException(FileSystemError.IoError, string.Format(Strings.StorageRequestFailed, path, exception.Message), exception);
         }
     }
 
@@ -1116,7 +1115,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
 
         if (entry.IsDirectory)
         {
-            throw new FileSystemException(FileSystemError.RequestRefused, string.Format(Strings.FolderHasNoProperties, filePath));
+            throw new FileSystemException(FileSystemError.NotSupported, string.Format(Strings.FolderHasNoProperties, filePath));
         }
 
         OpenFile? openFile;
@@ -1128,7 +1127,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
 
         if (openFile is not null && !openFile.ExistsRemotely)
         {
-            throw new FileSystemException(FileSystemError.RequestRefused, string.Format(Strings.NotUploadedYet, filePath));
+            throw new FileSystemException(FileSystemError.NotSupported, string.Format(Strings.NotUploadedYet, filePath));
         }
 
         return filePath;
@@ -1285,7 +1284,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
 
         if (IsOpen(filePath))
         {
-            throw new FileSystemException(FileSystemError.NotPermitted, string.Format(Strings.FileIsOpen, filePath));
+            throw new FileSystemException(FileSystemError.AccessDenied, string.Format(Strings.FileIsOpen, filePath));
         }
 
         return filePath;
@@ -1400,7 +1399,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
     {
         if (HasOpenFilesUnder(source))
         {
-            throw new FileSystemException(FileSystemError.NotPermitted, string.Format(Strings.ContainsOpenFiles, source));
+            throw new FileSystemException(FileSystemError.AccessDenied, string.Format(Strings.ContainsOpenFiles, source));
         }
 
         var sourcePrefix = _mapper.ToDirectoryPrefix(source);
@@ -1763,7 +1762,7 @@ public sealed class BucketFileSystem : IBucketFileSystem, IAsyncDisposable
 
         if (!state.CanWrite)
         {
-            throw new FileSystemException(FileSystemError.NotPermitted, string.Format(Strings.HandleReadOnly, handle));
+            throw new FileSystemException(FileSystemError.AccessDenied, string.Format(Strings.HandleReadOnly, handle));
         }
 
         return state;

@@ -25,11 +25,12 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
     private const int PasswordAttempts = 3;
 
     /// <summary>
-    /// Write, Delete, CreateDirectory and Rename are offered, but nothing beyond this list.
+    /// Encrypted object storage keeps versions, access control and snapshots, but has no share links
+    /// and no editable metadata.
     /// </summary>
     private static FileSystemFeatures EncryptedObjectStorageFeatures =>
-        FileSystemFeatures.Read | FileSystemFeatures.Write | FileSystemFeatures.Delete
-        | FileSystemFeatures.CreateDirectory | FileSystemFeatures.Rename;
+        (FileSystemFeatures.ObjectStorage & ~(FileSystemFeatures.ShareLinks | FileSystemFeatures.EditableMetadata))
+        | FileSystemFeatures.Encrypted;
 
     private readonly IBucketConnectionCatalog _connectionCatalog;
     private readonly IObjectStorageClientFactory _storageClientFactory;
@@ -87,7 +88,7 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
         // cannot succeed.
         if (endpoint.IsFileServer)
         {
-            throw new FileSystemException(FileSystemError.Unsupported, Strings.FileServerNoSnapshots);
+            throw new FileSystemException(FileSystemError.NotSupported, Strings.FileServerNoSnapshots);
         }
 
         if (endpoint.Encryption is null)
@@ -121,7 +122,7 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
                     throw attempt == 0 ? PasswordRequired(endpoint) : EncryptionVerifier.WrongPassword();
                 }
 
-                var request = new EncryptionPasswordRequest(connectionId, endpoint.ConnectionName, options.UsesSalt, Retry: attempt > 0);
+                var request = new EncryptionPasswordRequest(connectionId, endpoint.ConnectionName, options.UsesSalt, PreviousAttemptFailed: attempt > 0);
                 // A prompt that returns null means the user gave no password. That is reported as
                 // "password required", not as a wrong password.
                 passwords = await _passwordPrompt.AskAsync(request, cancellationToken) ?? throw PasswordRequired(endpoint);
@@ -135,7 +136,7 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
             {
                 return await open(session);
             }
-            catch (FileSystemException ex) when (ex.Error == FileSystemError.EncryptionPasswordInvalid && attempt < PasswordAttempts && _passwordPrompt is not null)
+            catch (FileSystemException ex) when (ex.Error == FileSystemError.EncryptionPasswordWrong && attempt < PasswordAttempts && _passwordPrompt is not null)
             {
                 _loggerFactory.CreateLogger<BucketFileSystemFactory>().LogInformation("The encryption password for {Connection} was not accepted.", endpoint.ConnectionName);
             }
@@ -162,8 +163,8 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
             listBuckets: ct => _storageClientFactory.ListBucketsAsync(endpoint, ct),
             openBucket: (bucket, ct) => OpenBucketAsync(endpoint with { BucketName = bucket, RootPrefix = string.Empty }, readOnly, session?.Share(), ct),
             _timeProvider,
-            supportedFeatures: session is null ? FileSystemFeatures.All : EncryptedObjectStorageFeatures,
-            encryptionSession: session);
+            features: session is null ? FileSystemFeatures.ObjectStorage : EncryptedObjectStorageFeatures,
+            owned: session);
 
         try
         {
@@ -188,12 +189,12 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
         {
             fileSystem = new AccountFileSystem(
                 endpoint.ConnectionName,
-                readOnly: true,
+                isReadOnly: true,
                 listBuckets: ct => _storageClientFactory.ListBucketsAsync(endpoint, ct),
                 openBucket: (bucket, _) => Task.FromResult(CreateSnapshot(endpoint with { BucketName = bucket, RootPrefix = string.Empty }, pointInTime, session?.Share())),
                 _timeProvider,
-                supportedFeatures: session is null ? FileSystemFeatures.All : EncryptedObjectStorageFeatures,
-                encryptionSession: session);
+                features: session is null ? FileSystemFeatures.ObjectStorage : EncryptedObjectStorageFeatures,
+                owned: session);
         }
         else
         {
@@ -201,7 +202,7 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
 
             // Check the password before anything is listed.
             if (session is not null && fileSystem is SnapshotFileSystem snapshot && snapshot.Storage is EncryptingObjectStorageClient client
-                && await client.VerifyAsync(allowBootstrap: false, cancellationToken) == EncryptionCheck.WrongPassword)
+                && await client.VerifyAsync(createControlFile: false, cancellationToken) == EncryptionCheck.WrongPassword)
             {
                 await fileSystem.DisposeAsync();
                 throw EncryptionVerifier.WrongPassword();
@@ -253,7 +254,7 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
             {
                 // Only a writable open may bootstrap encryption on the server. A read-only open
                 // only checks the password.
-                if (await encrypting.VerifyAsync(allowBootstrap: !readOnly, cancellationToken) == EncryptionCheck.WrongPassword)
+                if (await encrypting.VerifyAsync(createControlFile: !readOnly, cancellationToken) == EncryptionCheck.WrongPassword)
                 {
                     throw EncryptionVerifier.WrongPassword();
                 }
@@ -274,7 +275,7 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
             _options.DirectoryListingTtl,
             _timeProvider,
             logger,
-            clearOnDisconnect: endpoint.Encryption?.ClearCacheOnDisconnect == true);
+            clearCacheOnDispose: endpoint.Encryption?.ClearCacheOnDisconnect == true);
 
         try
         {
@@ -310,7 +311,7 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
             {
                 // As for file servers, bootstrapping is allowed only when the bucket is opened
                 // writable.
-                if (await client.VerifyAsync(allowBootstrap: !readOnly, cancellationToken) == EncryptionCheck.WrongPassword)
+                if (await client.VerifyAsync(createControlFile: !readOnly, cancellationToken) == EncryptionCheck.WrongPassword)
                 {
                     throw EncryptionVerifier.WrongPassword();
                 }
@@ -331,7 +332,7 @@ public sealed class BucketFileSystemFactory : IBucketFileSystemFactory
             _options.DirectoryListingTtl,
             _timeProvider,
             logger,
-            clearOnDisconnect: endpoint.Encryption?.ClearCacheOnDisconnect == true);
+            clearCacheOnDispose: endpoint.Encryption?.ClearCacheOnDisconnect == true);
 
         try
         {

@@ -705,7 +705,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
         {
             this._logger.LogDebug(exception, "{Server} request for {Path} failed.", this._protocol.Description, path);
             throw new FileSystemException(
-                FileSystemError.StorageUnavailable,
+                FileSystemError.IoError,
                 string.Format(Strings.StorageRequestFailed, path, exception.Message),
                 exception);
         }
@@ -730,7 +730,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
         if (!state.CanWrite)
         {
             throw new FileSystemException(
-                FileSystemError.ReadOnly,
+                FileSystemError.AccessDenied,
                 string.Format(Strings.HandleReadOnly, handle));
         }
 

@@ -41,7 +41,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
     }
 
     public FileSystemFeatures Features
-        => _protocol.IsEncrypted ? FileSystemFeatures.Encryption : FileSystemFeatures.None;
+        => _protocol.IsEncrypted ? FileSystemFeatures.Encrypted : FileSystemFeatures.None;
 
     /// <summary>
     /// Accepts a string path; parsing rejects malformed input before any lookup.
@@ -105,7 +105,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
         }
         // A new file always starts empty, as do Truncate and Overwrite opens.
         bool truncateOnOpen = entry is null
-            || options.Mode is FileOpenMode.Truncate or FileOpenMode.Overwrite;
+            || options.Mode is FileOpenMode.Truncate or FileOpenMode.CreateOrTruncate;
 
         OpenFile file;
         // All handles to one path share a single OpenFile. The handle count is raised under the
@@ -259,7 +259,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
         // the remote copy cannot diverge under it.
         if (IsOpen(filePath))
         {
-            throw new FileSystemException(FileSystemError.Unauthorized, string.Format(Resources.Strings.FileIsOpen, filePath));
+            throw new FileSystemException(FileSystemError.AccessDenied, string.Format(Resources.Strings.FileIsOpen, filePath));
         }
         FileSystemEntry? existing = await GetEntryAsync(filePath, cancellationToken);
         if (existing is not null && existing.IsDirectory)
@@ -289,7 +289,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
         }
         if (IsOpen(filePath))
         {
-            throw new FileSystemException(FileSystemError.Unauthorized, string.Format(Resources.Strings.FileIsOpen, filePath));
+            throw new FileSystemException(FileSystemError.AccessDenied, string.Format(Resources.Strings.FileIsOpen, filePath));
         }
         FileSystemEntry entry = await GetEntryAsync(filePath, cancellationToken)
             ?? throw FileSystemException.NotFound(filePath.Value);
@@ -325,7 +325,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
         VirtualPath directory = VirtualPath.Parse(path);
         if (directory.IsRoot)
         {
-            throw new FileSystemException(FileSystemError.Unauthorized, Resources.Strings.RootCannotBeDeleted);
+            throw new FileSystemException(FileSystemError.AccessDenied, Resources.Strings.RootCannotBeDeleted);
         }
         await RequireDirectoryAsync(directory, cancellationToken);
         RequireReadable(directory);
@@ -356,7 +356,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
         VirtualPath target = VirtualPath.Parse(path);
         if (target.IsRoot)
         {
-            throw new FileSystemException(FileSystemError.Unauthorized, Resources.Strings.RootCannotBeDeleted);
+            throw new FileSystemException(FileSystemError.AccessDenied, Resources.Strings.RootCannotBeDeleted);
         }
         FileSystemEntry entry = await GetEntryAsync(target, cancellationToken)
             ?? throw FileSystemException.NotFound(target.Value);
@@ -387,7 +387,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
         VirtualPath destination = VirtualPath.Parse(destinationPath);
         if (source.IsRoot || destination.IsRoot)
         {
-            throw new FileSystemException(FileSystemError.Unauthorized, Resources.Strings.RootCannotBeMoved);
+            throw new FileSystemException(FileSystemError.AccessDenied, Resources.Strings.RootCannotBeMoved);
         }
         RequireReadable(source);
         RequireReadable(destination);
@@ -400,7 +400,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
         if (destination.IsSameOrDescendantOf(source))
         {
             throw new FileSystemException(
-                FileSystemError.InvalidArgument,
+                FileSystemError.InvalidPath,
                 string.Format(Resources.Strings.CannotMoveIntoItself, source));
         }
         FileSystemEntry sourceEntry = await GetEntryAsync(source, cancellationToken)

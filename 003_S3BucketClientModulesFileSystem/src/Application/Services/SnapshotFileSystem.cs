@@ -36,14 +36,8 @@ public sealed class SnapshotFileSystem(
     public bool IsReadOnly => true;
 
     public FileSystemFeatures Features => _storage.IsEncrypted
-        ? FileSystemFeatures.CaseInsensitive
-            | FileSystemFeatures.LazyActions
-            | FileSystemFeatures.Encrypted
-        : FileSystemFeatures.CaseInsensitive
-            | FileSystemFeatures.StreamedReads
-            | FileSystemFeatures.RangedReads
-            | FileSystemFeatures.MemoryMapped
-            | FileSystemFeatures.LazyActions;
+        ? FileSystemFeatures.Encrypted
+        : FileSystemFeatures.None;
 
     /// <summary>
     /// The listing and version access of the bucket behind this snapshot.
@@ -157,7 +151,7 @@ public sealed class SnapshotFileSystem(
         if (!_handles.TryRemove(handle.Value, out var file))
         {
             // Unknown handle, or one already closed: TryRemove lets only one close succeed.
-            throw new FileSystemException(FileSystemError.HandleInvalid, string.Format(Strings.HandleNotOpen, handle));
+            throw new FileSystemException(FileSystemError.InvalidHandle, string.Format(Strings.HandleNotOpen, handle));
         }
 
         using (_openFilesLock.EnterScope())
@@ -527,7 +521,7 @@ public sealed class SnapshotFileSystem(
         catch (Exception ex) when (ex is not OperationCanceledException and not FileSystemException)
         {
             _logger.LogDebug(ex, "Storage request for {Path} in a snapshot failed.", path);
-            throw new FileSystemException(FileSystemError.Other, string.Format(Strings.StorageRequestFailed, path, ex.Message), ex);
+            throw new FileSystemException(FileSystemError.IoError, string.Format(Strings.StorageRequestFailed, path, ex.Message), ex);
         }
     }
 
@@ -535,7 +529,7 @@ public sealed class SnapshotFileSystem(
     {
         if (!_handles.TryGetValue(handle.Value, out var file))
         {
-            throw new FileSystemException(FileSystemError.HandleInvalid, string.Format(Strings.HandleNotOpen, handle));
+            throw new FileSystemException(FileSystemError.InvalidHandle, string.Format(Strings.HandleNotOpen, handle));
         }
         return file;
     }

@@ -74,12 +74,12 @@ internal sealed class ConnectionTester : IConnectionTester
                 var remote = await _protocolFactory.ConnectAsync(endpoint, request.TrustPrompt, cancellationToken);
                 await using var encrypting = new EncryptingRemoteFileProtocol(remote, session);
                 // Only files are checked, not folders.
-                outcome = await encrypting.VerifyAsync(includeFolders: false, cancellationToken);
+                outcome = await encrypting.VerifyAsync(createControlFile: false, cancellationToken);
             }
             else if (endpoint.IsFileServer == false && _storageClientFactory is not null)
             {
                 using var encrypting = new EncryptingObjectStorageClient(_storageClientFactory.Create(endpoint), endpoint.RootPrefix, session);
-                outcome = await encrypting.VerifyAsync(includeFolders: false, cancellationToken);
+                outcome = await encrypting.VerifyAsync(createControlFile: false, cancellationToken);
             }
             else
             {
@@ -95,7 +95,7 @@ internal sealed class ConnectionTester : IConnectionTester
             {
                 EncryptionCheck.WrongPassword => Failed(report, Strings.EncryptionWrongPassword, Strings.EncryptionWrongPasswordHint),
                 EncryptionCheck.Verified => WithStep(report, new ConnectionTestStep(Strings.StepEncryptionPassword,
-                    ConnectionTestStatus.Succeeded, Strings.EncryptionVerified)),
+                    ConnectionTestStatus.Passed, Strings.EncryptionVerified)),
                 EncryptionCheck.Empty => WithStep(report, new ConnectionTestStep(Strings.StepEncryptionPassword,
                     ConnectionTestStatus.Skipped, Strings.EncryptionFolderEmpty)),
                 _ => WithStep(report, new ConnectionTestStep(Strings.StepEncryptionPassword, ConnectionTestStatus.Skipped,

@@ -189,7 +189,7 @@ internal static class FileServerErrorClassifier
                         fileSystem.Message,
                         endpoint.Provider == StorageProvider.WebDav ? Strings.DiagNotWebDavHint : Strings.DiagFolderNotFoundHint,
                         technical);
-                case FileSystemError.PermissionDenied:
+                case FileSystemError.AccessDenied:
                     return new FileServerDiagnosis(
                         FileServerStage.List,
                         Strings.DiagNoPermissionTitle,

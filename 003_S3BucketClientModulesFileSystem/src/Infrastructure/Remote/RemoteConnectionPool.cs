@@ -139,7 +139,7 @@ public sealed class RemoteConnectionPool<T> : IAsyncDisposable where T : class
                 //
                 // The dead connection must never go back to the pool, or the next lease
                 // would find it again.
-                lease.MarkBroken();
+                lease.Invalidate();
                 Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(_logger, ex, "Connection to {Server} failed; reconnecting. Attempt {Attempt} of {Max}.", _description, attempt, _maxAttempts);
                 await DelayAsync(attempt, cancellationToken);
             }

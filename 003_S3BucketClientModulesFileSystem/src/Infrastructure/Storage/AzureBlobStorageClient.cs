@@ -434,11 +434,11 @@ public sealed class AzureBlobStorageClient : IObjectStorageClient
         }
         // A connection authorised by a SAS token has no key to sign a new one with, so it cannot
         // create share links.
-        if (_authMode == AzureAuthMode.Sas)
+        if (_authMode == AzureAuthMode.SasToken)
             throw new NotSupportedException(Strings.AzureSasCannotShare);
 
         // A signed-in identity signs with a user-delegation key minted from the service client.
-        if (_authMode == AzureAuthMode.AzureAd)
+        if (_authMode == AzureAuthMode.Default)
         {
             try
             {
@@ -478,7 +478,7 @@ public sealed class AzureBlobStorageClient : IObjectStorageClient
                 // Only the first page is inspected. An empty container, where the loop never runs,
                 // falls through to Unversioned, even on an account with versioning on.
                 return new BucketVersioning(page.Values.Any(blob => blob.VersionId is not null)
-                    ? BucketVersioningStatus.Versioned
+                    ? BucketVersioningStatus.Enabled
                     : BucketVersioningStatus.Unversioned, null);
             }
         }

@@ -28,7 +28,7 @@ public sealed class AzureBlobStorageClientFactory(FileSystemOptions options) : I
         var service = CreateService(endpoint);
         // Only a SAS token reaches the storage client; account keys and connection strings are
         // passed as null.
-        var secret = azure.AuthMode == AzureAuthMode.Sas ? azure.Secret : null;
+        var secret = azure.AuthMode == AzureAuthMode.SasToken ? azure.Secret : null;
         // The threshold is at least 1 MiB: 0 or a negative option gives 1_048_576 bytes, and 8
         // gives 8_388_608.
         return new AzureBlobStorageClient(service, endpoint.BucketName, azure.AuthMode, secret,
@@ -50,7 +50,7 @@ public sealed class AzureBlobStorageClientFactory(FileSystemOptions options) : I
         {
             // Only RequestFailedException is translated; cancellation and other exceptions
             // propagate unchanged.
-            throw AzureBlobStorageClient.Translate(ex);
+            throw AzureBlobStorageClient.Translate(ex, "");
         }
 
         return containers;
@@ -87,9 +87,9 @@ public sealed class AzureBlobStorageClientFactory(FileSystemOptions options) : I
         {
             AzureAuthMode.AccountKey when credential.Length > 0 => new BlobServiceClient(
                 serviceUri, new StorageSharedKeyCredential(azure.AccountName, credential), options),
-            AzureAuthMode.Sas when credential.Length > 0 => new BlobServiceClient(
+            AzureAuthMode.SasToken when credential.Length > 0 => new BlobServiceClient(
                 serviceUri, new AzureSasCredential(credential.TrimStart('?')), options),
-            AzureAuthMode.Ambient => new BlobServiceClient(serviceUri, DefaultCredential(), options),
+            AzureAuthMode.Default => new BlobServiceClient(serviceUri, DefaultCredential(), options),
             _ => throw new ArgumentException(Resources.Strings.AzureCredentialMissing),
         };
     }

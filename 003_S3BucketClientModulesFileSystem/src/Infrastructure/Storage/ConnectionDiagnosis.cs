@@ -1,28 +1,6 @@
 namespace S3BucketClient.Modules.FileSystem.Infrastructure.Storage;
 
 /// <summary>
-/// How one object-storage probe phase ended — the probe axis of the connection-test visual language
-/// (ADR-0013), reused for every primitive (ADR-0015).
-/// </summary>
-internal enum ConnectionStage
-{
-    /// <summary>
-    /// This is the first member with implicit value 0, so a default ConnectionStage is NotReached.
-    /// </summary>
-    NotReached,
-
-    Failed,
-
-    /// <summary>
-    /// The members take implicit values 0 to 3 in declaration order, so inserting or reordering
-    /// members changes any stored or compared numeric value.
-    /// </summary>
-    ChainBroken,
-
-    Skipped,
-}
-
-/// <summary>
 /// The sidebar payload for a failed connection check: <see cref="Stage"/> picks the glyph, the rest is
 /// text.
 /// </summary>

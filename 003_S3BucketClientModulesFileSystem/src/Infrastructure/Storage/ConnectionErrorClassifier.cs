@@ -147,7 +147,7 @@ internal static partial class ConnectionErrorClassifier
                         ? string.Format(Strings.UnknownKeyDetail, target.Host, Mask(accessKeyId))
                         : string.Format(Strings.UnknownDefaultKeyDetail, target.Host),
                     endpoint.AccessKeyId is null ? Strings.UnknownDefaultKeyHint
-                    : endpoint.Provider == StorageProvider.Gcs ? Strings.GcsUnknownKeyHint : Strings.UnknownKeyHint,
+                    : endpoint.Provider == StorageProvider.GoogleCloudStorage ? Strings.GcsUnknownKeyHint : Strings.UnknownKeyHint,
                     technical);
 
             case "SignatureDoesNotMatch":
@@ -319,7 +319,7 @@ internal static partial class ConnectionErrorClassifier
                 var hint = mode switch
                 {
                     AzureAuthMode.SasToken => Strings.AzureAuthFailedHintSas,
-                    AzureAuthMode.Entra => Strings.AzureNoCredentialHint,
+                    AzureAuthMode.Default => Strings.AzureNoCredentialHint,
                     _ => Strings.AzureAuthFailedHintKey,
                 };
                 return new ConnectionDiagnosis(ConnectionStage.Credentials, Strings.AzureAuthFailedTitle,
@@ -383,7 +383,7 @@ internal static partial class ConnectionErrorClassifier
         (endpoint.Azure?.AuthMode ?? AzureAuthMode.AccountKey) switch
         {
             AzureAuthMode.SasToken => Strings.AccessDeniedHintAzureSas,
-            AzureAuthMode.Entra => Strings.AccessDeniedHintAzureRbac,
+            AzureAuthMode.Default => Strings.AccessDeniedHintAzureRbac,
             _ => Strings.AccessDeniedHintAzure,
         };
 
@@ -436,9 +436,9 @@ internal static partial class ConnectionErrorClassifier
             // No bucket: listing the buckets was attempted and refused.
             var (title, detail, cause) = endpoint.Provider switch
             {
-                StorageProvider.Aws => (Strings.ListBucketsDeniedTitle, Strings.ListBucketsDeniedDetail, Strings.ListBucketsDeniedHintAws),
-                StorageProvider.Gcs => (Strings.ListBucketsDeniedTitle, Strings.ListBucketsDeniedDetail, Strings.ListBucketsDeniedHintGcs),
-                StorageProvider.Azure => (Strings.ListBucketsDeniedTitle, Strings.ListBucketsDeniedDetail, Strings.ListContainersDeniedHintAzure),
+                StorageProvider.AmazonS3 => (Strings.ListBucketsDeniedTitle, Strings.ListBucketsDeniedDetail, Strings.ListBucketsDeniedHintAws),
+                StorageProvider.GoogleCloudStorage => (Strings.ListBucketsDeniedTitle, Strings.ListBucketsDeniedDetail, Strings.ListBucketsDeniedHintGcs),
+                StorageProvider.AzureBlobStorage => (Strings.ListBucketsDeniedTitle, Strings.ListBucketsDeniedDetail, Strings.ListContainersDeniedHintAzure),
                 _ => (Strings.ListBucketsDeniedTitle, Strings.ListBucketsDeniedDetail, Strings.ListBucketsDeniedHint),
             };
 
@@ -451,11 +451,11 @@ internal static partial class ConnectionErrorClassifier
         // prefix) and the prefix itself.
         var hint = endpoint.Provider switch
         {
-            StorageProvider.Aws => string.Format(Strings.AccessDeniedHintAws, endpoint.BucketName,
+            StorageProvider.AmazonS3 => string.Format(Strings.AccessDeniedHintAws, endpoint.BucketName,
                 endpoint.RootPrefix.Length > 0 ? string.Format(Strings.PrefixCondition, endpoint.RootPrefix) : "",
                 endpoint.RootPrefix),
-            StorageProvider.Gcs => Strings.AccessDeniedHintGcs,
-            StorageProvider.Azure => AzureAccessHint(endpoint),
+            StorageProvider.GoogleCloudStorage => Strings.AccessDeniedHintGcs,
+            StorageProvider.AzureBlobStorage => AzureAccessHint(endpoint),
             _ => Strings.AccessDeniedHint,
         };
 
@@ -618,10 +618,10 @@ internal static partial class ConnectionErrorClassifier
         public bool UsesVirtualHost { get; } = endpoint.EffectivePathStyle == false;
 
         // The bare host name.
-        public string Host { get; } = endpoint.ServiceUrl?.Host ?? endpoint.EffectiveHost;
+        public string Host { get; } = ServiceUri(endpoint)?.Host ?? endpoint.EffectiveHost;
 
         // What the user configured, port included — the remedy points at exactly this string.
-        public string HostAndPort { get; } = endpoint.ServiceUrl?.GetComponents(
+        public string HostAndPort { get; } = ServiceUri(endpoint)?.GetComponents(
             UriComponents.HostAndPort, UriFormat.Unescaped) ?? endpoint.EffectiveHost;
 
         /// <summary>
@@ -633,13 +633,16 @@ internal static partial class ConnectionErrorClassifier
             ? endpoint.EffectivePathStyle == false
                 ? $"{endpoint.BucketName}.{endpoint.EffectiveHost}"
                 : endpoint.EffectiveHost
-            : $"{endpoint.ServiceUrl.Host}/{endpoint.BucketName}";
+            : $"{ServiceUri(endpoint)?.Host ?? endpoint.EffectiveHost}/{endpoint.BucketName}";
 
         // What the hint says the user configured, rather than "S3 endpoint".
-        public string What { get; } = endpoint.Provider == StorageProvider.Azure
+        public string What { get; } = endpoint.Provider == StorageProvider.AzureBlobStorage
             ? endpoint.BucketName.Length == 0
                 ? Strings.TargetAzureAccount
                 : string.Format(Strings.TargetAzureContainer, endpoint.BucketName)
             : endpoint.ServiceUrl is null ? Strings.TargetS3Provider : Strings.TargetS3Endpoint;
+
+        private static Uri? ServiceUri(BucketEndpoint endpoint)
+            => Uri.TryCreate(endpoint.ServiceUrl, UriKind.Absolute, out var uri) ? uri : null;
     }
 }

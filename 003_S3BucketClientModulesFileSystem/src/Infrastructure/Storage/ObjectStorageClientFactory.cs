@@ -54,5 +54,5 @@ public sealed class ObjectStorageClientFactory : IObjectStorageClientFactory, IB
     /// later, falls through to the S3 factory.
     /// </summary>
     internal IObjectStorageClientFactory For(BucketEndpoint endpoint) =>
-        endpoint.Provider == StorageProvider.AzureBlob ? _azure : _s3;
+        endpoint.Provider == StorageProvider.AzureBlobStorage ? _azure : _s3;
 }

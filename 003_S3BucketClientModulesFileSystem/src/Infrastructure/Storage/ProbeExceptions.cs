@@ -4,7 +4,7 @@ namespace S3BucketClient.Modules.FileSystem.Infrastructure.Storage;
 /// The S3 Listing probe found the regional endpoint answering for a bucket that lives in
 /// <see cref="Region"/>.
 /// </summary>
-internal sealed class BucketInOtherRegionException(string region) : Exception
+internal sealed class BucketInOtherRegionException(string region, Exception? innerException = null) : Exception(null, innerException)
 {
     /// <summary>
     /// This is stored exactly as passed in and is the only data the exception carries besides its

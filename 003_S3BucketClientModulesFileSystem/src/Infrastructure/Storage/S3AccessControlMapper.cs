@@ -69,7 +69,7 @@ internal static class S3AccessControlMapper
         // When both are set, the email address takes precedence over the canonical user id.
         if (!string.IsNullOrEmpty(grantee.EmailAddress))
         {
-            return new PermissionGrant(GranteeKind.AmazonCustomerByEmail, grantee.EmailAddress, grantee.DisplayName, permission.Value);
+            return new PermissionGrant(GranteeKind.EmailAddress, grantee.EmailAddress, grantee.DisplayName, permission.Value);
         }
 
         if (!string.IsNullOrEmpty(grantee.CanonicalUser))
@@ -92,7 +92,7 @@ internal static class S3AccessControlMapper
             GranteeKind.AllUsers => new S3Grantee { URI = AllUsersUri },
             GranteeKind.AuthenticatedUsers => new S3Grantee { URI = AuthenticatedUsersUri },
             GranteeKind.LogDelivery => new S3Grantee { URI = LogDeliveryUri },
-            GranteeKind.AmazonCustomerByEmail => new S3Grantee { EmailAddress = grant.Identifier },
+            GranteeKind.EmailAddress => new S3Grantee { EmailAddress = grant.Identifier },
             _ => new S3Grantee { CanonicalUser = grant.Identifier, DisplayName = grant.DisplayName },
         },
     };
@@ -102,8 +102,8 @@ internal static class S3AccessControlMapper
     {
         _ when permission == S3Permission.READ => ObjectPermission.Read,
         _ when permission == S3Permission.WRITE => ObjectPermission.Write,
-        _ when permission == S3Permission.READ_ACP => ObjectPermission.ReadAcp,
-        _ when permission == S3Permission.WRITE_ACP => ObjectPermission.WriteAcp,
+        _ when permission == S3Permission.READ_ACP => ObjectPermission.ReadAcl,
+        _ when permission == S3Permission.WRITE_ACP => ObjectPermission.WriteAcl,
         _ when permission == S3Permission.FULL_CONTROL => ObjectPermission.FullControl,
         _ => null,
     };
@@ -115,8 +115,8 @@ internal static class S3AccessControlMapper
     {
         ObjectPermission.Read => S3Permission.READ,
         ObjectPermission.Write => S3Permission.WRITE,
-        ObjectPermission.ReadAcp => S3Permission.READ_ACP,
-        ObjectPermission.WriteAcp => S3Permission.WRITE_ACP,
+        ObjectPermission.ReadAcl => S3Permission.READ_ACP,
+        ObjectPermission.WriteAcl => S3Permission.WRITE_ACP,
         _ => S3Permission.FULL_CONTROL,
     };
 }

@@ -144,7 +144,7 @@ internal sealed class S3ConnectionTester : IConnectionTester
     private static ConnectionTestReport Success(BucketEndpoint endpoint, ProbeResult result)
     {
         var steps = StepTitles(endpoint)
-            .Select(title => new ConnectionTestStep(title, ConnectionTestStatus.Ok))
+            .Select(title => new ConnectionTestStep(title, ConnectionTestStatus.Passed))
             .ToList();
 
         // An empty bucket name means a service-level test that lists buckets or containers.
@@ -174,14 +174,14 @@ internal sealed class S3ConnectionTester : IConnectionTester
             switch (result.Read)
             {
                 case ReadCheck.Allowed:
-                    steps.Add(new ConnectionTestStep(Resources.Strings.StepReadObject, ConnectionTestStatus.Ok));
+                    steps.Add(new ConnectionTestStep(Resources.Strings.StepReadObject, ConnectionTestStatus.Passed));
                     break;
                 case ReadCheck.Denied:
                     steps.Add(new ConnectionTestStep(Resources.Strings.StepReadObject, ConnectionTestStatus.Warning, Resources.Strings.ReadDenied));
                     hint = endpoint.Provider switch
                     {
-                        StorageProvider.Aws => string.Format(Resources.Strings.ReadDeniedHintAws, endpoint.BucketName, endpoint.RootPrefix),
-                        StorageProvider.Azure => Resources.Strings.ReadDeniedHintAzure,
+                        StorageProvider.AmazonS3 => string.Format(Resources.Strings.ReadDeniedHintAws, endpoint.BucketName, endpoint.RootPrefix),
+                        StorageProvider.AzureBlobStorage => Resources.Strings.ReadDeniedHintAzure,
                         _ => Resources.Strings.ReadDeniedHint,
                     };
                     break;
@@ -217,11 +217,11 @@ internal sealed class S3ConnectionTester : IConnectionTester
             var stage = (ConnectionStage)index;
             if (stage < diagnosis.Stage)
             {
-                return new ConnectionTestStep(title, ConnectionTestStatus.Ok);
+                return new ConnectionTestStep(title, ConnectionTestStatus.Passed);
             }
 
             return stage == diagnosis.Stage
-                ? new ConnectionTestStep(title, ConnectionTestStatus.Error, diagnosis.Title)
+                ? new ConnectionTestStep(title, ConnectionTestStatus.Failed, diagnosis.Title)
                 : new ConnectionTestStep(title, ConnectionTestStatus.Skipped, Resources.Strings.NotChecked);
         }).ToList();
 
@@ -244,9 +244,9 @@ internal sealed class S3ConnectionTester : IConnectionTester
             // Missing Azure settings or an unlisted auth mode fall back to the account-key title.
             var signIn = endpoint.Azure?.AuthMode switch
             {
-                AzureAuthMode.Sas => Resources.Strings.StepSignInSas,
+                AzureAuthMode.SasToken => Resources.Strings.StepSignInSas,
                 AzureAuthMode.ConnectionString => Resources.Strings.StepSignInConnectionString,
-                AzureAuthMode.AzureDefault => Resources.Strings.StepSignInAzureDefault,
+                AzureAuthMode.Default => Resources.Strings.StepSignInAzureDefault,
                 _ => Resources.Strings.StepSignInAccountKey,
             };
 
@@ -319,6 +319,8 @@ internal sealed class S3ConnectionTester : IConnectionTester
         string? firstKey = null;
         // A page size of 1 and the break mean only the first listed blob is ever fetched.
         await foreach (var page in container.GetBlobsAsync(
+            Azure.Storage.Blobs.Models.BlobTraits.None,
+            Azure.Storage.Blobs.Models.BlobStates.None,
             prefix: endpoint.RootPrefix.Length == 0 ? null : endpoint.RootPrefix,
             cancellationToken: cancellationToken).AsPages(pageSizeHint: 1))
         {

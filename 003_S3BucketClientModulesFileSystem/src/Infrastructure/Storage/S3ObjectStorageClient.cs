@@ -41,7 +41,7 @@ public sealed class S3ObjectStorageClient : IObjectStorageClient, IDisposable
     /// This takes ownership of s3, which Dispose disposes. Every provider other than Google Cloud
     /// Storage is handled as plain S3.
     /// </summary>
-    public S3ObjectStorageClient(IAmazonS3 s3, string bucketName, long multipartThresholdBytes, bool useChunkEncoding, StorageProvider provider = StorageProvider.S3)
+    public S3ObjectStorageClient(IAmazonS3 s3, string bucketName, long multipartThresholdBytes, bool useChunkEncoding, StorageProvider provider = StorageProvider.S3Compatible)
     {
         this._s3 = s3;
         this._bucketName = bucketName;
@@ -563,7 +563,13 @@ public sealed class S3ObjectStorageClient : IObjectStorageClient, IDisposable
             version.IsDeleteMarker == true,
             version.Size ?? 0L,
             ToOffset(version.LastModified),
-            version.IsDeleteMarker == true ? null : NormalizeETag(version.ETag))).ToList();
+            version.IsDeleteMarker == true ? null : NormalizeETag(version.ETag)))
+            // Callers read each key's versions newest first, as S3 lists them; servers that list
+            // delete markers after all versions (moto) are put in that order here.
+            .OrderBy(version => version.Key, StringComparer.Ordinal)
+            .ThenByDescending(version => version.IsLatest)
+            .ThenByDescending(version => version.LastModified)
+            .ToList();
 
         // A truncated page without a NextKeyMarker is treated as the last one, because passing a
         // null token back would start the listing again from the first key.

@@ -6,6 +6,7 @@ using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.FileSystem.Application;
 using S3BucketClient.Modules.FileSystem.Application.Abstractions;
 using S3BucketClient.Modules.FileSystem.Application.DTO;
+using BucketInfo = S3BucketClient.Modules.FileSystem.Application.DTO.BucketInfo;
 
 namespace S3BucketClient.Modules.FileSystem.Infrastructure.Storage;
 
@@ -79,7 +80,7 @@ public sealed class S3ObjectStorageClientFactory(FileSystemOptions options) : IO
         // name their own bucket, and a transfer manager task carries no HTTP context to read a header
         // from, so this rides the SDK's pipeline rather than the call site, and only on the call that
         // needs it.
-        if (endpoint.Provider == StorageProvider.GoogleCloud && string.IsNullOrWhiteSpace(endpoint.ProjectId) == false)
+        if (endpoint.Provider == StorageProvider.GoogleCloudStorage && string.IsNullOrWhiteSpace(endpoint.ProjectId) == false)
         {
             var projectId = endpoint.ProjectId.Trim();
             // Each call builds a new client, so this handler is attached once per client and never
@@ -99,7 +100,7 @@ public sealed class S3ObjectStorageClientFactory(FileSystemOptions options) : IO
     {
         // An Amazon endpoint with its own service URL is treated as S3-compatible, with the
         // relaxed checksums below.
-        isAmazon = endpoint.Provider == StorageProvider.Amazon && endpoint.ServiceUrl is null;
+        isAmazon = endpoint.Provider == StorageProvider.AmazonS3 && string.IsNullOrWhiteSpace(endpoint.ServiceUrl);
         var config = new AmazonS3Config
         {
             ForcePathStyle = endpoint.ForcePathStyle
@@ -113,7 +114,7 @@ public sealed class S3ObjectStorageClientFactory(FileSystemOptions options) : IO
             config.MaxErrorRetry = 0;
         }
 
-        if (endpoint.ServiceUrl is { } serviceUrl)
+        if (!string.IsNullOrWhiteSpace(endpoint.ServiceUrl) && endpoint.ServiceUrl is { } serviceUrl)
         {
             config.ServiceURL = serviceUrl;
             // Requests are signed for the stored region, not one inferred from the URL.

@@ -16,8 +16,8 @@ public sealed record FileServerSettings(
 {
     public static FileServerSettings From(BucketConnection connection)
     {
-        // Only Rclone uses the service URL. An unparseable one leaves Url null.
-        Uri? serviceUrl = connection.Provider == StorageProvider.Rclone &&
+        // Only WebDAV uses the service URL. An unparseable one leaves Url null.
+        Uri? serviceUrl = connection.Provider == StorageProvider.WebDav &&
                           Uri.TryCreate(connection.ServiceUrl, UriKind.Absolute, out Uri? uri)
             ? uri
             : null;

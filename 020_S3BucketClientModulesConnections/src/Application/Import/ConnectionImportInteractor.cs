@@ -108,7 +108,7 @@ public sealed class ConnectionImportInteractor
                 RootPrefix: candidate.RootPrefix,
                 ForcePathStyle: candidate.ForcePathStyle,
                 AccessKeyId: candidate.AccessKeyId,
-                SecretAccessKey: candidate.SecretAccessKey);
+                PlainSecretAccessKey: candidate.SecretAccessKey);
 
             // A file-server candidate replaces the whole draft. Region, bucket, prefix and key id
             // are blanked so no S3 values carry over, and the secret is kept as the server
@@ -125,7 +125,7 @@ public sealed class ConnectionImportInteractor
                     RootPrefix: null,
                     ForcePathStyle: null,
                     AccessKeyId: null,
-                    SecretAccessKey: candidate.SecretAccessKey)
+                    PlainSecretAccessKey: candidate.SecretAccessKey)
                 {
                     Host = server.Host,
                     Port = server.Port,
@@ -149,16 +149,16 @@ public sealed class ConnectionImportInteractor
                         encryption.EncryptDirectoryNames,
                         encryption.Password,
                         encryption.Salt,
-                        KeepPassword: !string.IsNullOrEmpty(encryption.Salt),
-                        KeepSalt: !string.IsNullOrEmpty(encryption.Password),
-                        Enabled: true,
+                        UsesSalt: !string.IsNullOrEmpty(encryption.Salt),
+                        RememberPassword: !string.IsNullOrEmpty(encryption.Password),
+                        ClearCacheOnDisconnect: true,
                         Suffix: encryption.Suffix)
                 };
             }
 
             try
             {
-                await _connections.SaveAsync(draft, cancellationToken, allowInsecureHttps: true);
+                await _connections.SaveAsync(draft, cancellationToken, allowMissingSecret: true);
                 // A name is reserved only after a successful save, so a failed candidate leaves
                 // its name free for later ones.
                 takenNames.Add(name);
@@ -290,7 +290,7 @@ public sealed class ConnectionImportInteractor
                 candidate.Provider,
                 candidate.ServiceUrl,
                 server.Host,
-                server.Port ?? FileServers.DefaultPort(candidate.Provider, server.Encryption ?? FtpEncryption.ExplicitTls),
+                server.Port ?? FileServers.DefaultPort(candidate.Provider, server.Encryption ?? FtpEncryption.Explicit),
                 server.UserName,
                 server.RootPath);
         }

@@ -89,7 +89,7 @@ public class BucketConnectionsInteractor(
             : draft.AccessKeyId.Trim();
         // Azure needs a secret in every mode except managed identity. Other providers need one
         // only when an access key id is given; without one the connection has no credentials.
-        var needsSecret = isAzure ? draftAzureMode != AzureAuthMode.ManagedIdentity : accessKeyId is not null;
+        var needsSecret = isAzure ? draftAzureMode != AzureAuthMode.Default : accessKeyId is not null;
 
         var existing = await GetAllAsync(cancellationToken);
 
@@ -271,7 +271,7 @@ public class BucketConnectionsInteractor(
             var mode = draft.AzureAuthMode.GetValueOrDefault();
             // Managed identity carries no secret. Any other mode needs the draft's secret or a
             // stored one of the same kind.
-            var secret = mode is AzureAuthMode.ManagedIdentity
+            var secret = mode is AzureAuthMode.Default
                 ? null
                 : await SecretForTestAsync(draft, draft.Provider, mode, cancellationToken)
                     ?? throw new ArgumentException(AzureSecretRequired(mode));
@@ -811,9 +811,9 @@ public class BucketConnectionsInteractor(
         provider switch
         {
             StorageProvider.AzureBlobStorage => $"azure:{azureMode.GetValueOrDefault()}",
-            StorageProvider.GenericSftp => $"sftp:{sftpMode ?? SftpAuthMode.Password}",
-            StorageProvider.GenericFtp => "ftp",
-            StorageProvider.GenericWebDav => "webdav",
+            StorageProvider.Sftp => $"sftp:{sftpMode ?? SftpAuthMode.Password}",
+            StorageProvider.Ftp => "ftp",
+            StorageProvider.WebDav => "webdav",
             _ => "s3",
         };
 
@@ -845,7 +845,7 @@ public class BucketConnectionsInteractor(
             && SecretKind(existingConnection)
                 == SecretKind(draft.Provider, null, settings.SftpAuthMode)
             && (
-                draft.Provider != StorageProvider.GenericSftp
+                draft.Provider != StorageProvider.Sftp
                 || settings.SftpAuthMode == SftpAuthMode.Password
                 || existingConnection.PrivateKeyHasPassphrase == true
             );
@@ -860,7 +860,7 @@ public class BucketConnectionsInteractor(
         }
 
         var privateKeyWithPassphrase =
-            draft.Provider == StorageProvider.GenericSftp
+            draft.Provider == StorageProvider.Sftp
             && settings.SftpAuthMode == SftpAuthMode.PrivateKey;
         // SFTP private-key auth needs a secret only when a passphrase is entered now or kept from
         // the record. With no passphrase entered and none stored, the secret is deleted and
@@ -876,25 +876,25 @@ public class BucketConnectionsInteractor(
             Id = id,
             Name = name,
             Provider = draft.Provider,
-            ServiceUrl = draft.Provider == StorageProvider.GenericWebDav ? settings.Url : null,
+            ServiceUrl = draft.Provider == StorageProvider.WebDav ? settings.Url : null,
             Region = "",
             BucketName = "",
             RootPrefix = "",
             Host = settings.Host,
-            Port = draft.Provider == StorageProvider.GenericWebDav ? null : settings.Port,
+            Port = draft.Provider == StorageProvider.WebDav ? null : settings.Port,
             UserName = settings.UserName,
-            RootPath = draft.Provider == StorageProvider.GenericWebDav ? null : settings.RootPath,
-            SftpAuthMode = draft.Provider == StorageProvider.GenericSftp
+            RootPath = draft.Provider == StorageProvider.WebDav ? null : settings.RootPath,
+            SftpAuthMode = draft.Provider == StorageProvider.Sftp
                 ? settings.SftpAuthMode
                 : null,
             PrivateKeyPath = privateKeyWithPassphrase ? settings.PrivateKeyPath : null,
             PrivateKeyHasPassphrase = privateKeyWithPassphrase
                 ? secretRequired
                 : null,
-            FtpEncryption = draft.Provider == StorageProvider.GenericFtp
+            FtpEncryption = draft.Provider == StorageProvider.Ftp
                 ? settings.Encryption
                 : null,
-            FtpPassiveMode = draft.Provider == StorageProvider.GenericFtp
+            FtpPassiveMode = draft.Provider == StorageProvider.Ftp
                 ? settings.PassiveMode
                 : null,
             Encryption = ToEntity(draft.Encryption),
@@ -929,10 +929,10 @@ public class BucketConnectionsInteractor(
         var userName = string.IsNullOrWhiteSpace(draft.UserName)
             ? null
             : draft.UserName.Trim();
-        // FTP encryption defaults to TlsOptional. It also feeds the default port below.
-        var encryption = draft.FtpEncryption ?? FtpEncryption.TlsOptional;
+        // FTP encryption defaults to Explicit. It also feeds the default port below.
+        var encryption = draft.FtpEncryption ?? FtpEncryption.Explicit;
 
-        if (provider == StorageProvider.GenericWebDav)
+        if (provider == StorageProvider.WebDav)
         {
             var input = draft.ServiceUrl?.Trim();
             if (string.IsNullOrEmpty(input))
@@ -982,7 +982,7 @@ public class BucketConnectionsInteractor(
 
         var authMode = draft.SftpAuthMode ?? SftpAuthMode.Password;
         string? privateKeyPath = null;
-        if (provider == StorageProvider.GenericSftp)
+        if (provider == StorageProvider.Sftp)
         {
             // Only SFTP requires a user name; FTP and WebDAV accept none.
             if (userName is null)
@@ -1023,9 +1023,9 @@ public class BucketConnectionsInteractor(
     private static bool RequiresPassword(StorageProvider provider, FileServerSettings settings) =>
         provider switch
         {
-            StorageProvider.GenericSftp => settings.SftpAuthMode == SftpAuthMode.Password,
-            StorageProvider.GenericFtp => !FileServers.IsAnonymousFtpUser(settings.UserName),
-            StorageProvider.GenericWebDav => settings.UserName is not null,
+            StorageProvider.Sftp => settings.SftpAuthMode == SftpAuthMode.Password,
+            StorageProvider.Ftp => !FileServers.IsAnonymousFtpUser(settings.UserName),
+            StorageProvider.WebDav => settings.UserName is not null,
             _ => false,
         };
 
@@ -1042,7 +1042,7 @@ public class BucketConnectionsInteractor(
         new(
             name,
             provider,
-            provider == StorageProvider.GenericWebDav
+            provider == StorageProvider.WebDav
                 ? settings.Url
                 : StorageProviderPresets.FileServerAddress(
                     provider,
@@ -1060,7 +1060,7 @@ public class BucketConnectionsInteractor(
             null
         )
         {
-            Sftp = provider == StorageProvider.GenericSftp
+            Sftp = provider == StorageProvider.Sftp
                 ? new SftpOptions(
                     settings.Host,
                     settings.Port,
@@ -1073,7 +1073,7 @@ public class BucketConnectionsInteractor(
                 )
                 : null,
             Ftp =
-                provider == StorageProvider.GenericFtp
+                provider == StorageProvider.Ftp
                     ? new FtpOptions(
                         settings.Host,
                         settings.Port,
@@ -1085,7 +1085,7 @@ public class BucketConnectionsInteractor(
                     )
                     : null,
             WebDav =
-                provider == StorageProvider.GenericWebDav
+                provider == StorageProvider.WebDav
                     ? new WebDavOptions(
                         new Uri(settings.Url),
                         settings.UserName,

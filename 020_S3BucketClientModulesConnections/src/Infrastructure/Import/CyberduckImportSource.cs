@@ -212,7 +212,7 @@ internal sealed class CyberduckImportSource : IConnectionImportSource
 
         var keyFile = values.GetValueOrDefault("Private Key File");
         var encryption = protocol.Equals("ftps", StringComparison.OrdinalIgnoreCase)
-            ? FtpEncryption.ExplicitTls : FtpEncryption.None;
+            ? FtpEncryption.Explicit : FtpEncryption.None;
         return new ImportCandidate(
             ImportSourceKind.Cyberduck,
             path,

@@ -354,7 +354,7 @@ internal sealed class RcloneImportSource : IConnectionImportSource
                 null,
                 passage)
             {
-                Server = new ImportedServer(Username: user)
+                Server = new ImportedServer(Host: "", Port: null, UserName: user ?? "", RootPath: "")
             };
         }
 
@@ -401,8 +401,9 @@ internal sealed class RcloneImportSource : IConnectionImportSource
                 Server = new ImportedServer(
                     Host: host,
                     Port: port,
-                    Username: username ?? Environment.UserName,
-                    AuthMode: usesKey ? SftpAuthMode.PrivateKey : SftpAuthMode.Password,
+                    UserName: username ?? Environment.UserName,
+                    RootPath: "",
+                    SftpAuthMode: usesKey ? SftpAuthMode.PrivateKey : SftpAuthMode.Password,
                     PrivateKeyPath: keyFile)
             };
         }
@@ -433,9 +434,9 @@ internal sealed class RcloneImportSource : IConnectionImportSource
             Server = new ImportedServer(
                 Host: host,
                 Port: port,
-                Username: username ?? Environment.UserName,
-                FtpEncryption: encryption,
-                VerifyTlsCertificate: true)
+                UserName: username ?? Environment.UserName,
+                RootPath: "",
+                Encryption: encryption)
         };
     }
 

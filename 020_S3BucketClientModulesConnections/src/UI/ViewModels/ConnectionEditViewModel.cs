@@ -17,7 +17,7 @@ using S3BucketClient.Shared.UI;
 
 namespace S3BucketClient.Modules.Connections.UI.ViewModels;
 
-public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel
+public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel, IActivatableViewModel
 {
     private readonly BucketConnectionId? _connectionId;
     private readonly BucketConnectionsInteractor _connectionsInteractor;
@@ -208,13 +208,13 @@ public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel
         ValidationRule(
             nameof(UserName),
             this.WhenAnyValue(connection => connection.UserName, connection => connection.Provider,
-                (user, provider) => provider != StorageProvider.SFTP || !string.IsNullOrWhiteSpace(user)),
+                (user, provider) => provider != StorageProvider.Sftp || !string.IsNullOrWhiteSpace(user)),
             Resources.Strings.UserRequired);
         ValidationRule(
             nameof(PrivateKeyPath),
             this.WhenAnyValue(
                 connection => connection.PrivateKeyPath, connection => connection.Provider, connection => connection.SftpAuthMode,
-                (keyPath, provider, mode) => provider != StorageProvider.SFTP || mode != SftpAuthMode.PrivateKey
+                (keyPath, provider, mode) => provider != StorageProvider.Sftp || mode != SftpAuthMode.PrivateKey
                                              || !string.IsNullOrWhiteSpace(keyPath)),
             Resources.Strings.PrivateKeyRequired);
 
@@ -235,7 +235,7 @@ public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel
         ValidationRule(
             nameof(ServiceUrl),
             this.WhenAnyValue(connection => connection.ServiceUrl, connection => connection.Provider,
-                (url, provider) => provider != StorageProvider.WebDAV || string.IsNullOrWhiteSpace(url)
+                (url, provider) => provider != StorageProvider.WebDav || string.IsNullOrWhiteSpace(url)
                                    || StorageProviderPresets.IsValidWebDavUrl(url)),
             Resources.Strings.WebDavUrlInvalidShort);
 
@@ -695,9 +695,9 @@ public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel
     public bool IsS3Compatible => IsS3(Provider);
     public bool IsFileServer => StorageProviderPresets.IsFileServer(Provider);
     public bool IsObjectStorage => !IsFileServer;
-    public bool IsSftp => Provider == StorageProvider.SFTP;
-    public bool IsFtp => Provider == StorageProvider.FTP;
-    public bool IsWebDav => Provider == StorageProvider.WebDAV;
+    public bool IsSftp => Provider == StorageProvider.Sftp;
+    public bool IsFtp => Provider == StorageProvider.Ftp;
+    public bool IsWebDav => Provider == StorageProvider.WebDav;
 
     public bool UsesHost => StorageProviderPresets.UsesHost(Provider);
 
@@ -709,8 +709,8 @@ public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel
     /// </summary>
     public bool IsUnencrypted => Provider switch
     {
-        StorageProvider.FTP => FtpEncryption == FtpEncryption.None,
-        StorageProvider.WebDAV => ServiceUrl?.Trim().StartsWith("http://", StringComparison.OrdinalIgnoreCase) ?? false,
+        StorageProvider.Ftp => FtpEncryption == FtpEncryption.None,
+        StorageProvider.WebDav => ServiceUrl?.Trim().StartsWith("http://", StringComparison.OrdinalIgnoreCase) ?? false,
         _ => false
     };
 
@@ -728,9 +728,9 @@ public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel
     /// <summary>FTP's empty user is anonymous - nothing to type - so the password rules must not demand one.</summary>
     public bool RequiresServerPassword => Provider switch
     {
-        StorageProvider.SFTP => SftpAuthMode == SftpAuthMode.Password,
-        StorageProvider.FTP => !FileServers.IsAnonymousFtpUser(UserName),
-        StorageProvider.WebDAV => !string.IsNullOrWhiteSpace(UserName),
+        StorageProvider.Sftp => SftpAuthMode == SftpAuthMode.Password,
+        StorageProvider.Ftp => !FileServers.IsAnonymousFtpUser(UserName),
+        StorageProvider.WebDav => !string.IsNullOrWhiteSpace(UserName),
         _ => false
     };
 
@@ -747,9 +747,9 @@ public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel
 
     public string ServerSecretHelp => Provider switch
     {
-        StorageProvider.SFTP when IsPrivateKey => Resources.Strings.PrivateKeyHelp,
-        StorageProvider.FTP when !RequiresServerPassword => Resources.Strings.FtpAnonymousHelp,
-        StorageProvider.WebDAV when !RequiresServerPassword => Resources.Strings.WebDavAnonymousHelp,
+        StorageProvider.Sftp when IsPrivateKey => Resources.Strings.PrivateKeyHelp,
+        StorageProvider.Ftp when !RequiresServerPassword => Resources.Strings.FtpAnonymousHelp,
+        StorageProvider.WebDav when !RequiresServerPassword => Resources.Strings.WebDavAnonymousHelp,
         _ => Resources.Strings.ServerPasswordHelp
     };
 
@@ -1136,13 +1136,13 @@ public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel
                 Name.Trim(),
                 Provider,
                 // Only WebDAV uses the URL; for the others it is host + path.
-                Provider == StorageProvider.WebDAV ? ServiceUrl : null,
+                Provider == StorageProvider.WebDav ? ServiceUrl : null,
                 Region: null,
                 BucketName: string.Empty,
                 RootPrefix: null,
                 ForcePathStyle: null,
                 AccessKeyId: null,
-                Secret: IsServerSecretVisible ? ServerSecret : null)
+                PlainSecretAccessKey: IsServerSecretVisible ? ServerSecret : null)
             {
                 Host = UsesHost ? Host : null,
                 Port = UsesHost && TryParsePort(Port, out var port) ? port : null,
@@ -1338,10 +1338,10 @@ public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel
                 FtpEncryption = connection.EffectiveFtpEncryption;
                 FtpPassiveMode = connection.FtpPassiveMode ?? true;
                 // For WebDAV the preset is detected from the saved URL. Other providers get
-                // NextcloudOwnCloud.
-                WebDavPreset = connection.Provider == StorageProvider.WebDAV
+                // Nextcloud.
+                WebDavPreset = connection.Provider == StorageProvider.WebDav
                     ? WebDavPresetOption.Detect(connection.ServiceUrl)
-                    : WebDavPreset.NextcloudOwnCloud;
+                    : WebDavPreset.Nextcloud;
 
                 // Existing only. New encryption is never restored from the saved
                 // record, so re-opening the editor never re-offers it.
@@ -1366,13 +1366,13 @@ public class ConnectionEditViewModel : ViewModelBase, IRoutableViewModel
     /// <summary>What to type in the endpoint box for the selected provider.</summary>
     private string ServiceUrlHint(StorageProvider provider) => provider switch
     {
-        StorageProvider.S3Compatible => Resources.Strings.ServiceUrlMinIO,
-        StorageProvider.Cloudflare => Resources.Strings.ServiceUrlR2,
-        StorageProvider.Custom => Resources.Strings.ServiceUrlCustom,
-        StorageProvider.S3 => Resources.Strings.ServiceUrlAws,
+        StorageProvider.MinIO => Resources.Strings.ServiceUrlMinIO,
+        StorageProvider.CloudflareR2 => Resources.Strings.ServiceUrlR2,
+        StorageProvider.S3Compatible => Resources.Strings.ServiceUrlCustom,
+        StorageProvider.AmazonS3 => Resources.Strings.ServiceUrlAws,
         StorageProvider.GoogleCloudStorage => Resources.Strings.ServiceUrlGcs,
-        StorageProvider.Azure => Resources.Strings.ServiceUrlAzure,
-        StorageProvider.WebDAV => string.Format(Resources.Strings.WebDavUrlPlaceholder, SelectedWebDavPreset.UrlPattern),
+        StorageProvider.AzureBlobStorage => Resources.Strings.ServiceUrlAzure,
+        StorageProvider.WebDav => string.Format(Resources.Strings.WebDavUrlPlaceholder, SelectedWebDavPreset.UrlPattern),
         _ => Resources.Strings.ServiceUrlDerived
     };
 }

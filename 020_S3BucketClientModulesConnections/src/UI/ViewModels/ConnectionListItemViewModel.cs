@@ -1,10 +1,8 @@
 using ReactiveUI;
 using ReactiveUI.Primitives;
 using S3BucketClient.Modules.Connections.Application;
-using S3BucketClient.Modules.Connections.Application.Queries;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.Connections.Resources;
-using S3BucketClient.Modules.Connections.UI.Messages;
 using S3BucketClient.Shared.Modularity;
 using S3BucketClient.Shared.UI;
 using Splat;

@@ -27,7 +27,7 @@ public sealed record StorageProviderOption(StorageProvider Provider)
         StorageProvider.BackblazeB2 => "Backblaze B2",
         StorageProvider.DigitalOceanSpaces => "DigitalOcean Spaces",
         StorageProvider.GoogleCloudStorage => "Google Cloud Storage",
-        StorageProvider.AzureBlob => "Azure Blob Storage",
+        StorageProvider.AzureBlobStorage => "Azure Blob Storage",
         StorageProvider.Sftp => "SFTP",
         StorageProvider.Ftp => "FTP / FTPS",
         StorageProvider.WebDav => "WebDAV",

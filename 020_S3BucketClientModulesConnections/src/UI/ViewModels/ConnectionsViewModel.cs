@@ -117,7 +117,7 @@ public sealed class ConnectionsViewModel : ViewModelBase, IRoutableViewModel, IA
                 credentials[connection.Id],
                 id => NavigateToEditAsync(id),
                 DeleteConnectionAsync,
-                encrypted: connection.Encryption is not null));
+                isEncrypted: connection.Encryption is not null));
         }
     }
 

@@ -30,7 +30,7 @@ public sealed class ImportCandidateViewModel : ViewModelBase
         {
             // Non-WebDAV servers show "user@host:port", dropping absent parts, e.g.
             // "admin@host:22" or just "host". WebDAV shows the service URL.
-            var target = candidate.Provider != StorageProvider.Webdav
+            var target = candidate.Provider != StorageProvider.WebDav
                 ? $"{(string.IsNullOrWhiteSpace(server.UserName) ? "" : server.UserName + "@")}{server.Host}{(server.Port is { } importedPort ? $":{importedPort}" : "")}"
                 : candidate.ServiceUrl ?? "";
             // A root path is put in front, e.g. "/data  ·  admin@host:22".
@@ -41,7 +41,7 @@ public sealed class ImportCandidateViewModel : ViewModelBase
             // Without a service URL, AWS shows "aws:" plus the region, with us-east-1 when none is
             // set, e.g. "aws:eu-west-1". Other providers show the region or nothing.
             var endpoint = candidate.ServiceUrl
-                ?? (candidate.Provider == StorageProvider.AwsS3 ? $"aws:{candidate.Region ?? "us-east-1"}" : candidate.Region ?? "");
+                ?? (candidate.Provider == StorageProvider.AmazonS3 ? $"aws:{candidate.Region ?? "us-east-1"}" : candidate.Region ?? "");
             // An empty bucket name means all buckets. A prefix is appended as "bucket/prefix".
             var location = candidate.BucketName.Length == 0
                 ? Strings.AllBuckets

@@ -16,7 +16,7 @@ public sealed record NameModeOption(S3BucketClient.Modules.Connections.Contracts
     public string DisplayName => Mode switch
     {
         S3BucketClient.Modules.Connections.Contracts.EncryptionNameMode.Obfuscate => Strings.NameModeObfuscate,
-        S3BucketClient.Modules.Connections.Contracts.EncryptionNameMode.Disabled => Strings.NameModeOff,
+        S3BucketClient.Modules.Connections.Contracts.EncryptionNameMode.Off => Strings.NameModeOff,
         _ => Strings.NameModeStandard,
     };
 }

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -15,11 +16,6 @@ namespace S3BucketClient.Modules.Connections.UI.Views;
 
 public partial class ConnectionEditView : ReactiveUserControl<ConnectionEditViewModel>
 {
-  public ConnectionEditView()
-  {
-    this.InitializeComponent();
-  }
-
   private Control BuildTestResultPanel()
   {
     var border = new Border();
@@ -62,21 +58,21 @@ public partial class ConnectionEditView : ReactiveUserControl<ConnectionEditView
 
     var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
     title.Classes.Add("panelTitle");
-    title.Bind(TextBlock.TextProperty, new Binding("Title"));
+    title.Bind(TextBlock.TextProperty, new Binding("Headline"));
     texts.Children.Add(title);
 
     var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
-    message.Bind(TextBlock.TextProperty, new Binding("Message"));
+    message.Bind(TextBlock.TextProperty, new Binding("Detail"));
     // A resource observable follows later resource changes, such as a theme switch, which a
     // one-time lookup would miss.
     message.Bind(TextBlock.ForegroundProperty, message.GetResourceObservable("TextMutedBrush"));
-    message.Bind(Visual.IsVisibleProperty, new Binding("HasMessage"));
+    message.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
     texts.Children.Add(message);
 
     // Fix hint with an action that applies the fix and tests again
     var fixBorder = new Border();
     fixBorder.Classes.Add("inset");
-    fixBorder.Bind(Visual.IsVisibleProperty, new Binding("HasFixHint"));
+    fixBorder.Bind(Visual.IsVisibleProperty, new Binding("HasHint"));
     content.Children.Add(fixBorder);
 
     var fixPanel = new StackPanel { Spacing = 10 };
@@ -87,7 +83,7 @@ public partial class ConnectionEditView : ReactiveUserControl<ConnectionEditView
     fixPanel.Children.Add(fixLabel);
 
     var fixHint = new TextBlock { TextWrapping = TextWrapping.Wrap };
-    fixHint.Bind(TextBlock.TextProperty, new Binding("FixHint"));
+    fixHint.Bind(TextBlock.TextProperty, new Binding("Hint"));
     fixPanel.Children.Add(fixHint);
 
     var fixButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
@@ -95,9 +91,9 @@ public partial class ConnectionEditView : ReactiveUserControl<ConnectionEditView
     fixButton.Classes.Add("small");
     // The hint can show while this button stays hidden, since HasFixHint and CanApplyFix are bound
     // separately.
-    fixButton.Bind(Visual.IsVisibleProperty, new Binding("CanApplyFix"));
+    fixButton.Bind(Visual.IsVisibleProperty, new Binding("HasFix"));
     fixButton.Bind(Button.CommandProperty, new Binding("ApplyFixCommand"));
-    fixButton.Bind(Button.CommandParameterProperty, new Binding("FixParameter"));
+    fixButton.Bind(Button.CommandParameterProperty, new Binding("Fix"));
     fixPanel.Children.Add(fixButton);
 
     var fixButtonContent = new StackPanel
@@ -111,7 +107,7 @@ public partial class ConnectionEditView : ReactiveUserControl<ConnectionEditView
     fixButtonContent.Children.Add(new PathIcon { Data = this.FindResource("Icon.CheckLine") as Geometry });
 
     var fixButtonText = new TextBlock();
-    fixButtonText.Bind(TextBlock.TextProperty, new Binding("FixActionText"));
+    fixButtonText.Bind(TextBlock.TextProperty, new Binding("FixLabel"));
     fixButtonContent.Children.Add(fixButtonText);
 
     fixButtonContent.Children.Add(new TextBlock
@@ -135,13 +131,47 @@ public partial class ConnectionEditView : ReactiveUserControl<ConnectionEditView
       TextWrapping = TextWrapping.Wrap,
       FontSize = 11,
     };
-    details.Bind(TextBlock.TextProperty, new Binding("Details"));
-    details.Bind(Visual.IsVisibleProperty, new Binding("HasDetails"));
+    details.Bind(TextBlock.TextProperty, new Binding("TechnicalDetails"));
+    details.Bind(Visual.IsVisibleProperty, new Binding("HasTechnicalDetails"));
     details.Bind(TextBlock.FontFamilyProperty, details.GetResourceObservable("MonoFontFamily"));
     details.Bind(TextBlock.ForegroundProperty, details.GetResourceObservable("TextSubtleBrush"));
     content.Children.Add(details);
 
     return border;
+  }
+
+  /// <summary>
+  /// One step row: the status icon, then the step's title and its detail in a subtler colour.
+  /// </summary>
+  private Control BuildTestStepItem()
+  {
+    var grid = new Grid
+    {
+      ColumnDefinitions = new ColumnDefinitions("22,*"),
+      Margin = new Thickness(0, 3, 0, 3),
+    };
+    var icons = new Panel
+    {
+      VerticalAlignment = VerticalAlignment.Top,
+      Margin = new Thickness(0, 2, 0, 0),
+    };
+    icons.Children.Add(this.CreateStatusIcon("passed", "Icon.CheckLine", "IsPassed"));
+    icons.Children.Add(this.CreateStatusIcon("warning", "Icon.ErrorWarningLine", "IsWarning"));
+    icons.Children.Add(this.CreateStatusIcon("failed", "Icon.CloseLine", "IsFailed"));
+    icons.Children.Add(this.CreateStatusIcon("skipped", "Icon.ArrowRightLine", "IsSkipped"));
+    grid.Children.Add(icons);
+
+    var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
+    Grid.SetColumn(text, 1);
+    var title = new Run();
+    title.Bind(Run.TextProperty, new Binding("Title"));
+    text.Inlines!.Add(title);
+    var detail = new Run();
+    detail.Bind(Run.TextProperty, new Binding("DetailSuffix"));
+    detail.Bind(TextElement.ForegroundProperty, detail.GetResourceObservable("TextSubtleBrush"));
+    text.Inlines.Add(detail);
+    grid.Children.Add(text);
+    return grid;
   }
 
   /// <summary>

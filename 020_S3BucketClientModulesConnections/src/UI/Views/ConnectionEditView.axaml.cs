@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Platform.Storage;
 
 using ReactiveUI;
@@ -18,6 +19,7 @@ public partial class ConnectionEditView : ReactiveUserControl<ConnectionEditView
     public ConnectionEditView()
     {
         InitializeComponent();
+        TestResultHost.ContentTemplate = new FuncDataTemplate<ConnectionTestResultViewModel>((_, _) => BuildTestResultPanel());
 
         this.WhenActivated(disposables =>
         {

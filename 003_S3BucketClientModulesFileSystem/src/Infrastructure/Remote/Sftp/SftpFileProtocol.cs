@@ -113,7 +113,7 @@ public sealed class SftpFileProtocol : IRemoteFileProtocol
     }
 
     public Task<IReadOnlyList<RemoteItem>> ListAsync(string path, CancellationToken cancellationToken) =>
-        RunAsync(path, async (client, token) =>
+        RunAsync<IReadOnlyList<RemoteItem>>(path, async (client, token) =>
         {
             var items = new List<RemoteItem>();
             await foreach (var entry in client.ListDirectoryAsync(Remote(path), token))
@@ -248,7 +248,7 @@ public sealed class SftpFileProtocol : IRemoteFileProtocol
             {
                 // Only the generic Failure status is treated as NotEmpty. Missing-path and
                 // permission statuses are not caught here and are mapped by RunAsync.
-                throw new FileSystemException(FileSystemError.NotEmpty, string.Format(Resources.Strings.NotEmpty, path), exception);
+                throw new FileSystemException(FileSystemError.DirectoryNotEmpty, string.Format(Resources.Strings.NotEmpty, path), exception);
             }
 
             return true;
@@ -444,7 +444,7 @@ public sealed class SftpFileProtocol : IRemoteFileProtocol
         }
         catch (SftpPermissionDeniedException exception)
         {
-            throw new FileSystemException(FileSystemError.PermissionDenied, string.Format(Resources.Strings.ServerAccessDenied, path, exception.Message), exception);
+            throw new FileSystemException(FileSystemError.AccessDenied, string.Format(Resources.Strings.ServerAccessDenied, path, exception.Message), exception);
         }
         catch (SftpException exception) when (exception.StatusCode == StatusCode.NoSuchFile)
         {
@@ -452,7 +452,7 @@ public sealed class SftpFileProtocol : IRemoteFileProtocol
         }
         catch (SftpException exception) when (exception.StatusCode == StatusCode.PermissionDenied)
         {
-            throw new FileSystemException(FileSystemError.PermissionDenied, string.Format(Resources.Strings.ServerAccessDenied, path, exception.Message), exception);
+            throw new FileSystemException(FileSystemError.AccessDenied, string.Format(Resources.Strings.ServerAccessDenied, path, exception.Message), exception);
         }
     }
 
@@ -484,7 +484,7 @@ public sealed class SftpFileProtocol : IRemoteFileProtocol
                     _options.Port,
                     args.HostKeyName,
                     "SHA256:" + args.FingerPrintSHA256,
-                    fingerprintSha1: null,
+                    null,
                     args.KeyLength > 0 ? $"{args.KeyLength} bit" : null));
 
             try
@@ -509,7 +509,7 @@ public sealed class SftpFileProtocol : IRemoteFileProtocol
 
     private AuthenticationMethod[] AuthenticationMethods()
     {
-        if (_options.AuthMode == SftpAuthMode.PrivateKeyFile)
+        if (_options.AuthMode == SftpAuthMode.PrivateKey)
         {
             var keyPath = _options.PrivateKeyPath ?? throw new InvalidOperationException(Resources.Strings.PrivateKeyPathMissing);
             // This is checked before connecting, so a missing key file gives a clear message

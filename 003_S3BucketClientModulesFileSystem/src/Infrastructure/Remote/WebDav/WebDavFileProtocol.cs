@@ -387,14 +387,14 @@ public sealed class WebDavFileProtocol : IRemoteFileProtocol, IAsyncDisposable
             case HttpStatusCode.Locked:
                 throw new FileSystemException(FileSystemError.AccessDenied, string.Format(Strings.WebDavLocked, path));
             case HttpStatusCode.InsufficientStorage:
-                throw new FileSystemException(FileSystemError.Unknown, string.Format(Strings.ServerNoSpace, path));
+                throw new FileSystemException(FileSystemError.IoError, string.Format(Strings.ServerNoSpace, path));
             case HttpStatusCode.BadGateway:
             case HttpStatusCode.ServiceUnavailable:
             case HttpStatusCode.GatewayTimeout:
                 // Transient server overload: retry like a connection failure.
                 throw new HttpRequestException(detail, null, response.StatusCode);
             default:
-                throw new FileSystemException(FileSystemError.Unknown, string.Format(Strings.ServerCommandFailed, detail, path));
+                throw new FileSystemException(FileSystemError.IoError, string.Format(Strings.ServerCommandFailed, detail, path));
         }
     }
 
@@ -529,13 +529,13 @@ public sealed class WebDavFileProtocol : IRemoteFileProtocol, IAsyncDisposable
             var item = new RemoteItem(
                 Name: Uri.UnescapeDataString(itemPath.TrimEnd('/')[(itemPath.TrimEnd('/').LastIndexOf('/') + 1)..]),
                 IsDirectory: isDirectory,
-                Length: isDirectory ? 0 : (long.TryParse(Property(successfulProperties, "getcontentlength"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var length) ? length : 0),
+                Size: isDirectory ? 0 : (long.TryParse(Property(successfulProperties, "getcontentlength"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var length) ? length : 0),
                 LastModified: DateTimeOffset.TryParse(Property(successfulProperties, "getlastmodified"), CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeUniversal | DateTimeStyles.AllowWhiteSpaces, out var modified)
                     ? modified.ToUniversalTime()
                     : DateTimeOffset.UnixEpoch,
                 // No getetag means the host supports no entity revision: fallback token from content facts.
-                ETag: isDirectory ? null :
+                VersionToken: isDirectory ? null :
                     NormalizeETag(Property(successfulProperties, "getetag"))
                     ?? RemoteItem.SizeAndTime(
                         long.TryParse(Property(successfulProperties, "getcontentlength"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var fallbackLength) ? fallbackLength : 0,
