@@ -10,7 +10,7 @@ using S3BucketClient.Adapters.MacFuse;
 using S3BucketClient.Adapters.WebDav;
 using S3BucketClient.Adapters.WinFsp;
 using S3BucketClient.Host.UI.ViewModels;
-// using S3BucketClient.Modules.Browser; — joins with 016
+using S3BucketClient.Modules.Browser;
 using S3BucketClient.Modules.Connections;
 using S3BucketClient.Modules.FileSystem;
 using S3BucketClient.Modules.Licensing;
@@ -87,7 +87,7 @@ public static class Program
     /// </summary>
     private static readonly IModule[] Modules =
     [
-        // BrowserModule: joins with 016
+        new BrowserModule(),
         new MountingModule(),
         new SyncModule(),
         new ConnectionsModule(),

@@ -9,10 +9,13 @@ using ReactiveUI.Avalonia;
 using S3BucketClient.Host.Resources;
 using S3BucketClient.Host.UI.ViewModels;
 using S3BucketClient.Host.UI.Views;
+using S3BucketClient.Modules.Browser.UI.ViewModels;
 using S3BucketClient.Modules.Connections.UI.ViewModels;
+using S3BucketClient.Modules.Mounting.UI.ViewModels;
 using S3BucketClient.Modules.Settings.Infrastructure.Persistence.Repository;
 using S3BucketClient.Modules.Settings.UI.ViewModels;
 using S3BucketClient.Modules.Settings.UI.Views;
+using S3BucketClient.Modules.Sync.UI.ViewModels;
 using S3BucketClient.Shared.Persistence;
 using S3BucketClient.Shared.UI.Dialogs;
 
@@ -36,10 +39,12 @@ public sealed class HostTests
         var window = ShowShell();
         var shell = (ShellViewModel)window.DataContext!;
 
-        Assert.Equal([typeof(ConnectionsViewModel), typeof(SettingsViewModel)], shell.MenuEntries.Select(entry => entry.ViewModelType));
+        Assert.Equal(
+            [typeof(BrowserViewModel), typeof(MountsViewModel), typeof(SyncViewModel), typeof(ConnectionsViewModel), typeof(SettingsViewModel)],
+            shell.MenuEntries.Select(entry => entry.ViewModelType));
         Assert.IsType<ConnectionsViewModel>(shell.Router.NavigationStack[^1]);
 
-        window.FindControl<ListBox>("MenuList")!.SelectedItem = shell.MenuEntries[1];
+        window.FindControl<ListBox>("MenuList")!.SelectedItem = shell.MenuEntries[^1];
         var host = window.FindControl<RoutedViewHost>("PageHost")!;
         await TestEnvironment.WaitUntil(() => host.GetVisualDescendants().OfType<SettingsView>().Any());
         Assert.IsType<SettingsViewModel>(shell.Router.NavigationStack[^1]);

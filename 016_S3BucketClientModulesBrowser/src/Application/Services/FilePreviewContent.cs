@@ -5,7 +5,7 @@ public abstract record FilePreviewContent(FilePreviewKind Kind);
 
 /// <summary>Plain text or JSON, possibly truncated, with an optional notice.</summary>
 public sealed record TextPreviewContent(string Text, bool IsJson, bool IsTruncated, string? Notice)
-    : FilePreviewContent(FilePreviewKind.Text);
+    : FilePreviewContent(IsJson ? FilePreviewKind.Json : FilePreviewKind.Text);
 
 public sealed record ImagePreviewContent(byte[] Data) : FilePreviewContent(FilePreviewKind.Image);
 

@@ -15,11 +15,3 @@ public enum FilePreviewKind
     Image,
     Pdf
 }
-
-public interface IPreviewSource
-{
-    string Name { get; }
-    long Length { get; }
-
-    Task<int> ReadAsync(long offset, Memory<byte> buffer, CancellationToken cancellationToken);
-}

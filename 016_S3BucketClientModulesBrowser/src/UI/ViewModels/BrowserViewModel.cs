@@ -583,7 +583,7 @@ public sealed class BrowserViewModel : ViewModelBase, IRoutableViewModel, IActiv
             Resources.Strings.ReplaceTitle,
             string.Format(Plural.Pick(conflicts.Count, Resources.Strings.ReplaceMessage_One,
                 Resources.Strings.ReplaceMessage_Few, Resources.Strings.ReplaceMessage_Many),
-                string.Join(", ", conflicts)), Destructive: true)).ToTask();
+                string.Join(", ", conflicts)), IsDestructive: true)).ToTask();
     }
 
     private void RefreshRemote(BucketConnectionId connectionId, string directory)

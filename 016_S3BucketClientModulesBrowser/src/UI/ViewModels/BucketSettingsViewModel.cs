@@ -55,7 +55,7 @@ public sealed partial class BucketSettingsViewModel : ViewModelBase
             this.WhenAnyValue(
                 settings => settings.IsBusy,
                 settings => settings.Status,
-                (isBusy, status) => !isBusy && CanManage && status is BucketVersioningStatus.Off or BucketVersioningStatus.Suspended));
+                (isBusy, status) => !isBusy && CanManage && status is BucketVersioningStatus.Unversioned or BucketVersioningStatus.Suspended));
         SuspendCommand = ReactiveCommand.CreateFromTask(SuspendAsync,
             this.WhenAnyValue(
                 settings => settings.IsBusy,
@@ -113,7 +113,7 @@ public sealed partial class BucketSettingsViewModel : ViewModelBase
     {
         BucketVersioningStatus.Enabled => Strings.VersioningEnabled,
         BucketVersioningStatus.Suspended => Strings.VersioningSuspended,
-        BucketVersioningStatus.Off => Strings.VersioningOff,
+        BucketVersioningStatus.Unversioned => Strings.VersioningOff,
         _ => "–",
     };
 
@@ -121,7 +121,7 @@ public sealed partial class BucketSettingsViewModel : ViewModelBase
     {
         BucketVersioningStatus.Enabled => Strings.VersioningEnabledHint,
         BucketVersioningStatus.Suspended => Strings.VersioningSuspendedHint,
-        BucketVersioningStatus.Off => Strings.VersioningOffHint,
+        BucketVersioningStatus.Unversioned => Strings.VersioningOffHint,
         _ => null,
     };
 
@@ -204,7 +204,7 @@ public sealed partial class BucketSettingsViewModel : ViewModelBase
         if (!await _dialogService.Confirm.Handle(new ConfirmationRequest(
                 Strings.SuspendVersioningTitle,
                 Strings.SuspendVersioningMessage,
-                destructive: true)).ToTask())
+                IsDestructive: true)).ToTask())
         {
             return;
         }

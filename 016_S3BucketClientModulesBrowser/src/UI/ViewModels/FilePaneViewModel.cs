@@ -57,7 +57,7 @@ public abstract class FilePaneViewModel : ViewModelBase
             pane => pane.CurrentPath,
             (isReady, isBusy, path) => isReady && !isBusy && CanGoUp(path));
 
-        RefreshCommand = ReactiveCommand.CreateFromTask(async () => await RunAsync(null, ReloadAsync), isIdle);
+        RefreshCommand = ReactiveCommand.CreateFromTask(async () => { await RunAsync(null, ReloadAsync); }, isIdle);
         UpCommand = ReactiveCommand.CreateFromTask(() => NavigateAsync(ParentOf(CurrentPath)), canGoUp);
         OpenSelectedCommand = ReactiveCommand.CreateFromTask(OpenSelectedAsync, hasSelection);
         // Preview ignores IsBusy, so a file can be previewed while another operation runs; folders

@@ -111,7 +111,7 @@ public sealed class LocalPaneViewModel : FilePaneViewModel
                 .ToList();
         }, cancellationToken);
 
-    protected override IReadOnlyList<(string Title, string Path)> BuildBreadcrumbs(string path)
+    protected override IReadOnlyList<(string Label, string Path)> BuildBreadcrumbs(string path)
     {
         var crumbs = new List<(string, string)>();
         // On Windows "This PC" heads every trail, even the drive list's own. On Unix the trail
@@ -335,7 +335,7 @@ public sealed class LocalPaneViewModel : FilePaneViewModel
             Operations.Enqueue(OperationKind.Delete, path, Browser.Resources.Strings.Deleted,
                 _ => Task.FromResult(0L),
                 (operation, _) => Task.Run(() => S3BucketClient.Modules.Browser.Application.Interactors.FileTransferInteractor.DeleteLocal(path), operation.CancellationToken),
-                onSuccess: () => ReloadIfShowingAsync(directory));
+                completed: () => ReloadIfShowingAsync(directory));
         }
     }
 

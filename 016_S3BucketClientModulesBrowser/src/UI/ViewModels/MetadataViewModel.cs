@@ -200,12 +200,12 @@ public sealed class MetadataViewModel : ViewModelBase
 
             // CanEdit is set only on a successful load. After a failed one it keeps its earlier
             // value, which is false at first.
-            var isLoadedWithoutMetadata = !_fileSystem.Features.HasFlag(FileSystemFeatures.ObjectMetadata);
+            var isLoadedWithoutMetadata = !_fileSystem.Features.HasFlag(FileSystemFeatures.EditableMetadata);
             CanEdit = !_fileSystem.IsReadOnly && _isEditingLicensed && !isLoadedWithoutMetadata;
             // One message, and the first reason wins: no editable metadata, then read-only, then
             // license.
             ErrorText = isLoadedWithoutMetadata
-                ? _fileSystem.Features.HasFlag(FileSystemFeatures.EncryptedMetadata)
+                ? _fileSystem.Features.HasFlag(FileSystemFeatures.Encrypted)
                     ? Browser.Resources.Strings.EncryptedMetadataReadOnly
                     : Browser.Resources.Strings.MetadataServerProperties
                 : _fileSystem.IsReadOnly

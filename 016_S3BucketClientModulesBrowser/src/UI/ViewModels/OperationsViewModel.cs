@@ -33,10 +33,10 @@ public sealed partial class OperationsViewModel : ViewModelBase
 
     public OperationsViewModel()
     {
-        ShowAllCommand = ReactiveCommand.Create(() => Filter = OperationFilter.All);
-        ShowRunningCommand = ReactiveCommand.Create(() => Filter = OperationFilter.Running);
-        ShowFailedCommand = ReactiveCommand.Create(() => Filter = OperationFilter.Failed);
-        ShowSucceededCommand = ReactiveCommand.Create(() => Filter = OperationFilter.Succeeded);
+        ShowAllCommand = ReactiveCommand.Create(() => { Filter = OperationFilter.All; });
+        ShowRunningCommand = ReactiveCommand.Create(() => { Filter = OperationFilter.Running; });
+        ShowFailedCommand = ReactiveCommand.Create(() => { Filter = OperationFilter.Failed; });
+        ShowSucceededCommand = ReactiveCommand.Create(() => { Filter = OperationFilter.Succeeded; });
         ClearFinishedCommand = ReactiveCommand.Create(ClearFinished);
         // Enabled only while something is queued or running.
         CancelAllCommand = ReactiveCommand.Create(

@@ -25,7 +25,7 @@ public sealed class PermissionGrantViewModel : ViewModelBase
         Permission = PermissionOption.For(grant.Permission);
         // Owner only for account grants whose identifier equals ownerId. A null identifier never
         // matches, even when ownerId is null.
-        IsOwner = grant.Kind == GranteeKind.Account && grant.Identifier is not null && grant.Identifier == ownerId;
+        IsOwner = grant.Kind == GranteeKind.CanonicalUser && grant.Identifier is not null && grant.Identifier == ownerId;
         // The row does not remove itself. It hands itself to the callback, which owns the list.
         RemoveCommand = ReactiveCommand.Create(() => onRemove(this));
     }
@@ -51,7 +51,7 @@ public sealed class PermissionGrantViewModel : ViewModelBase
     };
 
     /// <summary>The identifier below the name, for account and e-mail grantees.</summary>
-    public string? GranteeDetail => Kind is GranteeKind.Account or GranteeKind.Email
+    public string? GranteeDetail => Kind is GranteeKind.CanonicalUser or GranteeKind.EmailAddress
         ? Identifier
         : null;
 

@@ -47,10 +47,10 @@ public sealed record GranteeKindOption(
     /// </summary>
     public static IReadOnlyList<GranteeKindOption> All { get; } =
     [
-        new(GranteeKind.Everyone, Strings.GranteeEveryone, null),
+        new(GranteeKind.AllUsers, Strings.GranteeEveryone, null),
         new(GranteeKind.AuthenticatedUsers, Strings.GranteeAnyAws, null),
         new(GranteeKind.CanonicalUser, Strings.GranteeCanonical, Strings.GranteeCanonicalHint),
-        new(GranteeKind.Email, Strings.GranteeEmail, Strings.GranteeEmailHint),
+        new(GranteeKind.EmailAddress, Strings.GranteeEmail, Strings.GranteeEmailHint),
         new(GranteeKind.LogDelivery, Strings.GranteeLogDelivery, null)
     ];
     /// <summary>
@@ -247,7 +247,7 @@ public sealed class PermissionsViewModel : ViewModelBase
         ErrorText = null;
         try
         {
-            var accessControl = await _fileSystem.GetAccessControlAsync(FilePath);
+            var accessControl = await _fileSystem.GetAccessControlAsync(FilePath, CancellationToken.None);
             // Owner fields must be set before ApplyPreset, because each grant row receives
             // _ownerId when it is built.
             _ownerId = accessControl.OwnerId;
@@ -295,7 +295,7 @@ public sealed class PermissionsViewModel : ViewModelBase
         ErrorText = null;
         try
         {
-            await _fileSystem.SetAccessControlAsync(FilePath, ToAccessControl());
+            await _fileSystem.SetAccessControlAsync(FilePath, ToAccessControl(), CancellationToken.None);
             // The dialog closes with true only once the provider has accepted the policy. On
             // FileSystemException it stays open and shows the message.
             _closeRequested.OnNext(true);
@@ -367,7 +367,7 @@ public sealed class PermissionsViewModel : ViewModelBase
         // Only canonical-user and email grants other than the owner are counted. Group and
         // log-delivery grants are not.
         var others = Grants.Count(grant => !grant.IsOwner &&
-            grant.Kind is GranteeKind.CanonicalUser or GranteeKind.Email);
+            grant.Kind is GranteeKind.CanonicalUser or GranteeKind.EmailAddress);
         // Precedence is public, then any-authenticated-user read, then the count of named users,
         // then private. For example, owner FullControl plus two Email grants gives others = 2, and
         // the plural "shared with" text.

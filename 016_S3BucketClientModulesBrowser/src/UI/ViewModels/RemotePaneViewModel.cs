@@ -177,6 +177,9 @@ public sealed class RemotePaneViewModel : FilePaneViewModel
 	/// <summary>The instant this snapshot stands still at, or <see langword="null"/> for the live bucket.</summary>
 	public DateTimeOffset? PointInTime { get; }
 
+	/// <summary>True for a read-only tab showing the bucket at <see cref="PointInTime"/>.</summary>
+	public bool IsSnapshot => PointInTime is not null;
+
 	public override string Title => PointInTime is { } pointInTime
 		? string.Format(Strings.SnapshotTabTitle, Connection.Name, FormatPointInTime(pointInTime))
 		: Connection.Name;
@@ -199,7 +202,7 @@ public sealed class RemotePaneViewModel : FilePaneViewModel
 	public override bool SupportsObjectProperties => !IsFileServer;
 
 	public override bool SupportsMetadata => !IsFileServer
-		|| Connection.Provider == StorageProvider.S3CompatibleServer;
+		|| Connection.Provider == StorageProvider.S3Compatible;
 
 	public override string CopyUriLabel => IsFileServer ? Strings.MenuCopyAddress : Strings.MenuCopyS3Uri;
 
@@ -312,7 +315,7 @@ public sealed class RemotePaneViewModel : FilePaneViewModel
 		var children = await fileSystem.ListDirectoryAsync(path, cancellationToken);
 		if (IsBucketList(path))
 		{
-			return [.. children.Select(child => new BrowserEntryViewModel(child, "Icon.ServerLine", isBucket: true))];
+			return [.. children.Select(child => new BrowserEntryViewModel(child, "Icon.ServerLine", showDirectoryDate: true))];
 		}
 
 		var entries = children.Select(child => new BrowserEntryViewModel(child)).ToList();
@@ -350,7 +353,7 @@ public sealed class RemotePaneViewModel : FilePaneViewModel
 
 	protected override bool CanModify(string path) => !IsBucketList(path) && !IsSnapshot && !_isEncryptedReadOnly;
 
-	protected override IReadOnlyList<(string Name, string Path)> BuildBreadcrumbs(string path)
+	protected override IReadOnlyList<(string Label, string Path)> BuildBreadcrumbs(string path)
 	{
 		var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
 		// The first crumb is the tab title pointing at "/". "/a/b" gives (Title, "/"), ("a",
@@ -401,7 +404,7 @@ public sealed class RemotePaneViewModel : FilePaneViewModel
 			var location = entry.Path.Length > rootPath.Length + 1
 				? entry.Path[(rootPath.Length + 1)..]
 				: entry.Name;
-			results.Add(new BrowserEntryViewModel(entry, location: location));
+			results.Add(new BrowserEntryViewModel(entry, relativePath: location));
 			// Progress is reported every 250 hits, not per hit.
 			if (results.Count % 250 == 0)
 			{
@@ -428,7 +431,7 @@ public sealed class RemotePaneViewModel : FilePaneViewModel
 	protected override Task RenameAsync(BrowserEntryViewModel entry, string newName, CancellationToken cancellationToken)
 		=> RequireFileSystem().MoveAsync(entry.Entry.Path,
 			FileTransferInteractor.Combine(FileTransferInteractor.Parent(entry.Entry.Path), newName),
-			overwrite: false, cancellationToken);
+			replaceExisting: false, cancellationToken);
 
 	protected override async Task OpenFileAsync(BrowserEntryViewModel entry)
 	{
@@ -603,7 +606,7 @@ public sealed class RemotePaneViewModel : FilePaneViewModel
 	/// <summary>A share link would put someone else in possession of plaintext the user deliberately encrypted.</summary>
 	private bool RefuseShareLinks(RemoteFileSystemLease lease)
 	{
-		if (!lease.FileSystem.Features.HasFlag(FileSystemFeatures.Encryption))
+		if (!lease.FileSystem.Features.HasFlag(FileSystemFeatures.Encrypted))
 		{
 			return false;
 		}

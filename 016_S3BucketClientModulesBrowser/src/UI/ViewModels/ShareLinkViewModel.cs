@@ -65,34 +65,32 @@ public sealed class ShareLinkViewModel : ViewModelBase
         CanCustomize = canCustomize;
         // One file shows its quoted name; otherwise the count goes through the plural forms.
         Title = kind is ShareLinkKind.Download
-            ? string.Format(Strings.GetLinkForDownload,
-                files.Count == 1 ? $"“{files[0].Name}”" : string.Format(Plural.Pick(files.Count, Strings.TheOnlyFile, Strings.TheFileCount, Strings.TheFileCount), (object)files.Count)).Trim()
-            : $"{Strings.GiveRightToUpload} “{uploadDirectory}”";
+            ? files.Count == 1
+                ? string.Format(Strings.ShareLinkTitle, $"“{files[0].Name}”")
+                : Plural.Format(files.Count, Strings.ShareLinksTitle_One, Strings.ShareLinksTitle_Few, Strings.ShareLinksTitle_Many)
+            : string.Format(Strings.UploadLinkTitle, $"“{uploadDirectory}”");
         Target = kind is ShareLinkKind.Download
             ? (files.Count == 1 ? files[0].Path : string.Join(", ", files.Select(static file => file.Path)))
             : uploadDirectory ?? string.Empty;
 
         LifetimeOptions =
         [
-            new ShareLifetimeOption(Strings.LifetimeHour, TimeSpan.FromHours(1)),
-            new ShareLifetimeOption(Strings.LifetimeDay, TimeSpan.FromDays(1)),
-            new ShareLifetimeOption(Strings.LifetimeThreeDays, TimeSpan.FromDays(3)),
-            new ShareLifetimeOption(Strings.LifetimeWeek, TimeSpan.FromDays(7)),
-            new ShareLifetimeOption(Strings.LifetimeMonth, ShareLinks.MaxLifetime),
-            new ShareLifetimeOption(Strings.OwnTime, null),
+            new ShareLifetimeOption(Strings.Lifetime15Minutes, TimeSpan.FromMinutes(15)),
+            new ShareLifetimeOption(Strings.Lifetime1Hour, TimeSpan.FromHours(1)),
+            new ShareLifetimeOption(Strings.Lifetime1Day, TimeSpan.FromDays(1)),
+            new ShareLifetimeOption(Strings.Lifetime7Days, ShareLinks.MaximumLifetime),
+            new ShareLifetimeOption(Strings.LifetimeCustom, null),
         ];
-        // Index 1 is the one-day preset, making it the default. Reordering LifetimeOptions changes
+        // Index 2 is the one-day preset, making it the default. Reordering LifetimeOptions changes
         // this choice.
-        SelectedLifetime = LifetimeOptions[1];
+        SelectedLifetime = LifetimeOptions[2];
         LifetimeUnits =
         [
             new ShareLifetimeUnit(Strings.UnitMinutes, TimeSpan.FromMinutes(1)),
             new ShareLifetimeUnit(Strings.UnitHours, TimeSpan.FromHours(1)),
             new ShareLifetimeUnit(Strings.UnitDays, TimeSpan.FromDays(1)),
-            new ShareLifetimeUnit(Strings.UnitWeeks, TimeSpan.FromDays(7)),
-            new ShareLifetimeUnit(Strings.UnitMonths, TimeSpan.FromDays(30)),
         ];
-        // Index 2 is days, so the initial custom lifetime is 12 days.
+        // Index 2 is days.
         CustomUnit = LifetimeUnits[2];
 
         // A default download name exists only for a single file. An upload name starts empty so
@@ -109,7 +107,7 @@ public sealed class ShareLinkViewModel : ViewModelBase
             this.WhenAnyValue(static x => x.HasLinks));
         CopyCurlCommand = ReactiveCommand.CreateFromTask(
             () => CopyAsync(CurlCommand ?? ""),
-            this.WhenAnyValue(static x => x.CurlCommand, static curl => curl is not null));
+            this.WhenAnyValue(static x => x.CurlCommand, static (string? curl) => curl is not null));
         CloseCommand = ReactiveCommand.Create(() => _closeRequested.OnNext(RxVoid.Default));
 
         CopyToClipboard = new Interaction<string, RxVoid>();

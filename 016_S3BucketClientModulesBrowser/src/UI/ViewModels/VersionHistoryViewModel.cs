@@ -178,7 +178,7 @@ public sealed class VersionHistoryViewModel : ViewModelBase
     {
         // The page is fetched before the list is cleared, so a failed fetch leaves the previous
         // listing in place.
-        var page = await _fileSystem.ListVersionsAsync(FilePath);
+        var page = await _fileSystem.ListVersionsAsync(FilePath, null, CancellationToken.None);
         Versions.Clear();
         AddPage(page);
         IsLoaded = true;
@@ -197,7 +197,7 @@ public sealed class VersionHistoryViewModel : ViewModelBase
             return;
         }
 
-        var page = await _fileSystem.ListVersionsAsync(FilePath, token);
+        var page = await _fileSystem.ListVersionsAsync(FilePath, token, CancellationToken.None);
         AddPage(page);
     });
 
@@ -216,7 +216,7 @@ public sealed class VersionHistoryViewModel : ViewModelBase
         // The file is opened only when RunAsync reports success. Handled failures return false and
         // leave ErrorText set.
         if (await RunAsync(() =>
-            _fileSystem.DownloadVersionAsync(FilePath, selected.Version.VersionId, localPath)))
+            _fileSystem.DownloadVersionAsync(FilePath, selected.Version.VersionId, localPath, CancellationToken.None)))
         {
             await _dialogService.OpenUrl.Handle(new Uri(localPath)).ToTask();
         }
@@ -240,7 +240,7 @@ public sealed class VersionHistoryViewModel : ViewModelBase
         }
 
         if (await RunAsync(() =>
-            _fileSystem.DownloadVersionAsync(FilePath, selected.Version.VersionId, target)))
+            _fileSystem.DownloadVersionAsync(FilePath, selected.Version.VersionId, target, CancellationToken.None)))
         {
             // Set after RunAsync returns, because RunAsync clears NoticeText when it starts.
             NoticeText = string.Format(Resources.VersionDownloaded, target);
@@ -258,7 +258,7 @@ public sealed class VersionHistoryViewModel : ViewModelBase
         // is not deleted, so no confirmation is asked.
         if (await RunAsync(async () =>
         {
-            await _fileSystem.RestoreVersionAsync(FilePath, selected.Version.VersionId);
+            await _fileSystem.RestoreVersionAsync(FilePath, selected.Version.VersionId, CancellationToken.None);
             // Latched before the reload, so a failed reload still makes Close report the change.
             _hasChanges = true;
             // Reloading restarts at the first page and re-selects, replacing the earlier page
@@ -285,14 +285,14 @@ public sealed class VersionHistoryViewModel : ViewModelBase
         // Confirmation comes before RunAsync, so cancelling leaves the current error and notice
         // untouched.
         if (!await _dialogService.Confirm.Handle(new ConfirmationRequest(
-                Resources.DeleteVersionTitle, message, isDestructive: true)).ToTask())
+                Resources.DeleteVersionTitle, message, IsDestructive: true)).ToTask())
         {
             return;
         }
 
         await RunAsync(async () =>
         {
-            await _fileSystem.DeleteVersionAsync(FilePath, selected.Version.VersionId);
+            await _fileSystem.DeleteVersionAsync(FilePath, selected.Version.VersionId, CancellationToken.None);
             _hasChanges = true;
             await ReloadAsync();
         });
@@ -303,7 +303,7 @@ public sealed class VersionHistoryViewModel : ViewModelBase
     /// </summary>
     private async Task ReloadAsync()
     {
-        var page = await _fileSystem.ListVersionsAsync(FilePath);
+        var page = await _fileSystem.ListVersionsAsync(FilePath, null, CancellationToken.None);
         Versions.Clear();
         AddPage(page);
         SelectedVersion = Versions.FirstOrDefault(version => version.IsCurrent) ?? Versions.FirstOrDefault();
@@ -332,9 +332,9 @@ public sealed class VersionHistoryViewModel : ViewModelBase
         // A failed lookup only drops the note. Other exception types reach RunAsync.
         try
         {
-            return (await _fileSystem.GetVersioningAsync(FilePath)).Status switch
+            return (await _fileSystem.GetVersioningAsync(FilePath, CancellationToken.None)).Status switch
             {
-                BucketVersioningStatus.Off => Resources.VersioningOffHint,
+                BucketVersioningStatus.Unversioned => Resources.VersioningOffHint,
                 BucketVersioningStatus.Suspended => Resources.VersioningSuspendedHint,
                 _ => null,
             };

@@ -37,7 +37,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
                     "ghost",
                     "tabClose",
                 },
-                [!Button.CommandProperty] = new Binding("CloseTabCommand"),
+                [!Button.CommandProperty] = new Binding("CloseCommand"),
                 Content = closeIcon,
             };
             ToolTip.SetTip(closeButton, Strings.CloseTab);
@@ -63,7 +63,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
                             {
                                 "tabIcon",
                             },
-                            [!PathIcon.DataProperty] = new Binding("IconKey")
+                            [!PathIcon.DataProperty] = new Binding("TabIcon")
                             {
                                 Converter = IconConverters.FromResourceKey,
                             },
@@ -71,7 +71,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
                         new TextBlock
                         {
                             [Grid.ColumnProperty] = 1,
-                            [!TextBlock.TextProperty] = new Binding("Header"),
+                            [!TextBlock.TextProperty] = new Binding("Title"),
                             VerticalAlignment = VerticalAlignment.Center,
                             TextTrimming = TextTrimming.CharacterEllipsis,
                         },
@@ -83,7 +83,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
             if (withToolTip)
             {
                 // Set on the border, so the tip covers the whole header.
-                tab[!ToolTip.TipProperty] = new Binding("ToolTip");
+                tab[!ToolTip.TipProperty] = new Binding("Title");
             }
 
             return tab;

@@ -62,7 +62,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
 
         var icon = new PathIcon();
         header.Children.Add(icon);
-        icon.Bind(PathIcon.DataProperty, new Binding("IconKey") { Converter = IconConverters.FromResourceKey });
+        icon.Bind(PathIcon.DataProperty, new Binding("Icon") { Converter = IconConverters.FromResourceKey });
         icon.Bind(PathIcon.ForegroundProperty, icon.GetResourceObservable("AccentBrush"));
 
         var titles = new StackPanel();
@@ -74,7 +74,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
         title.FontSize = 13;
         title.FontWeight = FontWeight.Medium;
 
-        var subtitle = CreateMonoText("Subtitle");
+        var subtitle = CreateMonoText("NumberDisplay");
         titles.Children.Add(subtitle);
         subtitle.FontSize = 11;
 
@@ -113,7 +113,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
 
         var statusText = new TextBlock();
         badge.Child = statusText;
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StateDisplay"));
 
         var message = new TextBlock();
         status.Children.Add(message);
@@ -141,31 +141,31 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
         progress.Children.Add(progressBar);
         // The 0 to 100 range means ProgressPercent is read as a percentage. Values outside it are
         // clamped.
-        progressBar.Bind(ProgressBar.ValueProperty, new Binding("ProgressPercent"));
+        progressBar.Bind(ProgressBar.ValueProperty, new Binding("Percentage"));
         // Clearing the minimum width lets the bar shrink into the 150 px column instead of
         // overflowing it.
         progressBar.MinWidth = 0;
         // While indeterminate, the bar animates and ignores ProgressPercent.
         progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsIndeterminate"));
 
-        var progressText = CreateMonoText("ProgressText");
+        var progressText = CreateMonoText("SizeDisplay");
         progress.Children.Add(progressText);
         progressText.FontSize = 11;
 
         // Columns 5 to 7: right-aligned figures
-        var items = CreateMonoText("ItemsText");
+        var items = CreateMonoText("PercentageDisplay");
         grid.Children.Add(items);
         Grid.SetColumn(items, 5);
         items.HorizontalAlignment = HorizontalAlignment.Right;
         items.VerticalAlignment = VerticalAlignment.Center;
 
-        var size = CreateMonoText("SizeText");
+        var size = CreateMonoText("TimeLeftDisplay");
         grid.Children.Add(size);
         Grid.SetColumn(size, 6);
         size.HorizontalAlignment = HorizontalAlignment.Right;
         size.VerticalAlignment = VerticalAlignment.Center;
 
-        var time = CreateMonoText("TimeText");
+        var time = CreateMonoText("SpeedDisplay");
         grid.Children.Add(time);
         Grid.SetColumn(time, 7);
         time.HorizontalAlignment = HorizontalAlignment.Right;
@@ -180,7 +180,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
         cancelButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
         ToolTip.SetTip(cancelButton, Strings.Cancel);
         // The column stays 32 px wide when hidden, so the other columns keep their positions.
-        cancelButton.Bind(Visual.IsVisibleProperty, new Binding("CanCancel"));
+        cancelButton.Bind(Visual.IsVisibleProperty, new Binding("!IsFinished"));
 
         var stopIcon = new PathIcon();
         cancelButton.Content = stopIcon;

@@ -4,6 +4,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -148,7 +149,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
                         {
                             [Grid.ColumnProperty] = 1,
                             Classes = { "ghost", "icon" },
-                            [!Button.CommandProperty] = new Binding("NewLocalTabCommand"),
+                            [!Button.CommandProperty] = new Binding("AddLocalTabCommand"),
                             [ToolTip.TipProperty] = Strings.NewLocalTab,
                             VerticalAlignment = VerticalAlignment.Center,
                             Margin = new Thickness(0, 0, 0, 2),
@@ -273,7 +274,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
 
         var operationsTab = new TabItem
         {
-            Header = new TextBlock { [!TextBlock.TextProperty] = new Binding("Operations.Title") },
+            Header = new TextBlock { [!TextBlock.TextProperty] = new Binding("Operations.HeaderText") },
             Content = new Panel
             {
                 [!StyledElement.DataContextProperty] = new Binding("Operations"),
@@ -298,10 +299,10 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
                                         Spacing = 6,
                                         Children =
                                         {
-                                            FilterButton(Strings.FilterAll, "IsFilterAll", "FilterAllCommand"),
-                                            FilterButton(Strings.FilterRunning, "IsFilterRunning", "FilterRunningCommand"),
-                                            FilterButton(Strings.FilterFailed, "IsFilterFailed", "FilterFailedCommand"),
-                                            FilterButton(Strings.FilterSuccess, "IsFilterSuccess", "FilterSuccessCommand"),
+                                            FilterButton(Strings.FilterAll, "IsFilterAll", "ShowAllCommand"),
+                                            FilterButton(Strings.FilterRunning, "IsFilterRunning", "ShowRunningCommand"),
+                                            FilterButton(Strings.FilterFailed, "IsFilterFailed", "ShowFailedCommand"),
+                                            FilterButton(Strings.FilterSuccess, "IsFilterSucceeded", "ShowSucceededCommand"),
                                         },
                                     },
                                     new StackPanel
@@ -360,7 +361,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
                                         {
                                             Content = new ItemsControl
                                             {
-                                                [!ItemsControl.ItemsSourceProperty] = new Binding("Items"),
+                                                [!ItemsControl.ItemsSourceProperty] = new Binding("Visible"),
                                                 Margin = new Thickness(8, 4, 8, 4),
                                                 ItemTemplate = new FuncDataTemplate<OperationViewModel>((_, _) => BuildOperationRow()),
                                             },
@@ -370,7 +371,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
                                             Classes = { "muted" },
                                             Margin = new Thickness(18, 12, 18, 12),
                                             Text = Strings.NoOperations,
-                                            [!Visual.IsVisibleProperty] = new Binding("!Items.Count"),
+                                            [!Visual.IsVisibleProperty] = new Binding("!Visible.Count"),
                                         },
                                     },
                                 },
@@ -637,7 +638,7 @@ public partial class BrowserView : ReactiveUserControl<BrowserViewModel>
     /// Geometry. In that case the icon is empty and nothing throws.
     /// </summary>
     private static PathIcon Icon(string key) =>
-        new() { Data = Application.Current?.FindResource(key) as Geometry };
+        new() { Data = Avalonia.Application.Current?.FindResource(key) as Geometry };
 
     private static Button FilterButton(string text, string activePath, string commandPath)
     {

@@ -4,6 +4,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -556,8 +557,8 @@ public partial class FilePaneView : UserControl
     private void ShowDropOverlay(string description, bool isUpload)
     {
         DropText.Text = description;
-        if (Application.Current != null &&
-            Application.Current.TryFindResource(isUpload ? "Icon.UploadLine" : "Icon.DownloadLine", out var icon))
+        if (Avalonia.Application.Current != null &&
+            Avalonia.Application.Current.TryFindResource(isUpload ? "Icon.UploadLine" : "Icon.DownloadLine", out var icon))
         {
             DropIcon.Data = icon as Geometry;
         }

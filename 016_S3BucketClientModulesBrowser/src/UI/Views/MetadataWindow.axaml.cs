@@ -10,7 +10,7 @@ namespace S3BucketClient.Modules.Browser.UI.Views;
 /// <summary>
 /// Dialog for viewing and editing an object's metadata as key/value pairs.
 /// </summary>
-public class MetadataWindow : ReactiveWindow<MetadataViewModel> {
+public partial class MetadataWindow : ReactiveWindow<MetadataViewModel> {
     /// <summary>
     /// Initializes a new instance of the <see cref="MetadataWindow"/> class.
     /// </summary>
@@ -30,13 +30,5 @@ public class MetadataWindow : ReactiveWindow<MetadataViewModel> {
         _ = viewModel.CloseRequested.Take(1).Subscribe(saved => this.Close(saved));
         // Execute() does nothing until subscribed, so the empty Subscribe is what starts the load.
         this.Opened += (_, _) => _ = viewModel.LoadCommand.Execute().Subscribe();
-    }
-
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }
