@@ -83,7 +83,7 @@ public interface IBucketFileSystem : IAsyncDisposable
         throw FileSystemException.VersioningNotSupported();
 
     /// <summary>One page of the object's versions, continued from <paramref name="token"/>.</summary>
-    Task<ObjectVersionPage> ListVersionsAsync(string path, VersionPageToken token, CancellationToken cancellationToken) =>
+    Task<ObjectVersionPage> ListVersionsAsync(string path, VersionPageToken? token, CancellationToken cancellationToken) =>
         throw FileSystemException.VersioningNotSupported();
 
     /// <summary>The objects under <paramref name="directory"/> whose last version is a delete marker, and which the plain listing therefore skips.</summary>
