@@ -904,6 +904,18 @@ namespace S3BucketClient.Modules.Browser.Resources {
             }
         }
 
+        public static string LifetimeMonth {
+            get {
+                return ResourceManager.GetString("LifetimeMonth", resourceCulture);
+            }
+        }
+
+        public static string LifetimeThreeDays {
+            get {
+                return ResourceManager.GetString("LifetimeThreeDays", resourceCulture);
+            }
+        }
+
         public static string LinkCopiedNotSaved {
             get {
                 return ResourceManager.GetString("LinkCopiedNotSaved", resourceCulture);
@@ -2059,6 +2071,18 @@ namespace S3BucketClient.Modules.Browser.Resources {
         public static string UnitMinutes {
             get {
                 return ResourceManager.GetString("UnitMinutes", resourceCulture);
+            }
+        }
+
+        public static string UnitMonths {
+            get {
+                return ResourceManager.GetString("UnitMonths", resourceCulture);
+            }
+        }
+
+        public static string UnitWeeks {
+            get {
+                return ResourceManager.GetString("UnitWeeks", resourceCulture);
             }
         }
 

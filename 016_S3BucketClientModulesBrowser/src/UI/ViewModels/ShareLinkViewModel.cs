@@ -75,22 +75,25 @@ public sealed class ShareLinkViewModel : ViewModelBase
 
         LifetimeOptions =
         [
-            new ShareLifetimeOption(Strings.Lifetime15Minutes, TimeSpan.FromMinutes(15)),
             new ShareLifetimeOption(Strings.Lifetime1Hour, TimeSpan.FromHours(1)),
             new ShareLifetimeOption(Strings.Lifetime1Day, TimeSpan.FromDays(1)),
-            new ShareLifetimeOption(Strings.Lifetime7Days, ShareLinks.MaximumLifetime),
+            new ShareLifetimeOption(Strings.LifetimeThreeDays, TimeSpan.FromDays(3)),
+            new ShareLifetimeOption(Strings.Lifetime7Days, TimeSpan.FromDays(7)),
+            new ShareLifetimeOption(Strings.LifetimeMonth, ShareLinks.MaximumLifetime),
             new ShareLifetimeOption(Strings.LifetimeCustom, null),
         ];
-        // Index 2 is the one-day preset, making it the default. Reordering LifetimeOptions changes
+        // Index 1 is the one-day preset, making it the default. Reordering LifetimeOptions changes
         // this choice.
-        SelectedLifetime = LifetimeOptions[2];
+        SelectedLifetime = LifetimeOptions[1];
         LifetimeUnits =
         [
             new ShareLifetimeUnit(Strings.UnitMinutes, TimeSpan.FromMinutes(1)),
             new ShareLifetimeUnit(Strings.UnitHours, TimeSpan.FromHours(1)),
             new ShareLifetimeUnit(Strings.UnitDays, TimeSpan.FromDays(1)),
+            new ShareLifetimeUnit(Strings.UnitWeeks, TimeSpan.FromDays(7)),
+            new ShareLifetimeUnit(Strings.UnitMonths, TimeSpan.FromDays(30)),
         ];
-        // Index 2 is days.
+        // Index 2 is days, so the initial custom lifetime is 12 days.
         CustomUnit = LifetimeUnits[2];
 
         // A default download name exists only for a single file. An upload name starts empty so
