@@ -14,17 +14,11 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using NLog;
-using Tenray.ZoneTree;
+using ZoneTree;
 using Tmds.Fuse;
-using EldalinServerSDK;
-using EldalinServerSDK.ClusterCache;
-using EldalinServerSDK.Models.Messages;
-using EldalinServerSDK.Models.Messages.Responses;
 using ZalreLor.Cache;
 using ZalreLor.Integrity;
 using ZalreLor.Library;
-using ZalreLor.ReadScheduling;
-using FileMode = Tmds.Fuse.FileMode;
 using Path = System.IO.Path;
 using ZalreLor.Reclamation;
 
@@ -622,11 +616,11 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
         var info = LinuxFilesystemInfo.GetFilesystemInfo(tape.MountingPoint);
         // If the query fails, the capacity figures from before the format are kept and written
         // into the cache as they are.
-        if (info.Success)
+        if (info.success)
         {
-            tape.FreeSpace = info.FreeSpace;
-            tape.TotalSpace = info.TotalSpace;
-            tape.IsReadOnly = info.IsReadOnly;
+            tape.FreeSpace = info.availableBytes;
+            tape.TotalSpace = info.totalBytes;
+            tape.IsReadOnly = info.isReadOnly;
         }
 
         // An empty manifest with the current scan time stands in for a rescan; the known volume

@@ -24,19 +24,14 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Tenray.ZoneTree;
+using ZoneTree;
 using Tmds.Fuse;
-using Tmds.LibC;
-using ZalreLor.Auth;
+using Tmds.Linux;
 using ZalreLor.Cache;
 using ZalreLor.Copies;
-using ZalreLor.Exceptions;
-using ZalreLor.Git;
 using ZalreLor.Integrity;
 using ZalreLor.Library;
-using ZalreLor.Management;
 using ZalreLor.Scheduling;
-using ZalreLor.ScopedOperations;
 using ZalreLor.Streams;
 using File = System.IO.File;
 
@@ -64,9 +59,9 @@ public partial class FilesystemProvider : IFilesystemProvider
 		// file's basename through bySource; only the resulting Copies are used.
 		var cataloged = CopyCatalog.Build(scanned.Select(s => s.File).ToList(),
 			f => _storageMetadata.Get(bySource[f].Basename)).Copies;
-		// The group id match is ordinal and case-sensitive; if several copies share the group, the
+		// The copy id match is ordinal and case-sensitive; if several copies share the id, the
 		// first one wins.
-		var groupCopy = cataloged.FirstOrDefault(c => string.Equals(c.Group, copyId, StringComparison.Ordinal));
+		var groupCopy = cataloged.FirstOrDefault(c => string.Equals(c.Id, copyId, StringComparison.Ordinal));
 		if (groupCopy == null)
 		{
 			return null;
@@ -174,8 +169,8 @@ public partial class FilesystemProvider : IFilesystemProvider
 			warnings.Add($"{groupCopy.MissingFiles.Count} required files are missing — the copy cannot be fully restored");
 		}
 
-		var demand = perTape.Select(kv => new RestoreTapeDemand(kv.Key, kv.Value.FileNames.ToList(),
-			kv.Value.Files, kv.Value.Bytes)).ToList();
+		var demand = perTape.Select(kv => new RestoreTapeDemand(kv.Key, offline.Contains(kv.Key),
+			kv.Value.FileNames.Count, kv.Value.Files, kv.Value.Bytes)).ToList();
 
 		// Robot shape: the drives in drive order with the tape each holds; an
 		// explicit robot size `drives` overrides/extends it.

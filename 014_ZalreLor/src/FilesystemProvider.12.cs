@@ -17,7 +17,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using EldalinServerSDK;
 using Tmds.Fuse;
 using NLog;
 using ZalreLor.Cache;
@@ -50,7 +49,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
 
     /// Waits for a tape task. Without <c>timeout</c> it waits as long as it takes and
     /// logs a warning every interval; with one it gives up once the timeout has elapsed.
-    private bool waitForTape(Task task, string operation, string path, TimeSpan? timeout)
+    private bool waitForTape(Task task, string operation, string path, TimeSpan? timeout = null)
     {
         // A task that has already finished returns at once, without touching the waiting counter.
         if (task.IsCompleted)

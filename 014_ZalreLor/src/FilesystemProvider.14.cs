@@ -10,10 +10,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Channels;
 using Tmds.Fuse;
-using Tmds.LibC;
+using Tmds.Linux;
 using ZalreLor.Diagnostics;
 using ZalreLor.Library;
-using static Tmds.LibC.Defines;
+using static Tmds.Linux.LibC;
 
 namespace ZalreLor
 {

@@ -8,40 +8,13 @@ using System.Buffers;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Tmds.Fuse;
-using Tmds.LibC;
-using EldalinServerSDK;
+using Tmds.Linux;
 
 namespace ZalreLor;
 
 public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, IDisposable
 {
 
-    #region Tape property record
-    /// <summary>
-    /// Byte totals are unsigned, while counts and LiveBytes are signed. SlotId, DriveId, the
-    /// descriptor counts and ScannedAtUnix are nullable, so null is a separate state from zero for
-    /// them.
-    /// </summary>
-    public sealed record TapeOverview(
-        string Label,
-        uint TapeId,
-        string State,
-        bool IsOffline,
-        bool IsDraining,
-        bool IsReadOnly,
-        bool IsLoaded,
-        int? SlotId,
-        int? DriveId,
-        ulong TotalBytes,
-        ulong FreeBytes,
-        long Files,
-        long Parts,
-        long LiveBytes,
-        int? UnverifiedDescriptors,
-        int? MissingDescriptors,
-        bool CanRescan,
-        long? ScannedAtUnix);
-    #endregion
     #region Performance snapshot record
     /// <summary>
     /// All fields are set at construction and cannot change later, so a snapshot keeps the values

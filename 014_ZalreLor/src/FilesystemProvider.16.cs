@@ -17,21 +17,6 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
 
 {
 
-    /// <summary>Données synthétisées d'une cartouche pour la vue d'ensemble:
-    /// espace, fichiers vivants, espace mort et état de récupération.</summary>
-    public sealed partial record TapeSpaceInfo
-    {
-        /// <summary>
-        /// Reads and writes the akr field directly, so the value can only be set during
-        /// initialization, such as in an object initializer or a with-expression.
-        /// </summary>
-        public string Reason
-        {
-            get => akr;
-            init => akr = value;
-        }
-    }
-
     /// <summary>Tâche de récupération d'espace d'une cartouche (calcul de
     /// l'état, vérification ou exécution).</summary>
     public sealed class ReclamationJob

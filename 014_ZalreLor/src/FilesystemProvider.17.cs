@@ -1,12 +1,9 @@
 /*
  * Builds the in-memory tape and file index at startup and answers read-only queries over it.
- * StartAsync checks the cache and staging disks, initialises the library controller and starts the
- * FUSE server. It then queues every usable tape and has one worker per drive load each tape,
- * register its .idx descriptors in the shared index and cache its inventory. The three stores are
- * loaded only after every worker has finished. GetTapeSpaceReport and BuildCopyRestorePlan later
- * read the state the scan filled: the _tapes table, whose ids the scan assigns, the _files index,
- * and the inventory, catalog and copy caches. processWriteReadTask records a failed task and marks
- * its tape read-only.
+ * scanTapesAsync is StartAsync's full scan: it queues every tape that needs it and has one worker
+ * per drive load each tape, register its .idx descriptors in the shared index and cache its
+ * inventory. GetTapeSpaceReport later reads the state the scan filled: the _tapes table, whose
+ * ids the scan assigns, the live files in the tree, and the tombstone and reclamation stores.
  */
 using System;
 using System.Collections.Concurrent;
@@ -18,8 +15,6 @@ using NLog;
 using System.Threading.Tasks;
 using System.Text.Json;
 using ZalreLor.Library;
-using ZalreLor.Infrastructure;
-using ZalreLor.Descriptor;
 using System.IO;
 using ZalreLor.Cache;
 using ZalreLor.Copies;
@@ -30,7 +25,7 @@ namespace ZalreLor
     public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, IDisposable
     {
         /// <summary>Tape-space overview for the web GUI — live bytes come from the in-memory
-        /// <c>_files</c> index, so this is instant (no spindle time) even for tapes in slots.</summary>
+        /// tree, so this is instant (no spindle time) even for tapes in slots.</summary>
         public List<TapeSpaceInfo> GetTapeSpaceReport()
         {
             // Live bytes per tape, from the in-memory index.
@@ -38,19 +33,18 @@ namespace ZalreLor
             var live = new Dictionary<uint, (long bytes, long count)>();
             // One pass over the whole index sums the size and count of files per tape id; a tape
             // with no live files gets no entry here.
-            foreach (var kv in _files)
+            foreach (var f in collectLiveFiles(null))
             {
-                var f = kv.Value;
                 // GetValueOrDefault yields (0, 0) for the first file of a tape, so the sum starts
                 // from zero.
                 var curr = live.GetValueOrDefault(f.TapeId);
-                live[f.TapeId] = (curr.bytes + f.FileSizeBytes, curr.count + 1);
+                live[f.TapeId] = (curr.bytes + f.Bytes, curr.count + 1);
             }
 
             // Deleted-but-still-on-tape counts, keyed by tape label with ordinal comparison. A
-            // tape with no cached inventory reports 0 through the GetValueOrDefault below.
-            var tombstones = _inventoryCache.Snapshot().ToDictionary(
-                kv => kv.Key, kv => kv.Value.Count, StringComparer.Ordinal);
+            // tape with no tombstones reports 0 through the GetValueOrDefault below.
+            var tombstones = _tombstones.Snapshot().GroupBy(t => t.Label, StringComparer.Ordinal)
+                .ToDictionary(g => g.Key, g => g.Count(), StringComparer.Ordinal);
 
             // Tapes are listed in id order, which is the order the scan registered them, not their
             // slot order.
@@ -112,8 +106,8 @@ namespace ZalreLor
                     t.TotalSpace,
                     t.FreeSpace,
                     used,
-                    liveV,
                     liveCount,
+                    liveV,
                     reclaim,
                     deadFrac,
                     tombstones.GetValueOrDefault(label),
@@ -126,180 +120,20 @@ namespace ZalreLor
         }
 
         /// <summary>
-        /// Builder for the copy-restore plan: resolves every retained per-file entry of the copy
-        /// to its stored bytes (per-unit records joined to storage metadata), groups them by tape,
-        /// and reports per-tape counts plus the tapes' online state from the library summary.
+        /// Phase 2 of StartAsync: one worker per drive loads each queued tape read-only where
+        /// possible, registers its .idx descriptors in the shared index and caches its inventory.
+        /// Ids come from <paramref name="nextTapeId"/>, which StartAsync shares with phase 1.
+        /// Returns the number of skipped tapes.
         /// </summary>
-        public List<RestoreTapeDemand> BuildCopyRestorePlan(string copyId)
+        private async Task<int> scanTapesAsync(IReadOnlyList<DriveSlot> drives, IReadOnlyList<LibrarySlot> usableTapes,
+            Func<uint> nextTapeId, CancellationToken token)
         {
-            // The catalog snapshot maps a catalog file to its source-file record, which is then
-            // turned into a content key to look up storage metadata.
-            var bySource = _catalog.Snapshot();
-            // Tapes without a slot map to an empty label here; labelOf below replaces that empty
-            // label with the id.
-            IReadOnlyDictionary<uint, string> labels = _tapes.Values.ToDictionary(t => t.Id, t => t.Slot?.Label ?? "");
-            // Per-tape aggregate: distinct basenames, the number of contributing entries, and the
-            // total bytes.
-            var plan = new Dictionary<string, (HashSet<string> files, int entries, long bytes)>(StringComparer.Ordinal);
-
-            // Copy ids are matched case-insensitively, whereas tape labels everywhere else in this
-            // method use ordinal comparison.
-            bool isRequestedCopy(CopyEntry c) => string.Equals(c.Id, copyId, StringComparison.OrdinalIgnoreCase);
-
-            // Yields null when the catalog has no record for the file or the storage metadata has
-            // no entry for its content key.
-            StorageMetadataEntry? resolve(CatalogFile file) =>
-                bySource.TryGetValue(file, out var sf) ? _storageMetadata.Get(contentKey(sf)) : null;
-
-            // An unknown tape id or an empty label becomes "#<id>", so entries from unlabeled
-            // tapes still group per tape.
-            string labelOf(uint tapeId) =>
-                labels.TryGetValue(tapeId, out var tapeLabel) && tapeLabel.Length > 0 ? tapeLabel : $"#{tapeId}";
-
-            // The tuple is a value copy, so the updated aggregate must be written back into the
-            // dictionary. The HashSet deduplicates basenames, which makes files ≤ entries.
-            // Negative byte counts are clamped to 0.
-            void add(string label, string file, long bytes)
-            {
-                if (!plan.TryGetValue(label, out var agg))
-                {
-                    agg = (new HashSet<string>(StringComparer.Ordinal), 0, 0L);
-                }
-                agg.files.Add(file);
-                plan[label] = (agg.files, agg.entries + 1, agg.bytes + Math.Max(0L, bytes));
-            }
-
-            // Entries of other copies, entries without a source catalog, and entries whose stored
-            // bytes cannot be resolved are all skipped silently. They simply do not appear in the
-            // plan.
-            foreach (var e in _copies.Snapshot())
-            {
-                if (!isRequestedCopy(e.Value)) continue;
-                var source = e.Value.SourceCatalog;
-                if (string.IsNullOrEmpty(source)) continue;
-                var sm = resolve(new CatalogFile(source, e.Value.RelativeFile));
-                if (sm is null) continue;
-                add(labelOf(sm.TapeId), sm.FileBasename, sm.BytesOccupied);
-            }
-
-            // Offline labels come from the library summary, and a null label counts as "". A
-            // "#<id>" key matches only if the summary reports that exact string.
-            var offline = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var s in _controller.GetStorageSummary(excludeMappedDrives: false).OfflineTapes)
-                offline.Add(s.Label ?? "");
-
-            // Results are sorted by label with ordinal comparison, giving a stable order for the
-            // caller.
-            return plan
-                .Select(kv => new RestoreTapeDemand(kv.Key, offline.Contains(kv.Key),
-                    kv.Value.files.Count, kv.Value.entries, kv.Value.bytes))
-                .OrderBy(t => t.TapeLabel, StringComparer.Ordinal)
-                .ToList();
-        }
-
-        public async Task StartAsync(CancellationToken token)
-        {
-            Console.WriteLine($"Eldalin Writable Tape filesystem service is starting.");
-
-            // Disposal is tied to process exit, so the mount is torn down even when StartAsync
-            // never returns normally.
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => Dispose();
-            // Both directories must each have the configured free space. The first failure records
-            // a critical health issue and is rethrown, so startup stops before the library is
-            // touched.
-            try
-            {
-                double requiredMb = _settings.RequiredTempSpaceMb;
-
-                DiskSpaceChecker.EnsureFreeSpace(
-                    _settings.IdxCacheDir,
-                    $"{ServiceName}:{nameof(_settings.IdxCacheDir)}",
-                    requiredMb);
-                DiskSpaceChecker.EnsureFreeSpace(
-                    _settings.StagingDir,
-                    $"{ServiceName}:{nameof(_settings.StagingDir)}",
-                    requiredMb);
-            }
-            catch (Exception ex)
-            {
-                // Publish a CRITICAL issue (these warnings matter) before aborting startup.
-                _health.RecordCritical("startup-diskspace", ex.Message);
-                throw;
-            }
-
-            // The controller must be initialised before slots, drives or usable tapes are queried
-            // below.
-            _ = await _controller.InitializeAsync(token);
-
-            // The plugin is online: mark degraded until the initial scan either confirms the
-            // library is ready (Healthy) or hits a critical problem (which wins over this).
-            _health.MarkOnline();
-            // From here the provider is online but degraded until SetHealthyIfNoProblems at the
-            // end, or until an earlier return leaves it degraded or warned.
-            _health.SetDegraded("initial-scan", "scanning the tape library");
-            this.StartupProgress.Begin();
-
-            var allSlots = _controller.GetLibraryPublic().TapeSlots;
-
-            // The listener is disposed when StartAsync returns, including the early returns below.
-            using var listener = new FilesystemEventListener(_mountpoint);
-            var fuseListener = _fuseMount.StartServer(listener, throwOnUnmount: false);
-            Log.Info($"Fuse listener started at {_mountpoint}.");
-
-            // This check runs after the FUSE server has been started, so a throw here leaves the
-            // mount already started.
-            if (_miscCache is null)
-            {
-                throw new InvalidOperationException($"{nameof(_miscCache)} is not initialised!");
-            }
-            
-            Log.Info($"StartAsync: checking if new and updated files are in the metadata cache ...");
-            _miscCache.ResortFilesByCreationDate();
-
-            // With no slots, startup ends with only a warning recorded and nothing scanned.
-            if (!allSlots.Any())
-            {
-                Log.Warn($"StartAsync: tape library returned 0 slots - no metadata found");
-                _health.RecordWarning("initial-scan", "tape library returned 0 slots: no metadata loaded");
-                return;
-            }
-
-            // Zero or negative drive counts end startup in a degraded state without scanning.
-            int driveCount = _controller.GetDriveCount();
-            if (driveCount <= 0)
-            {
-                // Treated as a DEGRADED state (not critical): this is also the null-infrastructure
-                // case (unit tests / no-tape deployments) — the plugin stays Degraded until reload.
-                Log.Warn($"StartAsync: tape library has no drives — skipping tape scanning (no metadata is loaded)");
-                _health.SetDegraded("initial-scan", "tape library has no drives — no metadata loaded");
-                this.StartupProgress.SetMessage("no usable drives — no metadata loaded");
-                return;
-            }
-
-            // Only schedule tapes that can actually supply their configured capacity —
-            // parking a drive on a half-dead or full tape just to fail the scan wastes a
-            // whole load/unload cycle per tape.
-            var usableTapes = _controller.GetUsableSlots().ToList();
-            // Slots that are not usable are counted only for the log; they never enter the scan
-            // queue.
-            int excluded = allSlots.Count - usableTapes.Count;
-            if (excluded > 0)
-            {
-                Log.Warn($"StartAsync: skipping {excluded} of {allSlots.Count} tape slot(s) — unreadable or still-disabled tapes are excluded from scanning");
-            }
-
-            // Tape ids are reassigned from 0 on every scan, so ids recorded in _files only stay
-            // valid alongside this table.
-            _tapes.Clear();
-            // tapeIdx is captured by every worker and incremented only under the _tapes lock.
-            // skippedTapes is shared too and is updated with Interlocked.
-            int tapeIdx = 0;
+            int driveCount = drives.Count;
+            // skippedTapes is shared by the workers and is updated with Interlocked.
             int skippedTapes = 0;
 
             // Worker body for one tape: mount → read descriptors → optional unmount → cache.
-            // Extracted so the drive-pool loop (single mapped drive) and the parallel arm run
-            // the exact same per-tape flow; only the outer loop that pops tapes off the queue
-            // changes between the arms (guarded by the "multidrive" capability — see below).
+            // Every drive's worker below runs it for the tapes it takes off the shared queue.
             async Task ProcessScanTapeAsync(DriveSlot drive, LibrarySlot tape, CancellationToken token)
             {
                 // Loading may throw before the drive holds a tape. The finally in the worker loop
@@ -321,7 +155,7 @@ namespace ZalreLor
 
                 lock (_tapes)
                 {
-                    tid = (uint)(tapeIdx++);
+                    tid = nextTapeId();
                     _tapes.TryAdd(
                         tid,
                         new TapeInventoryInfo(tid, tape)
@@ -561,34 +395,15 @@ namespace ZalreLor
             // its loop.
             blockingTapeCollection.CompleteAdding();
 
-            // Parallel.ForEachAsync runs ProcessScanTapesAsync once per mapped drive, with at most
+            // Parallel.ForEachAsync runs ProcessScanTapesAsync once per drive, with at most
             // driveCount workers at a time, and each worker drains the shared queue.
-            if (_controller.IsMultiDrive)
-            {
-                // Parallel scan across the drive pool (>1 mapped drive). The branch itself is
-                // guarded by _controller.IsMultiDrive, i.e. the infrastructure "multidrive"
-                // capability — never assumed. Each mapped drive was mounted by
-                // GoTapeMultiDriveController.InitializeAsync(); here one worker per drive shares
-                // the tape queue and runs the same per-tape flow as the single-drive path below.
-                Log.Info($"StartAsync[scan]: multi-drive mode — {driveCount} mapped drives scanning {usableTapes.Count} tapes in parallel");
-
-                var poolDrives = _controller.MappedTapeDrives;
-
-                await Parallel.ForEachAsync(poolDrives,
-                    new ParallelOptions
-                    {
-                        MaxDegreeOfParallelism = driveCount,
-                        CancellationToken = token
-                    },
-                    ProcessScanTapesAsync);
-            }
-            else
-            {
-                // Legacy single-drive arm: byte-for-byte the pre-pool behaviour (drive id 0).
-                var drive = _controller.GetDrives().First();
-                // Only the first drive is used, so tapes are scanned one after another.
-                await ProcessScanTapesAsync(drive, token);
-            }
+            await Parallel.ForEachAsync(drives,
+                new ParallelOptions
+                {
+                    MaxDegreeOfParallelism = driveCount,
+                    CancellationToken = token
+                },
+                ProcessScanTapesAsync);
 
             // The skip count is final here because every worker has returned.
             if (skippedTapes > 0)
@@ -596,57 +411,8 @@ namespace ZalreLor
                 Log.Error($"StartAsync[scan]: {skippedTapes} of {usableTapes.Count} tapes were skipped (see the errors above) — their files are unavailable until the library is reloaded");
             }
 
-            // Stamp and log the scan summary before the stores are loaded.
-            var clockElapsed = clock.Elapsed;
-            // Profiling is optional; when it is null only the log line below is written.
-            _fuseProfile?.Log($"startup scan of {usableTapes.Count} tapes complete", clockElapsed);
-            Log.Info($"StartAsync[scan]: finished discovery scanned {usableTapes.Count} tapes with {driveCount} drives in {clockElapsed.ToString()}.");
-
-            LogAllTapeInventory();
-
-            // The descriptor, index and storage stores are loaded only after every worker has
-            // finished; all registration during the scan happened before these loads.
-            _fileDescriptorStore.Load();
-            _indexStore.Load();
-            _storageMetadata.Load();
-
-            // Startup is signalled finished only on this path; the early returns above never reach
-            // it.
-            this.StartupProgress.SignalFinished();
-
-            // Initial scan done by all means — but mark Healthy only if nothing enabled so far.
-            _health.SetHealthyIfNoProblems();
-        }
-
-        /// <summary>
-        /// Records a task as a health error, labelled with its tape when the tape id is known, and
-        /// clears the task's pending-write entry. Errors while recording are logged so the cleanup
-        /// still runs. Finally the tape is marked read-only, the same flag the scan sets for full
-        /// or write-protected tapes.
-        /// </summary>
-        public void processWriteReadTask(ReadWriteTask task)
-        {
-            try
-            {
-                GatherAndLogFileReadData(task);
-                // The label is null when no tape has this id or the tape has no slot.
-                var tapeLabel = _tapes.Values.FirstOrDefault(t => t.Id == task.TapeId)?.Slot?.Label;
-                _health.RecordError("task-queue", tapeLabel, task.DriveId, task.ErrorMessage ?? $"[{task.Type}] task failed");
-            }
-            catch (Exception ex)
-            {
-                Log.Error(ex, "processWriteReadTask: failed to record task error for {FileName}", task.FileName);
-            }
-
-            // The pending write is removed even when recording the error failed.
-            _miscCache.RemoveFromPendingWrites(task.FileName);
-
-            // An unknown tape id leaves every tape's flags unchanged.
-            var ti = FindTapeOrNull(task.TapeId);
-            if (ti != null)
-            {
-                ti.IsReadOnly = true;
-            }
+            Log.Info($"StartAsync[scan]: finished discovery scanned {usableTapes.Count} tapes with {driveCount} drives in {clock.Elapsed}.");
+            return skippedTapes;
         }
     }
 }

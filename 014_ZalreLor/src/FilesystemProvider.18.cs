@@ -13,24 +13,21 @@ using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
-using Tenray.ZoneTree;
+using ZoneTree;
 using Tmds.Fuse;
-using EldalinServerSDK;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ZalreLor.Library;
-using ZalreLor.Library.Errors;
 using System.Collections.Generic;
 using System.Threading;
 using System;
-using ZalreLor.Cache.MetadataSnapshot;
 
 namespace ZalreLor;
 
 public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, IDisposable
 {
-    private async Task StopAsync(bool unloadTapes, bool resetLibrary)
+    public async Task StopAsync(bool unloadTapes, bool resetLibrary)
     {
         // Best-effort: unload any tapes that are currently in drives.
         DriveSlot[] drivesCopy;
@@ -135,7 +132,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
         }
     }
 
-    private async ValueTask<ReadWriteTaskResult> processTask(DriveSlot drive, ReadWriteTask task, TaskCompletionSource<ReadWriteTaskResult> tcs, CancellationToken cancellationToken)
+    private async ValueTask<ReadWriteTaskResult> processFileActionAsync(DriveSlot drive, ReadWriteTask task, TaskCompletionSource<ReadWriteTaskResult> tcs, CancellationToken cancellationToken)
     {
         // Success stays false unless a branch sets it, so a cache rename or truncate whose file is
         // missing ends with an unsuccessful result and no exception.

@@ -14,10 +14,10 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using System.Threading.Tasks;
-using Tenray.ZoneTree;
-using Tenray.ZoneTree.Comparers;
-using Tenray.ZoneTree.Serializers;
-using Tenray.ZoneTree.Trees;
+using ZoneTree;
+using ZoneTree.Comparers;
+using ZoneTree.Serializers;
+
 using Tmds.Fuse;
 using Tmds.Linux;
 using ZalreLor.Library;
@@ -32,14 +32,14 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
     /// Renames a file on the tape that holds it, refreshes its descriptor from the tape
     /// and drops the old path from the file system tree.
     /// </summary>
-    private async ValueTask processTask(ReadWriteTask task, DriveSlot drive, ReadWriteTaskResult result, CancellationToken cancellationToken)
+    private async ValueTask renameFileOnTapeAsync(DriveSlot drive, ReadWriteTask task, TaskCompletionSource<ReadWriteTaskResult> tcs, ReadWriteTaskResult result, CancellationToken cancellationToken)
     {
         TapeInventoryInfo tape;
         lock (_tapes)
         {
             // Matching is by TapeId over all inventory entries; the first match wins, and no match
             // throws.
-            tape = _tapes.Values.FirstOrDefault(x => x.TapeId == task.TapeId)
+            tape = _tapes.Values.FirstOrDefault(x => x.Id == task.TapeId)
                 ?? throw new Exception(">" + task.TapeId + "< Tape not found");
         }
 

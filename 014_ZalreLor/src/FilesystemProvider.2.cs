@@ -20,12 +20,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using NLog;
 using Tmds.Fuse;
-using Tenray.ZoneTree;
-using Tmds.LibC;
+using ZoneTree;
+using Tmds.Linux;
 using System.Threading.Channels;
-using Tenray.ZoneTree.AbstractFileStream;
-using Tenray.ZoneTree.Options;
-using Tenray.ZoneTree.Serializers;
+using ZoneTree.AbstractFileStream;
+using ZoneTree.Options;
+using ZoneTree.Serializers;
 using ZalreLor.Cache;
 using ZalreLor.Copies;
 using ZalreLor.Integrity;
@@ -41,7 +41,6 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
     private readonly object _backfillLock = new();
     private readonly object _headerRepairLock = new();
     private readonly ConcurrentDictionary<ulong, string> _nodeToPath = new();
-    private readonly ConcurrentDictionary<ulong, CacheEntry> _cae = new();
     private readonly object _treeLock = new();
     /// <summary>
     /// _tapes is a concurrent dictionary, yet the methods here also lock on it. That way,
@@ -190,7 +189,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
 
         // Runs synchronously to completion before the admission check is installed and before any
         // loop starts.
-        StopAsync(manualUnmount: false, isClean: true).GetAwaiter().GetResult();
+        StopAsync(unloadTapes: false, resetLibrary: false).GetAwaiter().GetResult();
         // Set before the workers start, so queued tasks are checked by rejectTaskForOfflineTape
         // from the first take.
         _taskQueue.AdmissionCheck = rejectTaskForOfflineTape;

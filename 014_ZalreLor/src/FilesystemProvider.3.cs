@@ -16,7 +16,7 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text.Json;
 using NLog;
-using Tenray.ZoneTree;
+using ZoneTree;
 using Tmds.Fuse;
 using Tmds.Linux;
 using ZalreLor.Cache;
@@ -161,205 +161,12 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
          * get removed), hence CompleteAdding() + ForEachAsync over all
          * collected tapes.
          */
-        var skippedTapes = 0;
         // With no drive available the scan is skipped, and the tapes that needed it receive no id
         // in this method.
         if (tapesNeedingScan.Count > 0 && drives.Count > 0)
         {
-            var blockingTapeCollection = new BlockingCollection<LibrarySlot>();
-            foreach (var slot in tapesNeedingScan)
-                blockingTapeCollection.Add(slot, cancellationToken);
-            blockingTapeCollection.CompleteAdding();
-
-            // One worker per drive; each worker pulls tapes from the shared collection until it is
-            // exhausted, so a drive never works on two tapes at once.
-            await Parallel.ForEachAsync(drives, new ParallelOptions
-            {
-                CancellationToken = cancellationToken,
-                MaxDegreeOfParallelism = drives.Count
-            }, async (drive, _) =>
-            {
-                // IsCompleted becomes true only once adding has been completed and the collection
-                // is empty, which ends each worker's loop.
-                while (!blockingTapeCollection.IsCompleted)
-                {
-                    if (!blockingTapeCollection.TryTake(out var tape))
-                        continue;
-                    
-                    try
-                    {
-                        // A false result means the tape did not load. It is counted as skipped,
-                        // and the else branch below does not try to unload it.
-                        if (await drive.LoadTapeAsync(_controller, tape, cancellationToken))
-                        {
-                            StartupProgress.TapeScanStarted(tape.Label ?? $"page {tape.Page}");
-                            // ReadLabel returns the slot with the label read from the medium.
-                            // Later logging and the cache write use that label, not the one from
-                            // the slot list.
-                            tape = _controller.ReadLabel(tape, drive);
-                            await drive.Tape!.ReloadIndexesAsync(cancellationToken);
-                            
-                            /*
-                             * Load extra info about every file from corresponding ".idx" file
-                             */
-                            if (drive.Tape.MountingPoint != null)
-                            {
-                                var mountingPoint = drive.Tape.MountingPoint;
-                                // Each ".idx" file name is the basename that serves as the key in
-                                // the descriptor store and in the inventory cache.
-                                var indexFiles = Directory
-                                    .GetFiles(mountingPoint, "*.idx")
-                                    .Select(filePath => new
-                                    {
-                                        Name = Path.GetFileName(filePath),
-                                        Path = filePath
-                                    }).ToList();
-                                
-                                TapeInventoryInfo currentTapeInfo;
-                                lock (_tapes)
-                                {
-                                    // Ids are drawn in the order drives finish loading, not in
-                                    // slot order, so the id of a given tape can differ between
-                                    // startups.
-                                    var currentTapeIndex = (uint)tapeIdx++;
-                                    currentTapeInfo = new TapeInventoryInfo(currentTapeIndex, tape)
-                                    {
-                                        FreeSpace = drive.Tape.FreeSpace,
-                                        TotalSpace = drive.Tape.TotalSpace,
-                                        IsReadOnly = drive.Tape.LabelFile?.IsReadOnlyTape ?? false,
-                                    };
-                                    _tapes.TryAdd(currentTapeIndex, currentTapeInfo);
-                                }
-
-                                Log.Debug("StartAsync: Indexing tape {TapeLabel} (TapeId={TapeId}, Free={FreeSpace}, Total={TotalSpace}, ReadOnly={ReadOnly})...",
-                                    tape.Label,
-                                    currentTapeInfo.TapeId,
-                                    currentTapeInfo.FreeSpace,
-                                    currentTapeInfo.TotalSpace,
-                                    currentTapeInfo.IsReadOnly);
-                                
-                                var scanStopwatch = Stopwatch.StartNew();
-
-                                // Only descriptors that are not yet in the store are read from
-                                // tape. Example: 10 ".idx" files, 7 unknown, so knownFileCount is
-                                // 3.
-                                var currentlyDefinedFiles = indexFiles
-                                    .Where(f => !_fileDescriptorStore.ExistsInStore(f.Name))
-                                    .ToList();
-                                var knownFileCount = indexFiles.Count - currentlyDefinedFiles.Count;
-                                if (knownFileCount > 0)
-                                    Log.Info("StartAsync: tape {TapeLabel}: {KnownCount} of {Total} file descriptors already known — skipping re-read",
-                                        tape.Label, knownFileCount, indexFiles.Count);
-
-                                foreach (var fileInfo in currentlyDefinedFiles)
-                                {
-                                    // A file that cannot be read, or a descriptor without a path,
-                                    // is skipped and never enters the store or the tree.
-                                    var fileDescriptor = await TryReadFileDescriptorFileAsync(fileInfo.Path, cancellationToken);
-                                    if (fileDescriptor?.Path == null)
-                                        continue;
-
-                                    // The descriptor is stored before the tree node is created, so
-                                    // a node registered here always has a store entry under the
-                                    // same basename.
-                                    _fileDescriptorStore.SetEntry(fileInfo.Name, fileDescriptor);
-                                    registerDescriptorOnStartup(fileDescriptor, fileInfo.Name, currentTapeInfo.TapeId);
-                                }
-
-                                scanStopwatch.Stop();
-                                Log.Info("StartAsync: tape {TapeLabel}: {Count} file descriptors read in {Millis} ms",
-                                    tape.Label, currentlyDefinedFiles.Count,
-                                    (long)scanStopwatch.Elapsed.TotalMilliseconds);
-                                
-                                StartupProgress.TapeScanFinished(tape.Label ?? $"page {tape.Page}", tapesScanned: 1);
-
-                                /*
-                                 * Store validated basenames of this tape for the next start.
-                                 */
-                                if (!string.IsNullOrEmpty(tape.Label))
-                                {
-                                    try
-                                    {
-                                        // The record lists every ".idx" basename on the tape,
-                                        // including those skipped above as already known, together
-                                        // with the current tombstone set. Failures other than
-                                        // cancellation only log, and the tape is scanned again
-                                        // next time.
-                                        await _inventoryCache.PutAfterScanAsync(
-                                            tape.Label,
-                                            indexFiles.Select(f => f.Name),
-                                            _tombstones,
-                                            drive.Tape.FreeSpace,
-                                            drive.Tape.TotalSpace,
-                                            drive.Tape.LabelFile?.IsReadOnlyTape ?? false,
-                                            cancellationToken);
-                                    }
-                                    catch (Exception ex) when (ex is not OperationCanceledException)
-                                    {
-                                        Log.Warn(ex, "StartAsync: failed to cache inventory for tape {Label}",
-                                            tape.Label);
-                                    }
-                                }
-                            }
-                            else
-                            {
-                                Log.Warn($"StartAsync: Unable to determine mounting point of tape {tape.Label} (TapeId={tape.Page})");
-                            }
-
-                            // Unlock and unload failures are logged but do not count the tape as
-                            // skipped, because its descriptors were already registered by then.
-                            if (_controller.SupportsDriveLock)
-                            {
-                                try
-                                {
-                                    await _controller.UnLockDrive(drive, cancellationToken);
-                                }
-                                catch (Exception e)
-                                {
-                                    Log.Error(e, $"StartAsync: Unable to unlock drive {drive.Page} (TapeLabel={tape.Label}, TapeId={tape.Page})");
-                                }
-                            }
-                            
-                            try
-                            {
-                                await _controller.UnloadTape(drive, cancellationToken);
-                            }
-                            catch (Exception e)
-                            {
-                                Log.Error(e, $"StartAsync: Unable to unload tape '{tape.Label}' from drive {drive.Page}");
-                            }
-                        }
-                        else
-                        {
-                            Log.Warn($"StartAsync: Unable to load tape in drive {drive.Page}! Skip...");
-                            Interlocked.Increment(ref skippedTapes);
-                            StartupProgress.TapeScanFinished(tape.Label ?? $"page {tape.Page}", skipped: true);
-                        }
-                    } catch (Exception e)
-                    {
-                        Log.Error(e, $"StartAsync: Error while trying to load tape in drive {drive.Page}! Skip...");
-                        Interlocked.Increment(ref skippedTapes);
-                        StartupProgress.TapeScanFinished(tape.Label ?? $"page {tape.Page}", skipped: true);
-                        try
-                        {
-                            await drive.UnloadTapeAsync(_controller, cancellationToken);
-                        } catch (Exception) { }
-                    }
-                    finally
-                    {
-                        while (blockingTapeCollection.Count > 0)
-                        {
-                            if (blockingTapeCollection.TryTake(out var removedTape))
-                                Log.Debug($"StartAsync: Drive element removed from blocking collection (Label: {removedTape.Label}, Page: {removedTape.Page})");
-                            else
-                                await Task.Delay(50, cancellationToken);
-                        }
-                    }
-                }
-            });
-
-            // Read only after ForEachAsync has completed, so every Interlocked increment from the
-            // workers is visible.
+            // Ids continue from phase 1 and are drawn under the _tapes lock by the scan workers.
+            var skippedTapes = await scanTapesAsync(drives, tapesNeedingScan, () => (uint)tapeIdx++, cancellationToken);
             if (skippedTapes > 0)
                 Log.Warn("StartAsync: phase 2 complete — {Skipped} of {Total} scanned tapes were skipped (see errors above)",
                     skippedTapes, tapesNeedingScan.Count);
@@ -787,55 +594,6 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
         }
     }
     
-    public async Task StopAsync(bool resetLibrary = true, bool unloadTapes = true)
-    {
-        // The controller events are detached first, so no tape-installed, tape-removed or reset
-        // handler runs while the drives are being emptied.
-        _controller.OnTapeInstalled -= controllerOnOnTapeInstalled;
-        _controller.OnTapeRemoved -= controllerOnOnTapeRemoved;
-        _controller.OnReset -= controllerOnOnReset;
-        
-        /*
-         * Unload all drives
-         */
-        if (unloadTapes)
-        {
-            // Each drive is unlocked and then unloaded. A failure is logged and the loop moves on
-            // to the next drive.
-            foreach (var drive in _drives)
-            {
-                if (_controller.SupportsDriveLock)
-                {
-                    try
-                    {
-                        await _controller.UnLockDrive(drive);
-                        await drive.LockAsync(false);
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.Error(ex, $"StopAsync: Unable to unlock drive {drive.Page}");
-                    }
-                }
-                
-                try
-                {
-                    await drive.UnloadTapeAsync(_controller);
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, $"StopAsync: Unable to unload tape '{drive.Tape?.Label}' from drive {drive.Page}");
-                }
-            }
-            
-            // Drives are cleared only when they were unloaded; with unloadTapes false the list is
-            // kept.
-            _drives.Clear();   
-        }
-        
-        if (resetLibrary)
-            await _controller.ResetAsync();
-    }
-
     private static string pathToString(ReadOnlySpan<byte> path)
     {
         // Examples: "" and "." give "/", and "dir/file/" gives "/dir/file", so every tree key has

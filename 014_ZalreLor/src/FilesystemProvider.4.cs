@@ -13,9 +13,9 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using Tenray.ZoneTree;
-using Tenray.ZoneTree.Core;
-using Tenray.ZoneTree.Options;
+using ZoneTree;
+using ZoneTree.Core;
+using ZoneTree.Options;
 using Tmds.Fuse;
 using Tmds.Linux;
 using ZalreLor.Diagnostics;
@@ -288,7 +288,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
             // here; otherwise the callback passed in handles the result when it arrives.
             if (runBlockingTapeTask(
                     new ReadWriteTask { Action = EActionType.Delete, Path = supersededBasename, TapeId = supersededTapeId },
-                    "Release", pathStr, ReleaseCleanupTimeout, chainFailure: false,
+                    "Release", pathStr, ReleaseCleanupTimeout, withdrawOnTimeout: false,
                     cleanupFinished, out var cleanup) == EBlockingOutcome.Completed)
             {
                 cleanupFinished(cleanup);
@@ -321,7 +321,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
             if (runBlockingTapeTask(
                     new ReadWriteTask { Action = EActionType.Rename, Path = basename, NewPath = pathStr, TapeId = tapeId },
                     "Release", pathStr, ReleaseCleanupTimeout,
-                    chainFailure: false,
+                    withdrawOnTimeout: false,
                     self => Log.Info("Release: delayed descriptor reconciliation of {Path} finished (success={Success})",
                         pathStr, self.IsCompletedSuccessfully && self.Result.Success),
                     out var reconcile) == EBlockingOutcome.Completed)
@@ -429,11 +429,13 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
         }
         else
         {
+            // Declared outside the lock, because the tape rename below reads it after the lock.
+            FileNode node2;
             lock (_treeLock)
             {
                 // Checked again under the lock, since the node may have been removed or replaced
                 // after the first lookup.
-                if (!TryGetNode(pathStr, out var node2))
+                if (!TryGetNode(pathStr, out node2))
                     return -LibC.ENOENT;
 
                 if (pathExists(newPathStr))
@@ -541,7 +543,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
             // result is read from operationTask below.
             runBlockingTapeTask(
                 new ReadWriteTask { Action = EActionType.Rename, Path = oldTapePath, NewPath = newPathStr, TapeId = node2.TapeId },
-                "Rename", pathStr, null, chainFailure: false, null, out var operationTask);
+                "Rename", pathStr, null, withdrawOnTimeout: false, null, out var operationTask);
 
             ReadWriteTaskResult result;
             try
@@ -926,7 +928,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
                     // finishes after the wait is given up is still cleaned from the tree.
                     outcome = runBlockingTapeTask(
                         new ReadWriteTask { Action = EActionType.Delete, Path = partPath, TapeId = partTapeId },
-                        "Unlink", pathStr, left, chainFailure: true,
+                        "Unlink", pathStr, left, withdrawOnTimeout: true,
                         completion => latePartDeleteCompletion(completion, pathStr, part, partPath, partNodeId),
                         out deletePart);
                 }
@@ -960,7 +962,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
 
                 // Only parts that have their own tree node need removing from the tree.
                 if (partNodeId.HasValue)
-                    removeNodeAfterTapeDelete(part.Path, partNodeId.GetValueOrDefault(), partPath, chainFailure: true);
+                    removeNodeAfterTapeDelete(part.Path, partNodeId.GetValueOrDefault(), partPath, followRelocation: true);
 
                 partsRemoved++;
             }
@@ -979,7 +981,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
             // The file's copy is deleted after all of its parts, under the same budget.
             tapeOutcome = runBlockingTapeTask(
                 new ReadWriteTask { Action = EActionType.Delete, Path = tapePath, TapeId = node.TapeId },
-                "Unlink", pathStr, remaining, chainFailure: true,
+                "Unlink", pathStr, remaining, withdrawOnTimeout: true,
                 completion => lateUnlinkCompletion(completion, pathStr, nodeId, tapePath),
                 out operationTask);
         }
@@ -1010,7 +1012,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
                 // copy stays on tape.
                 Log.Warn("[Unlink] Physical delete impossible — tape {TapeId} is read-only; performing virtual delete of {Path} (physical file orphaned on tape)",
                     node.TapeId, pathStr);
-                removeNodeAfterTapeDelete(pathStr, nodeId, tapePath, chainFailure: true);
+                removeNodeAfterTapeDelete(pathStr, nodeId, tapePath, followRelocation: true);
                 return 0;
             }
 
@@ -1020,9 +1022,69 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
         }
 
         // Tape confirms deletion — now safe to remove from in-memory cache
-        removeNodeAfterTapeDelete(pathStr, nodeId, tapePath, chainFailure: true);
+        removeNodeAfterTapeDelete(pathStr, nodeId, tapePath, followRelocation: true);
         // Reached only after the tape confirmed the delete and the node was removed.
         return 0;
+    }
+
+    /// <summary>Time left of the unlink budget; zero or negative once it is spent.</summary>
+    private TimeSpan unlinkRemaining(Stopwatch budget) => UnlinkTimeout - budget.Elapsed;
+
+    /// <summary>
+    /// Outcome of the delete of a copy a newer write superseded. A failed delete on a read-only
+    /// tape (or a failed delete whose tape is now offline) is tombstoned so the copy does not
+    /// resurface at the next scan; any other failure leaves an orphan that is only reported.
+    /// </summary>
+    private void supersededCleanupFinished(Task<ReadWriteTaskResult> completion, string path, string oldBasename,
+        uint oldTapeId, string? oldLabel, bool oldReadOnly, string newBasename)
+    {
+        if (completion.IsCompletedSuccessfully && completion.Result.Success)
+        {
+            Log.Info("Release: superseded {OldBasename} of {Path} deleted from tape {OldTapeId}/{OldTapeLabel} (now {NewBasename})",
+                oldBasename, path, oldTapeId, oldLabel, newBasename);
+            return;
+        }
+
+        if ((completion.IsCompletedSuccessfully && completion.Result.IsReadOnlyTapeFailure) || oldReadOnly)
+        {
+            // deleteFileFromTapeAsync tombstones read-only failures itself; this covers the case
+            // where the delete never reached the tape.
+            if (!string.IsNullOrEmpty(oldLabel) && !_tombstones.Contains(Path.GetFileName(oldBasename)))
+                _tombstones.Add(Path.GetFileName(oldBasename), oldLabel);
+            Log.Warn("Release: superseded {OldBasename} of {Path} stays on read-only tape {OldTapeId}/{OldTapeLabel} — tombstoned",
+                oldBasename, path, oldTapeId, oldLabel);
+            return;
+        }
+
+        Log.Warn(completion.Exception?.GetBaseException(),
+            "Release: superseded {OldBasename} of {Path} could not be deleted from tape {OldTapeId}/{OldTapeLabel} — orphaned on tape; it is reported as a duplicate of {NewBasename} at the next scan",
+            oldBasename, path, oldTapeId, oldLabel, newBasename);
+        _health.RecordError("Release", oldLabel, null, $"superseded copy {oldBasename} of {path} orphaned on tape");
+    }
+
+    /// <summary>
+    /// The delayed completion of a part delete whose wait was given up: removes the part's node
+    /// once the tape delete has succeeded (or failed on a read-only tape).
+    /// </summary>
+    private void latePartDeleteCompletion(Task<ReadWriteTaskResult> completion, string pathStr, PartInfo part,
+        string partPath, ulong? partNodeId)
+    {
+        if (!completion.IsCompletedSuccessfully)
+        {
+            Log.Warn(completion.Exception?.GetBaseException(),
+                "Unlink: delayed delete of part {Part} of {Path} did not complete — the part stays", part.Path, pathStr);
+            return;
+        }
+
+        var result = completion.Result;
+        if (!result.Success && !result.IsReadOnlyTapeFailure)
+        {
+            Log.Warn("Unlink: delayed delete of part {Part} of {Path} failed — the part stays", part.Path, pathStr);
+            return;
+        }
+
+        if (partNodeId is { } nodeId && removeNodeAfterTapeDelete(part.Path, nodeId, partPath, followRelocation: false))
+            Log.Warn("Unlink: delayed delete of part {Part} of {Path} finished after the client got EIO", part.Path, pathStr);
     }
 
     /// <summary>
@@ -1051,9 +1113,9 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
             return;
         }
 
-        // chainFailure is false here, unlike the synchronous path. The message is logged only when
+        // followRelocation is false here, unlike the synchronous path. The message is logged only when
         // removeNodeAfterTapeDelete returns true.
-        if (removeNodeAfterTapeDelete(pathStr, nodeId, tapePath, chainFailure: false))
+        if (removeNodeAfterTapeDelete(pathStr, nodeId, tapePath, followRelocation: false))
         {
             Log.Warn("Unlink: delayed delete of {Path} ({Basename}) finished after the client got EIO — the file is gone now", pathStr, tapePath);
         }

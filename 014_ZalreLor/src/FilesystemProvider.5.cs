@@ -17,15 +17,13 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using NLog;
-using Tenray.ZoneTree;
-using Tenray.ZoneTree.Comparers;
-using Tenray.ZoneTree.Serializers;
+using ZoneTree;
+using ZoneTree.Comparers;
+using ZoneTree.Serializers;
 using Tmds.Fuse;
 using Tmds.Linux;
-using EldalinServerSDK.Extensions;
 using ZalreLor.Cache;
 using ZalreLor.Copies;
-using ZalreLor.Cli;
 using ZalreLor.Streams;
 using static Tmds.Linux.LibC;
 
@@ -402,7 +400,7 @@ public partial class FilesystemProvider : IFilesystemProvider
     {
         // Size is set outright here, so truncate can shrink a file. Write, by contrast, only ever
         // raises the size through Math.Max.
-        tryMutateNode(pathStr, nodeId, n => n.Size = (long)length);
+        tryMutateNode(pathStr, nodeId, (ref FileNode n) => n.Size = (long)length);
     }
 
     public int Write(ReadOnlySpan<byte> path, ulong offset, ReadOnlySpan<byte> buffer, ref FuseFileInfo fi)
@@ -433,7 +431,7 @@ public partial class FilesystemProvider : IFilesystemProvider
                 return -LibC.EIO;
             }
             // The size only grows: rewriting bytes inside the file leaves it unchanged.
-            tryMutateNode(pathStr, node.NodeId, n => n.Size = Math.Max(n.Size, lockEnd));
+            tryMutateNode(pathStr, node.NodeId, (ref FileNode n) => n.Size = Math.Max(n.Size, lockEnd));
             return buffer.Length;
         }
 
@@ -460,7 +458,7 @@ public partial class FilesystemProvider : IFilesystemProvider
         // For example, offset 8192 with 4096 bytes gives end 12288, and a node already at 20000
         // bytes stays at 20000.
         var end = (long)offset + buffer.Length;
-        tryMutateNode(pathStr, node.NodeId, n => n.Size = Math.Max(n.Size, end));
+        tryMutateNode(pathStr, node.NodeId, (ref FileNode n) => n.Size = Math.Max(n.Size, end));
         return buffer.Length;
     }
 
@@ -500,8 +498,8 @@ public partial class FilesystemProvider : IFilesystemProvider
             ? totalCapacityBytes / 4096UL
             : totalFreeBlocks;
 
-        statfs.f_bsize = 4096UL;
-        statfs.f_frsize = 4096UL;
+        statfs.f_bsize = (ulong_t)4096UL;
+        statfs.f_frsize = (ulong_t)4096UL;
         statfs.f_blocks = totalBlocks;
         statfs.f_bfree = totalFreeBlocks;
         statfs.f_bavail = totalFreeBlocks;

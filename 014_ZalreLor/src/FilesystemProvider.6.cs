@@ -11,8 +11,8 @@ using System.Buffers;
 using System.Text.Json;
 using NLog;
 using Tmds.Fuse;
-using Tmds.LibC;
-using static Tmds.LibC.Definitions;
+using Tmds.Linux;
+using static Tmds.Linux.LibC;
 using ZalreLor.Cache;
 using ZalreLor.Diagnostics;
 using ZalreLor.Integrity;
@@ -281,7 +281,7 @@ namespace ZalreLor
         // One fill per basename.
         // Outlives the open that triggered it: a consumer that stops reading still gets the file cached.
         private Task<bool> fillDataCacheAsync(string pathStr, string basename, long size, bool multiPart, CancellationToken ct = default)
-            => _dataCacheFills.GetOrAdd(basename, _ => new Lazy<Task<bool>>(() => Task.Run(async () =>
+            => _dataCacheFills.GetOrAdd(basename, key => new Lazy<Task<bool>>(() => Task.Run(async () =>
             {
                 // The entry is removed when the fill ends, whether it succeeds or fails, so a
                 // later miss can start a new fill. Lazy makes sure that when GetOrAdd races, only

@@ -1,24 +1,17 @@
 /*
  * Builds a point-in-time health report for the filesystem's tapes and drives by snapshotting
- * shared tape and drive state under their locks and then combining it with health ticks, drive
- * statuses from the controller and the task queue's scheduler snapshot. Tape entries are built
- * first, and drive entries then find their tape's entry by its list-file path. The overall status
- * is derived from the tape entries' severities and, when no tape is warning or critical, from the
- * recent health errors.
+ * shared tape and drive state under their locks and then combining it with the LTFS media health
+ * read after each load, drive statuses from the controller and the task queue's scheduler
+ * snapshot. The overall status is derived from the tape entries' severities and, when no tape is
+ * warning or critical, from the health errors of the recent window.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using Tmds.Fuse;
-using Tmds.Linux;
 using ZalreLor.Diagnostics;
 using ZalreLor.Library;
 using ZalreLor.Scheduling;
-using static Tmds.Linux.LibC;
-using static ZalreLor.NativeMethods;
 
 namespace ZalreLor
 {
@@ -29,101 +22,50 @@ namespace ZalreLor
         /// </summary>
         public HealthReport GetHealthReport()
         {
-            // One timestamp is used both to age the remaining-capacity readings and as the
-            // report's time.
             var now = DateTime.UtcNow;
 
             var readings = _health.Snapshot();
-            var errors   = _health.RecentErrors();
+            // Only errors of the recent window count towards the status and the report.
+            var errors = _health.RecentErrors().Where(e => now - e.TimeUtc <= RecentErrorWindow).ToList();
 
             TapeInventoryInfo[] tapes;
             lock (_tapes)
             {
-                // Copying under the lock lets the rest of the method run without holding it; tapes
-                // with no slot or a special slot are dropped, and ordinal label order keeps
-                // entries in a fixed order.
+                // Copying under the lock lets the rest of the method run without holding it;
+                // ordinal label order keeps entries in a fixed order.
                 tapes = _tapes.Values
-                    .Where(t => t.Slot?.IsSpecialTape == false)
-                    .OrderBy(t => t.Slot!.Label, StringComparer.Ordinal)
+                    .Where(t => t.Slot?.IsSpecialTape != true)
+                    .OrderBy(t => t.Slot?.Label ?? "", StringComparer.Ordinal)
                     .ToArray();
             }
 
             var tapeEntries = tapes.Select(t =>
             {
-                var tick = _health?.Tape(t.Slot!.Id);
-                
-                // Tapes with no recorded signals get default values, so their attempt count and
-                // repair fields come out empty.
-                var sig = _health?.Signals(t.Slot!.Id) ?? default;
-
-                long used;
-                var capacity = HealthLevel.StaticCapacity();
-                // The last reading is aged by the seconds since it was taken, scaled by the tape's
-                // speed multiplier; e.g. 1000 remaining, 20 s elapsed, multiplier 2 gives 1000 -
-                // 10 = 990.
-                var remaining = tick?.AsOf is { } at
-                    ? tick.Remaining - (now - at).TotalSeconds / t.SpeedMultiplier
-                    : tick?.Remaining;
-                if (remaining is { } rem)
-                {
-                    // Used bytes are capacity minus the aged remaining value, floored at zero so
-                    // an aged value above capacity cannot go negative.
-                    used = Math.Max((long)(capacity - rem), 0);
-                }
-                else if (HealthLevel.StaticFilledBytes(t.Slot!.Id) is { } filled)
-                {
-                    used = filled;
-                }
-                else
-                {
-                    used = 0;
-                }
-                
-                int useFillPercent;
-                // A capacity of zero or less would make the division meaningless, so fill is
-                // reported as 0%.
-                if (capacity <= 0)
-                {
-                    useFillPercent = 0;
-                }
-                else
-                {
-                    // The result is truncated and then capped at 100; e.g. 150 used of 400 gives
-                    // 37.
-                    useFillPercent = (int)(used * 100 / capacity);
-                    if (useFillPercent > 100)
-                    {
-                        useFillPercent = 100;
-                    }
-                }
-            
+                var label = t.Slot?.Label ?? "";
+                var health = readings.GetValueOrDefault(label);
+                var lastError = errors.LastOrDefault(e => e.Tape == label);
+                // An offline tape is a warning; otherwise the media health decides, and a tape not
+                // yet checked since the start is Unknown.
+                var severity = t.IsOffline ? EHealthSeverity.Warning : health?.Severity ?? EHealthSeverity.Unknown;
+                var problems = new List<string>(health?.Problems ?? []);
+                if (t.IsOffline) problems.Add("offline — not in the library");
                 return new TapeHealthEntry(
-                    Label: t.Slot!.Label ?? "",
-                    MountFile: FilesystemItem.Filelist(t.UidNumber, t.Slot!.Label) ?? "",
-                    DataFile:  FilesystemItem.Filedata(t.UidNumber, t.Slot!.Label) ?? "",
-                    ConfigUrl: string.IsNullOrEmpty(t.Slot.ConfigUrl) ? null : t.Slot.ConfigUrl,
-                    TapeKind: t.Slot.IsInbox ? "inbox" : null,
-                    ImportTotalBytes: t.Slot.IsInboxIdle
-                        ? t.Slot.DetailTotalBytes
-                        : t.Slot.IsInbox ? Math.Max(t.ImportTotalBytes, t.Slot.DetailTotalBytes) : null,
-                    ImportProcessedBytes: t.Slot.IsInbox ? t.Slot.ImportProcessedBytes : null,
-                    ImportPercent: t.Slot.IsInbox ? t.Slot.ImportPercent : null,
-                    ImportRunning: t.Slot.IsInbox ? t.Slot.ImportRunning : null,
-                    ImportCompleted: t.Slot.IsInbox ? t.Slot.ImportCompleted : null,
-                    ImportErrors: t.Slot.IsInbox ? t.Slot.ImportErrors : null,
-                    SpeedMultiplier: Math.Round(t.SpeedMultiplier, 3),
-                    EstimateFull: t.EstimateFull,
-                    IdentifiedAt: t.WhenIdentified.UtcDateTime,
-                    IdentifyAttempts: sig.Attempts,
-                    LastRepairAt: sig.LastRepairCompletedAt,
-                    LastRepairSeverity: sig.LastRepairSeverity?.ToString(),
-                    DriveProblems: t.DriveProblemCounts.Count == 0 ? null : new Dictionary<int, int>(t.DriveProblemCounts),
-                    UsedCapacityBytes: used,
-                    FilePercentage: tick?.FilePercentage,
-                    UsedCapacityPercent: useFillPercent,
-                    OperatorQueue: tick?.OperatorQueue,
-                    Severity: tick?.Severity.ToString() ?? EHealthSeverity.Ok.ToString()
-                );
+                    Label: label,
+                    TapeId: t.Id,
+                    Loaded: t.IsLoaded,
+                    ReadOnly: t.IsReadOnly,
+                    Draining: t.IsDraining,
+                    Severity: severity.ToString(),
+                    CheckedUtc: health?.CheckedUtc,
+                    AttributesAvailable: health?.AttributesAvailable ?? false,
+                    StorageAlert: health?.StorageAlertRaw,
+                    StorageAlertFlags: health?.StorageAlertFlags.Select(f => f.ToString()).ToList() ?? [],
+                    PermanentReadErrors: health?.PermanentReadErrors,
+                    PermanentWriteErrors: health?.PermanentWriteErrors,
+                    PreviousPermanentReadErrors: health?.PreviousPermanentReadErrors,
+                    PreviousPermanentWriteErrors: health?.PreviousPermanentWriteErrors,
+                    Problems: problems,
+                    LastError: lastError);
             }).ToList();
 
             var labels = GetTapeLabels();
@@ -134,7 +76,7 @@ namespace ZalreLor
             // null status.
             var source = (monitor != null ? (object)monitor.Inner : _controller) as IDriveStatusSource;
             IReadOnlyDictionary<int, DriveStatusReport> statuses =
-                source?.GetLastDriveStatuses().ToDictionary(s => s.DriveId)
+                source?.GetLastDriveStatuses().GroupBy(s => s.DriveId).ToDictionary(g => g.Key, g => g.Last())
                     ?? new Dictionary<int, DriveStatusReport>();
 
             var scheduler = _taskQueue.GetSnapshot().Drives.ToDictionary(d => d.DriveId);
@@ -143,40 +85,14 @@ namespace ZalreLor
             lock (_drives) drivesSnap = _drives.ToArray();
             var driveEntries = drivesSnap.OrderBy(d => d.Id).Select(d =>
             {
-                var status = statuses.GetValueOrDefault(d.Id);
-                var sched  = scheduler.GetValueOrDefault(d.Id);
-                // The drive's reported tape name is resolved through the label map to a tape id,
-                // then to the tape.
-                var tape   = status?.TapeName is { } tn && labels.TryGetValue(tn, out var uid)
-                    ? _tapes.GetValueOrDefault(uid) : null;
-                var tapeEntry = tape is null ? null
-                    : tapeEntries.FirstOrDefault(t => t.MountFile == FilesystemItem.Filelist(tape.UidNumber, tape.Slot!.Label));
-                // Reader work takes precedence over writer work for both the assigned and the
-                // running job.
-                var assigned = sched?.Reader.Assigned ?? sched?.Writer.Assigned;
-                var job = sched?.Reader.Running ?? sched?.Writer.Running;
+                var sched = scheduler.GetValueOrDefault(d.Id);
+                var loaded = sched?.LoadedTapeId is { } id ? labels.GetValueOrDefault(id, id.ToString()) : null;
                 return new DriveHealthEntry(
                     DriveId: d.Id,
-                    Path: d.Path,
-                    Loaded: d.Loaded,
-                    TapeName: status?.TapeName,
-                    Healthy: status?.Healthy,
-                    AssignedFile: assigned?.SearchPath ?? assigned?.RecallFilePath,
-                    AssignedAction: assigned?.GetType().Name,
-                    AssignedBytesTotal: (assigned as IFileBytes)?.BytesTotal > 0 ? ((IFileBytes)assigned).BytesTotal : null,
-                    ActiveFile: job?.SearchPath ?? job?.RecallFilePath,
-                ActiveAction: job?.GetType().Name,
-                ActiveBytesTotal: (job as IFileBytes)?.BytesTotal > 0 ? ((IFileBytes)job).BytesTotal : null,
-                BlockSize: tapeEntry?.BlockSize,
-                ZoneQueueDepths: sched is { } s ? new[] { s.Zone0Depth, s.Zone1Depth, s.Zone2Depth, s.Zone3Depth } : [0, 0, 0, 0],
-                ZoneStealThreshold: sched?.ZoneStealThreshold ?? 0,
-                AssignedWriteMbPerSec: tapeEntry?.WriteRateMbPerSec is { } wr && status?.Healthy == true && sched?.Writer.Assigned is not null ? wr : null,
-                ActiveWriteMbPerSec:   tapeEntry?.WriteRateMbPerSec is { } wr2 && status?.Healthy == true && sched?.Writer.Running  is not null ? wr2 : null,
-                AssignedReadMbPerSec: tapeEntry?.ReadRateMbPerSec  is { } rr  && status?.Healthy == true && sched?.Reader.Assigned is not null ? rr  : null,
-                ActiveReadMbPerSec:   tapeEntry?.ReadRateMbPerSec  is { } rr2 && status?.Healthy == true && sched?.Reader.Running  is not null ? rr2 : null,
-                Errors: status?.TaskError ?? new(),
-                Writable: status is { Writable: { } w } && w && d.IsWritable
-                );
+                    LoadedTape: loaded ?? (d.IsEmpty ? "" : d.Label),
+                    CurrentAction: sched?.CurrentAction ?? "",
+                    CurrentRunningSeconds: sched?.CurrentRunningSeconds,
+                    LastMtStatus: statuses.GetValueOrDefault(d.Id)!);
             }).ToList();
 
             // The minimum severity value across all tapes is taken, and an empty tape list counts
@@ -187,7 +103,7 @@ namespace ZalreLor
             {
                 EHealthSeverity.Critical => "critical",
                 EHealthSeverity.Warning  => "warning",
-                _ => errors.Any(e => e.Severity < HealthLevel.ExpectedWarning) ? "warning" : "ok"
+                _ => errors.Count > 0 ? "warning" : "ok"
             };
 
             return new HealthReport(now, status, tapeEntries, driveEntries, errors);

@@ -17,11 +17,11 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using NLog;
-using Tenray.ZoneTree;
-using Tenray.ZoneTree.AbstractFile;
-using Tenray.ZoneTree.Options;
+using ZoneTree;
+
+using ZoneTree.Options;
 using Tmds.Fuse;
-using Tmds.LibC;
+using Tmds.Linux;
 using ZalreLor.Cache;
 using ZalreLor.Copies;
 using ZalreLor.Library;
@@ -293,21 +293,21 @@ namespace ZalreLor
                 overview.Add(new TapeOverview(
                     Label: label,
                     TapeId: info.Id,
-                    Status: status,
+                    State: status,
                     IsOffline: info.IsOffline,
                     IsDraining: info.IsDraining,
                     IsReadOnly: info.IsReadOnly,
                     IsLoaded: info.IsLoaded,
                     SlotId: info.IsOffline ? null : info.Slot?.Id,
                     DriveId: driveByTapeId.TryGetValue(info.Id, out int drive) ? drive : null,
-                    TotalSpace: info.TotalSpace,
-                    FreeSpace: info.FreeSpace,
+                    TotalBytes: info.TotalSpace,
+                    FreeBytes: info.FreeSpace,
                     Files: files,
-                    Bytes: bytes,
-                    Tombstones: tombstones,
+                    LiveBytes: bytes,
+                    Parts: tombstones,
                     UnverifiedDescriptors: offline?.UnverifiedDescriptors,
                     MissingDescriptors: offline?.MissingDescriptors,
-                    ScannedLive: !info.IsOffline,
+                    CanRescan: !info.IsOffline,
                     ScannedAtUnix: scannedAtUnix));
             }
 
@@ -322,21 +322,21 @@ namespace ZalreLor
                 overview.Add(new TapeOverview(
                     Label: label,
                     TapeId: 0,
-                    Status: "unavailable",
+                    State: "unavailable",
                     IsOffline: false,
                     IsDraining: false,
                     IsReadOnly: false,
                     IsLoaded: false,
                     SlotId: null,
                     DriveId: null,
-                    TotalSpace: 0,
-                    FreeSpace: 0,
+                    TotalBytes: 0,
+                    FreeBytes: 0,
                     Files: 0,
-                    Bytes: 0,
-                    Tombstones: 0,
+                    LiveBytes: 0,
+                    Parts: 0,
                     UnverifiedDescriptors: null,
                     MissingDescriptors: null,
-                    ScannedLive: true,
+                    CanRescan: true,
                     ScannedAtUnix: null));
             }
 
@@ -609,7 +609,7 @@ namespace ZalreLor
                             if (_contentCache.Contains(file.Basename)) continue;
                             try
                             {
-                                byte[] content = await readTapeFileAsync(file.TapeId, file.Basename, token, fastForRepair: true);
+                                byte[] content = await readTapeFileAsync(file.TapeId, file.Basename, token, yieldsDrive: true);
                                 // Content is stored only when its length equals the node size and
                                 // Put accepts it. The descriptor's Sha256 is passed along, or null
                                 // when the store has no descriptor.

@@ -17,8 +17,7 @@ using System.Text.Json;
 using NLog;
 using Tmds.Fuse;
 using Tmds.Linux;
-using Tenray.ZoneTree;
-using EldalinServerSDK;
+using ZoneTree;
 using static Tmds.Linux.LibC;
 using ZalreLor.Cache;
 using ZalreLor.Copies;
@@ -347,7 +346,7 @@ public partial class FilesystemProvider : IFilesystemProvider, Tmds.Fuse.IFuseFi
 				// and contentKey need.
 				files.Add(new ScannedFile(
 					new CatalogFile(logicalPath, basename, info.Size, sourceTapes,
-						SourceTapesAvailable: sourceTapesAvailable),
+						TapesKnown: sourceTapesAvailable),
 					originalBasename,
 					info.TapeId,
 					info.IsPartialFileDescriptor));

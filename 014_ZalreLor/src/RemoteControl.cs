@@ -1076,8 +1076,8 @@ public class RemoteControl : IAsyncDisposable, IDisposable
 
             _log.Info("Flushing tape library...");
             await _filesystem.FlushAsync(cancellationToken);
-            // Runs after the explicit flush and asks the stop to flush and rescan as well.
-            await _filesystem.StopAsync(flush: true, rescanOnDispose: true);
+            // Runs after the explicit flush; the stop unloads the tapes and resets the library.
+            await _filesystem.StopAsync(unloadTapes: true, resetLibrary: true);
             _log.Info("Tape library flushed");
 
             State = ETapeFilesystemState.Unloaded;
@@ -1117,8 +1117,8 @@ public class RemoteControl : IAsyncDisposable, IDisposable
 
             // 3) Filesystem stop.
             try {
-                // Already flushed in step 2, so the stop itself neither flushes nor rescans.
-                await _filesystem.StopAsync(flush: false, rescanOnDispose: false);
+                // Already flushed in step 2; the stop neither unloads the tapes nor resets the library.
+                await _filesystem.StopAsync(unloadTapes: false, resetLibrary: false);
             } catch (Exception ex) {
                 _log.Warn(ex, "RemoteControl.DisposeAsync: stopping the tape filesystem failed");
             }

@@ -87,7 +87,7 @@ public static class RestorePlanner
                 0, d.Label, d.Offline, lane.Index, lane.DriveId, lane.Tapes,
                 NeedsLoad: needsLoad, NeedsUnload: unload,
                 d.Files, d.Objects, d.Bytes,
-                StartSeconds: Math.Round(start, 1), DurationSeconds: Math.Round(duration, 1),
+                StartSeconds: Math.Round(start, 1), ReadSeconds: Math.Round(duration, 1),
                 EndSeconds: Math.Round(start + duration, 1)));
             lane.Time = start + duration;
             lane.Loaded = d.Label;

@@ -37,7 +37,7 @@ public sealed class StartupProgress
     /// </summary>
     private readonly Dictionary<int, DriveState> _drives = new();
 
-    private EStartupPhase _phase = EStartupPhase.NotStarted;
+    private EStartupPhase _phase = EStartupPhase.Idle;
     private DateTimeOffset? _startedAt;
     /// <summary>
     /// Set at CacheComplete, so the ETA's per-tape average excludes cache reading time.

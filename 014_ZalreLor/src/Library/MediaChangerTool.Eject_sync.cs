@@ -83,6 +83,65 @@ public partial class MediaChangerTool
     }
 
     /// <summary>
+    /// Moves the cartridge of <paramref name="slot"/> into <paramref name="drive"/>, formats a blank
+    /// medium when auto-format is on, and mounts it (read-only first when asked). The drive status
+    /// taken before the mount is returned. On failure the tape is unloaded again.
+    /// </summary>
+    private async Task<(string MountPath, bool WasReadOnly, CommandOutput TapeDeviceStatus)> loadDriveCoreAsync(
+        DriveSlot drive, LibrarySlot slot, bool readOnly, CancellationToken cancellationToken)
+    {
+        if (!_changerMapping.TryGetValue(drive.Id, out var changerPath) || string.IsNullOrEmpty(changerPath))
+            throw new InvalidOperationException("Changer path not found");
+
+        await _changerLock.WaitAsync(cancellationToken);
+        try
+        {
+            Log.Info("LoadDriveAsync: loading tape {Label} from slot {SlotId} into drive {DriveId}", slot.Label, slot.Id, drive.Id);
+            await executeCommand("mtx", $"-f {_libraryDevice} load {slot.Id} {drive.Id}", cancellationToken);
+        }
+        finally
+        {
+            _changerLock.Release();
+        }
+
+        drive.IsEmpty = false;
+        drive.Label = slot.Label;
+        drive.OriginSlotId = slot.Id;
+
+        try
+        {
+            var status = await executeCommand(MtCommand, $"-f {changerPath} status", cancellationToken,
+                timeout: TimeSpan.FromSeconds(30), ignoreExitCode: true);
+            recordDriveStatus(drive.Id, changerPath, "after load", status);
+
+            if (_autoFormat && await probeMediumAsync(changerPath, cancellationToken) == ETapeMediumKind.Blank)
+            {
+                Log.Warn("LoadDriveAsync: tape {Label} in drive {DriveId} is blank — formatting it (autoFormat)", slot.Label, drive.Id);
+                await executeCommand("mkltfs", $"-s \"{slot.Label[..Math.Min(6, slot.Label.Length)]}\" -d {changerPath} -b {_blockSize} -f", cancellationToken);
+            }
+
+            string? mountPath = readOnly ? await tryMountReadOnlyAsync(drive, slot, changerPath, cancellationToken) : null;
+            bool wasReadOnly = mountPath is not null;
+            mountPath ??= await mountAsync(drive, slot, cancellationToken);
+            verifyMountedVolume(drive, slot, changerPath, mountPath);
+            return (mountPath, wasReadOnly, status);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "LoadDriveAsync: mounting tape {Label} in drive {DriveId} failed; unloading it again", slot.Label, drive.Id);
+            try
+            {
+                await UnloadDriveAsync(drive, CancellationToken.None);
+            }
+            catch (Exception unloadEx)
+            {
+                Log.Error(unloadEx, "LoadDriveAsync: recovery unload of drive {DriveId} failed", drive.Id);
+            }
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Tries a read-only LTFS mount of the loaded tape. On failure, cleans up what the failed mount left
     /// behind and returns null.
     /// </summary>

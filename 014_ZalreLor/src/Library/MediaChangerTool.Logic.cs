@@ -149,7 +149,7 @@ public partial class MediaChangerTool
         Log.Info("Release: waiting for ltfs {Pids} on {Path} (drive {DriveId}) to write its index and exit",
             string.Join(",", pids), changerPath, driveId);
 
-        var alive = pids.ToList();
+        IReadOnlyList<int> alive = pids.ToList();
         while (alive.Count > 0)
         {
             // remaining is counted from the start of the umount loop, so time spent unmounting

@@ -4,9 +4,7 @@
  * can change after creation.
  */
 using System.Threading.Tasks;
-using EldalinServerSDK.Tape;
 using ZalreLor.Library;
-using ZalreLor.Messages;
 
 namespace ZalreLor.Scheduling;
 

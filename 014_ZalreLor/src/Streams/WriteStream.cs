@@ -10,7 +10,6 @@
 using NLog;
 using System.Text;
 using System.Text.Json;
-using EldalinServer.SDK;
 using LogLevel = NLog.LogLevel;
 
 namespace ZalreLor.Streams;
