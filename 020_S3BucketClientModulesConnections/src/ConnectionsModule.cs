@@ -34,6 +34,7 @@ public sealed class ConnectionsModule : IModule
         services.AddSingleton<IConnectionImportSource, AwsCliImportSource>();
         services.AddSingleton<IConnectionImportSource, RcloneImportSource>();
         services.AddSingleton<IConnectionImportSource, CyberduckImportSource>();
+        services.AddSingleton<IConnectionImportSource, FileZillaImportSource>();
         services.AddSingleton(_ => ImportLocations.FromEnvironment());
         services.AddSingleton<ConnectionImportInteractor>();
 
