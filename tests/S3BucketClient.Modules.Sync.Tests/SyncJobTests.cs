@@ -1,5 +1,7 @@
 using System.Text;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.FileSystem.Contracts;
@@ -7,9 +9,11 @@ using S3BucketClient.Modules.Licensing.Contracts;
 using S3BucketClient.Modules.Sync.Application.Abstractions;
 using S3BucketClient.Modules.Sync.Application.DTO;
 using S3BucketClient.Modules.Sync.Application.Services;
+using S3BucketClient.Modules.Sync.Contracts;
 using S3BucketClient.Modules.Sync.Domain.Entities;
 using S3BucketClient.Modules.Sync.Domain.ValueObjects;
 using S3BucketClient.Modules.Sync.Resources;
+using S3BucketClient.Modules.Sync.UI.Tray;
 using S3BucketClient.Modules.Sync.UI.ViewModels;
 using ReactiveUI.Primitives;
 using S3BucketClient.Shared.UI;
@@ -190,6 +194,68 @@ public sealed class SyncJobTests(MotoServer moto) : IClassFixture<MotoServer>
         await engine.ResolveConflictAsync(job, "plan.txt", ConflictResolution.LocalWins, None);
         Assert.Equal("local edit", await RemoteTextAsync(services, connection, "/plan.txt"));
         Assert.Empty(await conflicts.GetAsync(job.Id, None));
+    }
+
+    [Fact]
+    public async Task CancelledRunStopsAndIsRecorded()
+    {
+        var catalog = new TestCatalog();
+        var connection = await moto.NewConnectionAsync(catalog);
+        var local = Host.NewFolder("local");
+        WriteLocal(local, "a.txt", "alpha");
+        await using var services = Host.Start(catalog);
+        var job = await services.GetRequiredService<SyncJobService>().SaveAsync(new SyncJob
+        {
+            Name = "Cancelled", LocalPath = local, ConnectionId = connection.ToString(), Mode = SyncMode.CopyLocalToRemote,
+        });
+        var runner = services.GetRequiredService<SyncJobRunner>();
+        // The run is cancelled (as the row's Cancel does) as soon as it shows up where the Browser watches runs.
+        services.GetRequiredService<ISyncRunMonitor>().RunStarted += (_, _) => runner.Cancel(job.Id);
+
+        var record = await runner.RunAsync(job.Id, SyncTrigger.Manual);
+
+        Assert.Equal(SyncRunOutcome.Cancelled, record!.Outcome);
+        Assert.Null(await RemoteEntryAsync(services, connection, "/a.txt"));
+        Assert.Equal(SyncRunOutcome.Cancelled, Assert.Single(await services.GetRequiredService<ISyncHistoryStore>().GetAsync(job.Id, None)).Outcome);
+        Assert.Empty(services.GetRequiredService<ISyncRunMonitor>().ActiveRuns);
+    }
+
+    [AvaloniaFact]
+    public async Task TrayListsTheJobsRunsOneAndPausesAll()
+    {
+        var catalog = new TestCatalog();
+        var connection = await moto.NewConnectionAsync(catalog);
+        var local = Host.NewFolder("local");
+        WriteLocal(local, "a.txt", "alpha");
+        await using var services = Host.Start(catalog);
+        var job = await services.GetRequiredService<SyncJobService>().SaveAsync(new SyncJob
+        {
+            Name = "Documents", LocalPath = local, ConnectionId = connection.ToString(), Mode = SyncMode.CopyLocalToRemote,
+        });
+        var tray = services.GetServices<ITrayContributor>().OfType<SyncTrayContributor>().Single();
+        await WaitUntil(() => tray.Status is not null);
+
+        var items = tray.BuildMenuItems().Cast<NativeMenuItem>().ToList();
+        Assert.Equal([Strings.TrayHeader, string.Format(Strings.TrayJob, "Documents", Strings.StatusNeverRun), Strings.PauseAll],
+            items.Select(item => item.Header));
+        ((INativeMenuItemExporterEventsImplBridge)items[1]).RaiseClicked();
+        var history = services.GetRequiredService<ISyncHistoryStore>();
+        await WaitUntil(() => history.GetAsync(job.Id, None).GetAwaiter().GetResult().Count == 1);
+        Assert.Equal("alpha", await RemoteTextAsync(services, connection, "/a.txt"));
+
+        ((INativeMenuItemExporterEventsImplBridge)items[2]).RaiseClicked();
+        Assert.True(services.GetRequiredService<SyncScheduler>().AreAllPaused);
+    }
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
     }
 
     /// <summary>A free copy job, a second one beyond the free limit and a two-way one, as saved earlier under a license.</summary>

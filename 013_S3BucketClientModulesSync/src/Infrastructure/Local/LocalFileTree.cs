@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using S3BucketClient.Modules.Sync.Application.Abstractions;
 using S3BucketClient.Modules.Sync.Application.DTO;
@@ -15,8 +16,9 @@ public sealed class LocalFileTreeFactory : ILocalFileTreeFactory
 
 /// <summary>
 /// The local side of a job: a plain folder. Relative paths use '/'; none may leave the root.
-/// Deletions asked to go to the trash go to the desktop trash (the freedesktop.org trash under
-/// XDG_DATA_HOME, ~/.Trash on macOS); where there is none they are skipped with a warning.
+/// Deletions asked to go to the trash go to the desktop trash (the Windows recycle bin, the
+/// freedesktop.org trash under XDG_DATA_HOME, ~/.Trash on macOS); where there is none they are
+/// skipped with a warning.
 /// </summary>
 public sealed class LocalFileTree : ILocalFileTree
 {
@@ -205,10 +207,14 @@ public sealed class LocalFileTree : ILocalFileTree
     /// </summary>
     private static void MoveToTrash(string fullPath, string relativePath, bool isDirectory)
     {
-        var trash = TrashDirectory() ?? throw new SyncSkipException(Strings.RecycleBinUnavailable);
+        var trash = OperatingSystem.IsWindows() ? "" : TrashDirectory() ?? throw new SyncSkipException(Strings.RecycleBinUnavailable);
         try
         {
-            if (OperatingSystem.IsMacOS())
+            if (OperatingSystem.IsWindows())
+            {
+                MoveToRecycleBin(fullPath);
+            }
+            else if (OperatingSystem.IsMacOS())
             {
                 Directory.CreateDirectory(trash);
                 var target = UniqueName(Path.GetFileName(fullPath), name => Path.Exists(Path.Combine(trash, name)));
@@ -227,11 +233,48 @@ public sealed class LocalFileTree : ILocalFileTree
         if (Path.Exists(fullPath)) throw new SyncSkipException(string.Format(Strings.RecycleBinFailed, relativePath));
     }
 
+    /// <summary>
+    /// The Windows recycle bin, through the shell's delete with undo, without any dialog. A failure
+    /// comes back as an IOException carrying the shell's error code (32 when the file is in use).
+    /// </summary>
+    private static void MoveToRecycleBin(string fullPath)
+    {
+        var operation = new ShFileOperation
+        {
+            Function = 3, // FO_DELETE
+            // The list of paths ends with a second NUL; the marshaller adds the first.
+            From = fullPath + "\0",
+            // FOF_SILENT | FOF_NOCONFIRMATION | FOF_ALLOWUNDO | FOF_NOERRORUI
+            Flags = 0x0004 | 0x0010 | 0x0040 | 0x0400,
+        };
+        var result = SHFileOperation(ref operation);
+        if (result != 0 || operation.AnyOperationsAborted)
+        {
+            throw new IOException($"The shell could not move {fullPath} to the recycle bin ({result}).", unchecked((int)0x80070000) | (result & 0xFFFF));
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct ShFileOperation
+    {
+        public nint Window;
+        public uint Function;
+        public string From;
+        public string? To;
+        public ushort Flags;
+        [MarshalAs(UnmanagedType.Bool)] public bool AnyOperationsAborted;
+        public nint NameMappings;
+        public string? ProgressTitle;
+    }
+
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    private static extern int SHFileOperation(ref ShFileOperation operation);
+
     private static bool IsLockedException(Exception exception) => exception is IOException io && IsLocked(io);
 
     /// <summary>
     /// The trash folder of this desktop: $XDG_DATA_HOME/Trash (default ~/.local/share/Trash) on
-    /// freedesktop.org systems, ~/.Trash on macOS, none on Windows.
+    /// freedesktop.org systems, ~/.Trash on macOS (Windows uses the recycle bin instead).
     /// </summary>
     private static string? TrashDirectory()
     {
