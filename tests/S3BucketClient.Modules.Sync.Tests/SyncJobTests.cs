@@ -240,7 +240,12 @@ public sealed class SyncJobTests(MotoServer moto) : IClassFixture<MotoServer>
             items.Select(item => item.Header));
         ((INativeMenuItemExporterEventsImplBridge)items[1]).RaiseClicked();
         var history = services.GetRequiredService<ISyncHistoryStore>();
-        await WaitUntil(() => history.GetAsync(job.Id, None).GetAwaiter().GetResult().Count == 1);
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while ((await history.GetAsync(job.Id, None)).Count == 0)
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the run.");
+            await Task.Delay(20);
+        }
         Assert.Equal("alpha", await RemoteTextAsync(services, connection, "/a.txt"));
 
         ((INativeMenuItemExporterEventsImplBridge)items[2]).RaiseClicked();
