@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
@@ -16,6 +14,7 @@ using S3BucketClient.Modules.FileSystem;
 using S3BucketClient.Modules.Licensing;
 using S3BucketClient.Shared.UI;
 using S3BucketClient.Shared.UI.Dialogs;
+using S3BucketClient.Tests.Shared;
 
 [assembly: AvaloniaTestApplication(typeof(S3BucketClient.Modules.Browser.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -141,35 +140,9 @@ internal sealed class MotoServer : IDisposable
 
     public MotoServer()
     {
-        using (var listener = new TcpListener(IPAddress.Loopback, 0))
-        {
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
-        _process = Process.Start(new ProcessStartInfo("moto_server", ["-H", "127.0.0.1", "-p", Port.ToString()])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (true)
-        {
-            try
-            {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, Port);
-                break;
-            }
-            catch (SocketException) when (DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(100);
-            }
-        }
+        Port = LocalServers.FreePort();
+        _process = LocalServers.Start(new ProcessStartInfo("moto_server", ["-H", "127.0.0.1", "-p", Port.ToString()]));
+        LocalServers.WaitForPort(_process, Port, 60);
     }
 
     public int Port { get; }
@@ -194,9 +167,7 @@ internal sealed class MotoServer : IDisposable
     public void Dispose()
     {
         _http.Dispose();
-        _process.Kill(entireProcessTree: true);
-        _process.WaitForExit();
-        _process.Dispose();
+        LocalServers.Stop(_process);
     }
 }
 
@@ -207,37 +178,11 @@ internal sealed class SftpServer : IDisposable
 
     public SftpServer(string directory)
     {
-        using (var listener = new TcpListener(IPAddress.Loopback, 0))
-        {
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
-        var start = new ProcessStartInfo("rclone", ["serve", "sftp", directory, "--addr", $"127.0.0.1:{Port}", "--user", "user", "--pass", "secret"])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
+        Port = LocalServers.FreePort();
+        var start = new ProcessStartInfo("rclone", ["serve", "sftp", directory, "--addr", $"127.0.0.1:{Port}", "--user", "user", "--pass", "secret"]);
         start.Environment["RCLONE_CONFIG"] = directory + ".rclone.conf";
-        _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (true)
-        {
-            try
-            {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, Port);
-                break;
-            }
-            catch (SocketException) when (DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(100);
-            }
-        }
+        _process = LocalServers.Start(start);
+        LocalServers.WaitForPort(_process, Port, 30);
     }
 
     public int Port { get; }
@@ -248,10 +193,5 @@ internal sealed class SftpServer : IDisposable
             Sftp = new SftpOptions("127.0.0.1", Port, "user", SftpAuthMode.Password, "secret", null, null, ""),
         };
 
-    public void Dispose()
-    {
-        _process.Kill(entireProcessTree: true);
-        _process.WaitForExit();
-        _process.Dispose();
-    }
+    public void Dispose() => LocalServers.Stop(_process);
 }

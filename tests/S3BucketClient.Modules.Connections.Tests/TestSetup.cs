@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
@@ -16,6 +14,7 @@ using S3BucketClient.Shared.Persistence;
 using S3BucketClient.Shared.Security;
 using S3BucketClient.Shared.UI;
 using S3BucketClient.Shared.UI.Dialogs;
+using S3BucketClient.Tests.Shared;
 
 [assembly: AvaloniaTestApplication(typeof(S3BucketClient.Modules.Connections.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -122,13 +121,6 @@ internal static class Host
         return output.Result;
     }
 
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
     private sealed class Screen : IScreen
     {
         public RoutingState Router { get; } = new();
@@ -151,40 +143,14 @@ internal sealed class MotoServer : IDisposable
 
     public MotoServer()
     {
-        Port = Host.FreePort();
-        _process = Process.Start(new ProcessStartInfo("moto_server", ["-H", "127.0.0.1", "-p", Port.ToString()])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (true)
-        {
-            try
-            {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, Port);
-                break;
-            }
-            catch (SocketException) when (DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(100);
-            }
-        }
+        Port = LocalServers.FreePort();
+        _process = LocalServers.Start(new ProcessStartInfo("moto_server", ["-H", "127.0.0.1", "-p", Port.ToString()]));
+        LocalServers.WaitForPort(_process, Port, 30);
     }
 
     public int Port { get; }
 
     public string Url => $"http://127.0.0.1:{Port}";
 
-    public void Dispose()
-    {
-        _process.Kill(entireProcessTree: true);
-        _process.WaitForExit(TimeSpan.FromSeconds(10));
-        _process.Dispose();
-    }
+    public void Dispose() => LocalServers.Stop(_process, TimeSpan.FromSeconds(10));
 }
