@@ -14,6 +14,8 @@ using S3BucketClient.Shared.UI.Dialogs;
 
 [assembly: AvaloniaTestApplication(typeof(S3BucketClient.Host.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// ReactiveUI's main-thread scheduler is process-wide, so every test shares one dispatcher.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace S3BucketClient.Host.Tests;
 

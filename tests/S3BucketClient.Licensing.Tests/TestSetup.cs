@@ -13,6 +13,8 @@ using S3BucketClient.Shared.UI.Dialogs;
 
 [assembly: AvaloniaTestApplication(typeof(S3BucketClient.Licensing.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// ReactiveUI's main-thread scheduler is process-wide, so every test shares one dispatcher.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace S3BucketClient.Licensing.Tests;
 

@@ -18,6 +18,8 @@ using S3BucketClient.Tests.Shared;
 
 [assembly: AvaloniaTestApplication(typeof(S3BucketClient.Modules.Browser.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// ReactiveUI's main-thread scheduler is process-wide, so every test shares one dispatcher.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace S3BucketClient.Modules.Browser.Tests;
 
