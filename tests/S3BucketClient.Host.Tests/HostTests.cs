@@ -18,6 +18,7 @@ using S3BucketClient.Modules.Settings.UI.Views;
 using S3BucketClient.Modules.Sync.UI.ViewModels;
 using S3BucketClient.Shared.Persistence;
 using S3BucketClient.Shared.UI.Dialogs;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Host.Tests;
 
@@ -46,7 +47,7 @@ public sealed class HostTests
 
         window.FindControl<ListBox>("MenuList")!.SelectedItem = shell.MenuEntries[^1];
         var host = window.FindControl<RoutedViewHost>("PageHost")!;
-        await TestEnvironment.WaitUntil(() => host.GetVisualDescendants().OfType<SettingsView>().Any());
+        await TestUi.WaitUntil(() => host.GetVisualDescendants().OfType<SettingsView>().Any());
         Assert.IsType<SettingsViewModel>(shell.Router.NavigationStack[^1]);
     }
 
@@ -55,7 +56,7 @@ public sealed class HostTests
     {
         ShowShell();
 
-        await TestEnvironment.WaitUntil(() => TestEnvironment.Questions.Count > 0);
+        await TestUi.WaitUntil(() => TestEnvironment.Questions.Count > 0);
         Assert.Equal(Strings.UpdateAvailableTitle, TestEnvironment.Questions[0].Title);
         Assert.Contains("v99.0.0", TestEnvironment.Questions[0].Message);
     }
@@ -69,7 +70,7 @@ public sealed class HostTests
         var page = App.Services.GetRequiredService<SettingsViewModel>();
         var window = new Window { Content = new SettingsView { ViewModel = page } };
         window.Show();
-        await TestEnvironment.WaitUntil(() => File.Exists(AppPaths.SettingsFilePath));
+        await TestUi.WaitUntil(() => File.Exists(AppPaths.SettingsFilePath));
         var wasCloseToTray = page.IsCloseToTray;
 
         page.IsCloseToTray = !wasCloseToTray;
@@ -87,7 +88,7 @@ public sealed class HostTests
         var reopened = App.Services.GetRequiredService<SettingsViewModel>();
         var second = new Window { Content = new SettingsView { ViewModel = reopened } };
         second.Show();
-        await TestEnvironment.WaitUntil(() => reopened.IsCloseToTray != wasCloseToTray);
+        await TestUi.WaitUntil(() => reopened.IsCloseToTray != wasCloseToTray);
         second.Close();
     }
 

@@ -7,7 +7,6 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI.Avalonia.Splat;
 using S3BucketClient.Shared.UI.Dialogs;
@@ -97,17 +96,5 @@ internal static class TestEnvironment
             }
         });
         return prefix;
-    }
-
-    /// <summary>Runs the UI thread's queue until <paramref name="condition"/> holds (or fails after 10 s).</summary>
-    public static async Task WaitUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
     }
 }

@@ -13,6 +13,7 @@ using S3BucketClient.Modules.Licensing.UI.ViewModels;
 using S3BucketClient.Modules.Licensing.UI.Views;
 using S3BucketClient.Shared.UI;
 using S3BucketClient.Shared.UI.Dialogs;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Licensing.Tests;
 
@@ -34,7 +35,7 @@ public sealed class LicensingTests
         var window = new Window { Content = view };
         window.Show();
 
-        await Licensing.WaitUntil(() => section.License.StatusText != string.Empty);
+        await TestUi.WaitUntil(() => section.License.StatusText != string.Empty);
 
         Assert.Equal("License", section.Header);
         Assert.Equal(LicenseState.Unlicensed, section.License.State);
@@ -53,7 +54,7 @@ public sealed class LicensingTests
         section.License.LicenseKeyInput = "ABCD-1234-EFGH-5678";
 
         section.License.ActivateCommand.Execute().Subscribe();
-        await Licensing.WaitUntil(() => section.License.ErrorMessage is not null);
+        await TestUi.WaitUntil(() => section.License.ErrorMessage is not null);
 
         Assert.Equal(StandInReason, section.License.ErrorMessage);
         Assert.Equal("ABCD-1234-EFGH-5678", section.License.LicenseKeyInput);
@@ -134,7 +135,7 @@ public sealed class LicensingTests
         });
 
         Section(services).License.BuyCommand.Execute().Subscribe();
-        await Licensing.WaitUntil(() => opened is not null);
+        await TestUi.WaitUntil(() => opened is not null);
 
         Assert.Equal(new Uri("https://purchase.invalid/"), opened);
     }

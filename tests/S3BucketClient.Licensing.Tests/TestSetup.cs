@@ -72,14 +72,4 @@ internal static class Licensing
         module.RegisterViews(services);
         return services.BuildServiceProvider();
     }
-
-    public static async Task WaitUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
-            await Task.Delay(10);
-        }
-    }
 }

@@ -10,6 +10,7 @@ using S3BucketClient.Modules.Browser.UI.ViewModels;
 using S3BucketClient.Modules.Browser.UI.Views;
 using S3BucketClient.Modules.Licensing.Contracts;
 using S3BucketClient.Shared.UI;
+using S3BucketClient.Tests.Shared;
 using Avalonia.Headless.XUnit;
 
 namespace S3BucketClient.Modules.Browser.Tests;
@@ -44,7 +45,7 @@ public sealed class BrowserJobTests
         var browser = services.GetRequiredService<BrowserViewModel>();
         await Host.Run(browser.LoadConnectionsCommand);
         var session = new Session(moto, services, browser);
-        await Host.WaitUntil(() => browser.SelectedRemoteTab is { IsReady: true, IsBusy: false, Entries.Count: > 0 }, "the bucket listing");
+        await TestUi.WaitUntil(() => browser.SelectedRemoteTab is { IsReady: true, IsBusy: false, Entries.Count: > 0 }, "the bucket listing");
         return session;
     }
 
@@ -57,7 +58,7 @@ public sealed class BrowserJobTests
     }
 
     private static Task AllOperationsDone(BrowserViewModel browser, int count) =>
-        Host.WaitUntil(() => browser.Operations.Visible.Count == count && browser.Operations.Visible.All(operation => operation.IsFinished), "the operations");
+        TestUi.WaitUntil(() => browser.Operations.Visible.Count == count && browser.Operations.Visible.All(operation => operation.IsFinished), "the operations");
 
     [AvaloniaFact]
     public async Task BrowsesBucketFoldersInTheTwoPaneView()
@@ -76,7 +77,7 @@ public sealed class BrowserJobTests
         view.DataContext = session.Browser;
         var window = new Window { Content = view, Width = 1200, Height = 800 };
         window.Show();
-        await Host.WaitUntil(() => view.GetVisualDescendants().OfType<FilePaneView>().Count() == 2, "both panes");
+        await TestUi.WaitUntil(() => view.GetVisualDescendants().OfType<FilePaneView>().Count() == 2, "both panes");
         var remoteList = view.GetVisualDescendants().OfType<FilePaneView>()
             .Single(pane => pane.DataContext is RemotePaneViewModel).FindControl<ListBox>("FileList")!;
         Assert.Equal(2, remoteList.ItemCount);
@@ -96,7 +97,7 @@ public sealed class BrowserJobTests
         var browser = services.GetRequiredService<BrowserViewModel>();
         await Host.Run(browser.LoadConnectionsCommand);
         var remote = browser.SelectedRemoteTab!;
-        await Host.WaitUntil(() => remote is { IsReady: true, IsBusy: false } && remote.Entries.Count > 0, "the server listing");
+        await TestUi.WaitUntil(() => remote is { IsReady: true, IsBusy: false } && remote.Entries.Count > 0, "the server listing");
 
         Assert.Equal(["projects"], Names(remote));
         await remote.NavigateAsync("/projects");
@@ -119,7 +120,7 @@ public sealed class BrowserJobTests
         Assert.NotNull(session.Browser.DescribeDrop(upload));
         await session.Browser.DropAsync(upload);
         await AllOperationsDone(session.Browser, 1);
-        await Host.WaitUntil(() => Names(session.Remote).Contains("upload.txt"), "the uploaded file");
+        await TestUi.WaitUntil(() => Names(session.Remote).Contains("upload.txt"), "the uploaded file");
 
         // Dragging the remote row onto a local folder downloads it.
         var target = Host.NewFolder();
@@ -155,7 +156,7 @@ public sealed class BrowserJobTests
         Select(remote, "renamed.txt");
         await Host.Run(remote.DeleteCommand);
         await AllOperationsDone(session.Browser, 1);
-        await Host.WaitUntil(() => !Names(remote).Contains("renamed.txt"), "the deleted file to go");
+        await TestUi.WaitUntil(() => !Names(remote).Contains("renamed.txt"), "the deleted file to go");
     }
 
     [AvaloniaFact]
@@ -286,7 +287,7 @@ public sealed class BrowserJobTests
         var release = new TaskCompletionSource();
         session.Browser.Operations.Enqueue(OperationKind.Upload, "a", "b", _ => Task.FromResult(1L),
             async (_, _) => await release.Task);
-        await Host.WaitUntil(() => session.Browser.Operations.HasRunning, "the transfer");
+        await TestUi.WaitUntil(() => session.Browser.Operations.HasRunning, "the transfer");
 
         var participant = session.Services.GetRequiredService<IShutdownParticipant>();
         Assert.Same(session.Browser, participant);

@@ -6,6 +6,7 @@ using S3BucketClient.Modules.Browser.Resources;
 using S3BucketClient.Modules.Browser.UI.ViewModels;
 using S3BucketClient.Modules.FileSystem.Contracts;
 using S3BucketClient.Modules.Sync.Contracts;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.Browser.Tests;
 
@@ -280,7 +281,7 @@ public sealed class OperationsQueueTests
 
         done.DoneBytes = 50;
         done.Raise();
-        await Host.WaitUntil(() => doneRow.Percentage == 25, "the progress");
+        await TestUi.WaitUntil(() => doneRow.Percentage == 25, "the progress");
         Assert.True(doneRow.IsRunning);
 
         done.IsFinished = true;
@@ -288,7 +289,7 @@ public sealed class OperationsQueueTests
         failed.IsFinished = failed.IsFailed = true;
         failed.Message = "refused";
         failed.Raise();
-        await Host.WaitUntil(() => doneRow.IsSucceeded && failedRow.IsFailed, "the outcomes");
+        await TestUi.WaitUntil(() => doneRow.IsSucceeded && failedRow.IsFailed, "the outcomes");
         Assert.Equal("refused", failedRow.Message);
 
         var running = new Run();

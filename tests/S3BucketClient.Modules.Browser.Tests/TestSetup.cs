@@ -67,7 +67,7 @@ internal static class Host
             .Build());
         services.AddSingleton<MainWindowAccessor>();
         services.AddSingleton<DialogService>();
-        services.AddSingleton<IScreen, Screen>();
+        services.AddSingleton<IScreen, TestScreen>();
         services.AddSingleton<IBucketConnectionCatalog>(catalog);
         // The user trusts a new server's key, as at the Connections module's prompt.
         services.AddSingleton<IServerTrustPrompt, TrustingPrompt>();
@@ -86,90 +86,11 @@ internal static class Host
         return provider;
     }
 
-    public static async Task WaitUntil(Func<bool> condition, string what = "condition")
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
-            // Lets posted UI work run while the test waits.
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-    }
-
     public static Task Run<T>(ReactiveCommand<RxVoid, T> command) => command.Execute().ToTask();
 
     private sealed class TrustingPrompt : IServerTrustPrompt
     {
         public Task<bool> ConfirmAsync(ServerIdentity identity, CancellationToken cancellationToken) => Task.FromResult(true);
-    }
-
-    private sealed class Screen : IScreen
-    {
-        public RoutingState Router { get; } = new();
-    }
-}
-
-/// <summary>Saved connections: the catalog the Connections module provides in the program.</summary>
-internal sealed class TestCatalog : IBucketConnectionCatalog
-{
-    private readonly List<(BucketConnectionSummary Summary, BucketEndpoint Endpoint)> _connections = [];
-
-    public BucketConnectionSummary Add(BucketEndpoint endpoint)
-    {
-        var summary = new BucketConnectionSummary(BucketConnectionId.New(), endpoint.ConnectionName, endpoint.Provider,
-            endpoint.BucketName, endpoint.RootPrefix, endpoint.ServiceUrl ?? "");
-        _connections.Add((summary, endpoint));
-        return summary;
-    }
-
-    public Task<IReadOnlyList<BucketConnectionSummary>> GetSummariesAsync(CancellationToken cancellationToken = default) =>
-        Task.FromResult<IReadOnlyList<BucketConnectionSummary>>(_connections.Select(item => item.Summary).ToList());
-
-    public Task<BucketConnectionSummary?> FindAsync(string idOrName, CancellationToken cancellationToken) =>
-        Task.FromResult(_connections.Select(item => item.Summary).FirstOrDefault(summary => summary.Name == idOrName));
-
-    public Task<BucketEndpoint> ResolveEndpointAsync(BucketConnectionId id, CancellationToken cancellationToken) =>
-        Task.FromResult(_connections.Single(item => item.Summary.Id == id).Endpoint);
-}
-
-/// <summary>A local S3 server (moto) on a free loopback port, stopped when disposed.</summary>
-internal sealed class MotoServer : IDisposable
-{
-    private readonly Process _process;
-    private readonly HttpClient _http = new();
-
-    public MotoServer()
-    {
-        Port = LocalServers.FreePort();
-        _process = LocalServers.Start(new ProcessStartInfo("moto_server", ["-H", "127.0.0.1", "-p", Port.ToString()]));
-        LocalServers.WaitForPort(_process, Port, 60);
-    }
-
-    public int Port { get; }
-
-    public string Url => $"http://127.0.0.1:{Port}";
-
-    public BucketEndpoint Endpoint(string bucket) =>
-        new("local s3", StorageProvider.S3Compatible, Url, "us-east-1", bucket, "", ForcePathStyle: true,
-            AccessKeyId: "test", SecretAccessKey: "test");
-
-    /// <summary>moto takes unsigned requests, so plain HTTP makes the test data.</summary>
-    public async Task CreateBucketAsync(string bucket)
-    {
-        (await _http.PutAsync($"{Url}/{bucket}", null)).EnsureSuccessStatusCode();
-    }
-
-    public async Task PutAsync(string bucket, string key, string text)
-    {
-        (await _http.PutAsync($"{Url}/{bucket}/{key}", new StringContent(text))).EnsureSuccessStatusCode();
-    }
-
-    public void Dispose()
-    {
-        _http.Dispose();
-        LocalServers.Stop(_process);
     }
 }
 

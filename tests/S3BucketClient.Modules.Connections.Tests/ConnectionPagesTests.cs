@@ -12,6 +12,7 @@ using S3BucketClient.Modules.Connections.UI.ViewModels;
 using S3BucketClient.Modules.Licensing.Contracts;
 using S3BucketClient.Shared.Security;
 using S3BucketClient.Shared.UI.Dialogs;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.Connections.Tests;
 
@@ -32,7 +33,7 @@ public sealed class ConnectionPagesTests
         var router = services.GetRequiredService<IScreen>().Router;
         var before = router.NavigationStack.Count;
         command.Execute().Subscribe();
-        await Host.WaitUntil(() => router.NavigationStack.Count > before);
+        await TestUi.WaitUntil(() => router.NavigationStack.Count > before);
         var editor = (ConnectionEditViewModel)router.NavigationStack[^1];
         editor.Activator.Activate();
         return editor;
@@ -50,7 +51,7 @@ public sealed class ConnectionPagesTests
             null, "AWS", StorageProvider.AmazonS3, "", "eu-west-1", "", "", null, "", ""), CancellationToken.None);
 
         var list = await OpenList(services);
-        await Host.WaitUntil(() => list.Connections.Count == 3);
+        await TestUi.WaitUntil(() => list.Connections.Count == 3);
 
         Assert.Equal(["Anon FTP", "AWS", "minio"], list.Connections.Select(row => row.Name));
         Assert.Equal((Strings.HomeFolder, Strings.Anonymous), (list.Connections[0].BucketDisplay, list.Connections[0].CredentialsDisplay));
@@ -73,10 +74,10 @@ public sealed class ConnectionPagesTests
             context.SetOutput(true);
         });
         var list = await OpenList(services);
-        await Host.WaitUntil(() => list.Connections.Count == 1);
+        await TestUi.WaitUntil(() => list.Connections.Count == 1);
 
         list.Connections[0].DeleteCommand.Execute().Subscribe();
-        await Host.WaitUntil(() => list.Connections.Count == 0);
+        await TestUi.WaitUntil(() => list.Connections.Count == 0);
 
         Assert.Equal(string.Format(Strings.DeleteMessage, "Old"), asked!.Message);
         Assert.True(asked.IsDestructive);
@@ -109,9 +110,9 @@ public sealed class ConnectionPagesTests
         // secret box stays empty.
         list.Activator.Deactivate();
         list.Activator.Activate();
-        await Host.WaitUntil(() => list.Connections.Count == 1);
+        await TestUi.WaitUntil(() => list.Connections.Count == 1);
         var edit = await OpenEditor(services, list.Connections[0].EditCommand);
-        await Host.WaitUntil(() => edit.Name == "Local MinIO");
+        await TestUi.WaitUntil(() => edit.Name == "Local MinIO");
         Assert.Equal(Strings.SecretPlaceholderKeep, edit.SecretPlaceholder);
         edit.RootPrefix = "2025";
         await edit.SaveCommand.Execute().ToTask();
@@ -165,7 +166,7 @@ public sealed class ConnectionPagesTests
     {
         using var services = Host.Start();
         var editor = await OpenEditor(services, (await OpenList(services)).AddConnectionCommand);
-        await Host.WaitUntil(() => !editor.CanCreateEncryption);
+        await TestUi.WaitUntil(() => !editor.CanCreateEncryption);
         editor.Name = "Sealed";
         editor.Provider = StorageProvider.MinIO;
         editor.ServiceUrl = "http://127.0.0.1:9000";

@@ -3,6 +3,7 @@ using S3BucketClient.Modules.Connections.Application.DTO;
 using S3BucketClient.Modules.Connections.Application.Interactors;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.Connections.Resources;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.Connections.Tests;
 

@@ -72,7 +72,7 @@ internal static class Host
         services.AddSingleton<MainWindowAccessor>();
         services.AddSingleton<DialogService>();
         services.AddSingleton<ISecretStore>(_ => SecretStoreFactory.Create());
-        services.AddSingleton<IScreen, Screen>();
+        services.AddSingleton<IScreen, TestScreen>();
         // Registered by the file-system module in the program; the jobs tested here never call them.
         services.AddSingleton<IConnectionTester, Unused>();
         services.AddSingleton<IBucketLister, Unused>();
@@ -90,16 +90,6 @@ internal static class Host
             Path.Combine(Home, ".config"),
             _ => null));
         return services.BuildServiceProvider();
-    }
-
-    public static async Task WaitUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
-            await Task.Delay(10);
-        }
     }
 
     /// <summary>Runs a tool and returns its standard output; a non-zero exit fails the test.</summary>
@@ -121,11 +111,6 @@ internal static class Host
         return output.Result;
     }
 
-    private sealed class Screen : IScreen
-    {
-        public RoutingState Router { get; } = new();
-    }
-
     private sealed class Unused : IConnectionTester, IBucketLister
     {
         public Task<ConnectionTestReport> TestAsync(ConnectionTestRequest request, CancellationToken cancellationToken) =>
@@ -134,23 +119,4 @@ internal static class Host
         public Task<IReadOnlyList<string>> ListBucketNamesAsync(BucketEndpoint endpoint, CancellationToken cancellationToken) =>
             throw new NotSupportedException();
     }
-}
-
-/// <summary>A local S3 server (moto) on a free loopback port, stopped when disposed.</summary>
-internal sealed class MotoServer : IDisposable
-{
-    private readonly Process _process;
-
-    public MotoServer()
-    {
-        Port = LocalServers.FreePort();
-        _process = LocalServers.Start(new ProcessStartInfo("moto_server", ["-H", "127.0.0.1", "-p", Port.ToString()]));
-        LocalServers.WaitForPort(_process, Port, 30);
-    }
-
-    public int Port { get; }
-
-    public string Url => $"http://127.0.0.1:{Port}";
-
-    public void Dispose() => LocalServers.Stop(_process, TimeSpan.FromSeconds(10));
 }

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using S3BucketClient.Modules.Connections.Contracts;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.FileSystem.Tests;
 
@@ -24,7 +25,7 @@ public sealed class ConnectionTestJobTests
         Assert.False(refused.Succeeded);
         Assert.Equal(2, refused.Steps.ToList().FindIndex(step => step.Status == ConnectionTestStatus.Failed));
 
-        var unreachable = good with { Sftp = good.Sftp! with { Port = LocalServer.FreePort() } };
+        var unreachable = good with { Sftp = good.Sftp! with { Port = LocalServers.FreePort() } };
         var unanswered = await tester.TestAsync(new ConnectionTestRequest(unreachable, url => url) { TrustPrompt = trust }, CancellationToken.None);
         Assert.False(unanswered.Succeeded);
         Assert.Equal(0, unanswered.Steps.ToList().FindIndex(step => step.Status == ConnectionTestStatus.Failed));

@@ -8,6 +8,7 @@ using S3BucketClient.Modules.FileSystem.Application.Encryption;
 using S3BucketClient.Modules.FileSystem.Application.Services;
 using S3BucketClient.Modules.FileSystem.Contracts;
 using S3BucketClient.Modules.Licensing.Contracts;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.FileSystem.Tests;
 

@@ -3,6 +3,7 @@ using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.FileSystem.Contracts;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.FileSystem.Tests;
 
@@ -16,28 +17,6 @@ internal static class TestSetup
         Directory.CreateDirectory(data);
         Environment.SetEnvironmentVariable("S3BC_DATA_DIR", data);
     }
-}
-
-/// <summary>Saved connections for the tests: the catalog the Connections module would provide.</summary>
-internal sealed class TestCatalog : IBucketConnectionCatalog
-{
-    private readonly Dictionary<BucketConnectionId, BucketEndpoint> _endpoints = new();
-
-    public BucketConnectionId Add(BucketEndpoint endpoint)
-    {
-        var id = BucketConnectionId.New();
-        _endpoints[id] = endpoint;
-        return id;
-    }
-
-    public Task<IReadOnlyList<BucketConnectionSummary>> GetSummariesAsync(CancellationToken cancellationToken = default)
-        => throw new NotSupportedException();
-
-    public Task<BucketConnectionSummary?> FindAsync(string idOrName, CancellationToken cancellationToken)
-        => throw new NotSupportedException();
-
-    public Task<BucketEndpoint> ResolveEndpointAsync(BucketConnectionId id, CancellationToken cancellationToken)
-        => Task.FromResult(_endpoints[id]);
 }
 
 /// <summary>Answers the trust question the way a user at the dialog would, and counts the questions.</summary>

@@ -1,6 +1,5 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.FileSystem.Tests;
 
@@ -20,13 +19,6 @@ public sealed class LocalServer : IAsyncDisposable
 
     /// <summary>The folder the server serves or stores in.</summary>
     public string Directory { get; }
-
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     public static string NewDirectory()
     {
@@ -52,60 +44,29 @@ public sealed class LocalServer : IAsyncDisposable
 
     private static async Task<LocalServer> StartAsync(string program, Func<int, string, string[]> arguments)
     {
-        var port = FreePort();
+        var port = LocalServers.FreePort();
         var directory = NewDirectory();
-        var info = new ProcessStartInfo(program)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-        };
-        foreach (var argument in arguments(port, directory))
-            info.ArgumentList.Add(argument);
-        info.Environment["RCLONE_CONFIG"] = Path.Combine(directory + ".rclone.conf");
+        var info = new ProcessStartInfo(program, arguments(port, directory));
+        info.Environment["RCLONE_CONFIG"] = directory + ".rclone.conf";
         info.Environment["RCLONE_CACHE_DIR"] = directory + ".rclone-cache";
 
-        var process = Process.Start(info) ?? throw new InvalidOperationException($"{program} did not start.");
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
+        var process = LocalServers.Start(info);
         var server = new LocalServer(process, port, directory);
-
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (DateTime.UtcNow < deadline)
-        {
-            if (process.HasExited)
-                throw new InvalidOperationException($"{program} exited with {process.ExitCode}.");
-            try
-            {
-                using var client = new TcpClient();
-                await client.ConnectAsync(IPAddress.Loopback, port);
-                return server;
-            }
-            catch (SocketException)
-            {
-                await Task.Delay(200);
-            }
-        }
-
-        await server.DisposeAsync();
-        throw new TimeoutException($"{program} did not listen on {port}.");
-    }
-
-    public async ValueTask DisposeAsync()
-    {
         try
         {
-            if (!_process.HasExited)
-            {
-                _process.Kill();
-                await _process.WaitForExitAsync();
-            }
+            await LocalServers.WaitForPortAsync(process, port, 60, 200);
+            return server;
         }
-        finally
+        catch
         {
-            _process.Dispose();
+            await server.DisposeAsync();
+            throw;
         }
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        LocalServers.Stop(_process);
+        return ValueTask.CompletedTask;
     }
 }

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using S3BucketClient.Modules.FileSystem.Contracts;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.FileSystem.Tests;
 

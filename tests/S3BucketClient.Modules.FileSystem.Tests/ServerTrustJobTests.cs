@@ -3,6 +3,7 @@ using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.FileSystem.Application.Abstractions;
 using S3BucketClient.Modules.FileSystem.Contracts;
 using S3BucketClient.Modules.FileSystem.Infrastructure.Remote;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.FileSystem.Tests;
 

@@ -24,6 +24,7 @@ using S3BucketClient.Modules.Mounting.UI.Tray;
 using S3BucketClient.Modules.Mounting.UI.ViewModels;
 using S3BucketClient.Shared.Persistence;
 using S3BucketClient.Shared.UI;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.Mounting.Tests;
 
@@ -52,7 +53,7 @@ public sealed class MountingTests
         view.ViewModel = viewModel;
         var window = new Window { Content = view };
         window.Show();
-        await TestSetup.WaitUntil(() => viewModel.AllAdapters.Count == 5 && viewModel.AutoMounts.Count == 1);
+        await TestUi.WaitUntil(() => viewModel.AllAdapters.Count == 5 && viewModel.AutoMounts.Count == 1);
 
         Assert.Equal(["fuse", "webdav", "winfsp", "fuse-t", "macfuse"], viewModel.AllAdapters.Select(adapter => adapter.Name));
         Assert.All(viewModel.AllAdapters.Where(adapter => adapter.Name is "winfsp" or "fuse-t" or "macfuse"), adapter => Assert.False(adapter.IsAvailable));
@@ -75,7 +76,7 @@ public sealed class MountingTests
         var state = Assert.Single(services.GetRequiredService<AutoMountService>().States);
         Assert.Equal(AutoMountStatus.Failed, state.Status);
         Assert.Contains(LicenseFeatures.ActivationHint, state.Error);
-        await TestSetup.WaitUntil(() => viewModel.AutoMounts is [{ IsFailed: true }]);
+        await TestUi.WaitUntil(() => viewModel.AutoMounts is [{ IsFailed: true }]);
 
         var tray = services.GetRequiredService<ITrayContributor>();
         Assert.Equal("No bucket mounted. · Automount — 1 failed.", tray.Status);
@@ -138,7 +139,7 @@ public sealed class MountingTests
 
         var webDav = services.GetServices<IMountAdapter>().OfType<WebDavMountAdapter>().Single();
         Assert.StartsWith("http://127.0.0.1:", webDav.SuggestMountPoint("x"));
-        await Assert.ThrowsAsync<ArgumentException>(() => webDav.MountAsync(new NoFileSystem(), new MountRequest("http://example.com:8080/", "x"), None));
+        await Assert.ThrowsAsync<ArgumentException>(() => webDav.MountAsync(new FakeFileSystem(() => { }), new MountRequest("http://example.com:8080/", "x"), None));
 
         Assert.Equal("http://127.0.0.1:8080/", MountsViewModel.ToUri("http://127.0.0.1:8080/")!.ToString());
         Assert.Equal("file:///mnt/photos", MountsViewModel.ToUri("/mnt/photos")!.ToString());
@@ -152,9 +153,10 @@ public sealed class MountingTests
     [Fact]
     public async Task FuseAdapterServesBucketAtMountPoint()
     {
-        await using var moto = await Moto.StartAsync("fuse-data");
+        using var moto = new MotoServer();
+        await moto.CreateBucketAsync("fuse-data");
         var catalog = new TestCatalog();
-        var id = catalog.Add(Harness.S3Endpoint(moto, "fuse-data"));
+        var id = catalog.Add(moto.Endpoint("fuse-data"));
         await using var services = Harness.Build(catalog);
         var adapter = services.GetServices<IMountAdapter>().OfType<FuseMountAdapter>().Single();
         Assert.SkipUnless(File.Exists("/dev/fuse"), "/dev/fuse is missing here.");
@@ -205,9 +207,10 @@ public sealed class MountingTests
     [Fact]
     public async Task WebDavAdapterServesBucketOnLoopback()
     {
-        await using var moto = await Moto.StartAsync("dav-data");
+        using var moto = new MotoServer();
+        await moto.CreateBucketAsync("dav-data");
         var catalog = new TestCatalog();
-        var id = catalog.Add(Harness.S3Endpoint(moto, "dav-data"));
+        var id = catalog.Add(moto.Endpoint("dav-data"));
         await using var services = Harness.Build(catalog);
         var adapter = services.GetServices<IMountAdapter>().OfType<WebDavMountAdapter>().Single();
         await using var fileSystem = await services.GetRequiredService<IBucketFileSystemFactory>().OpenAsync(id, readOnly: false, None);
@@ -304,31 +307,5 @@ public sealed class MountingTests
         var buffer = new byte[entry.Size];
         await fileSystem.ReadRangeAsync(path, 0, buffer, None);
         return Encoding.UTF8.GetString(buffer);
-    }
-
-    /// <summary>A file system no call should reach: the mount is refused before it is used.</summary>
-    private sealed class NoFileSystem : IBucketFileSystem
-    {
-        public string VolumeLabel => "none";
-        public bool IsReadOnly => true;
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-        public Task<FileSystemEntry?> GetEntryAsync(string path, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<IReadOnlyList<FileSystemEntry>> ListDirectoryAsync(string path, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<FileHandle> OpenFileAsync(string path, FileOpenOptions options, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public FileSystemEntry GetOpenFileEntry(FileHandle handle) => throw new NotSupportedException();
-        public Task<int> ReadAsync(FileHandle handle, long offset, Memory<byte> buffer, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<int> WriteAsync(FileHandle handle, long offset, ReadOnlyMemory<byte> data, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task SetLengthAsync(FileHandle handle, long length, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task FlushAsync(FileHandle handle, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task CloseAsync(FileHandle handle, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task CreateDirectoryAsync(string path, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task DeleteFileAsync(string path, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task DeleteDirectoryAsync(string path, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task MoveAsync(string sourcePath, string destinationPath, bool replaceExisting, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<ObjectAccessControl> GetAccessControlAsync(string path, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task SetAccessControlAsync(string path, ObjectAccessControl accessControl, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<IReadOnlyDictionary<string, string>> GetMetadataAsync(string path, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task SetMetadataAsync(string path, IReadOnlyDictionary<string, string> metadata, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<ShareLink> CreateShareLinkAsync(string path, ShareLinkRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
     }
 }

@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using Amazon.Runtime;
-using Amazon.S3;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Media;
@@ -62,48 +59,6 @@ internal static class TestSetup
         Directory.CreateDirectory(path);
         return path;
     }
-
-    public static async Task WaitUntil(Func<bool> condition, int seconds = 20)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-    }
-}
-
-/// <summary>Saved connections for the tests: the catalog the Connections module would provide.</summary>
-internal sealed class TestCatalog : IBucketConnectionCatalog
-{
-    private readonly Dictionary<BucketConnectionId, BucketEndpoint> _endpoints = new();
-
-    public BucketConnectionId Add(BucketEndpoint endpoint)
-    {
-        var id = BucketConnectionId.New();
-        _endpoints[id] = endpoint;
-        return id;
-    }
-
-    public Task<IReadOnlyList<BucketConnectionSummary>> GetSummariesAsync(CancellationToken cancellationToken = default) =>
-        Task.FromResult<IReadOnlyList<BucketConnectionSummary>>(_endpoints.Select(pair => Summary(pair.Key, pair.Value)).ToList());
-
-    public Task<BucketConnectionSummary?> FindAsync(string idOrName, CancellationToken cancellationToken) =>
-        Task.FromResult(_endpoints.Where(pair => pair.Key.ToString() == idOrName || pair.Value.ConnectionName == idOrName)
-            .Select(pair => Summary(pair.Key, pair.Value)).FirstOrDefault());
-
-    public Task<BucketEndpoint> ResolveEndpointAsync(BucketConnectionId id, CancellationToken cancellationToken) =>
-        Task.FromResult(_endpoints[id]);
-
-    private static BucketConnectionSummary Summary(BucketConnectionId id, BucketEndpoint endpoint) =>
-        new(id, endpoint.ConnectionName, endpoint.Provider, endpoint.BucketName, endpoint.RootPrefix, endpoint.ServiceUrl ?? "");
-}
-
-internal sealed class TestScreen : IScreen
-{
-    public RoutingState Router { get; } = new();
 }
 
 /// <summary>Keeps every log entry, so a test can count what a service reported.</summary>
@@ -159,41 +114,5 @@ internal static class Harness
         }
 
         return services.BuildServiceProvider();
-    }
-
-    public static BucketEndpoint S3Endpoint(Moto moto, string bucket) =>
-        new("local s3", StorageProvider.S3Compatible, $"http://127.0.0.1:{moto.Port}", "us-east-1", bucket, "", ForcePathStyle: true, AccessKeyId: "test", SecretAccessKey: "test");
-}
-
-/// <summary>moto_server on a free loopback port with one bucket, stopped on dispose.</summary>
-internal sealed class Moto : IAsyncDisposable
-{
-    private readonly Process _process;
-
-    private Moto(Process process, int port)
-    {
-        _process = process;
-        Port = port;
-    }
-
-    public int Port { get; }
-
-    public static async Task<Moto> StartAsync(string bucket)
-    {
-        var port = LocalServers.FreePort();
-        var process = LocalServers.Start(new ProcessStartInfo("moto_server", ["-H", "127.0.0.1", "-p", port.ToString()]));
-        var moto = new Moto(process, port);
-        await LocalServers.WaitForPortAsync(process, port, 60, 200);
-
-        using var s3 = new AmazonS3Client(new BasicAWSCredentials("test", "test"),
-            new AmazonS3Config { ServiceURL = $"http://127.0.0.1:{port}", ForcePathStyle = true, AuthenticationRegion = "us-east-1" });
-        await s3.PutBucketAsync(bucket);
-        return moto;
-    }
-
-    public ValueTask DisposeAsync()
-    {
-        LocalServers.Stop(_process);
-        return ValueTask.CompletedTask;
     }
 }

@@ -9,6 +9,7 @@ using S3BucketClient.Modules.Sync.Contracts;
 using S3BucketClient.Modules.Sync.Resources;
 using S3BucketClient.Modules.Sync.UI.Views;
 using S3BucketClient.Shared.UI;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.Sync.Tests;
 
@@ -30,9 +31,9 @@ public sealed class SyncEditorTests(MotoServer moto) : IClassFixture<MotoServer>
 
         var closed = services.GetRequiredService<ISyncJobLauncher>().OpenEditorAsync(new SyncJobSeed(connection, "/docs"), CancellationToken.None);
         SyncJobEditorWindow? editor = null;
-        await WaitUntil(() => (editor = owner.OwnedWindows.OfType<SyncJobEditorWindow>().SingleOrDefault()) is not null);
+        await TestUi.WaitUntil(() => (editor = owner.OwnedWindows.OfType<SyncJobEditorWindow>().SingleOrDefault()) is not null);
         var form = editor!.ViewModel!;
-        await WaitUntil(() => form.SelectedConnection is not null);
+        await TestUi.WaitUntil(() => form.SelectedConnection is not null);
         var boxes = editor.GetVisualDescendants().OfType<TextBox>().ToList();
         Assert.Contains(boxes, box => box.Text == "/docs");
 
@@ -47,22 +48,11 @@ public sealed class SyncEditorTests(MotoServer moto) : IClassFixture<MotoServer>
         form.ExcludeText = "*.tmp";
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(("Documents", local), (form.Name, form.LocalPath));
-        await WaitUntil(() => form.ExclusionCountText == string.Format(Strings.ExclusionCount, 1, 2));
+        await TestUi.WaitUntil(() => form.ExclusionCountText == string.Format(Strings.ExclusionCount, 1, 2));
 
         await form.SaveCommand.Execute().ToTask();
-        await WaitUntil(() => closed.IsCompleted);
+        await TestUi.WaitUntil(() => closed.IsCompleted);
         var job = Assert.Single(await services.GetRequiredService<SyncJobService>().GetAllAsync(CancellationToken.None));
         Assert.Equal((connection.ToString(), "/docs", local, "*.tmp"), (job.ConnectionId, job.RemotePath, job.LocalPath, Assert.Single(job.ExcludePatterns)));
-    }
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
     }
 }

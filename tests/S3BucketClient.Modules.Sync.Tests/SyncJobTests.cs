@@ -1,7 +1,6 @@
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.FileSystem.Contracts;
@@ -17,6 +16,7 @@ using S3BucketClient.Modules.Sync.UI.Tray;
 using S3BucketClient.Modules.Sync.UI.ViewModels;
 using ReactiveUI.Primitives;
 using S3BucketClient.Shared.UI;
+using S3BucketClient.Tests.Shared;
 
 namespace S3BucketClient.Modules.Sync.Tests;
 
@@ -233,7 +233,7 @@ public sealed class SyncJobTests(MotoServer moto) : IClassFixture<MotoServer>
             Name = "Documents", LocalPath = local, ConnectionId = connection.ToString(), Mode = SyncMode.CopyLocalToRemote,
         });
         var tray = services.GetServices<ITrayContributor>().OfType<SyncTrayContributor>().Single();
-        await WaitUntil(() => tray.Status is not null);
+        await TestUi.WaitUntil(() => tray.Status is not null);
 
         var items = tray.BuildMenuItems().Cast<NativeMenuItem>().ToList();
         Assert.Equal([Strings.TrayHeader, string.Format(Strings.TrayJob, "Documents", Strings.StatusNeverRun), Strings.PauseAll],
@@ -250,17 +250,6 @@ public sealed class SyncJobTests(MotoServer moto) : IClassFixture<MotoServer>
 
         ((INativeMenuItemExporterEventsImplBridge)items[2]).RaiseClicked();
         Assert.True(services.GetRequiredService<SyncScheduler>().AreAllPaused);
-    }
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
     }
 
     /// <summary>A free copy job, a second one beyond the free limit and a two-way one, as saved earlier under a license.</summary>

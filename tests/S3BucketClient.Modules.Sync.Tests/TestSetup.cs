@@ -1,7 +1,4 @@
-using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using Amazon.Runtime;
-using Amazon.S3;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -74,7 +71,7 @@ internal static class Host
         services.AddSingleton<MainWindowAccessor>();
         services.AddSingleton<DialogService>();
         services.AddSingleton<INotificationService, WindowNotificationService>();
-        services.AddSingleton<IScreen, Screen>();
+        services.AddSingleton<IScreen, TestScreen>();
         foreach (var module in new Shared.Modularity.IModule[] { new LicensingModule(), new FileSystemModule(), new SyncModule() })
         {
             module.RegisterServices(services);
@@ -90,71 +87,16 @@ internal static class Host
         Directory.CreateDirectory(path);
         return path;
     }
-
-    private sealed class Screen : IScreen
-    {
-        public RoutingState Router { get; } = new();
-    }
 }
 
-/// <summary>Saved connections: the catalog the Connections module would provide.</summary>
-public sealed class TestCatalog : IBucketConnectionCatalog
+/// <summary>Connections to new buckets on the local S3 server.</summary>
+internal static class MotoConnections
 {
-    private readonly Dictionary<BucketConnectionId, BucketEndpoint> _endpoints = new();
-
-    public BucketConnectionId Add(BucketEndpoint endpoint)
-    {
-        var id = BucketConnectionId.New();
-        _endpoints[id] = endpoint;
-        return id;
-    }
-
-    public Task<IReadOnlyList<BucketConnectionSummary>> GetSummariesAsync(CancellationToken cancellationToken = default) =>
-        Task.FromResult<IReadOnlyList<BucketConnectionSummary>>(_endpoints
-            .Select(pair => new BucketConnectionSummary(pair.Key, pair.Value.ConnectionName, pair.Value.Provider, pair.Value.BucketName, pair.Value.RootPrefix, pair.Value.ServiceUrl ?? ""))
-            .ToList());
-
-    public async Task<BucketConnectionSummary?> FindAsync(string idOrName, CancellationToken cancellationToken) =>
-        (await GetSummariesAsync(cancellationToken)).FirstOrDefault(summary => summary.Id.ToString() == idOrName || summary.Name == idOrName);
-
-    public Task<BucketEndpoint> ResolveEndpointAsync(BucketConnectionId id, CancellationToken cancellationToken) =>
-        Task.FromResult(_endpoints[id]);
-}
-
-/// <summary>A local S3 server (moto) on a free loopback port for the whole test class, stopped when disposed.</summary>
-public sealed class MotoServer : IAsyncLifetime
-{
-    private Process? _process;
-
-    public int Port { get; private set; }
-
-    public string Url => $"http://127.0.0.1:{Port}";
-
-    public async ValueTask InitializeAsync()
-    {
-        Port = LocalServers.FreePort();
-        _process = LocalServers.Start(new ProcessStartInfo("moto_server", ["-H", "127.0.0.1", "-p", Port.ToString()]));
-        await LocalServers.WaitForPortAsync(_process, Port, 90);
-    }
-
     /// <summary>A new bucket and a saved connection to it.</summary>
-    public async Task<BucketConnectionId> NewConnectionAsync(TestCatalog catalog)
+    public static async Task<BucketConnectionId> NewConnectionAsync(this MotoServer moto, TestCatalog catalog)
     {
         var bucket = "sync-" + Guid.NewGuid().ToString("N")[..12];
-        using var s3 = new AmazonS3Client(new BasicAWSCredentials("test", "test"),
-            new AmazonS3Config { ServiceURL = Url, ForcePathStyle = true, AuthenticationRegion = "us-east-1" });
-        await s3.PutBucketAsync(bucket);
-        return catalog.Add(new BucketEndpoint(ConnectionName: "local s3", Provider: StorageProvider.S3Compatible, ServiceUrl: Url, Region: "us-east-1", BucketName: bucket, RootPrefix: "",
-            ForcePathStyle: true, AccessKeyId: "test", SecretAccessKey: "test"));
-    }
-
-    public ValueTask DisposeAsync()
-    {
-        if (_process is not null)
-        {
-            LocalServers.Stop(_process);
-        }
-
-        return ValueTask.CompletedTask;
+        await moto.CreateBucketAsync(bucket);
+        return catalog.Add(moto.Endpoint(bucket));
     }
 }

@@ -1,8 +1,8 @@
 using S3BucketClient.Modules.FileSystem.Contracts;
 
-namespace S3BucketClient.Modules.Browser.Tests;
+namespace S3BucketClient.Tests.Shared;
 
-/// <summary>A file system that only reports being closed: the pool rules never touch its files.</summary>
+/// <summary>A file system that only reports being closed: the tests that use it never touch its files.</summary>
 internal sealed class FakeFileSystem(Action disposed) : IBucketFileSystem
 {
     public string VolumeLabel => "fake";
