@@ -32,10 +32,14 @@ public sealed class BrowserJobTests
     }
 
     /// <summary>A bucket with a few objects, and the browser opened on it as the program opens it.</summary>
-    private static async Task<Session> OpenAsync(Func<string, string?>? prompt = null)
+    private static async Task<Session> OpenAsync(Func<string, string?>? prompt = null, bool versioned = false)
     {
         var moto = new MotoServer();
         await moto.CreateBucketAsync("data");
+        if (versioned)
+        {
+            await moto.EnableVersioningAsync("data");
+        }
         await moto.PutAsync("data", "docs/readme.txt", "read me");
         await moto.PutAsync("data", "docs/report.json", "{\"a\":1}");
         await moto.PutAsync("data", "top.txt", "top level");
@@ -157,6 +161,33 @@ public sealed class BrowserJobTests
         await Host.Run(remote.DeleteCommand);
         await AllOperationsDone(session.Browser, 1);
         await TestUi.WaitUntil(() => !Names(remote).Contains("renamed.txt"), "the deleted file to go");
+    }
+
+    [AvaloniaFact]
+    public async Task ShowDeletedFromThePaneMenuListsAFileDeletedInAVersionedBucket()
+    {
+        await using var session = await OpenAsync(versioned: true);
+        var remote = session.Remote;
+        Select(remote, "top.txt");
+        await Host.Run(remote.DeleteCommand);
+        await AllOperationsDone(session.Browser, 1);
+        await TestUi.WaitUntil(() => !Names(remote).Contains("top.txt"), "the deleted file to go");
+
+        // The pane's own menu; ticking its item sets the item's current value, as a click does.
+        var pane = new FilePaneView { DataContext = remote };
+        var window = new Window { Content = pane };
+        window.Show();
+        var list = pane.FindControl<ListBox>("FileList")!;
+        list.ContextMenu!.Open(list);
+        var showDeleted = list.ContextMenu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, Strings.MenuShowDeleted));
+        showDeleted.SetCurrentValue(MenuItem.IsCheckedProperty, true);
+        list.ContextMenu.Close();
+
+        await TestUi.WaitUntil(() => remote.Entries.Any(entry => entry is { IsDeleted: true, Name: "top.txt" }), "the deleted row");
+        Assert.Equal("top level".Length, remote.Entries.Single(entry => entry.IsDeleted).Entry.Size);
+        Select(remote, "top.txt");
+        await TestUi.WaitUntil(() => ((System.Windows.Input.ICommand)remote.RestoreDeletedCommand).CanExecute(null), "Restore deleted to be reachable");
+        window.Close();
     }
 
     [AvaloniaFact]

@@ -72,7 +72,7 @@ public sealed class ObjectStoreJobTests
         Assert.Equal("first draft", await Harness.ReadAllAsync(fileSystem, "/plan.txt"));
 
         await fileSystem.DeleteFileAsync("/plan.txt", ct);
-        Assert.Contains(await fileSystem.ListDeletedAsync("/", ct), entry => entry.Name == "plan.txt");
+        Assert.Contains(await fileSystem.ListDeletedAsync("/", ct), entry => entry is { Name: "plan.txt", IsDirectory: false, Size: 11 }); // "first draft"
         Assert.Equal(1, await fileSystem.RestoreDeletedAsync("/plan.txt", false, null, ct));
         Assert.Contains(await fileSystem.ListDirectoryAsync("/", ct), entry => entry.Name == "plan.txt");
     }

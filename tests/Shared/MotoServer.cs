@@ -30,6 +30,12 @@ public sealed class MotoServer : IDisposable
         (await _http.PutAsync($"{Url}/{bucket}", null)).EnsureSuccessStatusCode();
     }
 
+    public async Task EnableVersioningAsync(string bucket)
+    {
+        var body = new StringContent("<VersioningConfiguration><Status>Enabled</Status></VersioningConfiguration>");
+        (await _http.PutAsync($"{Url}/{bucket}?versioning", body)).EnsureSuccessStatusCode();
+    }
+
     public async Task PutAsync(string bucket, string key, string text)
     {
         (await _http.PutAsync($"{Url}/{bucket}/{key}", new StringContent(text))).EnsureSuccessStatusCode();
