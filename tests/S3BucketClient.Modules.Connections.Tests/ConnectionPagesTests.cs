@@ -122,7 +122,7 @@ public sealed class ConnectionPagesTests
     }
 
     [AvaloniaFact]
-    public async Task Edit_view_shows_the_fields_of_the_chosen_provider()
+    public async Task Edit_view_shows_the_fields_of_the_chosen_provider_and_a_test_result_only_while_there_is_one()
     {
         using var services = Host.Start();
         var editor = await OpenEditor(services, (await OpenList(services)).AddConnectionCommand);
@@ -139,7 +139,14 @@ public sealed class ConnectionPagesTests
         Assert.Equal("sftp.example.com", editor.Host);
         Assert.True(Field(Strings.HostPlaceholder).IsEffectivelyVisible);
         Assert.False(Field(Strings.AccessKeyIdPlaceholder).IsEffectivelyVisible);
+        var testResult = window.GetLogicalDescendants().OfType<ContentControl>().Single(control => control.Name == "TestResultHost");
+        Assert.False(testResult.IsEffectivelyVisible);
+        // No password yet: the test fails before reaching the server, with its result.
+        await editor.TestConnectionCommand.Execute().ToTask();
+        Assert.True(testResult.IsEffectivelyVisible);
+
         editor.Provider = StorageProvider.AmazonS3;
+        Assert.False(testResult.IsEffectivelyVisible);
         Assert.False(Field(Strings.HostPlaceholder).IsEffectivelyVisible);
         Assert.True(Field(Strings.AccessKeyIdPlaceholder).IsEffectivelyVisible);
         window.Close();
