@@ -8,9 +8,9 @@ public sealed record UiLanguage(string Code, string DisplayName);
 public static class UiLanguages
 {
     /// <summary>The offered languages; the first (system default) stands for an empty or unknown code.</summary>
-    public static IReadOnlyList<UiLanguage> All { get; } =
+    public static IReadOnlyList<UiLanguage> All =>
     [
-        new("", "System default"),
+        new("", Resources.Strings.SystemDefaultLanguage),
         new("en", "English"),
         new("pl", "Polski"),
     ];

@@ -20,5 +20,5 @@ public sealed record LicenseFeatures(
     public static LicenseFeatures Pro { get; } = new(true, true, true, true, true, true, true);
 
     /// <summary>Filled into the modules' "needs a license" messages: where a license is activated.</summary>
-    public static string ActivationHint => "Activate a license under Settings → License.";
+    public static string ActivationHint => Resources.Strings.ActivationHint;
 }

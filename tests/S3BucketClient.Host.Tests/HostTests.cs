@@ -12,9 +12,13 @@ using S3BucketClient.Host.UI.Views;
 using S3BucketClient.Modules.Browser.UI.ViewModels;
 using S3BucketClient.Modules.Connections.UI.ViewModels;
 using S3BucketClient.Modules.Mounting.UI.ViewModels;
+using System.Globalization;
+using S3BucketClient.Modules.Settings;
+using S3BucketClient.Modules.Settings.Domain.Entity;
 using S3BucketClient.Modules.Settings.Infrastructure.Persistence.Repository;
 using S3BucketClient.Modules.Settings.UI.ViewModels;
 using S3BucketClient.Modules.Settings.UI.Views;
+using S3BucketClient.Modules.Sync.Domain.ValueObjects;
 using S3BucketClient.Modules.Sync.UI.ViewModels;
 using S3BucketClient.Shared.Persistence;
 using S3BucketClient.Shared.UI.Dialogs;
@@ -90,6 +94,30 @@ public sealed class HostTests
         second.Show();
         await TestUi.WaitUntil(() => reopened.IsCloseToTray != wasCloseToTray);
         second.Close();
+    }
+
+    [Fact]
+    public async Task A_saved_Polish_language_shows_Polish_texts_and_plural_forms_after_a_start()
+    {
+        AppPaths.EnsureDirectoriesExist();
+        await new JsonAppSettingsRepository(AppPaths.SettingsFilePath).SaveAsync(new AppSettings { Language = "pl" }, CancellationToken.None);
+        var previous = CultureInfo.CurrentUICulture;
+        try
+        {
+            SettingsModule.ApplySavedLanguage();
+            var uploads = new PreviewGroupViewModel(SyncActionKind.Upload,
+                [.. Enumerable.Range(0, 3).Select(id => new PreviewItemViewModel(new SyncAction(id, SyncActionKind.Upload, $"f{id}", false, 1, SyncReason.NewLocal, null, null)))],
+                () => { });
+
+            Assert.Equal("Wysyłanie", uploads.Title);
+            Assert.Equal("3 elementy", uploads.CountText);
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentUICulture = null;
+            CultureInfo.CurrentUICulture = previous;
+            File.Delete(AppPaths.SettingsFilePath);
+        }
     }
 
     [Fact]

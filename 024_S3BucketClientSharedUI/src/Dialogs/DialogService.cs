@@ -14,8 +14,8 @@ namespace S3BucketClient.Shared.UI.Dialogs;
 /// </summary>
 public sealed class DialogService
 {
-    private const string OkText = "OK";
-    private const string CancelText = "Cancel";
+    private static string OkText => Resources.Strings.Ok;
+    private static string CancelText => Resources.Strings.Cancel;
 
     private readonly MainWindowAccessor _windowAccessor;
 
