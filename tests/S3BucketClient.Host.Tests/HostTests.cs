@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -12,7 +13,6 @@ using S3BucketClient.Host.UI.Views;
 using S3BucketClient.Modules.Browser.UI.ViewModels;
 using S3BucketClient.Modules.Connections.UI.ViewModels;
 using S3BucketClient.Modules.Mounting.UI.ViewModels;
-using System.Globalization;
 using S3BucketClient.Modules.Settings;
 using S3BucketClient.Modules.Settings.Domain.Entity;
 using S3BucketClient.Modules.Settings.Infrastructure.Persistence.Repository;
