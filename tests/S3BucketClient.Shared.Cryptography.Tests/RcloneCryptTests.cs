@@ -100,7 +100,8 @@ public sealed class RcloneCryptTests
     public void ObscuredPasswords_RoundTripWithRclone(string password)
     {
         Assert.Equal(password, RcloneObscure.Reveal(Rclone.Obscure(password)));
-        Assert.Equal(password, Rclone.Run("reveal", RcloneObscure.Obscure(password)).TrimEnd('\n'));
+        // An obscured value may begin with "-"; "--" keeps rclone from reading it as a flag.
+        Assert.Equal(password, Rclone.Run("reveal", "--", RcloneObscure.Obscure(password)).TrimEnd('\n'));
     }
 
     [Theory]
