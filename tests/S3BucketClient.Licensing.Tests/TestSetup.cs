@@ -3,13 +3,11 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI.Avalonia;
 using S3BucketClient.Modules.Licensing;
 using S3BucketClient.Shared.Persistence;
-using S3BucketClient.Shared.UI;
-using S3BucketClient.Shared.UI.Dialogs;
+using S3BucketClient.Tests.Shared;
 
 [assembly: AvaloniaTestApplication(typeof(S3BucketClient.Licensing.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -60,16 +58,6 @@ internal static class Licensing
             File.Delete(LicenseFile);
         }
 
-        var configuration = new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
-            .Build();
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddSingleton<MainWindowAccessor>();
-        services.AddSingleton<DialogService>();
-        var module = new LicensingModule();
-        module.RegisterServices(services);
-        module.RegisterViews(services);
-        return services.BuildServiceProvider();
+        return TestProgram.Services().AddModules(new LicensingModule()).BuildServiceProvider();
     }
 }

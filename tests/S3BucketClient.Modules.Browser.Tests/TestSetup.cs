@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Themes.Fluent;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
@@ -12,7 +11,6 @@ using ReactiveUI.Primitives;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.FileSystem;
 using S3BucketClient.Modules.Licensing;
-using S3BucketClient.Shared.UI;
 using S3BucketClient.Shared.UI.Dialogs;
 using S3BucketClient.Tests.Shared;
 
@@ -59,25 +57,12 @@ internal static class Host
     /// <summary>The registrations of the program for the modules the browser works with, answering dialogs as told.</summary>
     public static ServiceProvider Start(TestCatalog catalog, Func<string, string?>? prompt = null)
     {
-        var services = new ServiceCollection();
+        var services = TestProgram.Services(new Dictionary<string, string?> { ["FileSystem:CacheDirectory"] = NewFolder() });
         services.AddLogging();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["FileSystem:CacheDirectory"] = NewFolder() })
-            .Build());
-        services.AddSingleton<MainWindowAccessor>();
-        services.AddSingleton<DialogService>();
-        services.AddSingleton<IScreen, TestScreen>();
         services.AddSingleton<IBucketConnectionCatalog>(catalog);
         // The user trusts a new server's key, as at the Connections module's prompt.
         services.AddSingleton<IServerTrustPrompt, TrustingPrompt>();
-        foreach (var module in new Shared.Modularity.IModule[] { new FileSystemModule(), new LicensingModule(), new BrowserModule() })
-        {
-            module.RegisterServices(services);
-            module.RegisterViews(services);
-        }
-
-        var provider = services.BuildServiceProvider();
+        var provider = services.AddModules(new FileSystemModule(), new LicensingModule(), new BrowserModule()).BuildServiceProvider();
         var dialogs = provider.GetRequiredService<DialogService>();
         // The user at the dialogs: confirms, types the prompted answer, and opens nothing.
         dialogs.Confirm.RegisterHandler(context => context.SetOutput(true));

@@ -3,17 +3,13 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using ReactiveUI;
 using ReactiveUI.Avalonia;
 using S3BucketClient.Modules.Connections.Application.Import;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.Licensing;
 using S3BucketClient.Shared.Persistence;
 using S3BucketClient.Shared.Security;
-using S3BucketClient.Shared.UI;
-using S3BucketClient.Shared.UI.Dialogs;
 using S3BucketClient.Tests.Shared;
 
 [assembly: AvaloniaTestApplication(typeof(S3BucketClient.Modules.Connections.Tests.TestApp))]
@@ -65,22 +61,12 @@ internal static class Host
     /// <summary>The program started again over the same data folder.</summary>
     public static ServiceProvider Reopen()
     {
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
-            .Build());
-        services.AddSingleton<MainWindowAccessor>();
-        services.AddSingleton<DialogService>();
+        var services = TestProgram.Services();
         services.AddSingleton<ISecretStore>(_ => SecretStoreFactory.Create());
-        services.AddSingleton<IScreen, TestScreen>();
         // Registered by the file-system module in the program; the jobs tested here never call them.
         services.AddSingleton<IConnectionTester, Unused>();
         services.AddSingleton<IBucketLister, Unused>();
-        foreach (var module in new Shared.Modularity.IModule[] { new ConnectionsModule(), new LicensingModule() })
-        {
-            module.RegisterServices(services);
-            module.RegisterViews(services);
-        }
+        services.AddModules(new ConnectionsModule(), new LicensingModule());
 
         // The import sources read this home instead of the real one.
         services.AddSingleton(new ImportLocations(

@@ -3,10 +3,8 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Media;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using ReactiveUI;
 using ReactiveUI.Avalonia;
 using S3BucketClient.Adapters.Fuse;
 using S3BucketClient.Adapters.MacFuse;
@@ -15,9 +13,6 @@ using S3BucketClient.Adapters.WinFsp;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.FileSystem;
 using S3BucketClient.Modules.Licensing;
-using S3BucketClient.Shared.Modularity;
-using S3BucketClient.Shared.UI;
-using S3BucketClient.Shared.UI.Dialogs;
 using S3BucketClient.Tests.Shared;
 
 [assembly: AvaloniaTestApplication(typeof(S3BucketClient.Modules.Mounting.Tests.TestApp))]
@@ -88,31 +83,17 @@ internal static class Harness
     /// <summary>The program's wiring of the modules this area needs, with the host's appsettings.json.</summary>
     public static ServiceProvider Build(TestCatalog catalog, CapturingLoggerProvider? logs = null)
     {
-        var services = new ServiceCollection();
+        var services = TestProgram.Services();
         services.AddLogging(logging =>
         {
             if (logs is not null)
                 logging.AddProvider(logs);
         });
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
-            .Build());
-        services.AddSingleton<MainWindowAccessor>();
-        services.AddSingleton<DialogService>();
-        services.AddSingleton<IScreen, TestScreen>();
         services.AddSingleton<IBucketConnectionCatalog>(catalog);
         services.AddSingleton(new FileSystem.Application.FileSystemOptions { CacheDirectory = TestSetup.NewDirectory() });
-        IModule[] modules =
-        [
+        return services.AddModules(
             new MountingModule(), new LicensingModule(), new FileSystemModule(),
-            new WinFspAdapterModule(), new FuseAdapterModule(), new MacFuseAdapterModule(), new WebDavAdapterModule(),
-        ];
-        foreach (var module in modules)
-        {
-            module.RegisterServices(services);
-            module.RegisterViews(services);
-        }
-
-        return services.BuildServiceProvider();
+            new WinFspAdapterModule(), new FuseAdapterModule(), new MacFuseAdapterModule(), new WebDavAdapterModule())
+            .BuildServiceProvider();
     }
 }

@@ -2,9 +2,7 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using ReactiveUI;
 using ReactiveUI.Avalonia;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Modules.FileSystem;
@@ -12,7 +10,6 @@ using S3BucketClient.Modules.FileSystem.Application;
 using S3BucketClient.Modules.Licensing;
 using S3BucketClient.Shared.Persistence;
 using S3BucketClient.Shared.UI;
-using S3BucketClient.Shared.UI.Dialogs;
 using S3BucketClient.Tests.Shared;
 
 [assembly: AvaloniaTestApplication(typeof(S3BucketClient.Modules.Sync.Tests.TestApp))]
@@ -61,24 +58,12 @@ internal static class Host
     /// <summary>The program started again over the same data folder.</summary>
     public static ServiceProvider Reopen(TestCatalog catalog)
     {
-        var services = new ServiceCollection();
+        var services = TestProgram.Services();
         services.AddLogging();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
-            .Build());
         services.AddSingleton<IBucketConnectionCatalog>(catalog);
         services.AddSingleton(new FileSystemOptions { CacheDirectory = NewFolder("cache") });
-        services.AddSingleton<MainWindowAccessor>();
-        services.AddSingleton<DialogService>();
         services.AddSingleton<INotificationService, WindowNotificationService>();
-        services.AddSingleton<IScreen, TestScreen>();
-        foreach (var module in new Shared.Modularity.IModule[] { new LicensingModule(), new FileSystemModule(), new SyncModule() })
-        {
-            module.RegisterServices(services);
-            module.RegisterViews(services);
-        }
-
-        return services.BuildServiceProvider();
+        return services.AddModules(new LicensingModule(), new FileSystemModule(), new SyncModule()).BuildServiceProvider();
     }
 
     public static string NewFolder(string name)
