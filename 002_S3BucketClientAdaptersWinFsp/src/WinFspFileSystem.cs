@@ -438,7 +438,7 @@ internal sealed class WinFspFileSystem : FileSystemBase
 
             // Skips everything up to and including the marker by ordinal comparison, so a resumed
             // listing continues after the last name already returned.
-            context = items.Where(entry => marker is null || string.CompareOrdinal(entry.Name, marker) > 0).ToList().GetEnumerator();
+            context = items.Where(entry => marker is null || string.CompareOrdinal(entry.Name, marker) > 0).OrderBy(entry => entry.Name, StringComparer.Ordinal).ToList().GetEnumerator();
         }
 
         var enumerator = (IEnumerator<(string Name, FileInfo Info)>)context;
