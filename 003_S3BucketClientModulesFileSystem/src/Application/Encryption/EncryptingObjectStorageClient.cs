@@ -264,6 +264,11 @@ namespace S3BucketClient.Modules.FileSystem.Application.Encryption
                 // in either step is rethrown as corruption under the plain display path, never the
                 // encrypted key.
                 info = await download(decrypting);
+                if (info is null)
+                {
+                    return null;
+                }
+
                 await decrypting.FinishAsync(cancellationToken);
             }
             catch (RcloneCryptException exception)
@@ -348,7 +353,8 @@ namespace S3BucketClient.Modules.FileSystem.Application.Encryption
         private string EncryptPrefix(string? prefix)
         {
             // Unlike EncryptKey, a prefix outside the root passes through verbatim.
-            if (!prefix!.StartsWith(_rootPrefix, StringComparison.Ordinal))
+            prefix ??= "";
+            if (!prefix.StartsWith(_rootPrefix, StringComparison.Ordinal))
             {
                 return prefix;
             }
