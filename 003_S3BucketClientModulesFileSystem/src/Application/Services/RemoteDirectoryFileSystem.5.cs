@@ -241,6 +241,14 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
 
             await CallAsync(source, async () => await _objectStore.MoveAsync(
                 await ConnectionIdAsync(), _driver, source.Value, destination.Value, replaceFile, cancellationToken));
+            await _cache.RemoveAsync(destinationKey, cancellationToken);
+            await _cache.RenameAsync(sourceKey, destinationKey, cancellationToken);
+            using (_openFilesLock.EnterScope())
+            {
+                _openFiles.Remove(source);
+                _openFiles[destination] = openFile;
+                openFile.MoveTo(destination, destinationKey);
+            }
         }, cancellationToken);
 
         _listings.Remove(source);
