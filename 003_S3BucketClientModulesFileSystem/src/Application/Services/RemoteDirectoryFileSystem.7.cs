@@ -172,7 +172,15 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
 
         if (!file.IsDirty)
         {
-            await WithFileLockAsync(file, async () => { file.LastModified = Now; },
+            await WithFileLockAsync(file, async () =>
+            {
+                file.IsDirty = true;
+                file.LastModified = Now;
+
+                CachedObject entry = await _cache.GetOrCreateEntryAsync(file.ObjectKey, cancellationToken);
+                entry.IsDirty = true;
+                await _cache.UpdateAsync(entry, cancellationToken);
+            },
                 cancellationToken);
         }
         else
