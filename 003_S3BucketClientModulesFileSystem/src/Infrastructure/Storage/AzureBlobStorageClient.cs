@@ -84,11 +84,11 @@ public sealed class AzureBlobStorageClient : IObjectStorageClient
             string? nextToken = null;
 
             // A marker (blob plus "/") opens the folder exactly as a real key's trailing slash does.
-            if (continuationToken is null && IsMarkerKey(prefix!))
+            if (continuationToken is null && prefix is not null && IsMarkerKey(prefix))
             {
                 // Only on the first page, with no continuation token, so later pages do not repeat
                 // the folder's own entry.
-                var head = await FolderBlobAsync(prefix!, cancellationToken);
+                var head = await FolderBlobAsync(prefix, cancellationToken);
                 if (head is not null)
                     keys.Add(head);
             }
