@@ -77,7 +77,7 @@ public sealed class SyncJobService
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            List<SyncJob> jobs = await LoadAsync(cancellationToken);
+            List<SyncJob> jobs = new(await LoadAsync(cancellationToken));
             int existing = jobs.FindIndex(candidate => candidate.Id == job.Id);
 
             var problems = Validate(job).ToList();
@@ -123,6 +123,7 @@ public sealed class SyncJobService
             // The whole list is rewritten as clones, so the store keeps no references to cached
             // objects.
             await _repository.SaveAllAsync(jobs.Select(item => item.Clone()).ToList(), cancellationToken);
+            _jobs = jobs;
             Changed?.Invoke(this, EventArgs.Empty);
             return saved.Clone();
         }
@@ -138,7 +139,7 @@ public sealed class SyncJobService
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            List<SyncJob> jobs = await LoadAsync(cancellationToken);
+            List<SyncJob> jobs = new(await LoadAsync(cancellationToken));
             // An unknown id returns here, with no store cleanup and no Changed event.
             if (jobs.RemoveAll(job => job.Id == id) == 0)
             {
@@ -146,6 +147,7 @@ public sealed class SyncJobService
             }
 
             await _repository.SaveAllAsync(jobs.Select(item => item.Clone()).ToList(), cancellationToken);
+            _jobs = jobs;
         }
         finally
         {
@@ -229,7 +231,7 @@ public sealed class SyncJobService
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            List<SyncJob> jobs = await LoadAsync(cancellationToken);
+            List<SyncJob> jobs = (await LoadAsync(cancellationToken)).Select(job => job.Clone()).ToList();
             SyncJob? target = jobs.FirstOrDefault(job => job.Id == id);
             if (target is null)
             {
@@ -238,6 +240,7 @@ public sealed class SyncJobService
 
             change(target);
             await _repository.SaveAllAsync(jobs.Select(item => item.Clone()).ToList(), cancellationToken);
+            _jobs = jobs;
         }
         finally
         {
