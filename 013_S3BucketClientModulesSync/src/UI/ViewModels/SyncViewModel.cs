@@ -64,13 +64,18 @@ public sealed class SyncViewModel : ViewModelBase, IRoutableViewModel, IActivata
         _logger = logger;
 
         LoadCommand = ReactiveCommand.CreateFromTask(LoadAsync);
+        LoadCommand.ThrownExceptions.Subscribe(ex =>
+        {
+            _logger.LogWarning(ex, "Loading the sync page failed.");
+            ErrorText = ex.Message;
+        });
         AddCommand = ReactiveCommand.CreateFromTask(AddAsync);
         TogglePauseAllCommand = ReactiveCommand.Create(TogglePauseAll);
 
         this.WhenActivated(disposables =>
         {
             // Loads on every activation; the load subscription ends with the activation.
-            LoadCommand.Execute().Subscribe().DisposeWith(disposables);
+            LoadCommand.Execute().Subscribe(_ => { }, _ => { }).DisposeWith(disposables);
             // Handlers are attached per activation and removed on deactivation, so change events
             // do not refresh a page that is not active.
             _registry.Changed += OnChanged;
