@@ -345,12 +345,12 @@ public class FileDescriptorStore
 
                 // A copy is taken before Clear, so the batch is independent of later adds.
                 descriptors = _descriptors.ToDictionary(kv => kv.Key, kv => kv.Value);
-                _descriptors.Clear();
-                _hotCount = 0;
-
                 // Entries stay visible through the preloaded map while the write is in progress.
                 foreach ((string key, FileDescriptor value) in descriptors)
                     _preloadedDescriptors[key] = value;
+
+                _descriptors.Clear();
+                Volatile.Write(ref _hotCount, 0);
             }
 
             try
