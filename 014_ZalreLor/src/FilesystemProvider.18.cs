@@ -51,9 +51,9 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
             Log.Warn("StopAsync: drained {Count} queued tasks (drives removed)", drained.Count);
         }
 
-        // The counter is reset so that a root built below gets NodeId 1, because
+        // When no root exists, the counter is reset so that a root built below gets NodeId 1, because
         // Interlocked.Increment turns 0 into 1.
-        Interlocked.Exchange(ref _nodeId, 0);
+        if (!_fileSystemTree.ContainsKey("/")) Interlocked.Exchange(ref _nodeId, 0);
 
         var listOfItems = new List<string>();
 
@@ -236,7 +236,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
                     var filename = BitConverter.ToString(hashBytes).Replace("-", "").ToLowerInvariant();
                     var catchedFile = Path.Combine(_temporaryDirectory.FullName, filename);
                     Log.Debug("Renaming file in cache: {Old} -> {New}", renamedFile, catchedFile);
-                    File.Move(renamedFile, catchedFile);
+                    File.Move(renamedFile, catchedFile, true);
                     result.Success = true;
                     break;
                 }
