@@ -49,9 +49,17 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
         }
 
         // Lock, read and write handles are resolved only after this lookup, so when the path is
-        // gone from the tree the release ends here.
+        // gone from the tree their streams are only disposed here.
         if (!TryGetNode(pathStr, out var node))
+        {
+            if (_lockStreams.TryRemove(fi.fh, out var orphanLock))
+                orphanLock.Dispose();
+            if (_readStreams.TryRemove(fi.fh, out var orphanRead))
+                orphanRead.Dispose();
+            if (_writeStreams.TryRemove(fi.fh, out var orphanWrite))
+                orphanWrite.DisposeAsync().AsTask().GetAwaiter().GetResult();
             return;
+        }
         if (node.IsDir)
             return;
             
