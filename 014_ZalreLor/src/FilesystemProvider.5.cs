@@ -550,7 +550,15 @@ public partial class FilesystemProvider : IFilesystemProvider
         if (_writeStreams.TryGetValue(fi.fh, out var stream))
         {
             Log.Debug("Flushing file (HIT): {Path}", pathStr);
-            stream.FlushUploadsAsync(CancellationToken.None).GetAwaiter().GetResult();
+            try
+            {
+                stream.FlushUploadsAsync(CancellationToken.None).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "[Flush:EIO] Upload flush failure for {Path} (handle {Handle})", pathStr, fi.fh);
+                return -LibC.EIO;
+            }
             return F_OK;
         }
 
