@@ -464,7 +464,7 @@ namespace ZalreLor
             // Null for an unknown path or a tape id missing from _tapes. For an offline tape this
             // returns the label kept on its placeholder slot.
             if (!TryGetNode(path, out FileNode node) || !_tapes.TryGetValue(node.TapeId, out TapeInventoryInfo tape)) return null;
-            return tape.Slot.Label;
+            return tape.Slot?.Label;
         }
         #endregion
 
@@ -475,7 +475,7 @@ namespace ZalreLor
         internal TapeInventoryInfo GetTapeByLabel(string label)
         {
             lock (_tapes)
-                return _tapes.Values.FirstOrDefault(t => t.Slot.Label == label);
+                return _tapes.Values.FirstOrDefault(t => t.Slot?.Label == label);
         }
 
         // Current performance settings and scheduler/start-block counters for diagnostics.
