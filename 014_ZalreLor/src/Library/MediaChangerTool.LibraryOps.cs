@@ -322,7 +322,7 @@ public partial class MediaChangerTool
             {
                 // Three refusals end the unload even if attempts remain. Refusals and plain
                 // rejections share the attempt counter.
-                if (prevented >= preventedRetryLimit)
+                if (prevented >= preventedRetryLimit || attempt == maxAttempts)
                 {
                     Log.Error("UnloadDriveAsync: drive {DriveId} still refuses to release the cartridge after {Count} attempts",
                         drive.Id, prevented);
