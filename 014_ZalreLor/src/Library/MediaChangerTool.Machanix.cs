@@ -185,7 +185,12 @@ public partial class MediaChangerTool
         // still running afterwards is killed below.
         if (timeout is TimeSpan limit)
             waitTask = Task.WhenAny(waitTask, Task.Delay(limit, cancellationToken));
-        await waitTask;
+        try { await waitTask; }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch { }
+            throw;
+        }
         if (!process.HasExited)
         {
             // An exception from Kill is ignored, for example when the process exited between the
