@@ -141,7 +141,7 @@ public class WriteStream : IAsyncDisposable
     {
         throwIfFinalizedOrDisposed();
         ArgumentNullException.ThrowIfNull(stream);
-        Log.Trace("WriteAsync: stream.Length = {Length}", stream.Length);
+        Log.Trace("WriteAsync: stream.Length = {Length}", stream.CanSeek ? stream.Length : -1);
         var pipe = new Byte[_copyBufferSize];
         int bytesRead;
         while ((bytesRead = await stream.ReadAsync(pipe, ct).ConfigureAwait(false)) > 0)
@@ -542,7 +542,7 @@ public class WriteStream : IAsyncDisposable
             {
                 // Reacquired in finally so that the caller's own Release stays balanced, even when
                 // a faulted upload was rethrown.
-                await _lock.WaitAsync(ct).ConfigureAwait(false);
+                await _lock.WaitAsync().ConfigureAwait(false);
             }
         }
 
