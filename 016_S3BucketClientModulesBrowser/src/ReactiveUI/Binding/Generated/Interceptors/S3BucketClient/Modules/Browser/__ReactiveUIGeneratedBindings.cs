@@ -214,7 +214,7 @@ internal static partial class __ReactiveUIGeneratedBindings
         Func<global::S3BucketClient.Modules.Browser.UI.ViewModels.LocalPaneViewModel, global::S3BucketClient.Modules.Browser.UI.ViewModels.BrowserEntryViewModel, global::S3BucketClient.Modules.Browser.UI.ViewModels.RemotePaneViewModel, bool, string, bool> selector)
     {
         // This default source is used only when no plugin outranks it for SelectedLocalTab.
-        var __source_SelectedLocalTab = new global::ReactiveUI.Binding.Observables.PropertyObservable<global::S3BucketClient.Modules.Browser.UI.ViewModels.LocalPaneViewModel>(obj, "SelectedLocalTab", __o => ((global::S3BucketClient.Modules.Browser.UI.ViewModels.BrowserViewModel)__o).SelectedLocalTab, beforeChanged: true);
+        var __source_SelectedLocalTab = new global::ReactiveUI.Binding.Observables.PropertyObservable<global::S3BucketClient.Modules.Browser.UI.ViewModels.LocalPaneViewModel>(obj, "SelectedLocalTab", __o => ((global::S3BucketClient.Modules.Browser.UI.ViewModels.BrowserViewModel)__o).SelectedLocalTab, beforeChanged: false);
         // A plugin that outranks affinity 10 for this property on the runtime type replaces the
         // default observable. When several plugins tie, no exception is thrown.
         var __higherAffinity_SelectedLocalTab = global::ReactiveUI.Binding.Fallback.ObservationAffinityChecker.FindHigherAffinityPlugin(obj.GetType(), "SelectedLocalTab", 10, throwOnAmbiguous: false);
@@ -252,7 +252,7 @@ internal static partial class __ReactiveUIGeneratedBindings
             System.Collections.Generic.EqualityComparer<global::S3BucketClient.Modules.Browser.UI.ViewModels.BrowserEntryViewModel>.Default);
         // This is the remote pane itself, passed to the selector. Its HasSelection and BucketName
         // are observed separately below.
-        var __source_SelectedRemoteTab = new global::ReactiveUI.Binding.Observables.PropertyObservable<global::S3BucketClient.Modules.Browser.UI.ViewModels.RemotePaneViewModel>(obj, "SelectedRemoteTab", __o => ((global::S3BucketClient.Modules.Browser.UI.ViewModels.BrowserViewModel)__o).SelectedRemoteTab, beforeChanged: true);
+        var __source_SelectedRemoteTab = new global::ReactiveUI.Binding.Observables.PropertyObservable<global::S3BucketClient.Modules.Browser.UI.ViewModels.RemotePaneViewModel>(obj, "SelectedRemoteTab", __o => ((global::S3BucketClient.Modules.Browser.UI.ViewModels.BrowserViewModel)__o).SelectedRemoteTab, beforeChanged: false);
         var __higherAffinity_SelectedRemoteTab = global::ReactiveUI.Binding.Fallback.ObservationAffinityChecker.FindHigherAffinityPlugin(obj.GetType(), "SelectedRemoteTab", 10, throwOnAmbiguous: false);
         IObservable<global::S3BucketClient.Modules.Browser.UI.ViewModels.RemotePaneViewModel> __src_SelectedRemoteTab = __higherAffinity_SelectedRemoteTab is not null
             ? new global::ReactiveUI.Binding.Observables.PluginPropertyObservable<global::S3BucketClient.Modules.Browser.UI.ViewModels.RemotePaneViewModel>(
