@@ -258,7 +258,7 @@ public sealed class OperationViewModel : ViewModelBase
         IsIndeterminate = false;
         TimeLeftDisplay = "–";
         // Under a minute the message shows seconds with one decimal, e.g. 12.34 s shows as "12.3
-        // s". From a minute up it shows m:ss, e.g. 75 s shows "1:15".
+        // s". From a minute up it shows m:ss, e.g. 75 s shows "1:15", and from an hour up h:mm:ss.
         Message = string.Format(Strings.CompletedIn, FormatElapsed(_stopwatch.Elapsed));
         // State is set last, so listeners reacting to it already see the final figures and
         // message.
@@ -284,5 +284,7 @@ public sealed class OperationViewModel : ViewModelBase
 
     private static string FormatElapsed(TimeSpan elapsed) => elapsed.TotalSeconds < 60
         ? $"{elapsed.TotalSeconds:0.0} s"
-        : elapsed.ToString(@"m\:ss");
+        : elapsed.TotalHours >= 1
+            ? (int)elapsed.TotalHours + ":" + elapsed.ToString(@"mm\:ss")
+            : elapsed.ToString(@"m\:ss");
 }
