@@ -110,7 +110,7 @@ public sealed class ConnectionImportViewModel : ViewModelBase, IRoutableViewMode
 
         try
         {
-            // Scan exceptions are not caught here and do not set ErrorText. The finally block
+            // Read and access failures while scanning are shown in ErrorText. The finally block
             // still clears IsBusy.
             var scans = await _importInteractor.ScanDefaultLocationsAsync(CancellationToken.None);
 
@@ -129,6 +129,10 @@ public sealed class ConnectionImportViewModel : ViewModelBase, IRoutableViewMode
             }
 
             Recount();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            ErrorText = exception.Message;
         }
         finally
         {
