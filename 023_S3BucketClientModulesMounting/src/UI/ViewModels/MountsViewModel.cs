@@ -61,6 +61,7 @@ public sealed class MountsViewModel : ViewModelBase, IRoutableViewModel, IActiva
                 (!isPointInTime || date.HasValue));
         MountCommand = ReactiveCommand.CreateFromTask(MountAsync, canMount);
         LoadCommand = ReactiveCommand.CreateFromTask(LoadAsync);
+        LoadCommand.ThrownExceptions.Subscribe(error => ErrorText = error.Message);
 
         // Any change to the connection or the implementation overwrites MountPoint with a new
         // suggestion, replacing whatever was typed. Both must be non-null.
@@ -80,7 +81,7 @@ public sealed class MountsViewModel : ViewModelBase, IRoutableViewModel, IActiva
         this.WhenActivated(disposables =>
         {
             // Load settings and populate lists when the view is activated
-            LoadCommand.Execute().Subscribe().DisposeWith(disposables);
+            LoadCommand.Execute().Subscribe(_ => { }, _ => { }).DisposeWith(disposables);
 
             _autoMounts.Changed += OnActiveMountsChanged;
             Disposable.Create(() => _autoMounts.Changed -= OnActiveMountsChanged)
