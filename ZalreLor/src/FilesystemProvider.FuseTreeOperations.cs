@@ -39,7 +39,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
 
         // A cached-read handle owns only an in-memory buffer, so removing its entry is all the
         // cleanup it needs.
-        if (_cachedReads.TryRemove(fi.fh, out var temp))
+        if (_cachedReads.TryRemove(fi.fh, out _))
             return;
 
         if (_dataCacheStreams.TryRemove(fi.fh, out var dataCache))

@@ -150,20 +150,20 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
                     // "AB-CD-…", and removing the dashes and lowercasing leaves 40 hex characters.
                     var hashBytes = SHA1.HashData(Encoding.UTF8.GetBytes(task.Path));
                     var filename = BitConverter.ToString(hashBytes).Replace("-", "").ToLowerInvariant();
-                    var catchedFile = Path.Combine(_temporaryDirectory.FullName, filename);
+                    var cachedFile = Path.Combine(_temporaryDirectory.FullName, filename);
 
-                    Log.Debug("Reading file from cache: {Path} -> {File}", task.Path, catchedFile);
+                    Log.Debug("Reading file from cache: {Path} -> {File}", task.Path, cachedFile);
 
                     // A missing cache file is created empty first, so reading an unknown cached
                     // path gives zero bytes and does not throw.
-                    if (!File.Exists(catchedFile))
+                    if (!File.Exists(cachedFile))
                     {
-                        await using (var created = File.OpenWrite(catchedFile))
+                        await using (var created = File.OpenWrite(cachedFile))
                         {
                             created.SetLength(0);
                         }
                     }
-                    await using (var cached = File.OpenRead(catchedFile))
+                    await using (var cached = File.OpenRead(cachedFile))
                     {
                         // The copy starts at position 0. The stream is then rewound and cut to the
                         // cached length, so bytes left over from longer earlier data are dropped.
@@ -186,15 +186,15 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
                 {
                     var hashBytes = SHA1.HashData(Encoding.UTF8.GetBytes(task.Path));
                     var filename = BitConverter.ToString(hashBytes).Replace("-", "").ToLowerInvariant();
-                    var catchedFile = Path.Combine(_temporaryDirectory.FullName, filename);
+                    var cachedFile = Path.Combine(_temporaryDirectory.FullName, filename);
 
                     // File.OpenWrite does not truncate. Without this delete, writing 5 bytes over
                     // an older 20-byte file would keep the old bytes 5 to 19.
-                    if (File.Exists(catchedFile)) File.Delete(catchedFile); // Clearing lock state to overwrite file in cache
+                    if (File.Exists(cachedFile)) File.Delete(cachedFile); // Clearing lock state to overwrite file in cache
 
-                    Log.Debug("Writing file to cache: {Path} -> {File}", task.Path, catchedFile);
+                    Log.Debug("Writing file to cache: {Path} -> {File}", task.Path, cachedFile);
 
-                    await using (var cached = File.OpenWrite(catchedFile))
+                    await using (var cached = File.OpenWrite(cachedFile))
                     {
                         task.DataStream!.Seek(0, SeekOrigin.Begin);
                         await task.DataStream!.CopyToAsync(cached, cancellationToken);
@@ -234,9 +234,9 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
                     // ujednolicenie rozmiarów nazw do 40 chars
                     var hashBytes = SHA1.HashData(Encoding.UTF8.GetBytes(task.NewPath));
                     var filename = BitConverter.ToString(hashBytes).Replace("-", "").ToLowerInvariant();
-                    var catchedFile = Path.Combine(_temporaryDirectory.FullName, filename);
-                    Log.Debug("Renaming file in cache: {Old} -> {New}", renamedFile, catchedFile);
-                    File.Move(renamedFile, catchedFile, true);
+                    var cachedFile = Path.Combine(_temporaryDirectory.FullName, filename);
+                    Log.Debug("Renaming file in cache: {Old} -> {New}", renamedFile, cachedFile);
+                    File.Move(renamedFile, cachedFile, true);
                     result.Success = true;
                     break;
                 }

@@ -225,7 +225,7 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
                 {
                     if (openFile.Read is not null)
                     {
-                        await DisposeR2Async(openFile);
+                        await DisposeReadAsync(openFile);
                     }
 
                     if (openFile.Write is not null)
