@@ -30,8 +30,8 @@ public static class Plural
             var n100 = count % 100;
             // Example: 22 gives n10=2, n100=22, so few; 112 gives n100=12, so many. Negative
             // counts keep their sign under %, so they get many.
-            var wordsEnds = n10 >= 2 && n10 <= 4 && !(n100 >= 12 && n100 <= 14);
-            return wordsEnds ? few : many;
+            var usesFewForm = n10 >= 2 && n10 <= 4 && !(n100 >= 12 && n100 <= 14);
+            return usesFewForm ? few : many;
         }
 
         return many;

@@ -49,7 +49,7 @@ namespace ZalreLor
             var skippedDuplicates = scannedUnique - workable.Count;
 
             // Enqueue part by part: a tape holds many databases, so whole-file interleaving would hand the work to drives round-robin instead of each tape as one sweep.
-            var todo = new List<DataPart>();
+            var partsToRead = new List<DataPart>();
             foreach (var target in workable)
             {
                 // Any file in the staging directory whose name is not a current part's staged name
@@ -66,17 +66,17 @@ namespace ZalreLor
                 // counts only the pending ones, and its reaching zero is what triggers assembly.
                 var pending = target.Parts.Where(p => !isStaged(p)).ToList();
                 target.Remaining = pending.Count;
-                todo.AddRange(pending);
+                partsToRead.AddRange(pending);
             }
 
             lock (job)
             {
                 job.SkippedDataFiles = skippedFiles;
                 job.DataFiles = targets.Count;
-                job.DataParts = todo.Count;
+                job.DataParts = partsToRead.Count;
                 job.FailedFiles += skippedDuplicates;
             }
-            Log.Info("Data backfill: {Files} databases, {Parts} parts to read ({MB:F0} MB) on {Tapes} tapes; {Skipped} left out", workable.Count, todo.Count, todo.Sum(p => p.Size) / 1048576d, todo.Select(p => p.TapeId).Distinct().Count(), skippedFiles);
+            Log.Info("Data backfill: {Files} databases, {Parts} parts to read ({MB:F0} MB) on {Tapes} tapes; {Skipped} left out", workable.Count, partsToRead.Count, partsToRead.Sum(p => p.Size) / 1048576d, partsToRead.Select(p => p.TapeId).Distinct().Count(), skippedFiles);
 
             // Databases that need no drive are already assembled this pass.
             foreach (var target in workable.Where(t => t.Remaining == 0))
@@ -85,7 +85,7 @@ namespace ZalreLor
             // Each tape's parts form one work item, so a tape is swept by a single worker while up
             // to driveCount tapes run at once. Parts whose basename has no parseable timestamp
             // sort last through long.MaxValue.
-            await Parallel.ForEachAsync(todo.GroupBy(p => p.TapeId).Select(g => g.OrderBy(p => TapeReadOrder.TryParseTimestamp(p.Basename) ?? long.MaxValue).ToList()).ToList(), new ParallelOptions { MaxDegreeOfParallelism = driveCount(), CancellationToken = ct }, async (parts, token) =>
+            await Parallel.ForEachAsync(partsToRead.GroupBy(p => p.TapeId).Select(g => g.OrderBy(p => TapeReadOrder.TryParseTimestamp(p.Basename) ?? long.MaxValue).ToList()).ToList(), new ParallelOptions { MaxDegreeOfParallelism = driveCount(), CancellationToken = ct }, async (parts, token) =>
             {
                 // One tape at a time, parts in ascending archive-timestamp order — each part is a separate serial read, so consecutive parts would otherwise bounce across the tape.
                 foreach (var part in parts)

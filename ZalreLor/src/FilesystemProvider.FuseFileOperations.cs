@@ -212,26 +212,26 @@ public partial class FilesystemProvider : IFilesystemProvider
             var lastSep = pathStr.LastIndexOf('/');
             var parentPath = lastSep > 0 ? pathStr.Substring(0, lastSep) : "/";
 
-            FileNode pnode;
+            FileNode parentNode;
             // Without autoCreateParents the parent must already be a directory. With it, missing
             // ancestors are built by recursiveCreateDirectory.
             if (!autoCreateParents)
             {
-                if (!TryGetNode(parentPath, out pnode) || !pnode.IsDir)
+                if (!TryGetNode(parentPath, out parentNode) || !parentNode.IsDir)
                 {
                     errorCode = -LibC.ENOENT;
                     return 0;
                 }
             }
-            else if (!recursiveCreateDirectory(parentPath, out pnode))
+            else if (!recursiveCreateDirectory(parentPath, out parentNode))
             {
                 errorCode = -LibC.ENOENT;
                 return 0;
             }
 
             // Increment the target Directory's link count
-            pnode.LinkCount++;
-            _fileSystemTree.Upsert(parentPath, pnode);
+            parentNode.LinkCount++;
+            _fileSystemTree.Upsert(parentPath, parentNode);
 
             Log.Trace("Creating file node: {Path}", pathStr);
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -271,7 +271,7 @@ public partial class FilesystemProvider : IFilesystemProvider
             var lastSep = pathStr.LastIndexOf('/');
             var parentPath = lastSep > 0 ? pathStr.Substring(0, lastSep) : "/";
 
-            if (!recursiveCreateDirectory(parentPath, out var pnode))
+            if (!recursiveCreateDirectory(parentPath, out var parentNode))
                 return false;
 
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -290,8 +290,8 @@ public partial class FilesystemProvider : IFilesystemProvider
             _fileSystemTree.Upsert(pathStr, node);
 
             // Increment the target Directory's link count
-            pnode.LinkCount++;
-            _fileSystemTree.Upsert(parentPath, pnode);
+            parentNode.LinkCount++;
+            _fileSystemTree.Upsert(parentPath, parentNode);
             return true;
         }
     }

@@ -438,12 +438,12 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
         else
         {
             // Declared outside the lock, because the tape rename below reads it after the lock.
-            FileNode node2;
+            FileNode currentNode;
             lock (_treeLock)
             {
                 // Checked again under the lock, since the node may have been removed or replaced
                 // after the first lookup.
-                if (!TryGetNode(pathStr, out node2))
+                if (!TryGetNode(pathStr, out currentNode))
                     return -LibC.ENOENT;
 
                 if (pathExists(newPathStr))
@@ -499,12 +499,12 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
 
                 // The node keeps its NodeId, so its _nodeToPath basename entry stays valid under
                 // the new path.
-                _fileSystemTree.Upsert(ref newPathStr, ref node2);
+                _fileSystemTree.Upsert(ref newPathStr, ref currentNode);
                 _fileSystemTree.TryDelete(ref pathStr, out _);
 
                 // oldTapePath holds the on-tape basename, not a user path, and is the source of
                 // the tape rename below.
-                if (node2.TapeId != 0 && _nodeToPath.TryGetValue(node2.NodeId, out var oldTape))
+                if (currentNode.TapeId != 0 && _nodeToPath.TryGetValue(currentNode.NodeId, out var oldTape))
                 {
                     oldTapePath = oldTape;
                 }
@@ -550,7 +550,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
             // A null timeout means no bound is passed, and the returned outcome is ignored; the
             // result is read from operationTask below.
             runBlockingTapeTask(
-                new ReadWriteTask { Action = EActionType.Rename, Path = oldTapePath, NewPath = newPathStr, TapeId = node2.TapeId },
+                new ReadWriteTask { Action = EActionType.Rename, Path = oldTapePath, NewPath = newPathStr, TapeId = currentNode.TapeId },
                 "Rename", pathStr, null, withdrawOnTimeout: false, null, out var operationTask);
 
             ReadWriteTaskResult result;
@@ -563,7 +563,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
             catch (Exception e)
             {
                 Log.Error(e, "[Rename:EIO] Error while renaming resource on tape: {TapeId} {Path}",
-                    node2.TapeId, oldTapePath);
+                    currentNode.TapeId, oldTapePath);
                 return -LibC.EIO;
             }
 

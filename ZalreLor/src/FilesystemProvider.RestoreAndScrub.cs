@@ -133,8 +133,8 @@ public partial class FilesystemProvider : IFilesystemProvider
 					partsKnown = false;
 					// With no part list, the descriptor's own size is the only byte estimate;
 					// Math.Max clamps a negative size to 0.
-					var (names, files0, total) = perTape[ownTape];
-					perTape[ownTape] = (names, files0, total + Math.Max(0, scannedFile.File.Size));
+					var (names, fileCount, total) = perTape[ownTape];
+					perTape[ownTape] = (names, fileCount, total + Math.Max(0, scannedFile.File.Size));
 					warnings.Add($"{fileName}: part list unknown — run POST /copies/backfill; its parts may be on other tapes");
 				}
 				else

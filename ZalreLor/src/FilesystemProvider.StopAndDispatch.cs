@@ -213,11 +213,11 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
             case EActionType.Delete:
                 if (task.TapeId == uint.MaxValue)
                 {
-                    var unusedFile = Path.Combine(_temporaryDirectory.FullName, task.Path);
-                    Log.Debug("Deleting file from cache: {Path} -> {File}", task.Path, unusedFile);
-                    if (File.Exists(unusedFile))
+                    var cachedFile = Path.Combine(_temporaryDirectory.FullName, task.Path);
+                    Log.Debug("Deleting file from cache: {Path} -> {File}", task.Path, cachedFile);
+                    if (File.Exists(cachedFile))
                     {
-                        File.Delete(unusedFile);
+                        File.Delete(cachedFile);
                     }
                     result.Success = true;
                     break;

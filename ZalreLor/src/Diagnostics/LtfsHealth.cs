@@ -168,8 +168,8 @@ public static class LtfsHealthAttributes
                 : null;
         // NumberStyles.None accepts only decimal digits, so values such as -1 or 1,000 return
         // null, as does anything above ulong.MaxValue.
-        return ulong.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var value0)
-            ? value0
+        return ulong.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var decimalValue)
+            ? decimalValue
             : null;
     }
 

@@ -654,7 +654,7 @@ public sealed class TapeWorkQueue
         // If the pick would make this drive change cartridges while another drive is free and
         // empty, this drive takes nothing and the task stays queued; a drive with no tape loaded
         // skips this check.
-        if (ownTapeId is { } ownTapeId2 && selected.Value.Task.TapeId != ownTapeId2
+        if (ownTapeId is { } loadedTapeId && selected.Value.Task.TapeId != loadedTapeId
             && _driveStates.Values.Any(s => !ReferenceEquals(s, self) && viewOf(s).IsFreeAndEmpty))
         {
             return null;

@@ -327,7 +327,7 @@ internal sealed class RcloneImportSource : IConnectionImportSource
         }
 
         // The obscured password is never revealed; its presence only produces a note.
-        var passage = remote.Get("pass") is not null ? Strings.RclonePasswordObscured : null;
+        var note = remote.Get("pass") is not null ? Strings.RclonePasswordObscured : null;
 
         if (type == "webdav")
         {
@@ -352,7 +352,7 @@ internal sealed class RcloneImportSource : IConnectionImportSource
                 null,
                 null,
                 null,
-                passage)
+                note)
             {
                 Server = new ImportedServer(Host: "", Port: null, UserName: user ?? "", RootPath: "")
             };
@@ -377,11 +377,11 @@ internal sealed class RcloneImportSource : IConnectionImportSource
             // mode is still private key.
             if (remote.Get("key_pem") is not null && keyFile is null)
             {
-                passage = Strings.RcloneInlineKey;
+                note = Strings.RcloneInlineKey;
             }
             else if (usesKey && remote.Get("key_file_pass") is not null)
             {
-                passage = Strings.RclonePassphraseObscured;
+                note = Strings.RclonePassphraseObscured;
             }
 
             return new ImportCandidate(
@@ -396,7 +396,7 @@ internal sealed class RcloneImportSource : IConnectionImportSource
                 null,
                 null,
                 null,
-                passage)
+                note)
             {
                 Server = new ImportedServer(
                     Host: host,
@@ -429,7 +429,7 @@ internal sealed class RcloneImportSource : IConnectionImportSource
             null,
             null,
             null,
-            passage)
+            note)
         {
             Server = new ImportedServer(
                 Host: host,
