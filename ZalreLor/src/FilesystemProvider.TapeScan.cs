@@ -59,7 +59,7 @@ namespace ZalreLor
                     liveSlot = (0, 0);
                 }
 
-                long   liveV    = liveSlot.bytes;
+                long   liveBytes    = liveSlot.bytes;
                 long   liveCount = liveSlot.count;
 
                 // Used space is null when no capacity is known or when free space exceeds total,
@@ -71,18 +71,17 @@ namespace ZalreLor
                 // 400, live 450 gives used 600 and reclaim 150.
                 long?   reclaim   = used is null
                                     ? null
-                                    : Math.Max(0L, (long)Math.Min(used.Value, long.MaxValue) - liveV);
+                                    : Math.Max(0L, (long)Math.Min(used.Value, long.MaxValue) - liveBytes);
                 
                 // Dead fraction is reclaim divided by used, so 150 / 600 = 0.25. It stays null
                 // when used is unknown or zero.
-                double? deadFrac  = (used is { } u && u > 0 && reclaim is { } r) ? (double)r / u : null;
+                double? deadRatio  = (used is { } u && u > 0 && reclaim is { } r) ? (double)r / u : null;
                 // A tape is offered for reclaim when it is not already draining, has dead bytes,
-                // and is either at least half dead or read-only. A null deadFrac compares false
+                // and is either at least half dead or read-only. A null deadRatio compares false
                 // against 0.5. At 0.25 a writable tape is therefore not offered, while a read-only
                 // one is.
                 bool    canReclaim = !t.IsDraining && reclaim is > 0
-                                  && (deadFrac >= 0.5 || t.IsReadOnly);
-                bool    offline   = t.IsOffline;
+                                  && (deadRatio >= 0.5 || t.IsReadOnly);
                 // Staging is allowed only for tapes that are present in the library and not
                 // already draining.
                 bool    canStage  = !t.IsOffline && !t.IsDraining;
@@ -93,8 +92,8 @@ namespace ZalreLor
                                   ? "offline — insert it into the library and reload to reclaim it"
                                   : t.IsDraining
                                   ? "already being reclaimed"
-                                  : (canReclaim && deadFrac is { } df)
-                                    ? $"{Math.Round(df * 100)}% of the used space is dead"
+                                  : (canReclaim && deadRatio is { } ratio)
+                                    ? $"{Math.Round(ratio * 100)}% of the used space is dead"
                                     : (canReclaim ? "read-only with dead space" : null);
 
                 // The reclamation status is null when no reclamation state exists for the label.
@@ -107,13 +106,13 @@ namespace ZalreLor
                     t.FreeSpace,
                     used,
                     liveCount,
-                    liveV,
+                    liveBytes,
                     reclaim,
-                    deadFrac,
+                    deadRatio,
                     tombstones.GetValueOrDefault(label),
                     _reclamationState.Get(label)?.Status.ToString(),
                     canReclaim,
-                    offline,
+                    t.IsOffline,
                     canStage,
                     reason);
             }).ToList();
@@ -151,14 +150,14 @@ namespace ZalreLor
                 }
                 // The id is taken and the tape registered under one lock, so concurrent workers
                 // get unique, consecutive ids. The scan order decides which tape gets which id.
-                uint tid;
+                uint tapeId;
 
                 lock (_tapes)
                 {
-                    tid = nextTapeId();
+                    tapeId = nextTapeId();
                     _tapes.TryAdd(
-                        tid,
-                        new TapeInventoryInfo(tid, tape)
+                        tapeId,
+                        new TapeInventoryInfo(tapeId, tape)
                         {
                             FreeSpace = freeSpace,
                             TotalSpace = totalSpace,
@@ -199,7 +198,7 @@ namespace ZalreLor
                     var cachedDesc = _fileDescriptorStore.GetEntry(basename);
                     if (cachedDesc is not null && cachedDesc.TapeVerified)
                     {
-                        registerDescriptorOnStartup(cachedDesc, basename, tid);
+                        registerDescriptorOnStartup(cachedDesc, basename, tapeId);
                         basenames.Add(basename);
                         continue;
                     }
@@ -264,7 +263,7 @@ namespace ZalreLor
                         cachedDesc.TapeVerified = true;
                         _fileDescriptorStore.UpdateEntry(basename, cachedDesc);
 
-                        registerDescriptorOnStartup(cachedDesc, basename, tid);
+                        registerDescriptorOnStartup(cachedDesc, basename, tapeId);
                         basenames.Add(basename);
                     }
 
