@@ -1,7 +1,7 @@
 // Settles the one clash between System.Reactive and ReactiveUI.Primitives: both give IObservable<T> a
 // Subscribe extension, and both are in scope where a file imports ReactiveUI.Primitives (System comes
 // from ImplicitUsings). Extensions declared in the enclosing namespace S3BucketClient are found before
-// the file's usings, so these forwards win and no first-commit line changes. Compiled only into the
+// the file's usings, so these forwards win without an edit to the files that call Subscribe. Compiled only into the
 // parts that reference System.Reactive (UsesSystemReactive in their project file).
 namespace S3BucketClient;
 

@@ -200,7 +200,7 @@ internal sealed class FuseBucketFileSystem : FuseFileSystemBase
 			return Call(() =>
 			{
 				// Resolved at write time so repeated appends see the current file size.
-				var position = append ? (long)_fileSystem.GetOpenFileEntry(handle).Size : (long)offset;
+				var position = append ? _fileSystem.GetOpenFileEntry(handle).Size : (long)offset;
 				return Run(_fileSystem.WriteAsync(handle, position, rented.AsMemory(0, length), CancellationToken.None));
 			});
 		}

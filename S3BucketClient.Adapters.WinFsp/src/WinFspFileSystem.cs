@@ -184,8 +184,7 @@ internal sealed class WinFspFileSystem : FileSystemBase
             ?? throw FileSystemException.NotFound(fileName);
         if (entry.IsDirectory)
         {
-            var directory = NodeContext.ForDirectory(entry);
-            fileNode = directory;
+            fileNode = NodeContext.ForDirectory(entry);
             fileInfo = ToFileInfo(entry);
             return StatusSuccess;
         }

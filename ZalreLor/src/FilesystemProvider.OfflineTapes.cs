@@ -275,10 +275,10 @@ namespace ZalreLor
                     : null;
                 // Status precedence is offline, then draining, then read-only, so an offline
                 // read-only tape shows "offline".
-                string status = info.IsOffline ? "offline"
-                              : info.IsDraining ? "draining"
-                              : info.IsReadOnly ? "read-only"
-                              : "online";
+                string status = info.IsOffline ? TapeStates.Offline
+                              : info.IsDraining ? TapeStates.Draining
+                              : info.IsReadOnly ? TapeStates.ReadOnly
+                              : TapeStates.Online;
                 // Offline rows take their scan time from _offlineDetails; other rows, and offline
                 // rows without details, fall back to the inventory cache.
                 long? scannedAtUnix = offline?.ScannedAtUnix;
@@ -322,7 +322,7 @@ namespace ZalreLor
                 overview.Add(new TapeOverview(
                     Label: label,
                     TapeId: 0,
-                    State: "unavailable",
+                    State: TapeStates.Unavailable,
                     IsOffline: false,
                     IsDraining: false,
                     IsReadOnly: false,

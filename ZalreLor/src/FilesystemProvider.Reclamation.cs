@@ -322,7 +322,7 @@ public partial class FilesystemProvider : IFilesystemProvider, IFuseFileSystem, 
                     DataStream = fs,
                     ExpectedLength = (ulong)length,
                     IsPartialFileDescriptor = descriptor.IsPartialFileDescriptor,
-                    TotalFileSize = descriptor.IsPartialFileDescriptor ? (ulong)descriptor.Size : 0UL,
+                    TotalFileSize = descriptor.IsPartialFileDescriptor ? descriptor.Size : 0UL,
                     RelocatedDescriptor = descriptor,
                 }, ct);
             }

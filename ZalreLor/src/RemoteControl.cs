@@ -842,11 +842,11 @@ public class RemoteControl : IAsyncDisposable, IDisposable
                 canRescan = t.CanRescan, scannedAtUnix = t.ScannedAtUnix,
             }).ToList(),
             counts = new {
-                online = tapes.Count(t => t.State == "online"),
+                online = tapes.Count(t => t.State == FilesystemProvider.TapeStates.Online),
                 offline = tapes.Count(t => t.IsOffline),
                 draining = tapes.Count(t => t.IsDraining),
                 readOnly = tapes.Count(t => t.IsReadOnly),
-                unavailable = tapes.Count(t => t.State == "unavailable"),
+                unavailable = tapes.Count(t => t.State == FilesystemProvider.TapeStates.Unavailable),
             },
         }), HttpStatusCode.OK);
     }

@@ -92,7 +92,7 @@ public class WriteStream : IAsyncDisposable
             _lock.Wait();
             try
             {
-                return _parts.Where(p => p is not null).Select(p => (PartInfo)p!).ToList();
+                return _parts.Where(p => p is not null).ToList();
             }
             finally
             {

@@ -294,7 +294,7 @@ namespace S3BucketClient.Modules.FileSystem.Application.Encryption
                 return null;
             }
 
-            var (plainKey, readable) = decrypted.Value;
+            var (plainKey, _) = decrypted.Value;
             // Directory markers keep their stored size, because only file content carries the
             // envelope.
             if (plainKey.EndsWith('/'))

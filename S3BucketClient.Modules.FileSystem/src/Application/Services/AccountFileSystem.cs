@@ -422,7 +422,7 @@ public sealed class AccountFileSystem : IBucketFileSystem
             ? throw new FileSystemException(
                 FileSystemError.InvalidPath,
                 message ?? (bucket is null ? Strings.BucketListNotChangeable : string.Format(Strings.IsABucket, bucket)))
-            : ((string)bucket, inner);
+            : (bucket, inner);
     }
 
     private static (string Bucket, string Inner) RequireBucket(string path)
@@ -430,7 +430,7 @@ public sealed class AccountFileSystem : IBucketFileSystem
         var (bucket, inner) = Split(path);
         return bucket is null
             ? throw new FileSystemException(FileSystemError.InvalidPath, Strings.SelectBucketFirst)
-            : ((string)bucket, inner);
+            : (bucket, inner);
     }
 
     /// <summary>

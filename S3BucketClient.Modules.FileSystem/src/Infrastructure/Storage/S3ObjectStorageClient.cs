@@ -193,7 +193,7 @@ public sealed class S3ObjectStorageClient : IObjectStorageClient, IDisposable
         // 10000). A 100 GiB file gives 10,737,419 bytes, so the floor of 16,777,216 wins and the
         // file goes up in 6,400 parts. A 1 TiB file gives 109,951,163 bytes per part and exactly
         // 10,000 parts.
-        long partSize = Math.Max(MinimumPartSizeBytes, (length + 10000 - 1) / 10000);
+        long partSize = Math.Max(MinimumPartSizeBytes, (length + MaximumPartCount - 1) / MaximumPartCount);
         InitiateMultipartUploadRequest request = new InitiateMultipartUploadRequest
         {
             BucketName = this._bucketName,

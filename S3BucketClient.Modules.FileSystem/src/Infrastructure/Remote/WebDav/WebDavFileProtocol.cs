@@ -422,7 +422,7 @@ public sealed class WebDavFileProtocol : IRemoteFileProtocol, IAsyncDisposable
 
     private static async Task SkipAsync(Stream stream, long count, CancellationToken cancellationToken)
     {
-        byte[] buffer = new byte[64 * 1024];
+        byte[] buffer = new byte[CopyBufferSize];
         while (count > 0)
         {
             // The cast cannot overflow because the value is capped at the buffer length.
