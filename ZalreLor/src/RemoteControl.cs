@@ -1008,18 +1008,20 @@ public class RemoteControl : IAsyncDisposable, IDisposable
 
     /// <summary>
     /// Starts a load in the background and replies Loading at once; callers follow progress through
-    /// /status and /startup. Only Unloaded is accepted. If cancellationToken is already cancelled,
-    /// Task.Run never starts the delegate and State stays Unloaded.
+    /// /status and /startup. Only Unloaded is accepted, and State turns Loading under the lock
+    /// before the reply, so of two loads arriving together only one starts.
     /// </summary>
     private async Task<byte[]> loadAsync(CancellationToken cancellationToken)
     {
-        if (State != ETapeFilesystemState.Unloaded) {
-            throw new InvalidOperationException("Tape library is not unloaded");
+        lock (this) {
+            if (State != ETapeFilesystemState.Unloaded) {
+                throw new InvalidOperationException("Tape library is not unloaded");
+            }
+            State = ETapeFilesystemState.Loading;
         }
 
         _ = Task.Run(async () => {
             if (_filesystem == null) { return; }
-            State = ETapeFilesystemState.Loading;
             try {
                 await _filesystem.StartAsync(cancellationToken);
                 // The mount is created only after StartAsync has finished, so FUSE callbacks,
@@ -1055,13 +1057,16 @@ public class RemoteControl : IAsyncDisposable, IDisposable
     /// </summary>
     private async Task<byte[]> unloadAsync(CancellationToken cancellationToken)
     {
-        if (State != ETapeFilesystemState.Loaded) {
-            throw new InvalidOperationException("Tape library is not loaded");
+        // Unloading is claimed under the lock, so of two unloads arriving together only one runs.
+        lock (this) {
+            if (State != ETapeFilesystemState.Loaded) {
+                throw new InvalidOperationException("Tape library is not loaded");
+            }
+            State = ETapeFilesystemState.Unloading;
         }
 
         _ = Task.Run(async () => {
             if (_filesystem == null) { return; }
-            State = ETapeFilesystemState.Unloading;
 
             if (_fuse != null) {
                 _log.Info("Unmounting tape library...");
