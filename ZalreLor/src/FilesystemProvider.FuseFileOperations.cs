@@ -443,10 +443,14 @@ public partial class FilesystemProvider : IFilesystemProvider
             // A handle with no stream means Create did not register this handle.
             return -LibC.EBADF;
         }
+        // A tape file is written front to back, so a write that does not continue at the end
+        // of the file is refused instead of being appended at the wrong place.
+        if ((long)offset != node.Size)
+            return -LibC.ESPIPE;
         try
         {
-            // The span is copied to an array for the async call. The offset is not passed on, so
-            // the WriteStream receives bytes in call order.
+            // The span is copied to an array for the async call. The offset was checked above, so
+            // the WriteStream receives the bytes in file order.
             stream.WriteAsync(buffer.ToArray()).GetAwaiter().GetResult();
         }
         catch (Exception ex)
