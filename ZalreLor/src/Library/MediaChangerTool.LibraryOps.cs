@@ -280,8 +280,10 @@ public partial class MediaChangerTool
             try
             {
                 // The tape goes back to drive.OriginSlotId, the slot the changer reported it came
-                // from.
-                await executeCommand("mtx", $"-f {_libraryDevice} unload {drive.OriginSlotId} {drive.Id}", cancellationToken);
+                // from; when the changer named none, to the first empty storage slot.
+                var slotId = drive.OriginSlotId >= 0 ? drive.OriginSlotId
+                    : (await getSlotsNoLockAsync(cancellationToken)).OfType<LibrarySlot>().First(s => s.IsEmpty && !s.IsSpecialTape).Id;
+                await executeCommand("mtx", $"-f {_libraryDevice} unload {slotId} {drive.Id}", cancellationToken);
                 unloadAccepted = true;
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
