@@ -16,7 +16,10 @@ public class RouteTests
         await using var lib = await FakeLibrary.StartAsync("LA");
         Assert.False(FakeLibrary.IsMounted(lib.Mount));
 
-        await lib.LoadAsync();
+        // Of loads sent together, one starts and the others are refused.
+        var loads = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => lib.SendAsync("load")));
+        Assert.Single(loads, l => l.Status == HttpStatusCode.OK);
+        await lib.WaitForStatusAsync("Loaded");
 
         Assert.True(FakeLibrary.IsMounted(lib.Mount));
         var startup = await lib.JsonAsync("startup");
@@ -28,6 +31,26 @@ public class RouteTests
         Assert.Equal(3, tapes.GetProperty("counts").GetProperty("online").GetInt32());
         // A second load is refused while loaded.
         Assert.Equal(HttpStatusCode.InternalServerError, (await lib.SendAsync("load")).Status);
+
+        // Of unloads sent together, one runs and the others are refused.
+        var unloads = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => lib.SendAsync("unload")));
+        Assert.Single(unloads, u => u.Status == HttpStatusCode.OK);
+        await lib.WaitForStatusAsync("Unloaded");
+    }
+
+    [Fact]
+    public async Task A_tape_whose_source_slot_the_changer_does_not_name_is_unloaded_into_an_empty_slot()
+    {
+        // The third cartridge sits in the drive and mtx names no slot it came from.
+        await using var lib = await FakeLibrary.StartAsync("OS", edit: c =>
+        {
+            var state = Path.Combine(Path.GetDirectoryName(c.DatabasePath)!, "library.json");
+            File.WriteAllText(state, File.ReadAllText(state)
+                .Replace("\"tape\": null", "\"tape\": \"OS0003L8\"").Replace("\"OS0003L8\"\n", "null\n"));
+        });
+
+        var slots = JsonDocument.Parse(File.ReadAllText(Path.Combine(lib.Root, "library.json"))).RootElement.GetProperty("slots");
+        Assert.Equal(lib.Label(3), slots[2].GetString());
     }
 
     [Fact]
@@ -57,6 +80,10 @@ public class RouteTests
         Assert.Equal(3, (await lib.JsonAsync("startup")).GetProperty("cacheHits").GetInt32());
         Assert.Equal(small, lib.Read("dir/small.txt"));
         Assert.Equal(large, lib.Read("large.bin"));
+
+        // A write that goes back into what the handle already wrote is refused, not appended.
+        Assert.Throws<InvalidOperationException>(() => FakeLibrary.Shell(
+            $"python3 -c 'import os,sys;fd=os.open(sys.argv[1],os.O_WRONLY|os.O_CREAT);os.write(fd,bytes(4));os.lseek(fd,0,0);os.write(fd,bytes([74]))' '{Path.Combine(lib.Mount, "seek.bin")}'"));
     }
 
     [Fact]
