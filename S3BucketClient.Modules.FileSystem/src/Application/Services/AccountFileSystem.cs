@@ -231,6 +231,15 @@ public sealed class AccountFileSystem : IBucketFileSystem
         return await fileSystem.ReadRangeAsync(inner, offset, buffer, cancellationToken);
     }
 
+    public async Task<FileSystemEntry> UploadFileAsync(string localPath, string path, IProgress<long>? progress, CancellationToken cancellationToken)
+    {
+        // The bucket's own upload replaces the object only with the whole file, so an upload that
+        // fails part way leaves the existing object as it was.
+        var (bucket, inner) = RequireInsideBucket(path);
+        var fileSystem = await OpenBucketAsync(bucket, cancellationToken);
+        return Outer(bucket, await fileSystem.UploadFileAsync(localPath, inner, progress, cancellationToken));
+    }
+
     public async Task<IReadOnlyDictionary<string, string>> GetMetadataAsync(string path, CancellationToken cancellationToken)
     {
         var (bucket, inner) = RequireInsideBucket(path);
