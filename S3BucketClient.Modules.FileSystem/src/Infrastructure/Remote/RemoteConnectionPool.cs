@@ -179,27 +179,39 @@ public sealed class RemoteConnectionPool<T> : IAsyncDisposable where T : class
     /// </summary>
     private async Task<T> RentAsync(CancellationToken cancellationToken)
     {
-        // Stale idle connections are disposed one by one until a live one turns up. A new
-        // connection is opened only when the bag runs empty.
-        while (_idle.TryTake(out var idle))
+        // A lease takes one of the maxSize slots and gives it back in ReturnAsync, so once every
+        // slot is leased a caller waits here instead of opening another connection.
+        await _slots.WaitAsync(cancellationToken);
+        try
         {
-            if (_isAlive(idle))
+            // Stale idle connections are disposed one by one until a live one turns up. A new
+            // connection is opened only when the bag runs empty.
+            while (_idle.TryTake(out var idle))
             {
-                return idle;
+                if (_isAlive(idle))
+                {
+                    return idle;
+                }
+
+                // The server or the network dropped it while it sat idle. Dispose it and look
+                // further rather than waiting for a fresh dial if one is already open.
+                await DisposeConnectionAsync(idle);
             }
 
-            // The server or the network dropped it while it sat idle. Dispose it and look
-            // further rather than waiting for a fresh dial if one is already open.
-            await DisposeConnectionAsync(idle);
+            var connection = await _create(cancellationToken);
+            // The connection is registered before it is handed out, so DisposeAsync and ReturnAsync
+            // can find it.
+            _all[connection] = 0;
+
+            _connectedOnce = true;
+            return connection;
         }
-
-        var connection = await _create(cancellationToken);
-        // The connection is registered before it is handed out, so DisposeAsync and ReturnAsync
-        // can find it.
-        _all[connection] = 0;
-
-        _connectedOnce = true;
-        return connection;
+        catch
+        {
+            // A rent that fails holds no connection, so its slot is free again at once.
+            _slots.Release();
+            throw;
+        }
     }
 
     /// <summary>
@@ -208,15 +220,23 @@ public sealed class RemoteConnectionPool<T> : IAsyncDisposable where T : class
     /// </summary>
     private async Task ReturnAsync(PooledConnection<T> lease)
     {
-        // _disposed is tested first so that nothing re-enters the idle bag after shutdown. A
-        // broken lease short-circuits, so isAlive is never asked about a known-dead connection.
-        if (_disposed || lease.IsBroken || !_isAlive(lease.Connection))
+        try
         {
-            await DisposeConnectionAsync(lease.Connection);
-            return;
-        }
+            // _disposed is tested first so that nothing re-enters the idle bag after shutdown. A
+            // broken lease short-circuits, so isAlive is never asked about a known-dead connection.
+            if (_disposed || lease.IsBroken || !_isAlive(lease.Connection))
+            {
+                await DisposeConnectionAsync(lease.Connection);
+                return;
+            }
 
-        _idle.Add(lease.Connection);
+            _idle.Add(lease.Connection);
+        }
+        finally
+        {
+            // The slot is freed only once the connection is idle or gone.
+            _slots.Release();
+        }
     }
 
     /// <summary>Releases a connection and forgets about it.</summary>
