@@ -31,6 +31,8 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
             // path.
             await WithFileLockAsync(openFile, () =>
             {
+                // A file created here and never uploaded has nothing on the server to delete.
+                existsRemotely = openFile.ExistsRemotely;
                 using (_openFilesLock.EnterScope())
                 {
                     if (_openFiles.TryGetValue(filePath, out var current) && ReferenceEquals(current, openFile))
@@ -134,9 +136,9 @@ public sealed partial class RemoteDirectoryFileSystem : IBucketFileSystem, IAsyn
             {
                 try
                 {
-                    // Passes CancellationToken.None so the shutdown uploads are not cut short. A
-                    // failure is logged and the loop moves on to the next file.
-                    await WithFileLockAsync(file, () => _protocol.UploadAsync(file.Path.ToRemotePath(), file.CacheFilePath, CancellationToken.None), CancellationToken.None);
+                    // Only changed files are uploaded. CancellationToken.None keeps the shutdown
+                    // uploads from being cut short; a failure is logged and the loop moves on.
+                    await WithFileLockAsync(file, () => UploadIfDirtyAsync(file, CancellationToken.None), CancellationToken.None);
                 }
                 catch (Exception exception)
                 {
