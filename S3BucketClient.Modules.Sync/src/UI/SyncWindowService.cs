@@ -1,7 +1,9 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using Evnolix.Licensing;
 using Microsoft.Extensions.DependencyInjection;
@@ -105,12 +107,17 @@ public sealed class SyncWindowService : ISyncWindows, ISyncJobLauncher
         });
 
     /// <summary>
-    /// A window is modal only when the current main window exists and is visible. Otherwise the
-    /// window is shown on its own.
+    /// A window is modal over the main window when that exists and is visible, else over the
+    /// newest visible window (the editor, for its folder picker). With no visible window at all it
+    /// is shown on its own.
     /// </summary>
     private async Task<T?> ShowAsync<T>(Window window)
     {
         var owner = _windowAccessor.Current;
+        if (owner is null || !owner.IsVisible)
+        {
+            owner = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows.LastOrDefault(w => w.IsVisible);
+        }
         if (owner is not null && owner.IsVisible)
         {
             return await window.ShowDialog<T?>(owner);

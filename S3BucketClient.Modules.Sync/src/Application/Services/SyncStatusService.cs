@@ -78,7 +78,7 @@ public sealed class SyncStatusService
             }
             else
             {
-                // Pending only until the first success is recorded.
+                // NeverRun only until the first success is recorded.
                 status = job.LastSuccessUtc is null ? SyncJobStatus.NeverRun : SyncJobStatus.Synced;
             }
 
