@@ -53,6 +53,20 @@ public sealed class ConnectionJobTests
         var buckets = await fileSystem.ListDirectoryAsync("/", CancellationToken.None);
         Assert.Equal(["first-bucket", "second-bucket"], buckets.Select(bucket => bucket.Name).Order());
         Assert.Equal(["first-bucket", "second-bucket"], (await services.GetRequiredService<IBucketLister>().ListBucketNamesAsync(S3Endpoint(moto, ""), CancellationToken.None)).Order());
+
+        // An upload over an object that is cancelled after its first megabyte leaves no truncated copy.
+        await Harness.WriteAllAsync(fileSystem, "/first-bucket/report.bin", "old");
+        var local = Path.Combine(LocalServer.NewDirectory(), "report.bin");
+        await File.WriteAllBytesAsync(local, new byte[2_500_000]);
+        using var cancel = new CancellationTokenSource();
+        try { await fileSystem.UploadFileAsync(local, "/first-bucket/report.bin", new CancelOnProgress(cancel), cancel.Token); }
+        catch (OperationCanceledException) { }
+        Assert.Contains((await fileSystem.GetEntryAsync("/first-bucket/report.bin", CancellationToken.None))!.Size, new long[] { 3, 2_500_000 });
+    }
+
+    private sealed class CancelOnProgress(CancellationTokenSource cancel) : IProgress<long>
+    {
+        public void Report(long value) => cancel.Cancel();
     }
 
     [Fact]

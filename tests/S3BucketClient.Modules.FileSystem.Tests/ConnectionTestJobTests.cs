@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using S3BucketClient.Modules.Connections.Contracts;
 using S3BucketClient.Tests.Shared;
@@ -30,5 +32,16 @@ public sealed class ConnectionTestJobTests
         Assert.False(unanswered.Succeeded);
         Assert.Equal(0, unanswered.Steps.ToList().FindIndex(step => step.Status == ConnectionTestStatus.Failed));
         Assert.NotEqual(refused.Headline, unanswered.Headline);
+
+        // A server that takes the connection but never answers is reported as not answering once the probe time is up.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var mute = new BucketEndpoint("silent webdav", StorageProvider.WebDav, null, "", "", "")
+        {
+            WebDav = new WebDavOptions(new Uri($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/"), "user", "secret"),
+        };
+        var silence = await tester.TestAsync(new ConnectionTestRequest(mute, url => url), CancellationToken.None).WaitAsync(TimeSpan.FromMinutes(1));
+        silent.Stop();
+        Assert.Equal(0, silence.Steps.ToList().FindIndex(step => step.Status == ConnectionTestStatus.Failed));
     }
 }

@@ -1,11 +1,12 @@
 using S3BucketClient.Modules.FileSystem.Application.Encryption;
 using S3BucketClient.Modules.FileSystem.Domain.Entities;
 using S3BucketClient.Modules.FileSystem.Infrastructure.Cache;
+using S3BucketClient.Modules.FileSystem.Infrastructure.Remote;
 using S3BucketClient.Shared.Cryptography;
 
 namespace S3BucketClient.Modules.FileSystem.Tests;
 
-/// <summary>The rules the jobs rest on: rclone content format and ranges, the streaming cipher, the disk cache.</summary>
+/// <summary>The rules the jobs rest on: rclone content format and ranges, the streaming cipher, the disk cache, the connection pool.</summary>
 public sealed class ContentRulesTests
 {
     private static readonly byte[] Key = Enumerable.Range(1, 32).Select(value => (byte)value).ToArray();
@@ -160,5 +161,21 @@ public sealed class ContentRulesTests
         while (total < buffer.Length && (read = stream.Read(buffer, total, buffer.Length - total)) > 0)
             total += read;
         return total;
+    }
+
+    [Fact]
+    public async Task ConnectionPoolOpensNoMoreConnectionsThanItsSize()
+    {
+        var opened = 0;
+        var hold = new TaskCompletionSource();
+        await using var pool = new RemoteConnectionPool<object>("server", 2,
+            _ => { Interlocked.Increment(ref opened); return Task.FromResult(new object()); },
+            _ => true, _ => ValueTask.CompletedTask, _ => false, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+
+        var runs = Enumerable.Range(0, 5).Select(_ => pool.RunAsync(async (_, _) => { await hold.Task; return 0; }, CancellationToken.None)).ToList();
+        await Task.Delay(200);
+        hold.SetResult();
+        await Task.WhenAll(runs);
+        Assert.Equal(2, opened);
     }
 }
